@@ -1,0 +1,501 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using NorroNix.Engine.Cos;
+
+namespace NorroNix.Engine;
+
+public sealed partial class PdfDocument : IDisposable
+{
+    /// <summary>
+    /// The archive write. What cannot be carried into an archive — a face
+    /// that will not cross, a check mark that can't be redrawn — is listed in
+    /// blockers, and then nothing is written; what was taken out or changed
+    /// on the way is listed in notes.
+    /// </summary>
+    private static byte[] BuildArchive(
+        byte[] pdf, List<string> notes, out List<string> blockers)
+    {
+        blockers = [];
+        var cos = CosDocument.Load(pdf);
+        var overrides = new Dictionary<int, CosObject>();
+        // New objects are numbered from the current size upward so they never collide with an
+        // existing number, and object 0 stays reserved even for an empty table.
+        int next = Math.Max(cos.Size, 1);
+
+        // Fonts that are drawn with but not embedded. A free stand-in is
+        // embedded in their place; a dingbat face, which has none, is set
+        // aside for the check box pass below; any other face blocks.
+        HashSet<int> promoted = FontsUsedForRendering(cos);
+        var dingbatForms = new HashSet<int>();
+        for (int i = 1; i < cos.Size; i++)
+        {
+            if (!promoted.Contains(i)) continue;
+            if (cos.GetObject(i) is not CosDict font
+                || cos.Resolve(font["Type"]) is not CosName { Value: "Font" }
+                || !NotEmbedded(cos, font)) continue;
+            if (FontSubstitute.For(cos, font) is { } face)
+            {
+                // The font file is added before the descriptor that points at it, and the
+                // descriptor before the font that points at it. Each reference exists before the
+                // dictionary holding it is stored.
+                face.Item2["FontFile2"] = AddContent(face.Item3);
+                face.Item1["FontDescriptor"] = AddContent(face.Item2);
+                overrides[i] = face.Item1;
+                continue;
+            }
+            string? baseFont = (cos.Resolve(font["BaseFont"]) as CosName)?.Value;
+            if (baseFont is not null
+                && baseFont.Contains("Dingbat", StringComparison.OrdinalIgnoreCase))
+                dingbatForms.Add(i);
+            else
+                blockers.Add("it draws text in " + (baseFont ?? "a font")
+                    + ", which isn't in the file and has no free stand-in.");
+        }
+
+        for (int i = 1; i < cos.Size; i++)
+        {
+            CosObject current = overrides.TryGetValue(i, out var cur) ? cur : cos.GetObject(i);
+            if (current is CosDict d)
+            {
+                // Depth 0 lets HoistFonts treat this dictionary itself as a font resource
+                // dictionary.
+                CosDict? hoisted = HoistFonts(cos, d, AddDescriptor, 0);
+                if (hoisted is not null) overrides[i] = hoisted;
+            }
+            else if (current is CosStream st)
+            {
+                CosDict? hoisted = HoistFonts(cos, st.Dictionary, AddDescriptor, 0);
+                // Only the dictionary changes, so the raw bytes are kept as they are and the
+                // existing filters still apply.
+                if (hoisted is not null)
+                    overrides[i] = new CosNewStream(hoisted, cos.RawData(st).ToArray());
+            }
+        }
+
+        var strippedPages = new HashSet<int>();
+        int dropped = 0;
+        // The page walk is capped at 100,000 pages.
+        foreach (var pageRef in cos.PageRefs(100_000))
+        {
+            // A page already overridden is built on, not read again from the file. The shallow
+            // copy keeps the shared parsed dictionary unchanged.
+            var page = (overrides.TryGetValue(pageRef.Number, out var o)
+                ? (CosDict)o : cos.ResolveDict(pageRef)!).ShallowCopy();
+            page["AA"] = null;
+            if (cos.Resolve(page["Annots"]) is CosArray annots)
+            {
+                var kept = new List<CosObject>();
+                foreach (var item in annots.Items)
+                {
+                    // An annotation entry that does not resolve to a dictionary is left out of the
+                    // new array.
+                    if (cos.ResolveDict(item) is not { } a) continue;
+                    string sub = (cos.Resolve(a["Subtype"]) as CosName)?.Value ?? "";
+                    // A forbidden subtype is left out and counted for the note. Nothing else
+                    // refers to it through the new array.
+                    if (ForbiddenAnnotations.Contains(sub)) { dropped++; continue; }
+                    CosDict fixedUp = FixAnnotation(cos, a, sub, AddContent, strippedPages,
+                        blockers);
+                    // An indirect annotation is replaced under its own number and the reference
+                    // kept. A direct one is replaced inline.
+                    if (item is CosRef ia) { overrides[ia.Number] = fixedUp; kept.Add(item); }
+                    else kept.Add(fixedUp);
+                }
+                // The new array holds only the kept annotations, even when none were dropped.
+                page["Annots"] = new CosArray(kept);
+            }
+            overrides[pageRef.Number] = page;
+        }
+        if (dropped > 0)
+            notes.Add($"Took out {dropped:N0} item"
+                + $"{(dropped == 1 ? "" : "s")} an archive can't hold (attached "
+                + "files, sound, video or 3D).");
+
+        // Check boxes that draw their mark with a dingbat face the file
+        // doesn't embed are redrawn without it; a dingbat face that is still
+        // drawn anywhere after that blocks the archive.
+        if (dingbatForms.Count > 0
+            || strippedPages.Any(n => HasDirectDingbat(cos, n)))
+        {
+            // strippedPages is filled by FixAnnotation. Each number is expected to be an
+            // appearance stream; anything else is skipped.
+            foreach (int n in strippedPages)
+            {
+                if (cos.GetObject(n) is not CosStream st) continue;
+                var resources = cos.ResolveDict(
+                    cos.ResolveDict(st.Dictionary["Resources"])?["Font"]);
+                if (resources is null) continue;
+                var hers = resources.Entries
+                    .Where(e => cos.ResolveDict(e.Value) is { } f
+                        && IsDingbat(cos, f))
+                    .Select(e => e.Key).ToHashSet(StringComparer.Ordinal);
+                // A stream that names no unembedded dingbat face needs no redraw.
+                if (hers.Count == 0) continue;
+                byte[]? redrawn = Dingbats.Redraw(cos.DecodeStream(st), hers);
+                // Redraw returns null when it cannot turn the marks into plain drawing. That
+                // stream is not written and the archive is blocked.
+                if (redrawn is null)
+                {
+                    blockers.Add("a check box draws its mark in a way "
+                        + "NorroNix can't redraw for an archive.");
+                    continue;
+                }
+                var f2 = st.Dictionary.ShallowCopy();
+                var res = cos.ResolveDict(f2["Resources"])!.ShallowCopy();
+                var fonts = resources.ShallowCopy();
+                // Setting an entry to null removes it, so only the dingbat names leave the font
+                // resources.
+                foreach (string name in hers) fonts[name] = null;
+                res["Font"] = fonts;
+                f2["Resources"] = res;
+                // The redrawn bytes are freshly deflated. The old filter chain and any predictor
+                // parameters no longer describe them.
+                f2["Filter"] = new CosName("FlateDecode");
+                f2["DecodeParms"] = null;
+                overrides[n] = new CosNewStream(f2, PictureBook.Deflate(redrawn));
+            }
+            // One blocker covers every dingbat face still drawn, hence the break after the first.
+            foreach (int n in dingbatForms.Where(StillDrawn))
+            {
+                blockers.Add("it draws text in ZapfDingbats, which isn't in the "
+                    + "file and has no free stand-in.");
+                break;
+            }
+        }
+
+        int voided = 0;
+        for (int i = 1; i < cos.Size; i++)
+        {
+            // Overrides are read first, so fields already rewritten by the annotation pass keep
+            // those changes.
+            CosDict? f = (overrides.TryGetValue(i, out var o) ? o : cos.GetObject(i)) as CosDict;
+            if (f is null) continue;
+            if (cos.Resolve(f["FT"]) is not CosName { Value: "Sig" }
+                || f["V"] is null) continue;
+            // A signature covers the exact file it was made on; no value the
+            // archive could put here is a true one of the bytes it holds. The
+            // field keeps its shape and stays a signature field; its value
+            // and its lock go.
+            var signed = f.ShallowCopy();
+            // Only the value and lock go. The appearance stays, so the copy still looks signed.
+            signed["V"] = null;
+            signed["Lock"] = null;
+            overrides[i] = signed;
+            voided++;
+        }
+        if (voided > 0)
+            notes.Add("The digital signature can't carry over: a signature "
+                + "covers only the exact file it was made on, and the archive "
+                + "copy is a new file. The copy still shows the signature as "
+                + "it looked. Keep the signed original, or sign the archive "
+                + "copy.");
+
+        // Forbidden actions are collected first; every reference to them is
+        // then cleaned out of the objects that point at them.
+        var noAction = new HashSet<int>();
+        for (int i = 1; i < cos.Size; i++)
+        {
+            // Actions are collected from the parsed file. Override objects are new or rewritten
+            // containers, not action dictionaries.
+            if (cos.GetObject(i) is not CosDict d
+                || cos.Resolve(d["S"]) is not CosName action) continue;
+            // Named actions stay only when they move between pages.
+            if (ForbiddenActions.Contains(action.Value)
+                || (action.Value == "Named" && !IsAllowedNamed(cos, d)))
+                noAction.Add(i);
+        }
+        for (int i = 1; i < cos.Size; i++)
+        {
+            CosObject current = overrides.TryGetValue(i, out var cur) ? cur : cos.GetObject(i);
+            if (current is CosDict d)
+            {
+                // Cleaned returns a new dictionary only when it removed something, so untouched
+                // objects keep no override.
+                if (Cleaned(cos, d, noAction, 0) is CosDict cleaned)
+                    overrides[i] = cleaned;
+                continue;
+            }
+            if (current is CosStream st)
+            {
+                var cleaned = Cleaned(cos, st.Dictionary, noAction, 0) as CosDict;
+                // LZW and Crypt filters have no place in an archive: such a
+                // stream is decoded and written again with Flate.
+                if (Filters(cos, st.Dictionary).Any(
+                        f => f is "LZWDecode" or "LZW" or "Crypt"))
+                {
+                    // The decoded bytes come from the parsed stream, while the dictionary may be
+                    // the cleaned copy.
+                    byte[] decoded = cos.DecodeStream(st);
+                    var plain = (cleaned ?? st.Dictionary).ShallowCopy();
+                    plain["Filter"] = new CosName("FlateDecode");
+                    // Any old DecodeParms belonged to the removed filters and would misdescribe
+                    // the Flate data.
+                    plain["DecodeParms"] = null;
+                    overrides[i] = new CosNewStream(plain, PictureBook.Deflate(decoded));
+                    continue;
+                }
+                if (cleaned is null) continue;
+                // With filters unchanged, the raw encoded bytes are carried over unchanged.
+                overrides[i] = new CosNewStream(cleaned, cos.RawData(st).ToArray());
+                continue;
+            }
+            // A stream built earlier in this method also gets its references cleaned, keeping its
+            // data.
+            if (current is CosNewStream ns && Cleaned(cos, ns.Dictionary, noAction, 0) is CosDict fixedNs)
+                overrides[i] = ns with { Dictionary = fixedNs };
+        }
+
+        var catalog = cos.Trailer["Root"] as CosRef ?? throw new CosException("No catalog.");
+        // The catalog may already be overridden by an earlier pass. Its changes are kept rather
+        // than reread from the file.
+        var root = (overrides.TryGetValue(catalog.Number, out var rootOverride) ? rootOverride as CosDict : null)
+            ?? cos.Catalog!;
+        var cat = root.ShallowCopy();
+        cat["AA"] = null;
+        // The copy is written with its own header version.
+        cat["Version"] = null;
+        // /DocMDP still holds when no signature was voided; any other
+        // permission entry doesn't carry over to a new file.
+        CosDict? keptPerms = null;
+        // DocMDP is kept only when no signature was voided. With a voided signature it would point
+        // at a value that is gone.
+        if (voided == 0 && cos.ResolveDict(cat["Perms"]) is { } perms
+            && perms["DocMDP"] is { } docMdp)
+            keptPerms = new CosDict { ["DocMDP"] = docMdp };
+        cat["Perms"] = keptPerms;
+        if (cos.ResolveDict(cat["Names"]) is CosDict names)
+        {
+            // Other name trees, such as named destinations, are carried over.
+            var kept = names.ShallowCopy();
+            // Attached files and document-level JavaScript go; the attached
+            // files are worth a note.
+            if (kept["EmbeddedFiles"] is not null)
+                notes.Add("Took out the attached files: an archive copy can "
+                    + "only hold archive files.");
+            kept["EmbeddedFiles"] = null;
+            kept["JavaScript"] = null;
+            cat["Names"] = kept;
+        }
+        // /XFA would replace the field tree with an XML form, and
+        // /NeedAppearances asks a viewer to draw field appearances itself;
+        // neither belongs in an archive.
+        if (cos.ResolveDict(cat["AcroForm"]) is { } acroForm)
+        {
+            var f = acroForm.ShallowCopy();
+            f["XFA"] = null;
+            f["NeedAppearances"] = null;
+            // With the signatures voided above, the flag saying the form
+            // holds signatures would be false.
+            if (voided > 0) f["SigFlags"] = null;
+            // An indirect AcroForm is replaced under its own number. A direct one is replaced
+            // inside the catalog.
+            CosRef? form = cat["AcroForm"] as CosRef;
+            if (form is not null) overrides[form.Number] = f;
+            else cat["AcroForm"] = f;
+        }
+        if (cos.ResolveDict(cat["OCProperties"]) is { } oc)
+        {
+            var f = oc.ShallowCopy();
+            // Every optional content configuration gets a name and loses
+            // its /AS entry.
+            if (cos.ResolveDict(oc["D"]) is { } defaultConfig)
+                f["D"] = NamedConfig(defaultConfig, "Default");
+            // A configuration reached through a reference is left as it is. Only direct ones are
+            // named, counted from 1, for example "Configuration 2" for the second.
+            if (cos.Resolve(oc["Configs"]) is CosArray configs)
+                f["Configs"] = new CosArray(
+                    configs.Items.Select((c, i) => c is CosRef r ? (CosObject)r
+                        : cos.ResolveDict(c) is { } cd ? NamedConfig(cd,
+                            "Configuration " + (i + 1)) : c));
+
+            cat["OCProperties"] = f;
+        }
+
+        var info = cos.ResolveDict(cos.Trailer["Info"]);
+        DateTimeOffset now = DateTimeOffset.Now;
+        // A missing or unparseable creation date falls back to the time of this write, so both
+        // dates then match.
+        var created = (Text("CreationDate") is { } createdText ? ParsePdfDate(createdText) : null) ?? now;
+        string? title = Text("Title"), author = Text("Author"), subject = Text("Subject"),
+            keywords = Text("Keywords"), creator = Text("Creator");
+        var infoOut = new CosDict
+        {
+            ["Producer"] = CosString.Text("NorroNix"),
+            ["CreationDate"] = CosString.Text(PdfDate(created)),
+            ["ModDate"] = CosString.Text(PdfDate(now)),
+        };
+        foreach (var (k, v) in new[] { ("Title", title), ("Author", author),
+            ("Subject", subject), ("Keywords", keywords), ("Creator", creator) })
+        {
+            // Only entries present in the source are written. No empty titles or authors are
+            // added.
+            if (v is not null) infoOut[k] = CosString.Text(v);
+        }
+        // The new Info dictionary; the XMP packet below says the same.
+        var xmpRef = AddContent(infoOut);
+        cat["Metadata"] = AddContent(new CosNewStream(new CosDict
+        {
+            ["Type"] = new CosName("Metadata"),
+            ["Subtype"] = new CosName("XML"),
+        }, System.Text.Encoding.UTF8.GetBytes(
+            Xmp(title, author, subject, keywords, creator, created, now))));
+        // N of 3 marks a three-component RGB profile, to match the sRGB output intent.
+        var profile = AddContent(new CosNewStream(new CosDict
+        {
+            ["N"] = CosNumber.Of(3),
+            ["Filter"] = new CosName("FlateDecode"),
+        }, PictureBook.Deflate(IccProfile.SrgbProfile)));
+        cat["OutputIntents"] = new CosArray(new CosObject[]
+        {
+            new CosDict
+            {
+                ["Type"] = new CosName("OutputIntent"),
+                ["S"] = new CosName("GTS_PDFA1"),
+                ["OutputConditionIdentifier"] = CosString.Text("sRGB IEC61966-2.1"),
+                ["Info"] = CosString.Text("sRGB IEC61966-2.1"),
+                ["DestOutputProfile"] = profile,
+            },
+        });
+        // Only a forbidden direct action is removed here. A referenced one was already cleaned
+        // through noAction.
+        if (cos.Resolve(cat["OpenAction"]) is CosDict open
+            && cos.Resolve(open["S"]) is CosName openAction
+            && ForbiddenActions.Contains(openAction.Value))
+            cat["OpenAction"] = null;
+
+        overrides[catalog.Number] = cat;
+        // With any blocker, nothing is written. The caller gets null and reads the reasons from
+        // blockers.
+        if (blockers.Count > 0) return null!;
+
+        // The copy is written with a 1.7 header, which is why the catalog Version was removed.
+        return Compactor.Compact(pdf, null, null, overrides, xmpRef, "1.7");
+
+        CosRef AddContent(CosObject obj)
+        {
+            // Numbers are handed out in sequence, so each added object gets its own slot.
+            int number = next++;
+            overrides[number] = obj;
+            return new CosRef(number, 0);
+        }
+
+        CosRef AddDescriptor(CosDict fontDict) => AddContent(fontDict);
+
+        string? Text(string key) => (cos.Resolve(info?[key]) as CosString)?.Value;
+
+        // A dingbat face some resource dictionary still names once the check
+        // boxes are redrawn.
+        bool StillDrawn(int fontNumber)
+        {
+            for (int k = 1; k < cos.Size; k++)
+            {
+                CosObject obj = overrides.TryGetValue(k, out var over) ? over : cos.GetObject(k);
+                CosDict? owner = obj switch
+                {
+                    CosDict od => od,
+                    CosStream os => os.Dictionary,
+                    CosNewStream ons => ons.Dictionary,
+                    _ => null,
+                };
+                if (owner is null) continue;
+                // Only font references count. A dingbat font written inline has already been
+                // hoisted to its own number.
+                var usedFonts = cos.ResolveDict(cos.ResolveDict(owner["Resources"])?["Font"]);
+                if (usedFonts is not null
+                    && usedFonts.Entries.Any(e => e.Value is CosRef fr && fr.Number == fontNumber))
+                    return true;
+            }
+            return false;
+        }
+    }
+
+    // A dingbat face that the file doesn't embed.
+    private static bool IsDingbat(CosDocument cos, CosDict font)
+        => (cos.Resolve(font["BaseFont"]) as CosName)?.Value
+            .Contains("Dingbat", StringComparison.OrdinalIgnoreCase) == true
+           && NotEmbedded(cos, font);
+
+    private static bool HasDirectDingbat(CosDocument cos, int number)
+    {
+        if (cos.GetObject(number) is not CosStream st) return false;
+        var resources = cos.ResolveDict(
+            cos.ResolveDict(st.Dictionary["Resources"])?["Font"]);
+        return resources is not null
+            && resources.Entries.Any(e => e.Value is CosDict f
+                                          && IsDingbat(cos, f));
+    }
+
+    // Fonts written straight into a resource dictionary are moved to objects
+    // of their own, so each can be given a stand-in like any other face.
+    private static CosDict? HoistFonts(CosDocument cos, CosDict dict,
+        Func<CosDict, CosRef> substitute, int depth)
+    {
+        // Recursion stops once depth passes AnnotPopup, which returns no change for deeper
+        // dictionaries.
+        if (depth > AnnotPopup) return null;
+        // When the dictionary itself is a font resource dictionary, its fonts are hoisted directly
+        // and its other entries left alone.
+        if (depth == 0 && dict.Entries.Any(e => IsInlineFont(e.Value)))
+            return HoistInline(dict);
+        CosDict? copy = null;
+        foreach (var (key, value) in dict.Entries)
+        {
+            // A Font entry's inline faces are hoisted. Any other dictionary value is searched one
+            // level deeper.
+            CosDict? hoisted = key == "Font" && value is CosDict fontResources
+                ? HoistInline(fontResources)
+                : value is CosDict child ? HoistFonts(cos, child, substitute, depth + 1) : null;
+            if (hoisted is not null)
+            {
+                // The copy is made only on the first change, so an untouched dictionary returns
+                // null.
+                copy ??= dict.ShallowCopy();
+                copy[key] = hoisted;
+            }
+        }
+        return copy;
+
+        bool IsInlineFont(CosObject? value)
+            => value is CosDict candidate
+               && cos.Resolve(candidate["Type"]) is CosName { Value: "Font" };
+
+        CosDict? HoistInline(CosDict fontResources)
+        {
+            CosDict? result = null;
+            foreach (var (name, value) in fontResources.Entries)
+            {
+                if (!IsInlineFont(value)) continue;
+                result ??= fontResources.ShallowCopy();
+                // The substitute callback stores the font as a new object and returns the
+                // reference that takes its place.
+                result[name] = substitute((CosDict)value);
+            }
+            return result;
+        }
+    }
+
+    private static CosDict NamedConfig(CosDict config, string name)
+    {
+        var named = config.ShallowCopy();
+        // An existing name is kept; the given name only fills a gap.
+        if (named["Name"] is null) named["Name"] = CosString.Text(name);
+        named["AS"] = null;
+        return named;
+    }
+
+    private static bool IsAllowedNamed(CosDocument cos, CosDict action)
+        => cos.Resolve(action["N"]) is CosName
+        {
+            Value: "NextPage" or "PrevPage" or "FirstPage" or "LastPage"
+        };
+
+    private static string[] Filters(CosDocument cos, CosDict dict)
+        => cos.Resolve(dict["Filter"]) switch
+        {
+            CosName name => new[] { name.Value },
+            CosArray array => array.Items
+                .Select(i => (cos.Resolve(i) as CosName)?.Value ?? "").ToArray(),
+            _ => Array.Empty<string>(),
+        };
+}

@@ -87,7 +87,7 @@ internal static class PdfTools
             .Take(500)   // plenty to act on; a query like "e" matches hundreds of places
             .Select(m =>
             {
-                PageText? text = document.GetPageText(m.PageIndex);
+                NorroNix.Engine.PageText? text = document.GetPageText(m.PageIndex);
                 // The context is up to 60 characters on each side of the hit, clamped to the
                 // page's first and last character. A page with no characters falls back to the
                 // query itself, so every match still carries some text.
@@ -152,6 +152,9 @@ internal static class PdfTools
     // Everything below takes a path and returns the path written. Each checks
     // its inputs first, so a refused request leaves nothing behind, and writes
     // through AtomicFile.
+
+    /// <summary>What a writing tool returns: the full path written, what was done, and the size.</summary>
+    public sealed record Written(string Output, string Message, long Bytes);
 
     public sealed record FillOutcome(string Name, bool Done, string Note);
     public sealed record FillResult(string Output, IReadOnlyList<FillOutcome> Fields);

@@ -382,7 +382,7 @@ public sealed partial class PdfDocument : IDisposable
 
         CosRef AddDescriptor(CosDict fontDict) => AddContent(fontDict);
 
-        string? Text(string key) => (cos.Resolve(info?[key]) as CosString)?.Value;
+        string? Text(string key) => (cos.Resolve(info?[key]) as CosString)?.AsText();
 
         // A dingbat face some resource dictionary still names once the check
         // boxes are redrawn.
@@ -483,6 +483,25 @@ public sealed partial class PdfDocument : IDisposable
         named["AS"] = null;
         return named;
     }
+
+    /// <summary>
+    /// The action types PDF/A-2 doesn't permit (ISO 19005-2, 6.6.1), the deprecated set-state
+    /// and no-op actions included. Named actions are judged on their own by IsAllowedNamed.
+    /// </summary>
+    private static readonly HashSet<string> ForbiddenActions = new(StringComparer.Ordinal)
+    {
+        "Launch", "Sound", "Movie", "ResetForm", "ImportData", "Hide", "SetOCGState", "Rendition",
+        "Trans", "GoTo3DView", "JavaScript", "SetState", "NOP",
+    };
+
+    /// <summary>
+    /// The annotation types an archive copy can't hold: attached files, sound, video and 3D
+    /// (ISO 19005-2, 6.3.1).
+    /// </summary>
+    private static readonly HashSet<string> ForbiddenAnnotations = new(StringComparer.Ordinal)
+    {
+        "FileAttachment", "Sound", "Movie", "Screen", "3D", "RichMedia",
+    };
 
     private static bool IsAllowedNamed(CosDocument cos, CosDict action)
         => cos.Resolve(action["N"]) is CosName

@@ -186,7 +186,7 @@ public sealed partial class PdfDocument : IDisposable
             // positive when the corners are listed in reverse order.
             double width = rect.Length == 4 ? Math.Abs(rect[2] - rect[0]) : 0, height = rect.Length == 4 ? Math.Abs(rect[3] - rect[1]) : 0;
             // Each call adds a new stream through add, so a look is only created when it is used.
-            CosObject Look() => add(new CosStream(
+            CosObject Look() => add(new CosNewStream(
                 $"q\n0 0 {Number(width)} {Number(height)} re W n\nQ",
                 new CosDict { ["Type"] = new CosName("XObject"), ["Subtype"] = new CosName("Form"), ["BBox"] = new CosArray([CosNumber.Of(0), CosNumber.Of(0), CosNumber.Of(width), CosNumber.Of(height)]) }));
             copy["AP"] = new CosDict
@@ -202,6 +202,12 @@ public sealed partial class PdfDocument : IDisposable
         }
         return copy;
     }
+
+    /// <summary>
+    /// A number as content-stream text: invariant culture, at most four decimals, so 12.5 is
+    /// "12.5" and 3.0 is "3".
+    /// </summary>
+    private static string Number(double value) => CosNumber.Of(value).Text;
 
     /// <summary>
     /// True when the font carries no embedded font program.

@@ -10,9 +10,3 @@ public enum ChangeKind
 {
     Added, Removed, Reworded, LooksDifferent, PageAdded, PageRemoved
 }
-
-/// <summary>
-/// Stored as a byte to keep long edit scripts small; Equal keeps a word, Delete drops one, Insert
-/// adds one.
-/// </summary>
-internal enum DiffOp : byte { Equal, Delete, Insert }

@@ -14,7 +14,7 @@ using System.Text;
 /// </summary>
 internal static partial class Compactor
 {
-    public static byte[] Compact(byte[] pdf, PdfEncryption? encryption = null) =>
+    public static byte[]? Compact(byte[] pdf, PdfEncryption? encryption = null) =>
         Compact(pdf, encryption, null, null, null, null);
 
     private static byte[] Deflate(byte[] data)
@@ -46,6 +46,6 @@ internal static partial class Compactor
     /// An override replaces the stored object of the same number; any other number falls back to
     /// the loaded document.
     /// </summary>
-    private static CosObject ObjectFor(int number, IReadOnlyDictionary<int, CosObject>? overrides, CosDocument cos) =>
+    private static CosObject? ObjectFor(int number, IReadOnlyDictionary<int, CosObject>? overrides, CosDocument cos) =>
         overrides != null && overrides.TryGetValue(number, out CosObject? o) ? o : cos.GetObject(number);
 }

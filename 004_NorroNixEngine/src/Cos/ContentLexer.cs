@@ -36,7 +36,7 @@ internal static class ContentLexer
                 continue;
             }
 
-            if (c is ')' or '>' or ']' or '{' or '}')
+            if (c is (byte)')' or (byte)'>' or (byte)']' or (byte)'{' or (byte)'}')
             {
                 i++; // stray delimiters are skipped; no rule keys off them
                 continue;

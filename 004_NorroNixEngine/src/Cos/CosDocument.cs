@@ -56,6 +56,9 @@ internal sealed class CosDocument
         return obj;
     }
 
+    /// <summary>The value of a number, resolved through references first; 0 when it isn't one.</summary>
+    public double AsNumber(CosObject? obj) => (Resolve(obj) as CosNumber)?.AsDouble ?? 0;
+
     public CosDict? ResolveDict(CosObject? obj) => Resolve(obj) switch
     {
         CosDict d => d,

@@ -26,7 +26,37 @@ internal sealed record CosNumber(string Text) : CosObject
     public long AsLong => long.TryParse(Text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var l) ? l : (long)AsDouble;
 }
 
-internal sealed record CosName(string Value) : CosObject;
+internal sealed record CosName(string Value) : CosObject
+{
+    // The names the parser and the cross-reference reader look up, as constants so they serve
+    // both as dictionary keys and as patterns over a name's value.
+    public const string A85 = "A85";
+    public const string AHx = "AHx";
+    public const string ASCII85Decode = "ASCII85Decode";
+    public const string ASCIIHexDecode = "ASCIIHexDecode";
+    public const string Columns = "Columns";
+    public const string Count = "Count";
+    public const string DecodeParms = "DecodeParms";
+    public const string EarlyChange = "EarlyChange";
+    public const string Encrypt = "Encrypt";
+    public const string Filter = "Filter";
+    public const string First = "First";
+    public const string FlateDecode = "FlateDecode";
+    public const string Index = "Index";
+    public const string Kids = "Kids";
+    public const string LZWDecode = "LZWDecode";
+    public const string Length = "Length";
+    public const string N = "N";
+    public const string Pages = "Pages";
+    public const string Predictor = "Predictor";
+    public const string Prev = "Prev";
+    public const string Root = "Root";
+    public const string RunLengthDecode = "RunLengthDecode";
+    public const string Size = "Size";
+    public const string Type = "Type";
+    public const string W = "W";
+    public const string XRefStm = "XRefStm";
+}
 
 /// <summary>Raw string bytes, exactly as PDFium delivered them (PDFDocEncoding/UTF-16BE/UTF-8). No re-encoding (engine-provenance §11.8).</summary>
 internal sealed record CosString(byte[] Bytes) : CosObject
@@ -62,7 +92,7 @@ internal sealed record CosString(byte[] Bytes) : CosObject
     }
 }
 
-internal sealed record CosRef(int Number, int Generation) : CosObject;
+internal sealed record CosRef(int Number, int Generation = 0) : CosObject;
 
 internal sealed record CosArray : CosObject
 {
@@ -123,6 +153,13 @@ internal sealed record CosDict : CosObject
 internal sealed record CosStream(CosDict Dictionary, int DataStart, int DataLength) : CosObject;
 
 /// <summary>An edit-side stream whose decoded payload is supplied directly (engine-cos-layer §4.9).</summary>
-internal sealed record CosNewStream(CosDict Dictionary, byte[] Data) : CosObject;
+internal sealed record CosNewStream(CosDict Dictionary, byte[] Data) : CosObject
+{
+    /// <summary>A stream carrying content text, one Latin-1 byte per character.</summary>
+    public CosNewStream(string content, CosDict dictionary)
+        : this(dictionary, System.Text.Encoding.Latin1.GetBytes(content))
+    {
+    }
+}
 
 internal sealed class CosException(string message) : Exception(message);

@@ -6,8 +6,8 @@ namespace NorroNix.Engine.Cos;
 /// <summary>One field to add — geometry and identity in PDF user-space points, origin bottom-left.
 /// <see cref="PageRotation"/> is the page's own /Rotate, so the appearance can be drawn in the page's upright
 /// frame and rotated with it.</summary>
-internal sealed record PlacedField(int PageIndex, string Name, string Label, NewFieldKind Kind, double Left,
-    double Bottom, double Right, double Top, bool Required, int PageRotation);
+internal sealed record PlacedField(int PageIndex, NewFieldKind Kind, string Name, string Label, bool Required,
+    double Left, double Bottom, double Right, double Top, int PageRotation);
 
 /// <summary>Adds form fields to a document the engine wrote — one appended update bringing the AcroForm and the
 /// widgets in together. Each new widget is appended to the AcroForm's /Fields and to its page's /Annots.

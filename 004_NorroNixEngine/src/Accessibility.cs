@@ -18,6 +18,8 @@ public enum AccessibilityFix
     Title,
     Language,
     FieldDescriptions,
+    /// <summary>The same repair as <see cref="FieldDescriptions"/>, under the name the check list gives it.</summary>
+    FormFields = FieldDescriptions,
     /// <summary>Sets every page's tab order to document structure (/Tabs /S) so a keyboard user moves
     /// through the fields in the order they appear.</summary>
     TabOrder,

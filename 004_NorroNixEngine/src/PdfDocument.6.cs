@@ -30,6 +30,7 @@ public sealed partial class PdfDocument : IDisposable
         // leftmost start.
         groups = groups.OrderByDescending(p => p.Lines[0].Baseline).ThenBy(p => p.Lines[0].Left).ToList();
         var output = new List<PageParagraph>(groups.Count);
+        double pageHeight = RawSize(page).Height;
         foreach (var (lines, mark, breaks) in groups)
         {
             // Pieces return in content-stream order, not line order, so every later pass sees them
@@ -50,7 +51,8 @@ public sealed partial class PdfDocument : IDisposable
             output.Add(new PageParagraph(pageIndex, text,
                 ToDisplay(page, shown, left, bottom, right, top),
                 dominant.Piece.Font, Math.Round(dominant.Piece.Size, 1), dominant.Color, mark?.Layout.Align ?? Alignment(lines),
-                lines.Count, varied, WhyNotEditable(menu, text)) { Objects = menu.Select(i => i.Piece.Index).ToList() });
+                lines.Count, varied, WhyNotEditable(menu, text))
+                { Objects = menu.Select(i => i.Piece.Index).ToList(), Id = mark?.Id, PageHeight = pageHeight });
         }
         return (output, pieces, groups);
     }

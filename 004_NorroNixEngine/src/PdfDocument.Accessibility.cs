@@ -29,7 +29,10 @@ public sealed partial class PdfDocument : IDisposable
         return null;
     }
 
-    private sealed record TagElement(string Role, List<int> Mcids, int PageIndex, int Order);
+    internal sealed record TagElement(string Role, List<int> Mcids, int PageIndex, int Order);
+
+    /// <summary>What tagging a copy found: the structure elements, how many MCIDs each page gave out, and the headings.</summary>
+    internal sealed record Tagging(List<TagElement> Elements, int[] McidCounts, List<Heading> Headings);
 
     /// <summary>Marks each page's paragraphs in a copy of the document so structure tags can be added to them, and
     /// gathers the elements and headings those tags are made from. Returns null if the copy can't be opened, marked or saved.</summary>

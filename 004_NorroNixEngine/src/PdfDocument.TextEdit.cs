@@ -33,10 +33,15 @@ public sealed partial class PdfDocument
         // The title and note are joined by a newline into one run, which also becomes the
         // annotation's contents.
         string? text = detail is null ? title : title + "\n" + detail;
-        AnnotBuilder build = annot =>
+        // The page's frame is read before the annotation is built, outside the page's own PDFium job.
+        var raw = RawSize(pageIndex);
+        AnnotBuilder build = (_, annot) =>
         {
-            Placer placer(PageRect to) => PlacerFor(RawSize(pageIndex), new(0, 0, size.width, size.height), to.Normalized);
-            return AppendStampText(annot, placer, text, GetStandardFont(boldness: 1.0), color, new(0, 0, size.width, size.height));
+            Placer placer(PageRect to) => PlacerFor(raw, new(0, 0, size.Width, size.Height), to.Normalized);
+            // The annotation covers the stamp's box, and the text is fitted inside it.
+            var place = placer(box);
+            return SetRect(annot, [place(0, 0), place(1, 0), place(0, 1), place(1, 1)], 0)
+                && AppendStampText(annot, placer, text, GetStandardFont(boldness: 1.0), color, box);
         };
 
         return AddComment(pageIndex, AnnotStamp, color, text, author, build);
@@ -288,7 +293,7 @@ public sealed partial class PdfDocument
         if (GetPageSize(pageIndex) is not { } shown)
             return [];
 
-        return WithPage(pageIndex, page => WithTextPage(page, textPage => ReadBlocks(page, textPage, pageIndex, shown).paragraphs))
+        return WithPage(pageIndex, page => WithTextPage(page, textPage => ReadBlocks(page, textPage, pageIndex, shown).Page))
             ?? [];
     }
 
@@ -423,7 +428,7 @@ public sealed partial class PdfDocument
             return null;
 
         return WithPage(pageIndex, page => WithTextPage(page, textPage =>
-            InPageSpace(page, shown, () => ReadBlocks(page, textPage, pageIndex, shown).paragraphs.FirstOrDefault(b => b.Id == id).Text)));
+            InPageSpace(page, shown, () => ReadBlocks(page, textPage, pageIndex, shown).Page.FirstOrDefault(b => b.Id == id)?.Text)));
     }
 
     /// <summary>

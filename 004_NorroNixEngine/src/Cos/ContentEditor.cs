@@ -10,7 +10,7 @@ using System.Text;
 /// <summary>
 /// Operator-level edits to existing content streams, applied as an incremental update.
 /// </summary>
-internal static class ContentEditor
+internal static partial class ContentEditor
 {
     private static Outcome Fail(string problem) => new Outcome(null, problem);
 

@@ -9,9 +9,6 @@ namespace NorroNix.Engine;
 // font can be trusted with, and writing a replacement paragraph in place of the old one.
 public sealed partial class PdfDocument
 {
-    /// <summary>The document handle, for PDFium calls that take the document as well as an object.</summary>
-    private FpdfDocumentT Library => _document;
-
     // -------------------------------------------------------------------
     // Page space and the page as shown
     // -------------------------------------------------------------------

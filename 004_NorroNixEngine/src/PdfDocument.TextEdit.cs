@@ -197,7 +197,7 @@ public sealed partial class PdfDocument
         if (GetPageSize(pageIndex) is not { } size)
             return null;
 
-        var text = WithPage(pageIndex, page => ReadText(page, pageIndex, size.width, size.height));
+        var text = WithPage(pageIndex, page => ReadText(page, pageIndex, size.Width, size.Height));
         if (text is not null)
             _textCache.TryAdd(pageIndex, text);
 

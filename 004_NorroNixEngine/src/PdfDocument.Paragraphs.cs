@@ -184,6 +184,36 @@ public sealed partial class PdfDocument
     // What the page holds
     // -------------------------------------------------------------------
 
+    /// <summary>
+    /// The page's paragraphs and its pictures, read together: the pictures are its image objects,
+    /// each with its place on the page as shown and its size in pixels.
+    /// </summary>
+    public (IReadOnlyList<PageParagraph> Paragraphs, IReadOnlyList<PagePicture> Pictures) GetParagraphsAndPictures(int pageIndex)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (GetPageSize(pageIndex) is not { } shown)
+            return ([], []);
+
+        var read = WithPage(pageIndex, page =>
+        {
+            IReadOnlyList<PageParagraph> paragraphs = WithTextPage(page, textPage => ReadBlocks(page, textPage, pageIndex, shown).Page) ?? [];
+            var pictures = new List<PagePicture>();
+            for (int i = 0, n = Math.Min(fpdf_edit.FPDFPageCountObjects(page), MaxPageObjects); i < n; i++)
+            {
+                var obj = fpdf_edit.FPDFPageGetObject(page, i);
+                if (obj is null || obj.__Instance == IntPtr.Zero || fpdf_edit.FPDFPageObjGetType(obj) != PageObjectImage) continue;
+                float left = 0, bottom = 0, right = 0, top = 0;
+                uint width = 0, height = 0;
+                if (fpdf_edit.FPDFPageObjGetBounds(obj, ref left, ref bottom, ref right, ref top) == 0
+                    || fpdf_edit.FPDFImageObjGetImagePixelSize(obj, ref width, ref height) == 0) continue;
+                pictures.Add(new PagePicture(pageIndex, i, ToDisplay(page, shown, left, bottom, right, top), (int)width, (int)height));
+            }
+            return ((IReadOnlyList<PageParagraph>)paragraphs, (IReadOnlyList<PagePicture>)pictures);
+        });
+        // A page PDFium couldn't load gives nothing of either.
+        return read.Item1 is null ? ([], []) : read;
+    }
+
     /// <summary>Whether the page draws any text, visible or not, directly or inside a form.</summary>
     private bool PageHasText(int pageIndex) => WithPage(pageIndex, page =>
     {

@@ -40,5 +40,7 @@ public enum OpenStatus
     /// TooLarge and CouldNotRead are kept apart from NotAPdfOrDamaged, so size and read failures
     /// are not reported as a broken PDF.
     /// </summary>
-    NotAPdfOrDamaged, UnsupportedSecurity, TooLarge, CouldNotRead
+    NotAPdfOrDamaged, UnsupportedSecurity, TooLarge, CouldNotRead,
+    /// <summary>Other names the app uses for Opened and FileNotFound; the same values.</summary>
+    Ok = Opened, NotFound = FileNotFound
 }

@@ -166,11 +166,53 @@ public sealed partial class PdfDocument : IDisposable
         var roles = cos.ResolveDict(root["RoleMap"]);
         var pageIndex = pageRefs.Select((r, i) => (r.Number, i)).ToDictionary(x => x.Number, x => x.i);
 
-        var found = new List<(int Page, int Object, HashSet<int> Ids, string Text)>();
+        var found = new List<(int Element, int Page, HashSet<int> Ids, string Text)>();
         var seen = new HashSet<int>();
+
+        // Goes down the structure tree carrying the page each element inherits from the elements
+        // above it, and records every Figure (after the role map) that is an object of its own:
+        // its number, page, marked-content ids and description. The seen set and the depth cap
+        // stop a cyclic or very deep tree.
+        void Walk(CosObject k, int? page, int depth)
+        {
+            if (depth > MaxBookmarkDepth || (k is CosRef r && !seen.Add(r.Number)))
+            {
+                return;
+            }
+            switch (cos.Resolve(k))
+            {
+                case CosArray kids:
+                    foreach (var kid in kids.Items)
+                    {
+                        Walk(kid, page, depth + 1);
+                    }
+                    break;
+                // Marked-content and object references carry no S, so only elements get here.
+                case CosDict element when cos.Resolve(element["S"]) is CosName type:
+                    if (element["Pg"] is CosRef pg && pageIndex.TryGetValue(pg.Number, out var onPage))
+                    {
+                        page = onPage;
+                    }
+                    var role = type.Value;
+                    // A custom role maps to a standard one, possibly through a few steps.
+                    for (var hop = 0; hop < 8 && cos.Resolve(roles?[role]) is CosName mapped && mapped.Value != role; hop++)
+                    {
+                        role = mapped.Value;
+                    }
+                    if (role == "Figure" && k is CosRef figure && page is { } figurePage)
+                    {
+                        var ids = new HashSet<int>();
+                        CollectMcids(cos, element["K"] ?? CosNull.Instance, ids, 0);
+                        found.Add((figure.Number, figurePage, ids,
+                            (cos.Resolve(element["Alt"]) as CosString)?.AsText() ?? ""));
+                    }
+                    Walk(element["K"] ?? CosNull.Instance, page, depth + 1);
+                    break;
+            }
+        }
         Walk(root["K"] ?? CosNull.Instance, null, 0);
 
-        foreach (var group in found.GroupBy(x => x.Object))
+        foreach (var group in found.GroupBy(x => x.Page))
         {
             // Falls back to US Letter in points (612 by 792) when the page size cannot be read.
             var shown = GetPageSize(group.Key) ?? (612d, 792d);
@@ -189,7 +231,7 @@ public sealed partial class PdfDocument : IDisposable
             }
         }
         // Figures are ordered by page, then from top to bottom.
-        return figures.OrderBy(f => f.Page).ThenBy(f => f.Bounds.Top).ToList();
+        return figures.OrderBy(f => f.PageIndex).ThenBy(f => f.Bounds.Top).ToList();
     }
 
     private static void CollectMcids(
@@ -366,7 +408,7 @@ public sealed partial class PdfDocument : IDisposable
         {
             var count = fpdf_annot.FPDFPageGetAnnotCount(page);
             var comments = new List<PageComment>();
-            for (var i = 0; i < count && comments.Count < MaxCommentsListed; i++)
+            for (var i = 0; i < count && comments.Count < MaxCommentsPerPage; i++)
             {
                 if (fpdf_annot.FPDFPageGetAnnot(page, i) is not { } annot)
                 {
@@ -385,11 +427,11 @@ public sealed partial class PdfDocument : IDisposable
                         ? null
                         : GetCommentText(page, size, quads) is var lifted && !string.IsNullOrEmpty(lifted)
                             ? lifted
-                            : subtype == 5 ? Base14.Text(GetAnnotString(annot, "Contents")) : null;
+                            : subtype == 5 ? Base14.Text(AnnotString(annot, "Contents")) : null;
                     comments.Add(new PageComment(
                         pageIndex, i, subtype, GetCommentRect(annot, size), text, quads, GetCommentColor(annot),
-                        GetAnnotString(annot, "Contents"), GetAnnotString(annot, "T"),
-                        ParsePdfDate(GetAnnotString(annot, "M")) ?? ParsePdfDate(GetAnnotString(annot, "CreationDate")),
+                        AnnotString(annot, "Contents"), AnnotString(annot, "T"),
+                        ParsePdfDate(AnnotString(annot, "M")) ?? ParsePdfDate(AnnotString(annot, "CreationDate")),
                         inkStrokes));
                 }
                 finally

@@ -69,7 +69,7 @@ public sealed partial class PdfDocument : IDisposable
             NativeMemory.Free(buffer);
             return OpenResult.Failure(lastError switch
             {
-                fpdfview.FPDF_ERR_PASSWORD => string.IsNullOrEmpty(password) ? OpenStatus.PasswordRequired : OpenStatus.WrongPassword,
+                fpdfview.FPDF_ERR_PASSWORD => string.IsNullOrEmpty(password) ? OpenStatus.NeedsPassword : OpenStatus.WrongPassword,
                 fpdfview.FPDF_ERR_SECURITY => OpenStatus.UnsupportedSecurity,
                 fpdfview.FPDF_ERR_FILE => OpenStatus.CouldNotRead,
                 _ => OpenStatus.NotAPdfOrDamaged
@@ -163,8 +163,12 @@ public sealed partial class PdfDocument : IDisposable
     readonly Dictionary<string, FpdfFontT> _fallbackFonts = new();
 
     // The new file becomes the one that's open, field values and all, so a long form
-    // can be filled and then marked up or saved again.
-    unsafe bool ReplaceContents(byte[] pdf, bool keepFontUse = false)
+    // can be filled and then marked up or saved again. Incremental says the new file is this
+    // one's own contents with an update appended (an edit, or the copy saved before it), so
+    // what was recorded against the contents — font use, joined content streams — still holds.
+    // ReplaceFormCache says the form's fields changed, so what was worked out about them is
+    // dropped and read afresh.
+    unsafe bool ReplaceContents(byte[] pdf, bool keepFontUse = false, bool incremental = false, bool replaceFormCache = false)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         if (pdf.Length == 0) return false;
@@ -198,9 +202,10 @@ public sealed partial class PdfDocument : IDisposable
         _length = length;
         // Font use is cleared unless asked to keep it, since it was recorded against the old
         // contents.
-        if (!keepFontUse)
+        if (!keepFontUse && !incremental)
             lock (_fontUse) _fontUse.Clear();
-        _contentsJoined = false;
+        if (!incremental) _contentsJoined = false;
+        if (replaceFormCache) lock (_fieldLabels) _fieldLabels.Clear();
         RefreshPageCount();
         MarkModified();
         return true;
@@ -293,7 +298,7 @@ public sealed partial class PdfDocument : IDisposable
         finally { fpdf_annot.FPDFPageCloseAnnot(annotation); }
     }
 
-    static CommentKind? KindOf(int subtype) => subtype switch
+    internal static CommentKind? KindOf(int subtype) => subtype switch
     {
         fpdf_annot.FPDF_ANNOT_HIGHLIGHT => CommentKind.Highlight,
         fpdf_annot.FPDF_ANNOT_UNDERLINE => CommentKind.Underline,
@@ -325,7 +330,7 @@ public sealed partial class PdfDocument : IDisposable
 
     // ----- Comments -----
 
-    static unsafe string? AnnotString(FpdfAnnotationT annotation, string key)
+    static unsafe string AnnotString(FpdfAnnotationT annotation, string key)
         => ReadWide((buffer, length) => (int)fpdf_annot.FPDFAnnotGetStringValue(annotation, key, buffer, length));
 
     static bool SetAnnotString(FpdfAnnotationT annotation, string key, string value)

@@ -47,7 +47,7 @@ public sealed unsafe partial class PdfDocument
             });
             // A box under 4 points wide or tall in page space is refused.
             if (right - left < 4 || top - bottom < 4) return "That box is too small for a field.";
-            placed.Add(new PlacedField(box.PageIndex, box.Kind, name, label, box.Required, left, bottom, right, top, rotate));
+            placed.Add(new PlacedField(PageIndex: box.PageIndex, Name: name, Label: label, Kind: box.Kind, Left: left, Bottom: bottom, Right: right, Top: top, Required: box.Required, PageRotation: rotate));
         }
 
         // All fields go in one update built on the current state, and the result is opened and
@@ -96,11 +96,11 @@ public sealed unsafe partial class PdfDocument
         if (deviceContext == nint.Zero || width <= 0 || height <= 0) return false;
         return WithPage(pageIndex, page =>
         {
-            // Negative turns are mapped into 0 to 3, so -1 becomes 3.
-            NativePrinting.FPDF_RenderPage(deviceContext,
+            // Negative turns are mapped into 0 to 3, so -1 becomes 3. Where PDFium can't print
+            // (anywhere but Windows) nothing is sent and the page reports false.
+            return NativePrinting.FPDF_RenderPage(deviceContext,
                 page.__Instance, x, y, width, height,
                 ((quarterTurns % 4) + 4) % 4, 0x800 | 0x01); // FPDF_PRINTING | FPDF_ANNOT
-            return true;
         });
     }
 
@@ -585,6 +585,18 @@ public sealed unsafe partial class PdfDocument
         range = new int[count];
         fpdf_signature.FPDFSignatureObjGetByteRange(signature, ref range[0], count);
         return range;
+    }
+
+    static unsafe byte[] ReadContents(FpdfSignatureT signature)
+    {
+        ulong length = fpdf_signature.FPDFSignatureObjGetContents(signature, IntPtr.Zero, 0);
+        // An empty slot, or one over a megabyte (far past any real signature), gives no bytes,
+        // which Check then reports as a damaged signature.
+        if (length is 0 or > 1 << 20) return [];
+        var contents = new byte[length];
+        fixed (byte* p = contents)
+            fpdf_signature.FPDFSignatureObjGetContents(signature, (IntPtr)p, length);
+        return contents;
     }
 
     static unsafe string ReadAscii(FpdfSignatureT signature, bool time)

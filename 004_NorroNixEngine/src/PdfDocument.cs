@@ -76,9 +76,6 @@ namespace NorroNix.Engine
         private const int FlagPrinting = 2048;
         public const int MaxPasswordBytes = 127;
         public const int RedactionDpi = 300;
-        private const ulong SaveIncremental = 1UL;
-        private const ulong SaveNoIncremental = 2UL;
-        private const ulong SaveRemoveSecurity = 3UL;
         public const int MaxStampTitleChars = 40;
         private const int DeviceScale = 100000;
         public const int MaxEditChars = 20000;

@@ -24,7 +24,7 @@ internal static class FieldLabels
         double height = Math.Max(top - bottom, 1);
         // Same line: a band as tall as the field, reaching left from just before its edge.
         var label = Clean(LastLine(PdfDocument.BoundedText(textPage,
-            Math.Max(0, left - LeftReach), top + height * 0.2, left - 1, bottom - height * 0.2)));
+            left - LeftReach, top + height * 0.2, left - 1, bottom - height * 0.2)));
         // The line above: from a little left of the field to its right edge, up to one and a
         // half field heights (at least 14 points) above it.
         if (label.Length == 0)

@@ -45,7 +45,7 @@ internal static class NativePrinting
         }
     }
 
-    [DllImport("pdfium", EntryPoint = "FPDF_RenderPage", CallingConvention = CallingConvention.StdCall)]
+    [DllImport("pdfium", EntryPoint = "FPDF_RenderPage")]
     private static extern void RenderPage(nint dc, nint page, int startX, int startY, int sizeX, int sizeY,
         int rotate, int flags);
 

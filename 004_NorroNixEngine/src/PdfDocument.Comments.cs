@@ -7,6 +7,18 @@ namespace NorroNix.Engine;
 // are worked out from the page's shown size alone (see ShownRect).
 public sealed partial class PdfDocument
 {
+    /// <summary>
+    /// The comments on every page, page by page, each page's top to bottom: the marks a person
+    /// makes (highlights, notes, drawings, shapes, stamps...), not links, form fields or the
+    /// pop-ups notes open in. At most 10,000.
+    /// </summary>
+    public IReadOnlyList<PageComment> Comments() =>
+        Enumerable.Range(0, PageCount)
+            .SelectMany(GetComments)
+            .Where(c => KindOf(c.Subtype) is not null)
+            .Take(10_000)
+            .ToList();
+
     /// <summary>The comment's Rect, as fractions of the page as shown; empty when it has none.</summary>
     static PageRect GetCommentRect(FpdfAnnotationT annot, (double Width, double Height) size)
     {

@@ -6,10 +6,10 @@ namespace NorroNix.Engine;
 // The form: PDFium's form-fill environment for the open file, and its fields read back.
 public sealed partial class PdfDocument
 {
-    /// <summary>The words printed beside each field, by page and annotation index: finding them
-    /// reads the page's text, so it's done once per file (ReplaceContents' replaceFormCache
-    /// starts again).</summary>
-    readonly Dictionary<(int Page, int Annot), string> _fieldLabels = new();
+    /// <summary>The words printed beside each field, by the field's name and its box in page space
+    /// (whole points), which stay the same when pages move: finding them reads the page's text, so
+    /// it's done once per field (ReplaceContents' replaceFormCache starts again).</summary>
+    readonly Dictionary<(string Name, int Left, int Bottom, int Right, int Top), string> _fieldLabels = new();
 
     /// <summary>
     /// Starts PDFium's form-fill environment for the open document, which fields' appearances
@@ -109,15 +109,17 @@ public sealed partial class PdfDocument
                     string label = ReadWide((b, l) => (int)fpdf_annot.FPDFAnnotGetFormFieldAlternateName(form, annot, b, l)).Trim();
                     if (label.Length == 0)
                     {
+                        var key = (name, (int)Math.Round(rect.Left), (int)Math.Round(rect.Bottom),
+                            (int)Math.Round(rect.Right), (int)Math.Round(rect.Top));
                         lock (_fieldLabels)
                         {
-                            if (!_fieldLabels.TryGetValue((pageIndex, i), out label!))
+                            if (!_fieldLabels.TryGetValue(key, out label!))
                             {
                                 textPage ??= fpdf_text.FPDFTextLoadPage(page);
                                 label = textPage is null || textPage.__Instance == IntPtr.Zero ? ""
                                     : FieldLabels.Near(textPage, Math.Min(rect.Left, rect.Right), Math.Min(rect.Bottom, rect.Top),
                                         Math.Max(rect.Left, rect.Right), Math.Max(rect.Bottom, rect.Top), MaxFieldLabelChars);
-                                _fieldLabels[(pageIndex, i)] = label;
+                                _fieldLabels[key] = label;
                             }
                         }
                     }

@@ -272,9 +272,18 @@ public sealed unsafe partial class PdfDocument
     /// PDFium writes through a callback rather than filling a buffer, and there's no portable
     /// way to know the output size up front, so we collect it in a stream.
     /// FPDF_SaveAsCopy is synchronous: the delegate is kept alive until it returns.
+    /// MarkContent also turns the marks tagging put on the pages into structure marks (see
+    /// StructureMarks); a copy that can't be read for that gives null.
     /// </remarks>
-    public byte[]? SaveToBytes(bool incremental = true) =>
-        SaveWith(incremental ? SaveIncremental : SaveNoIncremental);
+    public byte[]? SaveToBytes(bool incremental = true, bool markContent = false)
+    {
+        var saved = SaveWith(incremental ? SaveIncremental : SaveNoIncremental);
+        if (saved is null || !markContent) return saved;
+        try { return StructureMarks.Apply(saved, MarkName); }
+        catch (Exception ex) when (ex is CosException or FormatException or OverflowException
+            or ArgumentException or IndexOutOfRangeException or InvalidDataException)
+        { return null; }
+    }
 
     /// <summary>
     /// Writes the current contents in full, without the file's encryption.

@@ -1,0 +1,34 @@
+// Stand-in: a minimal P/Invoke binding of PDFium's C API, holding only the members that
+// NorroNix's engine (004_NorroNixEngine) calls. It replaces the PDFiumCore binding, which no
+// package registry here serves; the native library is libpdfium.so from bblanchon.PDFium.Linux.
+
+using System.Runtime.InteropServices;
+
+namespace PDFiumCore;
+
+/// <summary>Members of fpdf_formfill.h.</summary>
+public static partial class fpdf_formfill
+{
+    public static void FORM_OnAfterLoadPage(FpdfPageT page, FpdfFormHandleT handle) =>
+        Native.FORM_OnAfterLoadPage(Handle.Of(page), Handle.Of(handle));
+
+    public static void FORM_OnBeforeClosePage(FpdfPageT page, FpdfFormHandleT handle) =>
+        Native.FORM_OnBeforeClosePage(Handle.Of(page), Handle.Of(handle));
+
+    public static void FPDF_FFLDraw(FpdfFormHandleT handle, FpdfBitmapT bitmap, FpdfPageT page,
+        int startX, int startY, int sizeX, int sizeY, int rotate, int flags) =>
+        Native.FPDF_FFLDraw(Handle.Of(handle), Handle.Of(bitmap), Handle.Of(page), startX, startY, sizeX, sizeY, rotate, flags);
+
+    private static partial class Native
+    {
+        [LibraryImport("pdfium")]
+        internal static partial void FORM_OnAfterLoadPage(IntPtr page, IntPtr hHandle);
+
+        [LibraryImport("pdfium")]
+        internal static partial void FORM_OnBeforeClosePage(IntPtr page, IntPtr hHandle);
+
+        [LibraryImport("pdfium")]
+        internal static partial void FPDF_FFLDraw(IntPtr hHandle, IntPtr bitmap, IntPtr page,
+            int start_x, int start_y, int size_x, int size_y, int rotate, int flags);
+    }
+}

@@ -16,6 +16,9 @@ public sealed partial class PdfDocument
     /// first with a null buffer to ask for the size.</summary>
     internal unsafe delegate int WideReader(ushort* buffer, ulong length);
 
+    /// <summary>The open document's handle, for PDFium calls that take it.</summary>
+    internal FpdfDocumentT Library => _document;
+
     /// <summary>
     /// <paramref name="text"/> as PDFium's FPDF_WIDESTRING: UTF-16 code units with a closing
     /// zero, so the array can be handed over by its first element. Null becomes an empty string.

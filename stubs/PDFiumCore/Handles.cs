@@ -173,6 +173,7 @@ internal static class Handle
     public static IntPtr Of(FpdfAnnotationT? h) => h?.__Instance ?? IntPtr.Zero;
     public static IntPtr Of(FpdfPageobjectT? h) => h?.__Instance ?? IntPtr.Zero;
     public static IntPtr Of(FpdfPageobjectmarkT? h) => h?.__Instance ?? IntPtr.Zero;
+    public static IntPtr Of(FpdfFontT? h) => h?.__Instance ?? IntPtr.Zero;
     public static IntPtr Of(FpdfBookmarkT? h) => h?.__Instance ?? IntPtr.Zero;
     public static IntPtr Of(FpdfDestT? h) => h?.__Instance ?? IntPtr.Zero;
     public static IntPtr Of(FpdfActionT? h) => h?.__Instance ?? IntPtr.Zero;

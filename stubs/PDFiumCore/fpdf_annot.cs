@@ -79,8 +79,8 @@ public static unsafe partial class fpdf_annot
 
     /// <summary>The value as UTF-16 with a terminator; returns the bytes needed, and copies only
     /// when <paramref name="buflen"/> (bytes) is enough. A zero buffer asks for the size.</summary>
-    public static ulong FPDFAnnotGetStringValue(FpdfAnnotationT annot, string key, IntPtr buffer, ulong buflen) =>
-        Native.FPDFAnnot_GetStringValue(Handle.Of(annot), key, buffer, new CULong((nuint)buflen)).Value;
+    public static ulong FPDFAnnotGetStringValue(FpdfAnnotationT annot, string key, ushort* buffer, ulong buflen) =>
+        Native.FPDFAnnot_GetStringValue(Handle.Of(annot), key, (IntPtr)buffer, new CULong((nuint)buflen)).Value;
 
     /// <summary>Sets the value from a zero-terminated UTF-16 buffer passed by its first element.</summary>
     public static int FPDFAnnotSetStringValue(FpdfAnnotationT annot, string key, ref ushort value)
@@ -97,8 +97,92 @@ public static unsafe partial class fpdf_annot
     public static int FPDFAnnotAppendObject(FpdfAnnotationT annot, FpdfPageobjectT obj) =>
         Native.FPDFAnnot_AppendObject(Handle.Of(annot), Handle.Of(obj));
 
+    public static ulong FPDFAnnotCountAttachmentPoints(FpdfAnnotationT annot) =>
+        Native.FPDFAnnot_CountAttachmentPoints(Handle.Of(annot));
+
+    public static int FPDFAnnotGetAttachmentPoints(FpdfAnnotationT annot, ulong index, FS_QUADPOINTSF quad) =>
+        Native.FPDFAnnot_GetAttachmentPoints(Handle.Of(annot), (nuint)index, quad.Pointer);
+
+    public static int FPDFAnnotGetColor(FpdfAnnotationT annot, FPDFANNOT_COLORTYPE type, ref uint r, ref uint g, ref uint b, ref uint a)
+    {
+        fixed (uint* pr = &r, pg = &g, pb = &b, pa = &a)
+            return Native.FPDFAnnot_GetColor(Handle.Of(annot), (int)type, pr, pg, pb, pa);
+    }
+
+    // ----- Form fields (through the form-fill environment) -----
+
+    public static int FPDFAnnotGetFormFieldType(FpdfFormHandleT form, FpdfAnnotationT annot) =>
+        Native.FPDFAnnot_GetFormFieldType(Handle.Of(form), Handle.Of(annot));
+
+    public static int FPDFAnnotGetFormFieldFlags(FpdfFormHandleT form, FpdfAnnotationT annot) =>
+        Native.FPDFAnnot_GetFormFieldFlags(Handle.Of(form), Handle.Of(annot));
+
+    /// <summary>The field's full name as UTF-16 into <paramref name="buffer"/> (bytes); returns the bytes needed.</summary>
+    public static ulong FPDFAnnotGetFormFieldName(FpdfFormHandleT form, FpdfAnnotationT annot, ushort* buffer, ulong length) =>
+        Native.FPDFAnnot_GetFormFieldName(Handle.Of(form), Handle.Of(annot), buffer, new CULong((nuint)length)).Value;
+
+    public static ulong FPDFAnnotGetFormFieldValue(FpdfFormHandleT form, FpdfAnnotationT annot, ushort* buffer, ulong length) =>
+        Native.FPDFAnnot_GetFormFieldValue(Handle.Of(form), Handle.Of(annot), buffer, new CULong((nuint)length)).Value;
+
+    public static ulong FPDFAnnotGetFormFieldExportValue(FpdfFormHandleT form, FpdfAnnotationT annot, ushort* buffer, ulong length) =>
+        Native.FPDFAnnot_GetFormFieldExportValue(Handle.Of(form), Handle.Of(annot), buffer, new CULong((nuint)length)).Value;
+
+    public static ulong FPDFAnnotGetFormFieldAlternateName(FpdfFormHandleT form, FpdfAnnotationT annot, ushort* buffer, ulong length) =>
+        Native.FPDFAnnot_GetFormFieldAlternateName(Handle.Of(form), Handle.Of(annot), buffer, new CULong((nuint)length)).Value;
+
+    public static int FPDFAnnotGetOptionCount(FpdfFormHandleT form, FpdfAnnotationT annot) =>
+        Native.FPDFAnnot_GetOptionCount(Handle.Of(form), Handle.Of(annot));
+
+    public static ulong FPDFAnnotGetOptionLabel(FpdfFormHandleT form, FpdfAnnotationT annot, int index, ushort* buffer, ulong length) =>
+        Native.FPDFAnnot_GetOptionLabel(Handle.Of(form), Handle.Of(annot), index, buffer, new CULong((nuint)length)).Value;
+
+    public static int FPDFAnnotIsOptionSelected(FpdfFormHandleT form, FpdfAnnotationT annot, int index) =>
+        Native.FPDFAnnot_IsOptionSelected(Handle.Of(form), Handle.Of(annot), index);
+
+    public static int FPDFAnnotIsChecked(FpdfFormHandleT form, FpdfAnnotationT annot) =>
+        Native.FPDFAnnot_IsChecked(Handle.Of(form), Handle.Of(annot));
+
     private static partial class Native
     {
+        [LibraryImport("pdfium")]
+        internal static partial nuint FPDFAnnot_CountAttachmentPoints(IntPtr annot);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFAnnot_GetAttachmentPoints(IntPtr annot, nuint quad_index, IntPtr quad_points);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFAnnot_GetColor(IntPtr annot, int type, uint* R, uint* G, uint* B, uint* A);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFAnnot_GetFormFieldType(IntPtr hHandle, IntPtr annot);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFAnnot_GetFormFieldFlags(IntPtr hHandle, IntPtr annot);
+
+        [LibraryImport("pdfium")]
+        internal static partial CULong FPDFAnnot_GetFormFieldName(IntPtr hHandle, IntPtr annot, ushort* buffer, CULong buflen);
+
+        [LibraryImport("pdfium")]
+        internal static partial CULong FPDFAnnot_GetFormFieldValue(IntPtr hHandle, IntPtr annot, ushort* buffer, CULong buflen);
+
+        [LibraryImport("pdfium")]
+        internal static partial CULong FPDFAnnot_GetFormFieldExportValue(IntPtr hHandle, IntPtr annot, ushort* buffer, CULong buflen);
+
+        [LibraryImport("pdfium")]
+        internal static partial CULong FPDFAnnot_GetFormFieldAlternateName(IntPtr hHandle, IntPtr annot, ushort* buffer, CULong buflen);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFAnnot_GetOptionCount(IntPtr hHandle, IntPtr annot);
+
+        [LibraryImport("pdfium")]
+        internal static partial CULong FPDFAnnot_GetOptionLabel(IntPtr hHandle, IntPtr annot, int index, ushort* buffer, CULong buflen);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFAnnot_IsOptionSelected(IntPtr handle, IntPtr annot, int index);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFAnnot_IsChecked(IntPtr hHandle, IntPtr annot);
+
         [LibraryImport("pdfium")]
         internal static partial int FPDFPage_GetAnnotCount(IntPtr page);
 

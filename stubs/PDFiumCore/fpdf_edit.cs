@@ -157,8 +157,100 @@ public static unsafe partial class fpdf_edit
     public static FpdfFontT? FPDFTextObjGetFont(FpdfPageobjectT text) =>
         FpdfFontT.FromPointer(Native.FPDFTextObj_GetFont(Handle.Of(text)));
 
+    // ----- Fonts -----
+
+    public static FpdfFontT? FPDFTextLoadFont(FpdfDocumentT document, byte[] data, uint size, int fontType, int cid)
+    {
+        fixed (byte* p = data)
+            return FpdfFontT.FromPointer(Native.FPDFText_LoadFont(Handle.Of(document), p, size, fontType, cid));
+    }
+
+    public static FpdfFontT? FPDFTextLoadStandardFont(FpdfDocumentT document, string font) =>
+        FpdfFontT.FromPointer(Native.FPDFText_LoadStandardFont(Handle.Of(document), font));
+
+    public static void FPDFFontClose(FpdfFontT font) => Native.FPDFFont_Close(Handle.Of(font));
+
+    /// <summary>The base font name, NUL-terminated; returns the bytes needed. A null buffer asks for the size.</summary>
+    public static ulong FPDFFontGetBaseFontName(FpdfFontT font, byte[]? buffer, ulong length)
+    {
+        fixed (byte* p = buffer)
+            return Native.FPDFFont_GetBaseFontName(Handle.Of(font), p, (nuint)length);
+    }
+
+    public static ulong FPDFFontGetFamilyName(FpdfFontT font, byte[]? buffer, ulong length)
+    {
+        fixed (byte* p = buffer)
+            return Native.FPDFFont_GetFamilyName(Handle.Of(font), p, (nuint)length);
+    }
+
+    public static int FPDFFontGetIsEmbedded(FpdfFontT font) => Native.FPDFFont_GetIsEmbedded(Handle.Of(font));
+
+    public static int FPDFFontGetFlags(FpdfFontT font) => Native.FPDFFont_GetFlags(Handle.Of(font));
+
+    public static int FPDFFontGetWeight(FpdfFontT font) => Native.FPDFFont_GetWeight(Handle.Of(font));
+
+    public static int FPDFFontGetItalicAngle(FpdfFontT font, ref int angle)
+    {
+        fixed (int* p = &angle)
+            return Native.FPDFFont_GetItalicAngle(Handle.Of(font), p);
+    }
+
+    public static FpdfPageobjectT? FPDFPageObjCreateTextObj(FpdfDocumentT document, FpdfFontT font, float fontSize) =>
+        FpdfPageobjectT.FromPointer(Native.FPDFPageObj_CreateTextObj(Handle.Of(document), Handle.Of(font), fontSize));
+
+    public static void FPDFPageObjTransform(FpdfPageobjectT pageObject, double a, double b, double c, double d, double e, double f) =>
+        Native.FPDFPageObj_Transform(Handle.Of(pageObject), a, b, c, d, e, f);
+
+    public static void FPDFPageInsertObject(FpdfPageT page, FpdfPageobjectT pageObject) =>
+        Native.FPDFPage_InsertObject(Handle.Of(page), Handle.Of(pageObject));
+
+    public static int FPDFImageObjGetImagePixelSize(FpdfPageobjectT image, ref uint width, ref uint height)
+    {
+        fixed (uint* w = &width, h = &height)
+            return Native.FPDFImageObj_GetImagePixelSize(Handle.Of(image), w, h);
+    }
+
     private static partial class Native
     {
+        [LibraryImport("pdfium")]
+        internal static partial IntPtr FPDFText_LoadFont(IntPtr document, byte* data, uint size, int font_type, int cid);
+
+        [LibraryImport("pdfium", StringMarshalling = StringMarshalling.Utf8)]
+        internal static partial IntPtr FPDFText_LoadStandardFont(IntPtr document, string font);
+
+        [LibraryImport("pdfium")]
+        internal static partial void FPDFFont_Close(IntPtr font);
+
+        [LibraryImport("pdfium")]
+        internal static partial nuint FPDFFont_GetBaseFontName(IntPtr font, byte* buffer, nuint length);
+
+        [LibraryImport("pdfium")]
+        internal static partial nuint FPDFFont_GetFamilyName(IntPtr font, byte* buffer, nuint length);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFFont_GetIsEmbedded(IntPtr font);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFFont_GetFlags(IntPtr font);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFFont_GetWeight(IntPtr font);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFFont_GetItalicAngle(IntPtr font, int* angle);
+
+        [LibraryImport("pdfium")]
+        internal static partial IntPtr FPDFPageObj_CreateTextObj(IntPtr document, IntPtr font, float font_size);
+
+        [LibraryImport("pdfium")]
+        internal static partial void FPDFPageObj_Transform(IntPtr page_object, double a, double b, double c, double d, double e, double f);
+
+        [LibraryImport("pdfium")]
+        internal static partial void FPDFPage_InsertObject(IntPtr page, IntPtr page_object);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFImageObj_GetImagePixelSize(IntPtr image_object, uint* width, uint* height);
+
         [LibraryImport("pdfium")]
         internal static partial int FPDFPage_GetRotation(IntPtr page);
 

@@ -19,8 +19,31 @@ public static partial class fpdf_formfill
         int startX, int startY, int sizeX, int sizeY, int rotate, int flags) =>
         Native.FPDF_FFLDraw(Handle.Of(handle), Handle.Of(bitmap), Handle.Of(page), startX, startY, sizeX, sizeY, rotate, flags);
 
+    public static FpdfFormHandleT? FPDFDOCInitFormFillEnvironment(FpdfDocumentT document, FPDF_FORMFILLINFO formInfo) =>
+        FpdfFormHandleT.FromPointer(Native.FPDFDOC_InitFormFillEnvironment(Handle.Of(document), formInfo.__Instance));
+
+    public static void FPDFDOCExitFormFillEnvironment(FpdfFormHandleT handle) =>
+        Native.FPDFDOC_ExitFormFillEnvironment(Handle.Of(handle));
+
+    public static int FORM_ForceToKillFocus(FpdfFormHandleT handle) => Native.FORM_ForceToKillFocus(Handle.Of(handle));
+
+    /// <summary>FORMTYPE_NONE (0), ACRO_FORM (1), XFA_FULL (2) or XFA_FOREGROUND (3).</summary>
+    public static int FPDF_GetFormType(FpdfDocumentT document) => Native.FPDF_GetFormType(Handle.Of(document));
+
     private static partial class Native
     {
+        [LibraryImport("pdfium")]
+        internal static partial IntPtr FPDFDOC_InitFormFillEnvironment(IntPtr document, IntPtr formInfo);
+
+        [LibraryImport("pdfium")]
+        internal static partial void FPDFDOC_ExitFormFillEnvironment(IntPtr hHandle);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FORM_ForceToKillFocus(IntPtr hHandle);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDF_GetFormType(IntPtr document);
+
         [LibraryImport("pdfium")]
         internal static partial void FORM_OnAfterLoadPage(IntPtr page, IntPtr hHandle);
 

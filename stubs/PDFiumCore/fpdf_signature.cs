@@ -34,8 +34,14 @@ public static unsafe partial class fpdf_signature
     public static ulong FPDFSignatureObjGetReason(FpdfSignatureT signature, IntPtr buffer, ulong length) =>
         Native.FPDFSignatureObj_GetReason(Handle.Of(signature), buffer, new CULong((nuint)length)).Value;
 
+    public static ulong FPDFSignatureObjGetContents(FpdfSignatureT signature, IntPtr buffer, ulong length) =>
+        Native.FPDFSignatureObj_GetContents(Handle.Of(signature), buffer, new CULong((nuint)length)).Value;
+
     private static partial class Native
     {
+        [LibraryImport("pdfium")]
+        internal static partial CULong FPDFSignatureObj_GetContents(IntPtr signature, IntPtr buffer, CULong length);
+
         [LibraryImport("pdfium")]
         internal static partial int FPDF_GetSignatureCount(IntPtr document);
 

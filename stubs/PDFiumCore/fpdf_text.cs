@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 namespace PDFiumCore;
 
 /// <summary>Members of fpdf_text.h.</summary>
-public static partial class fpdf_text
+public static unsafe partial class fpdf_text
 {
     public static FpdfTextpageT? FPDFTextLoadPage(FpdfPageT page) =>
         FpdfTextpageT.FromPointer(Native.FPDFText_LoadPage(Handle.Of(page)));
@@ -26,8 +26,20 @@ public static partial class fpdf_text
         return result;
     }
 
+    /// <summary>The text inside a rectangle as UTF-16; with a zero length, the units needed.</summary>
+    public static int FPDFTextGetBoundedText(FpdfTextpageT textPage, double left, double top, double right, double bottom,
+        ref ushort buffer, int length)
+    {
+        fixed (ushort* p = &buffer)
+            return Native.FPDFText_GetBoundedText(Handle.Of(textPage), left, top, right, bottom, length == 0 ? null : p, length);
+    }
+
     private static partial class Native
     {
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFText_GetBoundedText(IntPtr text_page, double left, double top, double right,
+            double bottom, ushort* buffer, int buflen);
+
         [LibraryImport("pdfium")]
         internal static partial IntPtr FPDFText_LoadPage(IntPtr page);
 

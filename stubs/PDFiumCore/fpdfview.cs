@@ -63,8 +63,30 @@ public static unsafe partial class fpdfview
             return Native.FPDF_PageToDevice(Handle.Of(page), startX, startY, sizeX, sizeY, rotate, pageX, pageY, x, y);
     }
 
+    public static void FPDF_InitLibrary() => Native.FPDF_InitLibrary();
+
+    public static int FPDF_DeviceToPage(FpdfPageT page, int startX, int startY, int sizeX, int sizeY, int rotate,
+        int deviceX, int deviceY, ref double pageX, ref double pageY)
+    {
+        fixed (double* x = &pageX, y = &pageY)
+            return Native.FPDF_DeviceToPage(Handle.Of(page), startX, startY, sizeX, sizeY, rotate, deviceX, deviceY, x, y);
+    }
+
+    public static int FPDF_GetPageBoundingBox(FpdfPageT page, FS_RECTF_ rect) =>
+        Native.FPDF_GetPageBoundingBox(Handle.Of(page), rect.Pointer);
+
     private static partial class Native
     {
+        [LibraryImport("pdfium")]
+        internal static partial void FPDF_InitLibrary();
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDF_DeviceToPage(IntPtr page, int start_x, int start_y, int size_x, int size_y,
+            int rotate, int device_x, int device_y, double* page_x, double* page_y);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDF_GetPageBoundingBox(IntPtr page, IntPtr rect);
+
         [LibraryImport("pdfium", StringMarshalling = StringMarshalling.Utf8)]
         internal static partial IntPtr FPDF_LoadMemDocument64(IntPtr data_buf, nuint size, string? password);
 

@@ -9,7 +9,7 @@ internal static class TestPdf
     /// Pages whose lines of text are set in Helvetica, one page per string ('\n' starts a line).
     /// Objects: 1 catalog, 2 page tree, 3 font, then a page and its content per page (4, 5, 6, 7, ...),
     /// then <paramref name="extra"/> objects. <paramref name="catalog"/> and <paramref name="page"/> add
-    /// entries to the catalog and to every page dictionary.
+    /// entries to the catalog and to the first page's dictionary.
     /// </summary>
     public static byte[] Pages(string[] texts, string catalog = "", string page = "", params string[] extra)
     {
@@ -23,7 +23,7 @@ internal static class TestPdf
         {
             var lines = texts[i].Split('\n').Select((l, n) => $"1 0 0 1 72 {720 - 30 * n} Tm ({l}) Tj");
             var content = "BT /F1 24 Tf " + string.Join(" ", lines) + " ET";
-            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R >> >> /Contents {5 + 2 * i} 0 R {page} >>");
+            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R >> >> /Contents {5 + 2 * i} 0 R {(i == 0 ? page : "")} >>");
             objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
         }
         objects.AddRange(extra);

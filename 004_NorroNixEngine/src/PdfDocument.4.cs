@@ -7,6 +7,82 @@ namespace NorroNix.Engine;
 
 public sealed partial class PdfDocument : IDisposable
 {
+    /// <summary>A PDF/A-2b copy of this PDF; the command line's name for
+    /// <see cref="CreateArchiveCopy"/>.</summary>
+    public PdfAResult PdfACopy() => CreateArchiveCopy();
+
+    /// <summary>
+    /// An archive copy (PDF/A-2b) of the PDF as it is now, unsaved changes included; this PDF
+    /// isn't changed. The copy is written by BuildArchive and then read back as a file of its
+    /// own: it must say it is PDF/A-2b and pass ArchiveProblems, and every page must read and
+    /// look as it does here. A copy that fails any of that isn't returned. Progress runs from 0
+    /// to 1, and only the check of the last page reports 1; cancelling throws
+    /// OperationCanceledException.
+    /// </summary>
+    public PdfAResult CreateArchiveCopy(IProgress<double>? progress = null, CancellationToken cancel = default)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        // An archive copy can't be encrypted, and taking the password off without being asked
+        // would leave the copy open to anyone.
+        if (IsPasswordProtected)
+            return PdfAResult.Failure("This PDF has a password, and an archive copy can't have one. Remove the password first (Protect a PDF), then make the archive copy.");
+        var original = SaveToBytes(true);
+        if (original is null) return PdfAResult.Failure("NorroNix couldn't read this PDF to make an archive copy.");
+        cancel.ThrowIfCancellationRequested();
+        progress?.Report(0.05);
+
+        var notes = new List<string>();
+        byte[]? archive;
+        List<string> blockers;
+        try
+        {
+            archive = BuildArchive(original, notes, out blockers);
+        }
+        catch (Exception ex) when (ex is CosException or FormatException or OverflowException
+            or ArgumentException or IndexOutOfRangeException or InvalidDataException)
+        {
+            return PdfAResult.Failure("NorroNix couldn't read this PDF's structure well enough to make an archive copy.");
+        }
+        if (blockers.Count > 0)
+        {
+            var reasons = blockers.Distinct().ToList();
+            return PdfAResult.Failure("NorroNix can't make an archive copy of this PDF: " + reasons[0],
+                reasons.Skip(1).Select(r => "Also, " + r).ToList());
+        }
+        if (archive is null) return PdfAResult.Failure("NorroNix couldn't write the archive copy.");
+        cancel.ThrowIfCancellationRequested();
+        progress?.Report(0.3);
+
+        // The copy read back: it must say it's PDF/A-2b and hold nothing an archive can't.
+        List<string> problems;
+        try
+        {
+            problems = ArchiveProblems(CosDocument.Load(archive));
+        }
+        catch (Exception ex) when (ex is CosException or FormatException or OverflowException
+            or ArgumentException or IndexOutOfRangeException or InvalidDataException)
+        {
+            return PdfAResult.Failure("The archive copy couldn't be read back, so it wasn't kept.", notes);
+        }
+        if (problems.Count > 0)
+            return PdfAResult.Failure("The archive copy didn't pass NorroNix's check, so it wasn't kept: " + problems[0],
+                problems.Skip(1).Select(p => "Also, " + p).ToList());
+
+        // And it must open, page for page, as this PDF does.
+        using var copy = Open(archive).Document;
+        if (copy is null || copy.PageCount != PageCount)
+            return PdfAResult.Failure("The archive copy didn't open with all its pages, so it wasn't kept.");
+        for (int i = 0; i < PageCount; i++)
+        {
+            cancel.ThrowIfCancellationRequested();
+            if (!LooksAndReadsTheSame(this, copy, i))
+                return PdfAResult.Failure($"Page {i + 1} of the archive copy didn't read or look the same as this PDF, so it wasn't kept.");
+            progress?.Report(0.3 + 0.7 * (i + 1) / PageCount);
+        }
+        if (PageCount == 0) progress?.Report(1);
+        return new PdfAResult(archive, "Made a PDF/A-2b archive copy and checked every page against this PDF.", notes);
+    }
+
     /// <summary>
     /// The archive write. What cannot be carried into an archive — a face
     /// that will not cross, a check mark that can't be redrawn — is listed in

@@ -386,7 +386,10 @@ public sealed partial class PdfDocument : IDisposable
         }
         var metadata = cos.Resolve(catalog["Metadata"]) as CosStream;
         // A missing metadata stream is treated as empty text, so it fails the same ordinal search.
-        if (!(metadata is null ? "" : Encoding.UTF8.GetString(cos.DecodeStream(metadata))).Contains("<pdfaid:part>2</pdfaid:part>", StringComparison.Ordinal))
+        // Both the part and the conformance level are read, so the copy says it is PDF/A-2b.
+        var xmp = metadata is null ? "" : Encoding.UTF8.GetString(cos.DecodeStream(metadata));
+        if (!xmp.Contains("<pdfaid:part>2</pdfaid:part>", StringComparison.Ordinal)
+            || !xmp.Contains("<pdfaid:conformance>B</pdfaid:conformance>", StringComparison.Ordinal))
         {
             problems.Add("its metadata doesn't say it's PDF/A.");
         }

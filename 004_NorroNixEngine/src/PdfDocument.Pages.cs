@@ -90,7 +90,7 @@ public sealed partial class PdfDocument
             var page = fpdf_edit.FPDFPageNew(_document, at, width, height);
             if (IsNull(page)) return false;
             // The page is in the document's page tree now; the handle is only let go.
-            fpdfview.FPDF_ClosePage(page);
+            fpdfview.FPDF_ClosePage(page!);
             return true;
         });
         RefreshPageCount();
@@ -176,7 +176,7 @@ public sealed partial class PdfDocument
         byte[]? bytes;
         // Held as a document of its own, with no file buffer behind it, so saving and closing go
         // the usual way.
-        using (var made = new PdfDocument(created, null, 0, 0))
+        using (var made = new PdfDocument(created!, null, 0, 0))
         {
             if (!fill(created)) return null;
             made.RefreshPageCount();

@@ -175,7 +175,8 @@ public static class PdfExport
                     };
                     byte value = (byte)(current[i] - predicted);
                     trial[i] = value;
-                    cost += Math.Abs((sbyte)value);
+                    // The byte's size as a signed value: 255 counts as 1, 128 as 128.
+                    cost += value < 128 ? value : 256 - value;
                 }
                 if (cost < bestCost)
                 {

@@ -173,12 +173,13 @@ public sealed partial class PdfDocument
     {
         var created = Pdfium.Run(() => fpdf_edit.FPDF_CreateNewDocument());
         if (IsNull(created)) return null;
+        var document = created!;
         byte[]? bytes;
         // Held as a document of its own, with no file buffer behind it, so saving and closing go
         // the usual way.
-        using (var made = new PdfDocument(created!, null, 0, 0))
+        using (var made = new PdfDocument(document, null, 0, 0))
         {
-            if (!fill(created)) return null;
+            if (!fill(document)) return null;
             made.RefreshPageCount();
             if (made.PageCount != expectedPages) return null;
             bytes = made.SaveToBytes(incremental: false);

@@ -21,7 +21,7 @@ if (args.Length > 0 && args[0] == "mcp")
             Version = typeof(NorroNix.Engine.PdfDocument).Assembly.GetName().Version?.ToString(3) ?? "0",
         })
         .WithStdioServerTransport()
-        .WithTools(typeof(McpTools));
+        .WithTools([typeof(McpTools)]);
 
     await builder.Build().RunAsync();
     return 0;

@@ -417,6 +417,8 @@ public sealed partial class PdfDocument : IDisposable
                 try
                 {
                     var subtype = fpdf_annot.FPDFAnnotGetSubtype(annot);
+                    // Links, form fields and pop-ups are not comments.
+                    if (KindOf(subtype) is null) continue;
                     // Ink drawings (subtype 15) carry strokes instead of quad points, so only one
                     // of quads and strokes is filled.
                     var quads = subtype == 15 ? null : GetAnnotQuads(annot, size);

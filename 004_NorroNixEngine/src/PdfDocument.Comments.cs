@@ -15,7 +15,6 @@ public sealed partial class PdfDocument
     public IReadOnlyList<PageComment> Comments() =>
         Enumerable.Range(0, PageCount)
             .SelectMany(GetComments)
-            .Where(c => KindOf(c.Subtype) is not null)
             .Take(10_000)
             .ToList();
 

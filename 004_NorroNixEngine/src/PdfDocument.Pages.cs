@@ -1,3 +1,4 @@
+using NorroNix.Engine.Cos;
 using PDFiumCore;
 
 namespace NorroNix.Engine;
@@ -115,6 +116,12 @@ public sealed partial class PdfDocument
             && fpdf_ppo.FPDF_ImportPages(_document, source._document, null, at) != 0);
         RefreshPageCount();
         MarkModified();
+        // The copied widgets still point at fields of the source's form, which this one doesn't
+        // list yet: the form repair joins them in.
+        if (inserted && PageCount == expected && SaveToBytes(incremental: false) is { } merged
+            && FormRepair.Fix(merged, [new(at, source.PageCount, () => source.SaveToBytes() ?? [])]) is var repaired
+            && !ReferenceEquals(repaired, merged))
+            ReplaceContents(repaired, replaceFormCache: true);
         return inserted && PageCount == expected;
     }
 
@@ -145,7 +152,10 @@ public sealed partial class PdfDocument
         ArgumentNullException.ThrowIfNull(documents);
         long total = documents.Sum(d => (long)d.PageCount);
         if (documents.Count == 0 || total == 0 || total > MaxPages) return null;
-        return MadeFrom(made =>
+        var imports = new List<FormRepair.Import>();
+        foreach (var document in documents)
+            imports.Add(new(imports.Sum(i => i.Count), document.PageCount, () => document.SaveToBytes() ?? []));
+        var combined = MadeFrom(made =>
         {
             int at = 0;
             for (int i = 0; i < documents.Count; i++)
@@ -162,6 +172,8 @@ public sealed partial class PdfDocument
             }
             return !cancel.IsCancellationRequested;
         }, (int)total);
+        // Each document's fields come along with its pages, joined into the new PDF's form.
+        return combined is null ? null : FormRepair.Fix(combined, imports);
     }
 
     /// <summary>

@@ -210,8 +210,41 @@ public static unsafe partial class fpdf_edit
             return Native.FPDFImageObj_GetImagePixelSize(Handle.Of(image), w, h);
     }
 
+    // ----- Documents and pages -----
+
+    public static FpdfDocumentT? FPDF_CreateNewDocument() => FpdfDocumentT.FromPointer(Native.FPDF_CreateNewDocument());
+
+    public static FpdfPageT? FPDFPageNew(FpdfDocumentT document, int pageIndex, double width, double height) =>
+        FpdfPageT.FromPointer(Native.FPDFPage_New(Handle.Of(document), pageIndex, width, height));
+
+    public static void FPDFPageDelete(FpdfDocumentT document, int pageIndex) => Native.FPDFPage_Delete(Handle.Of(document), pageIndex);
+
+    /// <summary>Quarter turns clockwise, 0 to 3.</summary>
+    public static void FPDFPageSetRotation(FpdfPageT page, int rotate) => Native.FPDFPage_SetRotation(Handle.Of(page), rotate);
+
+    public static int FPDF_MovePages(FpdfDocumentT document, ref int pageIndices, ulong length, int destination)
+    {
+        fixed (int* p = &pageIndices)
+            return Native.FPDF_MovePages(Handle.Of(document), p, new CULong((nuint)length), destination);
+    }
+
     private static partial class Native
     {
+        [LibraryImport("pdfium")]
+        internal static partial IntPtr FPDF_CreateNewDocument();
+
+        [LibraryImport("pdfium")]
+        internal static partial IntPtr FPDFPage_New(IntPtr document, int page_index, double width, double height);
+
+        [LibraryImport("pdfium")]
+        internal static partial void FPDFPage_Delete(IntPtr document, int page_index);
+
+        [LibraryImport("pdfium")]
+        internal static partial void FPDFPage_SetRotation(IntPtr page, int rotate);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDF_MovePages(IntPtr document, int* page_indices, CULong page_indices_len, int dest_page_index);
+
         [LibraryImport("pdfium")]
         internal static partial IntPtr FPDFText_LoadFont(IntPtr document, byte* data, uint size, int font_type, int cid);
 

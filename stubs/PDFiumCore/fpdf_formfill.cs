@@ -30,8 +30,48 @@ public static partial class fpdf_formfill
     /// <summary>FORMTYPE_NONE (0), ACRO_FORM (1), XFA_FULL (2) or XFA_FOREGROUND (3).</summary>
     public static int FPDF_GetFormType(FpdfDocumentT document) => Native.FPDF_GetFormType(Handle.Of(document));
 
+    public static int FORM_SetFocusedAnnot(FpdfFormHandleT handle, FpdfAnnotationT annot) =>
+        Native.FORM_SetFocusedAnnot(Handle.Of(handle), Handle.Of(annot));
+
+    public static int FORM_SelectAllText(FpdfFormHandleT handle, FpdfPageT page) =>
+        Native.FORM_SelectAllText(Handle.Of(handle), Handle.Of(page));
+
+    /// <summary>Types a zero-terminated UTF-16 buffer, passed by its first element, over the selection.</summary>
+    public static unsafe void FORM_ReplaceSelection(FpdfFormHandleT handle, FpdfPageT page, ref ushort text)
+    {
+        fixed (ushort* p = &text)
+            Native.FORM_ReplaceSelection(Handle.Of(handle), Handle.Of(page), p);
+    }
+
+    public static int FORM_SetIndexSelected(FpdfFormHandleT handle, FpdfPageT page, int index, bool selected) =>
+        Native.FORM_SetIndexSelected(Handle.Of(handle), Handle.Of(page), index, selected ? 1 : 0);
+
+    public static int FORM_OnLButtonDown(FpdfFormHandleT handle, FpdfPageT page, int modifier, double pageX, double pageY) =>
+        Native.FORM_OnLButtonDown(Handle.Of(handle), Handle.Of(page), modifier, pageX, pageY);
+
+    public static int FORM_OnLButtonUp(FpdfFormHandleT handle, FpdfPageT page, int modifier, double pageX, double pageY) =>
+        Native.FORM_OnLButtonUp(Handle.Of(handle), Handle.Of(page), modifier, pageX, pageY);
+
     private static partial class Native
     {
+        [LibraryImport("pdfium")]
+        internal static partial int FORM_SetFocusedAnnot(IntPtr hHandle, IntPtr annot);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FORM_SelectAllText(IntPtr hHandle, IntPtr page);
+
+        [LibraryImport("pdfium")]
+        internal static unsafe partial void FORM_ReplaceSelection(IntPtr hHandle, IntPtr page, ushort* wsText);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FORM_SetIndexSelected(IntPtr hHandle, IntPtr page, int index, int selected);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FORM_OnLButtonDown(IntPtr hHandle, IntPtr page, int modifier, double page_x, double page_y);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FORM_OnLButtonUp(IntPtr hHandle, IntPtr page, int modifier, double page_x, double page_y);
+
         [LibraryImport("pdfium")]
         internal static partial IntPtr FPDFDOC_InitFormFillEnvironment(IntPtr document, IntPtr formInfo);
 

@@ -63,7 +63,6 @@ public partial class MainWindow : Window
 
     private enum CommentTool { Highlight, Underline, StrikeOut, Note, Draw }
 
-    private enum RedactTool { Area, Text }
 }
 
 /// <summary>

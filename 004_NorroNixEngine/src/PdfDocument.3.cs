@@ -19,6 +19,9 @@ public sealed partial class PdfDocument : IDisposable
 
     public int PageCount { get; private set; }
 
+    /// <summary>The path the document was opened from; null for one opened from bytes.</summary>
+    public string? SourcePath { get; private set; }
+
     public static OpenResult Open(string path, string? password = null)
     {
         byte[] bytes;
@@ -40,7 +43,9 @@ public sealed partial class PdfDocument : IDisposable
             // Malformed or unsupported paths are reported the same as a missing file.
             return OpenResult.Failure(OpenStatus.FileNotFound);
         }
-        return Open(bytes, password);
+        var opened = Open(bytes, password);
+        if (opened.Succeeded) opened.Document.SourcePath = path;
+        return opened;
     }
 
     public static unsafe OpenResult Open(ReadOnlySpan<byte> pdf, string? password = null)

@@ -29,6 +29,39 @@ public sealed partial class PdfDocument : IDisposable
         return null;
     }
 
+    /// <summary>
+    /// A picture's alternative text: the same as <see cref="DescribeFigure"/>, under the name the
+    /// app gives it. An empty description makes the picture decorative.
+    /// </summary>
+    public string? SetAltText(PdfFigure figure, string description) => DescribeFigure(figure, description);
+
+    /// <summary>
+    /// The same repairs as <see cref="FixAccessibility(AccessibilityFixes, IProgress{double}?, CancellationToken)"/>,
+    /// told step by step: <paramref name="step"/> hears what is being done and how far along it is
+    /// (done of total), and <paramref name="isCancelled"/> is asked each time whether to stop, which
+    /// ends the work with an <see cref="OperationCanceledException"/> and nothing changed.
+    /// </summary>
+    public string? FixAccessibility(AccessibilityFixes fixes, Action<string, int, int>? step, Func<bool>? isCancelled = null)
+    {
+        const int Steps = 1000;
+        using var stop = new CancellationTokenSource();
+        var progress = new StepProgress(fraction =>
+        {
+            if (isCancelled?.Invoke() == true) stop.Cancel();
+            // Marking the pages takes the first 80%, writing the tags up to 85%, and checking the
+            // rebuilt pages against these the rest.
+            string what = fraction < 0.8 ? "Marking the pages" : fraction < 0.85 ? "Writing the tags" : "Checking the pages";
+            step?.Invoke(what, (int)Math.Round(Math.Clamp(fraction, 0, 1) * Steps), Steps);
+        });
+        return FixAccessibility(fixes, progress, stop.Token);
+    }
+
+    /// <summary>Progress told straight away, on the thread doing the work.</summary>
+    private sealed class StepProgress(Action<double> report) : IProgress<double>
+    {
+        public void Report(double value) => report(value);
+    }
+
     internal sealed record TagElement(string Role, List<int> Mcids, int PageIndex, int Order);
 
     /// <summary>What tagging a copy found: the structure elements, how many MCIDs each page gave out, and the headings.</summary>

@@ -215,7 +215,7 @@ public sealed partial class PdfDocument
     }
 
     /// <summary>Whether the page draws any text, visible or not, directly or inside a form.</summary>
-    private bool PageHasText(int pageIndex) => WithPage(pageIndex, page =>
+    public bool PageHasText(int pageIndex) => WithPage(pageIndex, page =>
     {
         for (int i = 0, n = Math.Min(fpdf_edit.FPDFPageCountObjects(page), MaxPageObjects); i < n; i++)
         {

@@ -4,7 +4,7 @@ namespace NorroNix.Engine.Cos;
 /// Reads the frame header of a JPEG stream: its pixel size and component count, from the
 /// bytes as stored, with no decoding.
 /// </summary>
-internal static class JpegInfo
+public static class JpegInfo
 {
     /// <summary>
     /// The pixel size and component count from a JPEG's own marker segments. Null when the

@@ -197,17 +197,7 @@ public sealed partial class PdfDocument
         var read = WithPage(pageIndex, page =>
         {
             IReadOnlyList<PageParagraph> paragraphs = WithTextPage(page, textPage => ReadBlocks(page, textPage, pageIndex, shown).Page) ?? [];
-            var pictures = new List<PagePicture>();
-            for (int i = 0, n = Math.Min(fpdf_edit.FPDFPageCountObjects(page), MaxPageObjects); i < n; i++)
-            {
-                var obj = fpdf_edit.FPDFPageGetObject(page, i);
-                if (obj is null || obj.__Instance == IntPtr.Zero || fpdf_edit.FPDFPageObjGetType(obj) != PageObjectImage) continue;
-                float left = 0, bottom = 0, right = 0, top = 0;
-                uint width = 0, height = 0;
-                if (fpdf_edit.FPDFPageObjGetBounds(obj, ref left, ref bottom, ref right, ref top) == 0
-                    || fpdf_edit.FPDFImageObjGetImagePixelSize(obj, ref width, ref height) == 0) continue;
-                pictures.Add(new PagePicture(pageIndex, i, ToDisplay(page, shown, left, bottom, right, top), (int)width, (int)height));
-            }
+            var pictures = Pictures(page, pageIndex, shown);
             return ((IReadOnlyList<PageParagraph>)paragraphs, (IReadOnlyList<PagePicture>)pictures);
         });
         // A page PDFium couldn't load gives nothing of either.

@@ -210,6 +210,81 @@ public static unsafe partial class fpdf_edit
             return Native.FPDFImageObj_GetImagePixelSize(Handle.Of(image), w, h);
     }
 
+    // ----- Placing images and paths -----
+
+    public const int FPDF_FILLMODE_NONE = 0;
+    public const int FPDF_LINECAP_ROUND = 1;
+    public const int FPDF_LINEJOIN_ROUND = 1;
+
+    public static FpdfPageobjectT? FPDFPageObjNewImageObj(FpdfDocumentT document) =>
+        FpdfPageobjectT.FromPointer(Native.FPDFPageObj_NewImageObj(Handle.Of(document)));
+
+    /// <summary>
+    /// Loads <paramref name="jpeg"/> into the image object, copying it in (the inline form), with
+    /// no loaded pages named (pages NULL, count 0): the object must not be shared yet.
+    /// </summary>
+    public static int FPDFImageObjLoadJpegFileInline(FpdfPageobjectT imageObject, byte[] jpeg)
+    {
+        ArgumentNullException.ThrowIfNull(jpeg);
+        fixed (byte* data = jpeg)
+        {
+            byte* start = data;
+            int length = jpeg.Length;
+            // PDFium reads through m_GetBlock, given a position and size within m_FileLen.
+            GetBlockCallback thunk = (_, position, buffer, size) =>
+            {
+                ulong at = position.Value, count = size.Value;
+                if (at > (ulong)length || count > (ulong)length - at) return 0;
+                Buffer.MemoryCopy(start + at, (void*)buffer, count, count);
+                return 1;
+            };
+            var access = new NativeFileAccess
+            {
+                m_FileLen = new CULong((nuint)length),
+                m_GetBlock = Marshal.GetFunctionPointerForDelegate(thunk),
+                m_Param = IntPtr.Zero,
+            };
+            int result = Native.FPDFImageObj_LoadJpegFileInline(null, 0, Handle.Of(imageObject), &access);
+            GC.KeepAlive(thunk);
+            return result;
+        }
+    }
+
+    /// <summary>Sets the bitmap's pixels into the image object, with no loaded pages named (pages NULL, count 0).</summary>
+    public static int FPDFImageObjSetBitmap(FpdfPageobjectT imageObject, FpdfBitmapT bitmap) =>
+        Native.FPDFImageObj_SetBitmap(null, 0, Handle.Of(imageObject), Handle.Of(bitmap));
+
+    /// <summary>Takes the object off the page; the caller owns it again and destroys it.</summary>
+    public static int FPDFPageRemoveObject(FpdfPageT page, FpdfPageobjectT pageObject) =>
+        Native.FPDFPage_RemoveObject(Handle.Of(page), Handle.Of(pageObject));
+
+    public static int FPDFPageObjSetStrokeColor(FpdfPageobjectT pageObject, uint r, uint g, uint b, uint a) =>
+        Native.FPDFPageObj_SetStrokeColor(Handle.Of(pageObject), r, g, b, a);
+
+    public static int FPDFPageObjSetStrokeWidth(FpdfPageobjectT pageObject, float width) =>
+        Native.FPDFPageObj_SetStrokeWidth(Handle.Of(pageObject), width);
+
+    public static int FPDFPageObjSetLineJoin(FpdfPageobjectT pageObject, int lineJoin) =>
+        Native.FPDFPageObj_SetLineJoin(Handle.Of(pageObject), lineJoin);
+
+    public static int FPDFPageObjSetLineCap(FpdfPageobjectT pageObject, int lineCap) =>
+        Native.FPDFPageObj_SetLineCap(Handle.Of(pageObject), lineCap);
+
+    public static int FPDFPathSetDrawMode(FpdfPageobjectT path, int fillMode, int stroke) =>
+        Native.FPDFPath_SetDrawMode(Handle.Of(path), fillMode, stroke);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate int GetBlockCallback(IntPtr param, CULong position, IntPtr buffer, CULong size);
+
+    /// <summary>PDFium's <c>FPDF_FILEACCESS</c>: the length, the m_GetBlock callback and its parameter.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct NativeFileAccess
+    {
+        public CULong m_FileLen;
+        public IntPtr m_GetBlock;
+        public IntPtr m_Param;
+    }
+
     // ----- Documents and pages -----
 
     public static FpdfDocumentT? FPDF_CreateNewDocument() => FpdfDocumentT.FromPointer(Native.FPDF_CreateNewDocument());
@@ -230,6 +305,33 @@ public static unsafe partial class fpdf_edit
 
     private static partial class Native
     {
+        [LibraryImport("pdfium")]
+        internal static partial IntPtr FPDFPageObj_NewImageObj(IntPtr document);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFImageObj_LoadJpegFileInline(IntPtr* pages, int count, IntPtr image_object, NativeFileAccess* file_access);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFImageObj_SetBitmap(IntPtr* pages, int count, IntPtr image_object, IntPtr bitmap);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFPage_RemoveObject(IntPtr page, IntPtr page_object);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFPageObj_SetStrokeColor(IntPtr page_object, uint R, uint G, uint B, uint A);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFPageObj_SetStrokeWidth(IntPtr page_object, float width);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFPageObj_SetLineJoin(IntPtr page_object, int line_join);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFPageObj_SetLineCap(IntPtr page_object, int line_cap);
+
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFPath_SetDrawMode(IntPtr path, int fillmode, int stroke);
+
         [LibraryImport("pdfium")]
         internal static partial IntPtr FPDF_CreateNewDocument();
 

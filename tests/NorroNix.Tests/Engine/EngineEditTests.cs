@@ -1,4 +1,5 @@
 using NorroNix.Engine;
+using NorroNix.Engine.Compare;
 using NorroNix.Tests.Cli;
 
 namespace NorroNix.Tests.Engine;
@@ -134,5 +135,28 @@ public sealed class EngineEditTests
         using var saved = OpenBytes(document.SaveToBytes()!);
         Assert.Empty(saved.GetFormFields());
         Assert.Contains("Ada Lovelace", saved.GetPageText(0).Text);
+    }
+
+    [Fact]
+    public void ComparingFindsWordsAndPagesWhereTheyChanged()
+    {
+        using var older = OpenBytes(TestPdf.Pages("The quick brown fox\njumps over the lazy dog", "Second page stays", "Last words"));
+        using var newer = OpenBytes(TestPdf.Pages("The quick red fox\njumps over the dog today", "A page put in", "Second page stays", "Last words"));
+        Assert.True(newer.AddImage(2, new PageRect(0.5, 0.5, 0.7, 0.6), 1, 1, [0, 0, 0, 255]));
+
+        var result = Comparer.Compare(older, newer)!;
+        Assert.True(result.WordByWord);
+        Assert.Equal([ChangeKind.Replaced, ChangeKind.Deletion, ChangeKind.Insertion, ChangeKind.NewPage, ChangeKind.Picture],
+            result.Changes.Select(c => c.Kind));
+        var (reworded, added, page, picture) = (result.Changes[0], result.Changes[2], result.Changes[3], result.Changes[4]);
+        Assert.Equal(("brown", "red", 0), (reworded.OldText, reworded.NewText, reworded.NewPage));
+        // "red" stands after "The quick " on the first line.
+        Assert.InRange(Assert.Single(reworded.NewRects).Left, 0.25, 0.35);
+        Assert.Equal("today", added.NewText);
+        Assert.Equal((1, "A page put in"), (page.NewPage, page.NewText));
+        Assert.Equal(2, picture.NewPage);
+        // The picture's area is marked, to within the squares the pages are compared in.
+        Near(new PageRect(0.5, 0.5, 0.7, 0.6), Assert.Single(picture.NewRects));
+        Assert.Empty(Comparer.Compare(older, older)!.Changes);
     }
 }

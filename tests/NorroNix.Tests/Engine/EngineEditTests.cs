@@ -54,9 +54,8 @@ public sealed class EngineEditTests
         using var reopened = OpenBytes(document.SaveToBytes()!);
         Assert.Equal(6, reopened.PageCount);
         // A turned Letter page is shown sideways: wider than it is tall.
-        Assert.Equal((792d, 612d), reopened.GetPageSize(1)!.Value, (a, b) => Math.Abs(a.Item1 - b.Item1) < 0.5 && Math.Abs(a.Item2 - b.Item2) < 0.5);
-        Assert.Equal((792d, 612d), reopened.GetPageSize(2)!.Value, (a, b) => Math.Abs(a.Item1 - b.Item1) < 0.5 && Math.Abs(a.Item2 - b.Item2) < 0.5);
-        Assert.Equal((612d, 792d), reopened.GetPageSize(0)!.Value, (a, b) => Math.Abs(a.Item1 - b.Item1) < 0.5 && Math.Abs(a.Item2 - b.Item2) < 0.5);
+        (int, int) Shown(int page) => reopened.GetPageSize(page) is var (w, h) ? ((int)Math.Round(w), (int)Math.Round(h)) : default;
+        Assert.Equal([(612, 792), (792, 612), (792, 612), (612, 792)], Enumerable.Range(0, 4).Select(Shown));
     }
 
     [Fact]
@@ -102,6 +101,7 @@ public sealed class EngineEditTests
         using var document = OpenBytes(TestPdf.Pages("Sign below"));
         Assert.True(document.AddInk(0, new PageRect(0.1, 0.6, 0.4, 0.7), [[(0, 0.5), (0.5, 0), (1, 1)], [(0.5, 0.5)]], InkColor.SignatureBlue, 1.8));
         Assert.False(document.AddInk(0, new PageRect(0.1, 0.6, 0.4, 0.7), [], InkColor.Black, 1));
+        Assert.True(document.AddText(0, new PageRect(0.5, 0.6, 0.9, 0.7), "Ada Lovelace", FallbackFonts.Data("LiberationSerif-Italic"), InkColor.SignatureBlue));
 
         var result = document.AddTextBox(0, new PageRect(0.1, 0.3, 0.5, 0.5), "Paid in full on the first of March", 12, InkColor.Black);
         Assert.True(result.Succeeded, result.Message);
@@ -117,6 +117,9 @@ public sealed class EngineEditTests
 
         using var saved = OpenBytes(document.SaveToBytes()!);
         Assert.Contains("Paid in full", saved.GetPageText(0).Text);
+        // The typed signature reads back, inside its box.
+        var signed = saved.GetPageText(0).Find("Ada Lovelace");
+        Assert.InRange(Assert.Single(signed).Rects[0].Left, 0.5, 0.9);
         // The ink shows: blue where the stroke crosses the middle of its box.
         var page = saved.RenderPage(0, 612)!;
         bool blue = Enumerable.Range((int)(0.6 * page.Height), (int)(0.1 * page.Height)).Any(y =>

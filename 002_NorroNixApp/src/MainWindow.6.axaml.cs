@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using NorroNix.App.Overview;
 using NorroNix.Engine;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using NorroNix.App.Creating;
 using NorroNix.App.Dialogs;
-using NorroNix.App.Editing;
 using NorroNix.Engine;
 
 namespace NorroNix.App;

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using NorroNix.App.Dialogs;
-using NorroNix.App.Editing;
 using NorroNix.Engine;
 
 namespace NorroNix.App;

@@ -4,7 +4,6 @@ using Avalonia.Input.Platform;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using NorroNix.Engine;
-using NorroNix.Engine.Stamps;
 using NorroNix.App.Dialogs;
 using NorroNix.App.Icons;
 

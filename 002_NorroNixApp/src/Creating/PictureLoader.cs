@@ -100,7 +100,7 @@ static class PictureLoader
 
 	/// <summary>
 	/// Scaled down to fit a square of <paramref name="maxSide"/> a side, with a
-	/// Mitchell cubic filter.
+	/// Mitchell cubic filter (SkiaSharp 2.88's high filter quality).
 	/// </summary>
 	internal static RenderedPage Shrunk(RenderedPage page, int maxSide)
 	{
@@ -119,7 +119,7 @@ static class PictureLoader
 			view.InstallPixels(info, pin.AddrOfPinnedObject(), page.Stride);
 			using SKBitmap small = view.Resize(
 				new SKImageInfo(sw, sh, SKColorType.Bgra8888, SKAlphaType.Premul),
-				new SKSamplingOptions(SKCubicResampler.Mitchell))!;
+				SKFilterQuality.High)!;
 			// The resized bitmap's bytes are taken before it is disposed, and its own row bytes
 			// are kept as the stride.
 			return new RenderedPage(0, sw, sh, small.RowBytes, small.Bytes);

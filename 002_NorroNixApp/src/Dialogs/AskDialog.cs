@@ -25,7 +25,7 @@ internal sealed class AskDialog : Dialog
             MinHeight = 110,
             FontSize = 16,
             Padding = new Thickness(10, 8),
-            PlaceholderText = "For example: what am I agreeing to on page 4?",
+            Watermark = "For example: what am I agreeing to on page 4?",
         };
 
         // The wording follows makoBotInstalled so the intro promises the same action the buttons

@@ -29,8 +29,8 @@ internal sealed class CertificateDialog : Dialog
     public CertificateDialog() : base("Sign with a certificate", 640)
     {
         _list = new ListBox { MaxHeight = 260, FontSize = 15 };
-        _reason = new TextBox { FontSize = 16, Padding = new Thickness(10, 8), PlaceholderText = "e.g. I approve this document" };
-        _location = new TextBox { FontSize = 16, Padding = new Thickness(10, 8), PlaceholderText = "e.g. Houston, Texas" };
+        _reason = new TextBox { FontSize = 16, Padding = new Thickness(10, 8), Watermark = "e.g. I approve this document" };
+        _location = new TextBox { FontSize = 16, Padding = new Thickness(10, 8), Watermark = "e.g. Houston, Texas" };
         _problem = new TextBlock { Foreground = new SolidColorBrush(Avalonia.Media.Color.Parse("#a8232b")), TextWrapping = Avalonia.Media.TextWrapping.Wrap, IsVisible = false };
 
         // Read once when the dialog is built; the list indexes match _certificates because the

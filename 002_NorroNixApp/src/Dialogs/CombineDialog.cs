@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -19,6 +20,9 @@ internal sealed class CombineDialog : Dialog
     /// the hint switches to the limit message.
     /// </summary>
     public const int MaxFiles = 500;
+
+    /// <summary>The spacing the rows and the add button are laid out by, and the size of their text and icons.</summary>
+    private const double PanelSpacing = 12, Pad = 16, TextSize = 16;
 
     private readonly List<string> _paths;
     private readonly IStorageFolder _startFolder;
@@ -64,7 +68,7 @@ internal sealed class CombineDialog : Dialog
 
         // Returns a copy of the list in display order; Cancel returns null, so callers can tell
         // "cancelled" from a result.
-        _combine = AddButton("Combine", primary: true, () => Close([.. _paths]));
+        _combine = AddButton("Combine", primary: true, () => Close(_paths.ToList()));
         AddButton("Cancel", primary: false, () => Close(null));
 
         DragDrop.SetAllowDrop(this, true);

@@ -78,7 +78,7 @@ internal sealed class ExportDialog : Dialog
         {
             Width = 220,
             FontSize = 16,
-            PlaceholderText = "for example 1-3, 5",
+            Watermark = "for example 1-3, 5",
         };
 
         _quality = new ComboBox

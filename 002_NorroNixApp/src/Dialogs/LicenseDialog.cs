@@ -30,7 +30,7 @@ internal sealed class LicenseDialog : Dialog
             MinHeight = 150,
             FontFamily = new FontFamily("Cascadia Mono, Consolas, monospace"),
             FontSize = 13,
-            PlaceholderText = "-----BEGIN NORRONIX LICENSE-----\n…\n-----END NORRONIX LICENSE-----",
+            Watermark = "-----BEGIN NORRONIX LICENSE-----\n…\n-----END NORRONIX LICENSE-----",
         };
         _result = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 15 };
 

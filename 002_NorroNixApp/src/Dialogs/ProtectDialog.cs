@@ -43,8 +43,8 @@ internal sealed class ProtectDialog : Dialog
 
         // The button is disabled while Problem() is non-null, but the check repeats here so Enter
         // or a stale state can't close with a bad password.
-        _protect = AddButton("Save protected copy…", primary: true, go: () => { if (Problem() is null) Close(_password.Text); });
-        AddButton("Cancel", primary: false, go: () => Close(null));
+        _protect = AddButton("Save protected copy…", primary: true, onClick: () => { if (Problem() is null) Close(_password.Text); });
+        AddButton("Cancel", primary: false, onClick: () => Close(null));
 
         _password.TextChanged += (_, _) => Update();
         _again.TextChanged += (_, _) => Update();

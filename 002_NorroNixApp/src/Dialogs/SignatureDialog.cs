@@ -42,7 +42,7 @@ internal sealed class SignatureDialog : Dialog
     {
         FontSize = 18,
         Padding = new Thickness(10, 8),
-        PlaceholderText = "Type your name",
+        Watermark = "Type your name",
     };
     private readonly RadioButton _elegant = new() { GroupName = "font", IsChecked = true };
     private readonly RadioButton _casual = new() { GroupName = "font" };

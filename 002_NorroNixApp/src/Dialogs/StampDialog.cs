@@ -45,7 +45,7 @@ internal sealed class StampDialog : Dialog
     StampDialog(string? person) : base("Add a stamp", 640)
     {
         _cards = new List<Button>();
-        _custom = new TextBox { FontSize = 16, Width = 280, MaxLength = 40, PlaceholderText = "For example: Entered" };
+        _custom = new TextBox { FontSize = 16, Width = 280, MaxLength = 40, Watermark = "For example: Entered" };
         _date = new CheckBox { Content = "Add today's date", IsChecked = true, FontSize = 16 };
         // A blank or whitespace name counts as no name, which disables and unticks the name
         // option.

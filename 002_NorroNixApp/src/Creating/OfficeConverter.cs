@@ -284,7 +284,8 @@ internal static class OfficeConverter
 
     /// <summary>
     /// The LibreOffice program in either Program Files folder — the installer
-    /// doesn't put it on the PATH, and NorroNix doesn't bundle or download one.
+    /// doesn't put it on the PATH — or where a Linux package or the Mac app puts
+    /// it. NorroNix doesn't bundle or download one.
     /// Null when nothing's there; the caller then returns a sentence the person
     /// can act on rather than failing silently.
     /// </summary>
@@ -298,6 +299,12 @@ internal static class OfficeConverter
             // The empty-folder check comes before File.Exists, so a missing special folder never
             // produces a path to probe.
             if (folder.Length > 0 && File.Exists(path)) return path;
+        }
+        // Elsewhere a standard install puts it in one of these: a Linux package, or the Mac app.
+        foreach (var path in new[] { "/usr/bin/soffice", "/usr/lib/libreoffice/program/soffice",
+                     "/opt/libreoffice/program/soffice", "/Applications/LibreOffice.app/Contents/MacOS/soffice" })
+        {
+            if (File.Exists(path)) return path;
         }
         return null;
     }

@@ -15,7 +15,7 @@ internal sealed partial class NewFieldDialog : Dialog
     private readonly TextBox _label;
     private readonly CheckBox _required;
 
-    public static Task<(string Name, bool Required)?> AskAsync(Window owner, NewFieldKind kind, string suggestion)
+    public static Task<(string Label, bool Required)?> AskAsync(Window owner, NewFieldKind kind, string suggestion)
         => new NewFieldDialog(kind, suggestion).ShowDialog<(string, bool)?>(owner);
 
     private void Confirm()

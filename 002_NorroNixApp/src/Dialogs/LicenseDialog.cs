@@ -34,9 +34,9 @@ internal sealed class LicenseDialog : Dialog
         };
         _result = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 15 };
 
-        // In Business mode the status is expected to carry a licence, hence the null-forgiving
-        // operator.
-        Body.Children.Add(Paragraph(status.Mode == LicenseMode.Business
+        // In Licensed mode (a Business License) the status is expected to carry a licence, hence
+        // the null-forgiving operator.
+        Body.Children.Add(Paragraph(status.Mode == LicenseMode.Licensed
             ? $"This copy is licensed to {status.License!.Describe()}. To change it, paste a new key below."
             : "Paste the licence key you received from TordaVex, or open the key file."));
         Avalonia.Automation.AutomationProperties.SetName(_key, "Licence key");

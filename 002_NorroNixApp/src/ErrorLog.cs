@@ -17,10 +17,13 @@ internal static class ErrorLog
     private static readonly System.Threading.Lock Gate = new();
 
     /// <summary>
-    /// Read on every write, so changing it redirects later entries.
+    /// Read on every write, so changing it redirects later entries. DoNotVerify gives the path even
+    /// before the folder exists (a new account off Windows), instead of an empty one that would
+    /// put the log in the working folder.
     /// </summary>
     public static string Folder { get; set; } =
-        Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
+        Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData,
+                         System.Environment.SpecialFolderOption.DoNotVerify),
                      "NorroNix", "logs");
 
     public static string CurrentPath => Path.Combine(Folder, "errors.log");

@@ -12,9 +12,10 @@ internal sealed class ProtectedStore(string path, long maxBytes)
     /// <summary>DPAPI entropy, so the same-user blob cannot be decrypted by generic tooling.</summary>
     private static readonly byte[] Entropy = "NorroNix personal data v1"u8.ToArray();
 
-    /// <summary>%LOCALAPPDATA%\NorroNix.</summary>
+    /// <summary>%LOCALAPPDATA%\NorroNix, named even before the folder exists (the write makes it).</summary>
     public static string Folder => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorroNix");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.DoNotVerify), "NorroNix");
 
     /// <summary>The stored JSON, or null when there is nothing (valid) on file.</summary>
     public byte[]? Read()

@@ -16,7 +16,7 @@ public partial class MainWindow : Window
     /// until every page is done or <paramref name="cancel"/> is used. If the PDF is closed meanwhile, it
     /// stops and says so.
     /// </summary>
-    private async Task<(List<int> Pages, int Total, string? NotScanned)> MarkUpMatchesAsync(
+    private async Task<(List<int> Pages, int Total, string? NotScanned)> RecognizePagesAsync(
         PdfDocument document, IReadOnlyList<int> scanned, CancellationTokenSource cancel)
     {
         var started = DateTime.UtcNow;
@@ -37,7 +37,7 @@ public partial class MainWindow : Window
             // Pages are drawn at 300 dpi for recognition but capped at TextRecognition.MaxSide, so
             // a very large page is read at a lower resolution instead of going past that limit.
             var width = Math.Min(PdfExport.WidthForDpi(document, page, 300), TextRecognition.MaxSide);
-            var rendered = await InBackground(() => _renderer!.Render(document, page, width), null);
+            var rendered = await InBackground(() => document.RenderPage(page, width), null);
             // The renderer runs off the UI thread, so the open document can change during the
             // await; checking identity afterwards keeps marks from landing on a PDF that is no
             // longer shown. Only the first reason is kept.
@@ -59,6 +59,10 @@ public partial class MainWindow : Window
         }
 
         return (redactedOn, total, notScanned);
+
+        // The words go onto the page as text that can't be seen, each over the place it was read
+        // from, so the page looks the same but can be searched, selected and copied.
+        bool MarkUp(int pageIndex, List<OcrWord> words) => document.AddRecognizedText(pageIndex, words);
     }
 
     private enum CommentTool { Highlight, Underline, StrikeOut, Note, Draw }

@@ -46,7 +46,7 @@ public partial class MainWindow : Window
     readonly List<RedactionMark> _redactMarks = new();
     int _redactedAtUndoDepth = -1;
     readonly List<PageView> _pages = new();
-    readonly List<(Border, Image, int)> _thumbnails = new();
+    readonly List<(Border Border, Image Image, int Index)> _thumbnails = new();
     double _zoomPercent = 100;
 
     public MainWindow()

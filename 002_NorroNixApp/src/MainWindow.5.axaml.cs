@@ -112,7 +112,7 @@ public partial class MainWindow : Window
                 else
                 {
                     stackSig.Children.Add(PanelButton("signature", "Put my signature here", false, () => AddSignatureAsync()));
-                    stackSig.Children.Add(PanelButton("badge-check", "Sign here with a certificate", false, () => StartCertifiedSigningAsync()));
+                    stackSig.Children.Add(PanelButton("badge-check", "Sign here with a certificate", false, () => SignWithCertificateAsync((field.PageIndex, field.Rect))));
                 }
                 editor = stackSig;
                 break;
@@ -267,9 +267,9 @@ public partial class MainWindow : Window
     {
         if (fixedBox is { } at) { await PutArtworkAsync(artwork, at.Page, FitInside(at.Box, artwork, at.Page)); return; }
         BeginPlacement(artwork.IsInitials ? "Click on the page where your initials should go." : "Click on the page where your signature should go.",
-                       noTool: false,
+                       byDragging: false,
                        place: async (page, box) => await PutArtworkAsync(artwork, page, box),
-                       sized: (page, x, y) => BoxAround(artwork, page, x, y));
+                       preview: (page, x, y) => BoxAround(artwork, page, x, y));
     }
 
     /// <summary>Puts the artwork on a page as one undoable edit, and says so when it couldn't.</summary>

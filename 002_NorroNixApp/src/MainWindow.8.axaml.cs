@@ -16,7 +16,7 @@ namespace NorroNix.App;
 public partial class MainWindow : Avalonia.Controls.Window
 {
     /// <summary>Scan from a connected scanner: pick the scanner, glass or feeder, then the scanned pages become a new PDF.</summary>
-    private async System.Threading.Tasks.Task ScanClicked(PicturePageSize pageSize)
+    private async System.Threading.Tasks.Task CreateFromScannerAsync(PicturePageSize pageSize)
     {
         this.ShowProgress("Looking for scanners…", PageGap, null);
         var scanners = await Scanning.FindScannersAsync();
@@ -91,7 +91,7 @@ public partial class MainWindow : Avalonia.Controls.Window
     /// <summary>
     /// Saves the description (alt text) of a picture, or takes it back to a decorative one (empty description).
     /// </summary>
-    private async System.Threading.Tasks.Task ApplyAltTextAsync(PdfFigure figure, string description)
+    private async System.Threading.Tasks.Task DescribeFigureAsync(PdfFigure figure, string description)
     {
         PdfDocument? document = _document;
         if (document == null || !await this.LicenseAllowsChangesAsync("describe pictures")) return;

@@ -21,7 +21,7 @@ namespace NorroNix.App;
 public partial class MainWindow : Window
 {
     /// <summary>Makes the open PDF readable by screen readers: recognises scanned text, then adds the tags, title and other fixes asked for.</summary>
-    private async Task MakeAccessibleAsync(IReadOnlySet<AccessibilityFix> wanted)
+    private async Task FixAccessibilityAsync(IReadOnlySet<AccessibilityFix> wanted)
     {
         // The document is captured once so every await below can check whether the user closed or
         // replaced it meanwhile; each such check returns without touching the new document.
@@ -93,15 +93,18 @@ public partial class MainWindow : Window
         {
             var started = DateTime.UtcNow;
             var pages = document.PageCount;
+            // The engine reports the share done; on a long PDF whose first steps say little, the
+            // time gone keeps the bar moving, held below 90% until the engine catches up.
+            void ShowFixProgress(double fraction) => ShowProgress($"Making {Pages(pages)} accessible…",
+                100 * Math.Max(fraction, Math.Min(0.9, (DateTime.UtcNow - started).TotalSeconds / (1 + pages * 0.06))),
+                cancel.Cancel);
             ShowFixProgress(0);
             string? failure;
             try
             {
                 // Rewriting a whole PDF, in the background so the window stays alive.
                 var progress = new Progress<double>(ShowFixProgress);
-                failure = await InBackground(() => document.FixAccessibility(fixes,
-                    step: (_, done, total) => ((IProgress<double>)progress).Report(100.0 * done / Math.Max(total, 1)),
-                    isCancelled: () => cancel.IsCancellationRequested),
+                failure = await InBackground(() => document.FixAccessibility(fixes, progress, cancel.Token),
                     "The PDF was closed.");
             }
             catch (OperationCanceledException) { failure = "Stopped. Nothing was changed."; }
@@ -169,7 +172,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task SaveWithoutPassword(PdfDocument document, string name)
+    private async Task OfferToRemovePasswordAsync(PdfDocument document, string name)
     {
         if (await Dialog.AskAsync(this, "This PDF has a password", "NorroNix can save a copy that opens without a password. The protected original stays as it is.",
                 "Save a copy without the password", "Cancel") != "Save a copy without the password"

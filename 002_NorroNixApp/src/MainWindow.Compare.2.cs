@@ -161,6 +161,25 @@ public partial class MainWindow
         };
     }
 
+    /// <summary>A note under the summary. An important one stands in an amber box, so it isn't
+    /// read past.</summary>
+    private Control Note(string text, bool important)
+    {
+        var words = PanelText(text);
+        if (!important) return words;
+        var amber = Color.Parse("#8a4b00");
+        words.Foreground = new SolidColorBrush(amber);
+        return new Border
+        {
+            Child = words,
+            Background = new SolidColorBrush(Color.FromArgb(16, amber.R, amber.G, amber.B)),
+            BorderBrush = new SolidColorBrush(amber),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 8),
+            Margin = new Thickness(0, 4, 0, 4),
+        };
+    }
+
     /// <summary>One difference, as a button: what changed, in words and with the text in quotes.
     /// Choosing it jumps to it.</summary>
     private Button ChangeRow(Engine.Compare.CompareChange change, int index)
@@ -348,7 +367,7 @@ public partial class MainWindow
 
         // The new file is opened only after a successful write, so the status message describes
         // what is now on screen.
-        await OpenPathAsync(path, asCopy: null);
+        await OpenPathAsync(path);
         StatusText.Text = what + " and saved it as " + Path.GetFileName(path) + ".";
     }
 

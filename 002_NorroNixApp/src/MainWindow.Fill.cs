@@ -20,7 +20,7 @@ public partial class MainWindow
 {
     // --- certificate signing -------------------------------------------
 
-    private async Task SignWithCertificateAsync((int Page, PageRect Area)? fixedBox)
+    private async Task SignWithCertificateAsync((int Page, PageRect Area)? fixedBox = null)
     {
         if (_document is null || !await LicenseAllowsChangesAsync("sign")) return;
         CertificateChoice? chosen = await new CertificateDialog().ShowDialog<CertificateChoice?>(this);
@@ -159,7 +159,7 @@ public partial class MainWindow
         PagesScroller.Focus();
     }
 
-    private void EndPlacement(string? message)
+    private void EndPlacement(string? message = null)
     {
         _placeAction = null;
         _placementPreview = null;

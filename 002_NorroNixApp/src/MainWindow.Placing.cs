@@ -53,7 +53,7 @@ public partial class MainWindow
 
         var aspect = PictureLoader.Aspect(picture);
         BeginPlacement("Click on the page where the picture goes, or drag a box for its size. (Esc to cancel.)",
-            snap: true,
+            byDragging: true,
             (page, box) => PutPictureAsync(document, picture, page, box),
             (page, x, y) =>
             {
@@ -126,7 +126,7 @@ public partial class MainWindow
         ClearEditFocus();
 
         BeginPlacement("Drag a box on the page where the text goes (its width is where the lines wrap), or click for a standard size. (Esc to cancel.)",
-            snap: true,
+            byDragging: true,
             async (page, box) => await PutTextBoxAsync(document, page, box),
             (page, x, y) =>
             {

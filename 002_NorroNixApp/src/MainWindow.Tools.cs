@@ -372,7 +372,7 @@ public partial class MainWindow
     private async Task CloseWithCheckAsync()
     {
         if (await ConfirmDiscardAsync("closing it"))
-            CloseDocument(allowReopen: true);
+            CloseDocument(goHome: true);
     }
 
     private async Task OpenPathAsync(string path, string? password = null)
@@ -398,6 +398,7 @@ public partial class MainWindow
                 ExitEditText();
                 // A new PDF starts on page one, whatever the previous one was scrolled to.
                 ShowDocument(result.Document!, path, 0);
+                _documentPassword = password;
                 ShowRecentFiles(_recent.Add(path));
                 break;
 
@@ -505,17 +506,23 @@ public partial class MainWindow
 
     // --- Busy and progress ---
 
-    private void ShowProgress(string text, double percent, Action? cancel = null)
+    private void ShowProgress(string text, double percent, Action? onCancel = null)
     {
         ProgressPanel.IsVisible = true;
         ProgressText.Text = text;
         // Clamped so callers can pass raw ratios that overshoot slightly. For example, 103.2 shows
         // as 100 and -1 shows as 0.
         ProgressBar.Value = Math.Clamp(percent, 0, 100);
-        _progressCancel = cancel;
+        _progressCancel = onCancel;
         // Cancel is offered only when the caller supplied a way to stop the work.
-        ProgressCancelButton.IsVisible = cancel is not null;
+        ProgressCancelButton.IsVisible = onCancel is not null;
     }
+
+    /// <summary>
+    /// New words for the work under way, such as a clock ticking on; the bar, its Cancel and
+    /// whether it shows at all stay as they are.
+    /// </summary>
+    private void ShowProgress(string text) => ProgressText.Text = text;
 
     private void HideProgress()
     {
@@ -528,7 +535,7 @@ public partial class MainWindow
     /// Work that touches a document closed while it ran throws ObjectDisposedException. That is
     /// turned into the caller's fallback value instead of an error.
     /// </summary>
-    private static async Task<T> InBackground<T>(Func<T> work, T whenClosed)
+    private static async Task<T> InBackground<T>(Func<T> work, T whenClosed = default!)
     {
         try
         {
@@ -591,7 +598,7 @@ public partial class MainWindow
         ExitPrepareForm();
         ExitCompare();
         ExitAccessibility();
-        ShowFillSign(open: false);
+        ShowFillSign(show: false);
         EndPlacement();
 
         _commenting = true;

@@ -123,7 +123,7 @@ public partial class MainWindow : Window
 
     private bool _preparing;
     private NewFieldKind _prepareKind;
-    private (PageView, double, double)? _prepareDragStart;
+    private (PageView Page, double X, double Y)? _prepareDragStart;
 
     private bool _printing;
 
@@ -134,8 +134,15 @@ public partial class MainWindow : Window
     /// <summary>
     /// A selection is tied to one page view and its text. The two ints bound the selected span.
     /// </summary>
-    private (PageView, PageText, int, int)? _selection;
+    private (PageView Page, PageText Text, int Anchor, int Focus)? _selection;
     private bool _selecting;
+
+    /// <summary>The size of an icon beside a line of text, in device-independent pixels.</summary>
+    private const double IconSize = 20;
+    /// <summary>
+    /// How much bigger the icon of a main action (a card on the start screen) is than an ordinary one.
+    /// </summary>
+    private const double PrimaryActionIconScale = 1.4;
 
     private const double PageSideMargin = 32;
     private const double PageGap = 20;
@@ -149,7 +156,7 @@ public partial class MainWindow : Window
     private const long MaxPagePixels = 25_000_000;
 
     /// <summary>Fit-to-width by default.</summary>
-    private ZoomMode _zoomMode = new ZoomMode.FitWidth();
+    private ZoomMode _zoomMode = ZoomMode.FitWidth;
     /// <summary>
     /// False shows single pages. True shows pages side by side.
     /// </summary>

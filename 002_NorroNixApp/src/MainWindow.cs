@@ -278,7 +278,7 @@ public partial class MainWindow : Window
         var (x, y) = page.ToPageFraction(e.GetPosition(page.Overlay));
         // With an unlimited limit the nearest character is found even far from any text, so a drag
         // past the text keeps extending the selection.
-        var at = text.CharAt(x, y, limit: double.PositiveInfinity);
+        var at = text.CharAt(x, y, maxDistance: double.PositiveInfinity);
         if (at >= 0 && at != _selection.Value.Focus)
             SetSelection(page, text, anchor, at);
     }

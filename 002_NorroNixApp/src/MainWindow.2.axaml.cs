@@ -281,7 +281,7 @@ public partial class MainWindow : Window
         var box = new TextBox
         {
             Text = figure.Description ?? "", FontSize = 14, TextWrapping = TextWrapping.Wrap,
-            AcceptsReturn = false, MaxLength = 1000, PlaceholderText = "What the picture shows"
+            AcceptsReturn = false, MaxLength = 1000, Watermark = "What the picture shows"
         };
         // A screen reader announces a text box as "edit, blank"; with the page number it
         // says which of the document's pictures the box is for when the person tabs through.

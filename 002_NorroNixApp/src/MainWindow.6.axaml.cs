@@ -37,7 +37,7 @@ public partial class MainWindow : Window
 		{
 			return;
 		}
-		var error = document.AddFormFields(new[] { new NewFormField(pageIndex, box, kind, answer.Value.Name, answer.Value.Required) });
+		var error = document.AddFormFields(new[] { new NewFormField(pageIndex, box, kind, answer.Value.Label, answer.Value.Required) });
 		if (error != null)
 		{
 			// BeforeEdit recorded an undo step; it is dropped here so Undo doesn't restore a state
@@ -49,7 +49,7 @@ public partial class MainWindow : Window
 		RebuildDocumentViews(_currentPage);
 		SelectPrepareKind(kind);
 		ShowPreparedFields();
-		StatusText.Text = "Added \"" + answer.Value.Name + "\". Save to keep the form; Undo takes the field away.";
+		StatusText.Text = "Added \"" + answer.Value.Label + "\". Save to keep the form; Undo takes the field away.";
 	}
 
 	private void InitializePrinting() => PrintButton.Click += async (_, _) => await PrintAsync();

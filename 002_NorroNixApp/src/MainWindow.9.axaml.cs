@@ -93,10 +93,10 @@ public partial class MainWindow : Window
         {
             var started = DateTime.UtcNow;
             var pages = document.PageCount;
-            // The engine reports the share done; on a long PDF whose first steps say little, the
-            // time gone keeps the bar moving, held below 90% until the engine catches up.
-            void ShowFixProgress(double fraction) => ShowProgress($"Making {Pages(pages)} accessible…",
-                100 * Math.Max(fraction, Math.Min(0.9, (DateTime.UtcNow - started).TotalSeconds / (1 + pages * 0.06))),
+            // The steps report the percent done; on a long PDF whose first steps say little, the
+            // time gone keeps the bar moving, held below 90% until the steps catch up.
+            void ShowFixProgress(double percent) => ShowProgress($"Making {Pages(pages)} accessible…",
+                Math.Max(percent, Math.Min(90, 100 * (DateTime.UtcNow - started).TotalSeconds / (1 + pages * 0.06))),
                 cancel.Cancel);
             ShowFixProgress(0);
             string? failure;
@@ -104,7 +104,9 @@ public partial class MainWindow : Window
             {
                 // Rewriting a whole PDF, in the background so the window stays alive.
                 var progress = new Progress<double>(ShowFixProgress);
-                failure = await InBackground(() => document.FixAccessibility(fixes, progress, cancel.Token),
+                failure = await InBackground(() => document.FixAccessibility(fixes,
+                    step: (_, done, total) => ((IProgress<double>)progress).Report(100.0 * done / Math.Max(total, 1)),
+                    isCancelled: () => cancel.IsCancellationRequested),
                     "The PDF was closed.");
             }
             catch (OperationCanceledException) { failure = "Stopped. Nothing was changed."; }

@@ -121,6 +121,9 @@ public partial class MainWindow
         if (_commenting) Fire(BuildCommentsPanelAsync());
         if (_preparing) ShowPreparedFields();
         if (_redacting) ShowRedactMarks();
+        // The new pages carry no marks yet; a comparison or the pictures to describe are marked again.
+        if (_comparison is not null) ShowCompareMarks();
+        else if (_accessibility is not null) ShowFigureMarks();
         StatusText.Text = (redactionUndone ? "Undid the redaction: what was blacked out is back." : "Undone.")
             + (_undo.Count == 0 ? " There's nothing more to undo." : "");
     }

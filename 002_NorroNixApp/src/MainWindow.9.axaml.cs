@@ -79,10 +79,10 @@ public partial class MainWindow : Window
         }
         var fixes = new AccessibilityFixes(title, language,
             wanted.Contains(AccessibilityFix.Tags),
-            wanted.Contains(AccessibilityFix.DecorativeImages),
-            wanted.Contains(AccessibilityFix.PageContent),
-            wanted.Contains(AccessibilityFix.GraphicAnnotations),
-            wanted.Contains(AccessibilityFix.PageNumbers));
+            wanted.Contains(AccessibilityFix.FormFields),
+            wanted.Contains(AccessibilityFix.TabOrder),
+            wanted.Contains(AccessibilityFix.LinkDescriptions),
+            wanted.Contains(AccessibilityFix.Bookmarks));
         // A second Undo copy, separate from the one for recognised text, so the two steps undo one
         // at a time.
         if (!BeforeEdit()) { StatusText.Text = "NorroNix couldn't keep an Undo copy, so it didn't make the change."; return; }

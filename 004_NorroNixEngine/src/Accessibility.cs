@@ -36,23 +36,12 @@ public enum AccessibilityFix
     /// <summary>Writes a plain description under each picture the PDF has nothing to say about.</summary>
     DescribePictures,
 
-    // The names the app's panel and its fix request give the same repairs; the same values.
-    // The fix request passes them to AccessibilityFixes in its own order (title, language, tags,
-    // field descriptions, tab order, link descriptions, bookmarks), so each stands for the
-    // repair in its place there.
+    // The names the app's panel gives the same repairs; the same values.
 
     /// <summary><see cref="Tags"/>.</summary>
     Tag = Tags,
     /// <summary><see cref="DescribePictures"/>: alternative text for the pictures.</summary>
     Alternatives = DescribePictures,
-    /// <summary><see cref="FieldDescriptions"/>, in the fix request's fourth place.</summary>
-    DecorativeImages = FieldDescriptions,
-    /// <summary><see cref="TabOrder"/>, in the fix request's fifth place.</summary>
-    PageContent = TabOrder,
-    /// <summary><see cref="LinkDescriptions"/>, in the fix request's sixth place.</summary>
-    GraphicAnnotations = LinkDescriptions,
-    /// <summary><see cref="Bookmarks"/>, in the fix request's seventh place.</summary>
-    PageNumbers = Bookmarks
 }
 
 public enum OpenStatus

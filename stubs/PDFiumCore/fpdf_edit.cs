@@ -303,8 +303,15 @@ public static unsafe partial class fpdf_edit
             return Native.FPDF_MovePages(Handle.Of(document), p, new CULong((nuint)length), destination);
     }
 
+    /// <summary>Sets how the text is drawn: 0 fill ... 3 invisible (FPDF_TEXT_RENDERMODE).</summary>
+    public static int FPDFTextObjSetTextRenderMode(FpdfPageobjectT text, int renderMode) =>
+        Native.FPDFTextObj_SetTextRenderMode(Handle.Of(text), renderMode);
+
     private static partial class Native
     {
+        [LibraryImport("pdfium")]
+        internal static partial int FPDFTextObj_SetTextRenderMode(IntPtr text, int render_mode);
+
         [LibraryImport("pdfium")]
         internal static partial IntPtr FPDFPageObj_NewImageObj(IntPtr document);
 

@@ -35,5 +35,5 @@ internal sealed class PathList(string storePath)
 
     /// <summary>The folder NorroNix keeps its own files in, for this user on this machine.</summary>
     public static string Folder => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorroNix");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "NorroNix");
 }

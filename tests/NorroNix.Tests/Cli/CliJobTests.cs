@@ -1,3 +1,5 @@
+extern alias cli;
+
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Text.Json;
@@ -137,7 +139,7 @@ public sealed class CliJobTests
         for (int i = 0; i < pixels.Length; i++) pixels[i] = (byte)(i % 4 == 3 ? 255 : (i / 4 % side) * (i / 4 / side) / 97 + i % 7);
         var picture = new RenderedPage(0, side, side, side * 4, pixels);
         var (pdf, error) = PdfDocument.FromPictures(
-            [new PictureSource(NorroNix.App.Imaging.Jpeg(picture, false, 98)!, picture)], PicturePageSize.Letter);
+            [new PictureSource(cli::NorroNix.App.Imaging.Jpeg(picture, false, 98)!, picture)], PicturePageSize.Letter);
         Assert.Null(error);
         var input = Input(pdf!);
 

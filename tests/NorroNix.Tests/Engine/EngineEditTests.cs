@@ -1,3 +1,5 @@
+extern alias cli;
+
 using NorroNix.Engine;
 using NorroNix.Engine.Compare;
 using NorroNix.Tests.Cli;
@@ -64,7 +66,7 @@ public sealed class EngineEditTests
         using var document = OpenBytes(TestPdf.Pages("Hello world", "Turned"));
         var box = new PageRect(0.1, 0.2, 0.4, 0.35);
         Assert.True(document.AddPicture(0, box, new PictureSource(null!, Red(60, 30))));
-        var jpeg = NorroNix.App.Imaging.Jpeg(Red(40, 40), gray: false, quality: 90)!;
+        var jpeg = cli::NorroNix.App.Imaging.Jpeg(Red(40, 40), gray: false, quality: 90)!;
         Assert.True(document.AddPicture(0, new PageRect(0.5, 0.5, 0.7, 0.65), new PictureSource(jpeg, null!)));
         Assert.True(document.AddImage(0, new PageRect(0.6, 0.8, 0.9, 0.9), 3, 1, [0, 0, 0, 255, 0, 0, 0, 0, 0, 0, 0, 255]));
 

@@ -225,7 +225,7 @@ public partial class MainWindow : Window
                 apply.Margin = new Thickness(0, 4, 0, 0);
                 text.Children.Add(apply);
             }
-            if (check.Pages.Count > 0)
+            if (check.Pages is { Count: > 0 })
             {
                 // The page is copied into a local so the click handler keeps the value from when
                 // the row was built. Pages are zero-based, hence the plus one in the label.

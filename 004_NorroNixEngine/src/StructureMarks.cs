@@ -52,10 +52,10 @@ internal static class StructureMarks
                     || op.Operands[0].Text != "/" + markName
                     || op.Operands[1].Kind != ContentLexer.Kind.Dictionary) continue;
                 if (new CosParser(Encoding.Latin1.GetBytes(op.Operands[1].Text)).ReadObject() is not CosDict properties
-                    || properties["Role"] is not CosName { Value.Length: > 0 } role
+                    || (properties["Role"] switch { CosName n => n.Value, CosString s => s.AsText(), _ => "" }) is not { Length: > 0 } role
                     || properties["MCID"] is not CosNumber mcid) continue;
                 var mark = new CosDict { ["MCID"] = CosNumber.Of(mcid.AsLong) };
-                edits.Add((op.Start, op.End, $"{CosWriter.Write(role)} {CosWriter.Write(mark)} BDC"));
+                edits.Add((op.Start, op.End, $"{CosWriter.Write(new CosName(role))} {CosWriter.Write(mark)} BDC"));
             }
             if (edits.Count == 0) continue;
 

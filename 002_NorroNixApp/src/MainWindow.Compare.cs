@@ -97,6 +97,7 @@ public partial class MainWindow
 		ShowFillSign(false);
 		EndPlacement();
 
+		ShowView(DocumentView);
 		_comparison = result;
 		_comparedOlder = choice.OlderPath;
 		_currentChange = -1;

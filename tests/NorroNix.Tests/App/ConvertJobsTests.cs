@@ -129,6 +129,7 @@ public sealed class ConvertJobsTests : IDisposable
             Click(panel, "Next");
             Assert.StartsWith($"Difference {i} of 6", Status(window));
         }
+        Assert.True(window.FindControl<Control>("DocumentView")!.IsVisible);
         Assert.Equal("2", window.FindControl<TextBox>("PageNumberBox")!.Text);   // the new page is shown
         window.Close();
     }
@@ -337,8 +338,12 @@ public sealed class ConvertJobsTests : IDisposable
         return window;
     }
 
-    /// <summary>Runs a tool from the list on the start screen, as a click on it does.</summary>
-    private static void Tool(MainWindow window, string name) => Click(window.FindControl<Panel>("ToolList")!, name);
+    /// <summary>Home, then a tool from the list on the start screen, as a person reaches it.</summary>
+    private static void Tool(MainWindow window, string name)
+    {
+        Click(window, "Home");
+        Click(window.FindControl<Panel>("ToolList")!, name);
+    }
 
     /// <summary>Clicks the button that reads (or is named for screen readers) <paramref name="text"/>.</summary>
     private static void Click(Control within, string text)

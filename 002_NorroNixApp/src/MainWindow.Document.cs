@@ -145,6 +145,22 @@ public partial class MainWindow
     private async Task<PdfDocument?> OpenSourceAsync(string path)
     {
         var name = Path.GetFileName(path);
+        // An Office document is turned into a PDF first, and that is what is opened.
+        if (Creating.OfficeConverter.Patterns.Contains("*" + Path.GetExtension(path).ToLowerInvariant()))
+        {
+            var folder = Directory.CreateTempSubdirectory("norronix-office-").FullName;
+            var converted = Path.Combine(folder, Path.ChangeExtension(name, ".pdf"));
+            ShowProgress($"Converting {name}…", percent: 50);
+            var error = await Creating.OfficeConverter.ConvertAsync(path, converted, CancellationToken.None);
+            HideProgress();
+            try
+            {
+                if (error is null && File.Exists(converted)) return await OpenSourceAsync(converted);
+                await Dialog.ShowMessageAsync(this, "Not converted", error ?? "The file couldn't be converted.");
+                return null;
+            }
+            finally { Directory.Delete(folder, true); }
+        }
         string? password = null;
         // At most five opens: the first without a password, then up to four password tries. After
         // that the file counts as not opening, and null is returned with no message.

@@ -88,7 +88,8 @@ internal sealed class CompareDialog : Dialog
                 Title = "Choose the " + label.ToLowerInvariant(),
                 AllowMultiple = false,
                 SuggestedStartLocation = _start,
-                FileTypeFilter = new[] { new FilePickerFileType("PDF documents") { Patterns = new[] { "*.pdf" } } }
+                FileTypeFilter = new[] { new FilePickerFileType("PDF documents") { Patterns = new[] { "*.pdf" } },
+                    new FilePickerFileType("Office documents") { Patterns = Creating.OfficeConverter.Patterns } }
             });
             // Only a file with a local path is accepted; a cancelled picker or a file without a
             // local path leaves the choice as it was.

@@ -85,6 +85,30 @@ public sealed class ConvertJobsTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void CompareConvertsAWordFileFirst()
+    {
+        byte[] word;
+        using (var source = PdfDocument.Open(TestPdf.Pages("Payment is due within thirty days.")).Document)
+            word = PdfExport.Word(source, [0]);
+        var older = Write("older.docx", word);
+        var window = Open(Write("newer.pdf", TestPdf.Pages("Payment is due within thirty calendar days.")));
+        Tool(window, "Compare two PDFs");
+        var dialog = Dialog<CompareDialog>(window);
+        Files.Answers.Enqueue(older);
+        Click(dialog, "Choose the older version");
+        AppStartTests.WaitFor(() => dialog.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "older.docx"));
+        Click(dialog, "Compare");
+        var panel = window.FindControl<StackPanel>("CompareContent")!;
+        AppStartTests.WaitFor(() => panel.IsEffectivelyVisible && panel.Children.Count > 0, 120);
+
+        // Set in Word's own layout, the converted page also looks different; its words differ only by one.
+        var changes = panel.Children.OfType<Button>().Select(AutomationProperties.GetName).ToList();
+        Assert.Contains("Page 1, Added: added “calendar”", changes);
+        Assert.DoesNotContain(changes, c => c!.Contains("Removed") || c.Contains("Reworded"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void CompareListsTheChangesAndStepsThroughThemOnThePages()
     {
         static byte[] Version(string[] pages, byte grey) => TestPdf.Build([

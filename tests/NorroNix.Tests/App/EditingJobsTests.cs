@@ -7,16 +7,56 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Platform.Storage;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using NorroNix.App;
+using NorroNix.App.Dialogs;
+using NorroNix.Engine;
+using System.Reflection;
 
 namespace NorroNix.Tests.App;
+
+/// <summary>
+/// A window's file pickers, answered from <see cref="Next"/> instead of a person: each picker takes
+/// the next path (none left: the picker was cancelled). Put in as the window's storage provider,
+/// which the window otherwise takes from the platform when first asked.
+/// </summary>
+public class Picker : DispatchProxy
+{
+    public static readonly Queue<string> Next = new();
+    private string? _path;
+
+    private static T Make<T>(string? path) where T : class
+    {
+        var made = Create<T, Picker>();
+        ((Picker)(object)made)._path = path;
+        return made;
+    }
+
+    public static void Answer(TopLevel window) => typeof(TopLevel)
+        .GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, Make<IStorageProvider>(null));
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+    {
+        "get_Path" => new Uri(_path!),
+        "get_Name" => Path.GetFileName(_path),
+        "get_CanOpen" or "get_CanSave" or "get_CanPickFolder" => true,
+        "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(Next.TryDequeue(out var p) ? [Make<IStorageFile>(p)] : []),
+        "SaveFilePickerAsync" => Task.FromResult(Next.TryDequeue(out var p) ? Make<IStorageFile>(p) : null),
+        "OpenFolderPickerAsync" => Task.FromResult<IReadOnlyList<IStorageFolder>>(Next.TryDequeue(out var p) ? [Make<IStorageFolder>(p)] : []),
+        // Anything else finds nothing: a null answer, or no folder to start in.
+        _ => method.ReturnType.IsGenericType && method.ReturnType.GetGenericTypeDefinition() == typeof(Task<>)
+            ? typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(method.ReturnType.GetGenericArguments()).Invoke(null, [null])
+            : null,
+    };
+}
 
 /// <summary>The editing jobs, each done through the real window the way a person does it.</summary>
 public sealed class EditingJobsTests
 {
+
     /// <summary>Runs the window's loop, timers included, until <paramref name="done"/> holds.</summary>
     private static void Until(Func<bool> done)
     {
@@ -31,6 +71,8 @@ public sealed class EditingJobsTests
     private static MainWindow Open(string path, int pages)
     {
         var window = new MainWindow();
+        Picker.Answer(window);
+        Picker.Next.Clear();
         window.Show();
         window.OpenOnStartup(path);
         var panel = window.FindControl<StackPanel>("PagesPanel")!;
@@ -43,14 +85,17 @@ public sealed class EditingJobsTests
     /// <summary>A press and release of the left button in the middle of <paramref name="control"/>.</summary>
     private static void Click(Window window, Control control, RawInputModifiers modifiers = RawInputModifiers.None)
     {
+        Until(() => control.Bounds.Width > 0);
         var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
         window.MouseDown(at, MouseButton.Left, modifiers);
         window.MouseUp(at, MouseButton.Left, modifiers);
         Dispatcher.UIThread.RunJobs();
     }
 
-    private static Button PanelButton(Control panel, string name) => panel.GetVisualDescendants().OfType<Button>()
-        .First(b => AutomationProperties.GetName(b) == name);
+    /// <summary>A button by its words (a dialog's) or its name (a panel's icon buttons).</summary>
+    private static void Press(Visual within, string name) => within.GetVisualDescendants().OfType<Button>()
+        .First(b => Equals(b.Content, name) || AutomationProperties.GetName(b) == name)
+        .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static void Save(Window window)
     {
@@ -91,7 +136,7 @@ public sealed class EditingJobsTests
         Assert.Equal("Straight words", box.Text);
         box.Text = "Goodbye planet";
         Until(() => edit.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith("Shown on the page") == true));
-        PanelButton(edit, "Apply").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Press(edit, "Apply");
         Until(() => Named<TextBlock>(window, "StatusText").Text!.StartsWith("Paragraph changed"));
         Save(window);
         window.Close();
@@ -99,5 +144,76 @@ public sealed class EditingJobsTests
         var text = Cli("text", path);
         Assert.Contains("Goodbye planet", text);
         Assert.DoesNotContain("Straight", text);
+    }
+
+    [AvaloniaFact]
+    public void OrganizePagesSelectsTurnsDeletesInsertsMovesExtractsAndSplits()
+    {
+        var folder = Directory.CreateTempSubdirectory("norronix-organize").FullName;
+        var path = TestPdf.Write(TestPdf.Pages("Alpha", "Bravo", "Charlie"), folder);
+        var other = Path.Combine(folder, "other.pdf");
+        File.WriteAllBytes(other, TestPdf.Pages("Delta", "Echo"));
+        var window = Open(path, 3);
+        Click(window, Named<ToggleButton>(window, "OrganizeToggle"));
+        var grid = Named<WrapPanel>(window, "OrganizeGrid");
+        var status = Named<TextBlock>(window, "OrganizeStatus");
+        OrganizeTile Tile(int index) => grid.Children.OfType<OrganizeTile>().ElementAt(index);
+        void Bar(string button) => Named<Button>(window, button).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Until(() => grid.Children.Count == 3 && Tile(2).Bounds.Width > 0);
+
+        Click(window, Tile(0));
+        Click(window, Tile(2), RawInputModifiers.Shift);
+        Assert.Equal("3 pages selected", status.Text);
+        Click(window, Tile(1), RawInputModifiers.Control);
+        Assert.Equal("2 pages selected", status.Text);
+        Bar("OrganizeRotateRightButton");      // Alpha and Charlie turned right
+        Click(window, Tile(0));
+        Bar("OrganizeRotateLeftButton");       // Alpha back upright
+        Click(window, Tile(1));
+        Bar("OrganizeDeleteButton");           // Alpha, Charlie
+        Until(() => grid.Children.Count == 2);
+        Bar("OrganizeBlankButton");            // Alpha, Charlie, blank
+        Until(() => grid.Children.Count == 3);
+        Picker.Next.Enqueue(other);
+        Bar("OrganizeInsertButton");           // Alpha, Charlie, blank, Delta, Echo
+        Until(() => grid.Children.Count == 5 && Tile(4).Bounds.Width > 0);
+
+        // Delta and Echo, still selected, dragged to the front.
+        var from = Tile(4).TranslatePoint(new Point(Tile(4).Bounds.Width / 2, Tile(4).Bounds.Height / 2), window)!.Value;
+        var to = Tile(0).TranslatePoint(new Point(4, Tile(0).Bounds.Height / 2), window)!.Value;
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(from + new Point(-20, 0), RawInputModifiers.LeftMouseButton);
+        window.MouseMove(to, RawInputModifiers.LeftMouseButton);
+        window.MouseUp(to, MouseButton.Left);
+        Until(() => Named<TextBlock>(window, "StatusText").Text!.StartsWith("Moved pages 4-5 to pages 1-2"));
+
+        var extracted = Path.Combine(folder, "extracted.pdf");
+        Picker.Next.Enqueue(extracted);
+        Bar("OrganizeExtractButton");
+        Until(() => File.Exists(extracted));
+        Assert.Matches("Delta(.|\n)*Echo", Cli("text", extracted));
+
+        var parts = Directory.CreateDirectory(Path.Combine(folder, "parts")).FullName;
+        Bar("OrganizeSplitButton");
+        SplitDialog? split = null;
+        Until(() => (split = window.OwnedWindows.OfType<SplitDialog>().FirstOrDefault()) is not null);
+        split!.GetVisualDescendants().OfType<RadioButton>().First(r => Equals(r.Content, "Every page as its own file")).IsChecked = true;
+        Picker.Next.Enqueue(parts);
+        Press(split, "Choose a folder and split");
+        Until(() => Directory.GetFiles(parts).Length == 5);
+
+        Bar("OrganizeDoneButton");
+        Assert.True(Named<ScrollViewer>(window, "PagesScroller").IsVisible);
+        Until(() => Named<StackPanel>(window, "PagesPanel").GetVisualDescendants().OfType<PageView>().Count() == 5);
+        Save(window);
+        window.Close();
+
+        var text = Cli("text", path);
+        Assert.Matches("Delta(.|\n)*Echo(.|\n)*Alpha(.|\n)*Charlie", text);
+        Assert.DoesNotContain("Bravo", text);
+        using var saved = PdfDocument.Open(path).Document!;
+        Assert.Equal(5, saved.PageCount);
+        Assert.Equal((612, 792), saved.GetPageSize(2));   // Alpha, turned right then left
+        Assert.Equal((792, 612), saved.GetPageSize(3));   // Charlie, turned right
     }
 }

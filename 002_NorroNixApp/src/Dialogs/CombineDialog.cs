@@ -72,15 +72,15 @@ internal sealed class CombineDialog : Dialog
         AddButton("Cancel", primary: false, () => Close(null));
 
         DragDrop.SetAllowDrop(this, true);
-        // Tunnel routing lets the dialog see drags before child controls handle them; a drag is
-        // accepted only if at least one item has a local path.
+        // Drag events only bubble, so the dialog hears them as they rise from the control under the
+        // pointer; a drag is accepted only if at least one item has a local path.
         AddHandler(DragDrop.DragOverEvent, (_, e) =>
             e.DragEffects = e.Data.GetFiles()?.Any(f => f.TryGetLocalPath() is not null) == true
                 ? DragDropEffects.Copy
-                : DragDropEffects.None, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+                : DragDropEffects.None, Avalonia.Interactivity.RoutingStrategies.Bubble);
         AddHandler(DragDrop.DropEvent, (_, e) =>
             Add(e.Data.GetFiles()?.Select(f => f.TryGetLocalPath()).OfType<string>() ?? []),
-            Avalonia.Interactivity.RoutingStrategies.Tunnel);
+            Avalonia.Interactivity.RoutingStrategies.Bubble);
 
         Rebuild();
     }

@@ -7,6 +7,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Platform.Storage;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -27,6 +28,9 @@ public class Picker : DispatchProxy
 {
     public static readonly Queue<string> Next = new();
     private string? _path;
+
+    /// <summary>A file as a picker or a drop hands it over.</summary>
+    public static IStorageFile File(string path) => Make<IStorageFile>(path);
 
     private static T Make<T>(string? path) where T : class
     {
@@ -68,12 +72,18 @@ public sealed class EditingJobsTests
         }
     }
 
-    private static MainWindow Open(string path, int pages)
+    private static MainWindow Start()
     {
         var window = new MainWindow();
         Picker.Answer(window);
         Picker.Next.Clear();
         window.Show();
+        return window;
+    }
+
+    private static MainWindow Open(string path, int pages)
+    {
+        var window = Start();
         window.OpenOnStartup(path);
         var panel = window.FindControl<StackPanel>("PagesPanel")!;
         Until(() => panel.GetVisualDescendants().OfType<PageView>().Count() == pages);
@@ -215,5 +225,43 @@ public sealed class EditingJobsTests
         Assert.Equal(5, saved.PageCount);
         Assert.Equal((612, 792), saved.GetPageSize(2));   // Alpha, turned right then left
         Assert.Equal((792, 612), saved.GetPageSize(3));   // Charlie, turned right
+    }
+
+    [AvaloniaFact]
+    public void CombineFilesAddsReordersRemovesAndWritesTheirPagesInOrder()
+    {
+        var folder = Directory.CreateTempSubdirectory("norronix-combine").FullName;
+        string Pdf(string name, params string[] pages)
+        {
+            var path = Path.Combine(folder, name);
+            File.WriteAllBytes(path, TestPdf.Pages(pages));
+            return path;
+        }
+        var (a, b, c) = (Pdf("a.pdf", "Alpha"), Pdf("b.pdf", "Bravo one", "Bravo two"), Pdf("c.pdf", "Charlie"));
+        var combined = Path.Combine(folder, "combined.pdf");
+        var window = Start();
+        Press(Named<StackPanel>(window, "ToolList"), "Combine files");
+        CombineDialog? dialog = null;
+        Until(() => (dialog = window.OwnedWindows.OfType<CombineDialog>().FirstOrDefault()) is not null);
+        Picker.Answer(dialog!);
+
+        Picker.Next.Enqueue(a);
+        Press(dialog!, "Add files");
+        var dropped = new DataObject();
+        dropped.Set(DataFormats.Files, new[] { Picker.File(b), Picker.File(c) });
+        foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
+            dialog!.DragDrop(new Point(50, 50), step, dropped, DragDropEffects.Copy);
+        Until(() => dialog.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "3 files, combined in this order."));
+        Press(dialog, "Move c.pdf up");
+        Press(dialog, "Remove a.pdf");
+
+        Picker.Next.Enqueue(combined);
+        Press(dialog, "Combine");
+        Until(() => Named<TextBlock>(window, "StatusText").Text!.StartsWith("Combined 2 files (3 pages)"));
+        window.Close();
+
+        var text = Cli("text", combined);
+        Assert.Matches("Charlie(.|\\n)*Bravo one(.|\\n)*Bravo two", text);
+        Assert.DoesNotContain("Alpha", text);
     }
 }

@@ -107,6 +107,34 @@ public sealed class EditingJobsTests
         .First(b => Equals(b.Content, name) || AutomationProperties.GetName(b) == name)
         .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
+    /// <summary>A press at the first point (in PDF points from the top left) of <paramref name="page"/>, moves through the rest, a release at the last.</summary>
+    private static void Drag(Window window, PageView page, params (double X, double Y)[] points)
+    {
+        Point At((double X, double Y) p) => page.Overlay.TranslatePoint(
+            new Point(p.X / page.WidthPoints * page.ShownSize.Width, p.Y / page.HeightPoints * page.ShownSize.Height), window)!.Value;
+        window.MouseDown(At(points[0]), MouseButton.Left);
+        foreach (var point in points.Skip(1)) window.MouseMove(At(point), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(At(points[^1]), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>The dialog of that kind the window opened, once it's up.</summary>
+    private static T DialogOf<T>(Window window) where T : Window
+    {
+        T? dialog = null;
+        Until(() => (dialog = window.OwnedWindows.OfType<T>().FirstOrDefault()) is not null);
+        return dialog!;
+    }
+
+    /// <summary>Types into a dialog's text box and presses its OK.</summary>
+    private static void Answer(Window window, string text)
+    {
+        var dialog = DialogOf<TextPromptDialog>(window);
+        dialog.GetVisualDescendants().OfType<TextBox>().Single().Text = text;
+        Press(dialog, "OK");
+        Until(() => !window.OwnedWindows.Contains(dialog));
+    }
+
     private static void Save(Window window)
     {
         window.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, "s");
@@ -205,9 +233,8 @@ public sealed class EditingJobsTests
 
         var parts = Directory.CreateDirectory(Path.Combine(folder, "parts")).FullName;
         Bar("OrganizeSplitButton");
-        SplitDialog? split = null;
-        Until(() => (split = window.OwnedWindows.OfType<SplitDialog>().FirstOrDefault()) is not null);
-        split!.GetVisualDescendants().OfType<RadioButton>().First(r => Equals(r.Content, "Every page as its own file")).IsChecked = true;
+        var split = DialogOf<SplitDialog>(window);
+        split.GetVisualDescendants().OfType<RadioButton>().First(r => Equals(r.Content, "Every page as its own file")).IsChecked = true;
         Picker.Next.Enqueue(parts);
         Press(split, "Choose a folder and split");
         Until(() => Directory.GetFiles(parts).Length == 5);
@@ -241,16 +268,15 @@ public sealed class EditingJobsTests
         var combined = Path.Combine(folder, "combined.pdf");
         var window = Start();
         Press(Named<StackPanel>(window, "ToolList"), "Combine files");
-        CombineDialog? dialog = null;
-        Until(() => (dialog = window.OwnedWindows.OfType<CombineDialog>().FirstOrDefault()) is not null);
-        Picker.Answer(dialog!);
+        var dialog = DialogOf<CombineDialog>(window);
+        Picker.Answer(dialog);
 
         Picker.Next.Enqueue(a);
-        Press(dialog!, "Add files");
+        Press(dialog, "Add files");
         var dropped = new DataObject();
         dropped.Set(DataFormats.Files, new[] { Picker.File(b), Picker.File(c) });
         foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
-            dialog!.DragDrop(new Point(50, 50), step, dropped, DragDropEffects.Copy);
+            dialog.DragDrop(new Point(50, 50), step, dropped, DragDropEffects.Copy);
         Until(() => dialog.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "3 files, combined in this order."));
         Press(dialog, "Move c.pdf up");
         Press(dialog, "Remove a.pdf");
@@ -263,5 +289,51 @@ public sealed class EditingJobsTests
         var text = Cli("text", combined);
         Assert.Matches("Charlie(.|\\n)*Bravo one(.|\\n)*Bravo two", text);
         Assert.DoesNotContain("Alpha", text);
+    }
+
+    [AvaloniaFact]
+    public void CommentsMarkWordsAddANoteAndADrawingInColourAndThePanelEditsAndDeletes()
+    {
+        var path = TestPdf.Write(TestPdf.Pages("Highlight these words\nUnderline that line\nStrike this line out"));
+        var window = Open(path, 1);
+        Press(Named<StackPanel>(window, "ToolList"), "Add comments");
+        var page = Named<StackPanel>(window, "PagesPanel").GetVisualDescendants().OfType<PageView>().Single();
+        var panel = Named<StackPanel>(window, "CommentsContent");
+        var status = Named<TextBlock>(window, "StatusText");
+        void Tool(string name) => Click(window, Named<ToggleButton>(window, name));
+        Until(() => Named<Border>(window, "CommentsBar").IsVisible && page.HasPixels);
+
+        // Lines of 24-point text with baselines 72, 102 and 132 points from the top, from 72 points in.
+        Drag(window, page, (73, 64), (330, 64));
+        Until(() => status.Text!.StartsWith("Highlighted"));
+        Tool("CommentUnderlineButton");
+        Drag(window, page, (73, 94), (330, 94));
+        Until(() => status.Text!.StartsWith("Underlined"));
+        Tool("CommentStrikeButton");
+        Press(Named<StackPanel>(window, "CommentColors"), "Red comments");
+        Drag(window, page, (73, 124), (330, 124));
+        Until(() => status.Text!.StartsWith("Struck out"));
+        Tool("CommentNoteButton");
+        Drag(window, page, (400, 400));
+        Answer(window, "Check this please");
+        Until(() => status.Text!.StartsWith("Sticky note added"));
+        Tool("CommentDrawButton");
+        Drag(window, page, (100, 500), (150, 540), (200, 500), (250, 540));
+        Until(() => status.Text!.StartsWith("Drawing added"));
+
+        Until(() => panel.Children.OfType<TextBlock>().FirstOrDefault()?.Text == "COMMENTS (5)");
+        Press(panel, "Edit note (Note, page 1)");
+        Answer(window, "Changed note");
+        Until(() => status.Text!.StartsWith("Note changed"));
+        Press(panel, "Delete (Underline, page 1)");
+        Until(() => panel.Children.OfType<TextBlock>().FirstOrDefault()?.Text == "COMMENTS (4)");
+        Save(window);
+        window.Close();
+
+        var listed = Cli("comments", path);
+        foreach (var kind in new[] { "Highlight", "Strikethrough", "Note", "Drawing", "Changed note" }) Assert.Contains(kind, listed);
+        Assert.DoesNotContain("Underline", listed);
+        using var saved = PdfDocument.Open(path).Document!;
+        Assert.Equal(new InkColor(224, 52, 61), saved.Comments().Single(c => c.KindName == "Strikethrough").Color);
     }
 }

@@ -336,4 +336,35 @@ public sealed class EditingJobsTests
         using var saved = PdfDocument.Open(path).Document!;
         Assert.Equal(new InkColor(224, 52, 61), saved.Comments().Single(c => c.KindName == "Strikethrough").Color);
     }
+
+    [AvaloniaFact]
+    public void ProtectWritesACopyThatAsksForThePasswordAndOffersACopyWithoutIt()
+    {
+        var path = TestPdf.Write(TestPdf.Pages("Private words"));
+        var (locked, unlocked) = (Path.ChangeExtension(path, ".locked.pdf"), Path.ChangeExtension(path, ".unlocked.pdf"));
+        var window = Open(path, 1);
+        var status = Named<TextBlock>(window, "StatusText");
+        var tools = Named<StackPanel>(window, "ToolList");
+        Press(tools, "Protect a PDF");
+        var protect = DialogOf<ProtectDialog>(window);
+        foreach (var box in protect.GetVisualDescendants().OfType<TextBox>()) box.Text = "open sesame 42";
+        Picker.Next.Enqueue(locked);
+        Press(protect, "Save protected copy…");
+        Until(() => status.Text!.StartsWith("Saved a password-protected copy"));
+        Assert.Equal(OpenStatus.NeedsPassword, PdfDocument.Open(locked).Status);
+        Assert.Contains("Private words", Cli("text", locked, "--password", "open sesame 42"));
+
+        window.OpenOnStartup(locked);
+        Until(() => Named<Grid>(window, "PasswordView").IsVisible);
+        Named<TextBox>(window, "PasswordBox").Text = "open sesame 42";
+        Press(Named<Grid>(window, "PasswordView"), "Open");
+        Until(() => Named<Control>(window, "DocumentView").IsVisible);
+        Press(tools, "Protect a PDF");
+        Picker.Next.Enqueue(unlocked);
+        Press(DialogOf<Dialog>(window), "Save a copy without the password");
+        Until(() => status.Text == "Saved " + Path.GetFileName(unlocked) + ", which opens without a password.");
+        window.Close();
+
+        Assert.Contains("Private words", Cli("text", unlocked));
+    }
 }

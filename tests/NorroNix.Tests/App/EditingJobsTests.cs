@@ -367,4 +367,34 @@ public sealed class EditingJobsTests
 
         Assert.Contains("Private words", Cli("text", unlocked));
     }
+
+    [AvaloniaFact]
+    public void RedactMarksAnAreaSelectedWordsAndFoundWordsAndApplyRemovesThem()
+    {
+        var path = TestPdf.Write(TestPdf.Pages("Secret word is banana\nPublic line stays\nAccount 12345 is private", "Page two has banana too"));
+        var window = Open(path, 2);
+        var status = Named<TextBlock>(window, "StatusText");
+        var page = Named<StackPanel>(window, "PagesPanel").GetVisualDescendants().OfType<PageView>().First();
+        Press(Named<StackPanel>(window, "ToolList"), "Redact a PDF");
+        Until(() => Named<Border>(window, "RedactBar").IsVisible && page.HasPixels);
+
+        // Lines of 24-point text with baselines 72 and 132 points from the top, from 72 points in.
+        Click(window, Named<ToggleButton>(window, "RedactAreaButton"));
+        Drag(window, page, (66, 46), (110, 60), (156, 80));                  // a box over "Secret"
+        Click(window, Named<ToggleButton>(window, "RedactTextButton"));
+        Drag(window, page, (168, 124), (200, 124), (229, 124));              // "12345" selected
+        Click(window, Named<Button>(window, "RedactFindButton"));
+        Answer(window, "banana");
+        Until(() => status.Text!.StartsWith("Marked 2 places"));
+        Assert.Contains(Named<StackPanel>(window, "RedactContent").Children.OfType<TextBlock>(), t => t.Text == "MARKED FOR REDACTION (4)");
+
+        Click(window, Named<Button>(window, "RedactApplyButton"));
+        Press(DialogOf<Dialog>(window), "Black out for good");
+        Until(() => status.Text!.StartsWith("Redacted 2 pages"));
+        Save(window);
+        window.Close();
+
+        var text = Cli("text", path);
+        foreach (var gone in new[] { "Secret", "12345", "banana" }) Assert.DoesNotContain(gone, text);
+    }
 }

@@ -60,7 +60,6 @@ public class Picker : DispatchProxy
 /// <summary>The editing jobs, each done through the real window the way a person does it.</summary>
 public sealed class EditingJobsTests
 {
-
     /// <summary>Runs the window's loop, timers included, until <paramref name="done"/> holds.</summary>
     private static void Until(Func<bool> done)
     {
@@ -229,7 +228,7 @@ public sealed class EditingJobsTests
         Picker.Next.Enqueue(extracted);
         Bar("OrganizeExtractButton");
         Until(() => File.Exists(extracted));
-        Assert.Matches("Delta(.|\n)*Echo", Cli("text", extracted));
+        Assert.Matches("(?s)Delta.*Echo", Cli("text", extracted));
 
         var parts = Directory.CreateDirectory(Path.Combine(folder, "parts")).FullName;
         Bar("OrganizeSplitButton");
@@ -246,7 +245,7 @@ public sealed class EditingJobsTests
         window.Close();
 
         var text = Cli("text", path);
-        Assert.Matches("Delta(.|\n)*Echo(.|\n)*Alpha(.|\n)*Charlie", text);
+        Assert.Matches("(?s)Delta.*Echo.*Alpha.*Charlie", text);
         Assert.DoesNotContain("Bravo", text);
         using var saved = PdfDocument.Open(path).Document!;
         Assert.Equal(5, saved.PageCount);
@@ -287,7 +286,7 @@ public sealed class EditingJobsTests
         window.Close();
 
         var text = Cli("text", combined);
-        Assert.Matches("Charlie(.|\\n)*Bravo one(.|\\n)*Bravo two", text);
+        Assert.Matches("(?s)Charlie.*Bravo one.*Bravo two", text);
         Assert.DoesNotContain("Alpha", text);
     }
 

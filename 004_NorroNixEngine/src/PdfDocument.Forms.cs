@@ -478,7 +478,10 @@ public sealed unsafe partial class PdfDocument
             {
                 var signature = fpdf_signature.FPDF_GetSignatureObject(_document, i);
                 if (signature is null || signature.__Instance == nint.Zero) continue;
-                list.Add((ReadByteRange(signature), ReadContents(signature),
+                var (range, contents) = (ReadByteRange(signature), ReadContents(signature));
+                // PDFium counts every signature field; one nobody has signed yet has neither.
+                if (range.Length == 0 && contents.Length == 0) continue;
+                list.Add((range, contents,
                     ReadAscii(signature, time: true), ReadReason(signature),
                     ReadAscii(signature, time: false)));
             }

@@ -30,21 +30,38 @@ public sealed partial class PdfDocument
         if (GetPageSize(pageIndex) is not { } size)
             return false;
 
-        // The title and note are joined by a newline into one run, which also becomes the
-        // annotation's contents.
+        // The title and note, joined by a newline, are the annotation's contents.
         string? text = detail is null ? title : title + "\n" + detail;
         // The page's frame is read before the annotation is built, outside the page's own PDFium job.
         var raw = RawSize(pageIndex);
         AnnotBuilder build = (_, annot) =>
         {
             Placer placer(PageRect to) => PlacerFor(raw, new(0, 0, size.Width, size.Height), to.Normalized);
-            // The annotation covers the stamp's box, and the text is fitted inside it.
+            // The annotation covers the stamp's box: a rounded frame just inside it (its corners
+            // round on the page), the title above and the note, when there is one, on a line below.
             var place = placer(box);
+            double across = Distance(place(0, 0), place(1, 0)), down = Distance(place(0, 0), place(0, 1));
             return SetRect(annot, [place(0, 0), place(1, 0), place(0, 1), place(1, 1)], 0)
-                && AppendStampText(annot, placer, text, GetStandardFont(boldness: 1.0), color, box);
+                && AppendStampFrame(annot, RoundedRect(place, 0.02, 0.04, 0.98, 0.96, 0.04, 0.04 * across / Math.Max(down, 1e-6)), color)
+                && AppendStampText(annot, placer, title, GetStandardFont(boldness: 1.0), color, detail is null ? box : Inside(box, 0, 0.04, 1, 0.66))
+                && (detail is null || AppendStampText(annot, placer, detail, GetStandardFont(boldness: 0), color, Inside(box, 0, 0.56, 1, 0.96)));
         };
 
         return AddComment(pageIndex, AnnotStamp, color, text, author, build);
+    }
+
+    private static bool AppendStampFrame(FpdfAnnotationT annot, FpdfPageobjectT? frame, InkColor color)
+    {
+        if (frame is null) return false;
+        if (fpdf_edit.FPDFPathSetDrawMode(frame, fpdf_edit.FPDF_FILLMODE_NONE, 1) == 0
+            || fpdf_edit.FPDFPageObjSetStrokeColor(frame, color.R, color.G, color.B, 255) == 0
+            || fpdf_edit.FPDFPageObjSetStrokeWidth(frame, 2.5f) == 0
+            || fpdf_annot.FPDFAnnotAppendObject(annot, frame) == 0)
+        {
+            fpdf_edit.FPDFPageObjDestroy(frame);
+            return false;
+        }
+        return true;
     }
 
     private bool AppendStampText(FpdfAnnotationT annot, Func<PageRect, Placer> placerFor, string text, string? font, InkColor color, PageRect box)

@@ -299,9 +299,9 @@ namespace NorroNix.App
             FillSignContent.Children.Add(PanelButton("badge-check", "Sign with a certificate…",
                 false, async () => await SignWithCertificateAsync()));
 
-            // Unsupported fields are left out of the form list. A signature field gets an editor
-            // that signs it, or says it is signed and points to the signatures section.
-            var formFields = _fields.Where(f => f.Kind is not FormFieldKind.Unsupported).ToList();
+            // Signature fields and unsupported fields are left out of the form list. Signature
+            // fields are reported in the signatures section instead.
+            var formFields = _fields.Where(f => f.Kind is not FormFieldKind.Signature and not FormFieldKind.Unsupported).ToList();
             // Choice fields that share a name are counted once, the same way they are grouped into
             // one editor further down, so the heading's count matches the number of editors shown.
             FillSignContent.Children.Add(SectionHeading(formFields.Count == 0

@@ -111,7 +111,7 @@ public partial class MainWindow : Window
                 if (signed) { stackSig.Children.Add(PanelText("This signature field is signed. See the check at the top of this panel.")); }
                 else
                 {
-                    stackSig.Children.Add(PanelButton("signature", "Put my signature here", false, () => AddSignatureAsync((field.PageIndex, field.Rect))));
+                    stackSig.Children.Add(PanelButton("signature", "Put my signature here", false, () => AddSignatureAsync()));
                     stackSig.Children.Add(PanelButton("badge-check", "Sign here with a certificate", false, () => SignWithCertificateAsync((field.PageIndex, field.Rect))));
                 }
                 editor = stackSig;

@@ -225,8 +225,9 @@ public partial class MainWindow : Window
         }
         var document = _document; if (document is null) { return; }
 
-        // The matching happens against real fields, so a form that doesn't ask a question gets nothing.
-        var matches = _fields
+        // The matching happens against the fields as they are now (not as the panel was built, which
+        // would miss values typed since), so a form that doesn't ask a question gets nothing.
+        var matches = document.GetFormFields()
             .Select(f => (Field: f, Value: FieldMatcher.ValueFor(f, details, DateTime.Today)))
             .Where(m => m.Value is not null)
             .ToList();

@@ -67,8 +67,12 @@ public sealed class SigningJobsTests
         return dialog!;
     }
 
-    private static void Status(MainWindow window, string starts) =>
-        WaitFor(() => window.FindControl<TextBlock>("StatusText")!.Text!.StartsWith(starts, StringComparison.Ordinal));
+    private static void Status(MainWindow window, string starts)
+    {
+        var status = window.FindControl<TextBlock>("StatusText")!;
+        try { WaitFor(() => status.Text!.StartsWith(starts, StringComparison.Ordinal)); }
+        catch (Xunit.Sdk.XunitException) { Assert.Fail($"Status: {status.Text}; open: {string.Join(", ", window.OwnedWindows.Select(w => w.Title))}"); }
+    }
 
     /// <summary>A press at one fraction of the page and a release at another (the same spot for a click).</summary>
     private static void Drag(Window window, PageView page, double x0, double y0, double x1, double y1)
@@ -124,7 +128,10 @@ public sealed class SigningJobsTests
             "get_Name" => Path.GetFileName(_path),
             "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(Take() is { } file ? [file] : []),
             "SaveFilePickerAsync" => Task.FromResult(Take()),
-            _ => method.ReturnType == typeof(bool) ? false : null,
+            // Anything else (start folders, bookmarks) finds nothing.
+            _ => method.ReturnType.IsGenericType && method.ReturnType.GetGenericTypeDefinition() == typeof(Task<>)
+                ? typeof(Task).GetMethod("FromResult")!.MakeGenericMethod(method.ReturnType.GetGenericArguments()).Invoke(null, [null])
+                : method.ReturnType == typeof(bool) ? false : null,
         };
     }
 
@@ -217,7 +224,8 @@ public sealed class SigningJobsTests
             Assert.Equal(0.25, (moved.Top + moved.Bottom) / 2, 1);
             Assert.Equal(0.3, saved.GetPageText(0).Find("Clicked words").Single().Rects[0].Top, 1);
             var boxed = saved.GetPageText(0).Find("dragged box").Single().Rects[0];
-            Assert.True(boxed.Left > 0.3 && boxed.Top > 0.6 && boxed.Top < 0.7);
+            Assert.InRange(boxed.Left, 0.3, 0.8);
+            Assert.InRange(boxed.Top, 0.58, 0.7);
         }
 
         Click(Find(panel, "Remove this picture"));

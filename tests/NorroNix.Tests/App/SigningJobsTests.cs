@@ -41,7 +41,7 @@ public sealed class SigningJobsTests
 
     // ------------------------------------------------------------ helpers
 
-    private static (MainWindow Window, PageView Page, string Path) Open(byte[] pdf)
+    private static (MainWindow Window, string Path) Open(byte[] pdf)
     {
         var path = TestPdf.Write(pdf);
         Pick();   // registers the stand-in pickers before the window first asks for them
@@ -50,7 +50,7 @@ public sealed class SigningJobsTests
         window.OpenOnStartup(path);
         var pages = window.FindControl<StackPanel>("PagesPanel")!;
         WaitFor(() => pages.GetLogicalDescendants().OfType<PageView>().Any());
-        return (window, pages.GetLogicalDescendants().OfType<PageView>().First(), path);
+        return (window, path);
     }
 
     private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -72,12 +72,14 @@ public sealed class SigningJobsTests
         var status = window.FindControl<TextBlock>("StatusText")!;
         try { WaitFor(() => status.Text!.StartsWith(starts, StringComparison.Ordinal)); }
         catch (Xunit.Sdk.XunitException) { Assert.Fail($"Status: {status.Text}; open: {string.Join(", ", window.OwnedWindows.Select(w => w.Title))}"); }
+        status.Text = "";   // so the next wait sees the next message, not this one
     }
 
     /// <summary>A press at one fraction of the page and a release at another (the same spot for a click).</summary>
-    private static void Drag(Window window, PageView page, double x0, double y0, double x1, double y1)
+    private static void Drag(Window window, double x0, double y0, double x1, double y1)
     {
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var page = window.FindControl<StackPanel>("PagesPanel")!.GetLogicalDescendants().OfType<PageView>().First();
         Point At(double x, double y) => page.Overlay.TranslatePoint(
             new Point(x * page.Overlay.Bounds.Width, y * page.Overlay.Bounds.Height), window)!.Value;
         window.MouseDown(At(x0, y0), MouseButton.Left);
@@ -146,7 +148,7 @@ public sealed class SigningJobsTests
     [AvaloniaFact]
     public void FillAndSignFillsEveryKindOfFieldAndMyDetails()
     {
-        var (window, page, path) = Open(Form);
+        var (window, path) = Open(Form);
         var panel = window.FindControl<StackPanel>("FillSignContent")!;
         WaitFor(() => panel.GetLogicalDescendants().OfType<TextBox>().Count() == 3);
         var boxes = panel.GetLogicalDescendants().OfType<TextBox>().ToList();
@@ -185,7 +187,7 @@ public sealed class SigningJobsTests
     [AvaloniaFact]
     public void PlacingTextATextBoxAndAPictureThenMovingAndRemovingThePicture()
     {
-        var (window, page, path) = Open(TestPdf.Pages("Placing page"));
+        var (window, path) = Open(TestPdf.Pages("Placing page"));
         var picture = Path.Combine(_folder, "picture.png");
         using (var bitmap = new SkiaSharp.SKBitmap(80, 60))
         {
@@ -199,7 +201,7 @@ public sealed class SigningJobsTests
         void AddText(string words, double x0, double y0, double x1, double y1)
         {
             Click(Find(panel, "Add a text box"));
-            Drag(window, page, x0, y0, x1, y1);
+            Drag(window, x0, y0, x1, y1);
             var dialog = Dialog<TextBoxDialog>(window);
             dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = words;
             Click(Find(dialog, "Add"));
@@ -211,10 +213,10 @@ public sealed class SigningJobsTests
         Pick(picture);
         Click(Find(panel, "Add a picture"));
         WaitFor(() => window.FindControl<Control>("PlacementBar")!.IsVisible);
-        Drag(window, page, 0.5, 0.4, 0.5, 0.4);
+        Drag(window, 0.5, 0.4, 0.5, 0.4);
         Status(window, "Picture added");
         // The new picture is selected: drag it up and to the right.
-        Drag(window, page, 0.5, 0.4, 0.7, 0.25);
+        Drag(window, 0.5, 0.4, 0.7, 0.25);
         Status(window, "Picture moved");
         Save(window);
         using (var saved = Read(path))
@@ -234,5 +236,159 @@ public sealed class SigningJobsTests
         window.Close();
         using var removed = Read(path);
         Assert.Empty(removed.GetPictures(0));
+    }
+
+    [AvaloniaFact]
+    public void SignaturesTypedInEachFontAndDrawnArePlacedAndKept()
+    {
+        var (window, path) = Open(TestPdf.Pages("Contract"));
+        window.FindControl<ToggleButton>("FillSignToggle")!.IsChecked = true;
+        var panel = window.FindControl<StackPanel>("FillSignContent")!;
+
+        void Sign(Action<SignatureDialog> make, double y)
+        {
+            Click(Find(panel, "Add my signature or initials…"));
+            var dialog = Dialog<SignatureDialog>(window);
+            make(dialog);
+            Click(Find(dialog, "Use this signature"));
+            WaitFor(() => window.FindControl<Control>("PlacementBar")!.IsVisible);
+            Drag(window, 0.5, y, 0.5, y);
+            Status(window, "Signature added to page 1");
+        }
+        void Typed(SignatureDialog dialog, int font)
+        {
+            Click(Find(dialog, "Type"));
+            dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = "Ada Lovelace";
+            dialog.GetLogicalDescendants().OfType<RadioButton>().ElementAt(font).IsChecked = true;
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        }
+        Sign(dialog => Typed(dialog, 0), 0.3);
+        Sign(dialog => Typed(dialog, 1), 0.5);
+        Sign(dialog =>
+        {
+            var ink = dialog.GetLogicalDescendants().OfType<InkCanvas>().Single();
+            Point At(double x) => ink.TranslatePoint(new Point(x, 60 + x % 40), dialog)!.Value;
+            dialog.MouseDown(At(20), MouseButton.Left);
+            for (var x = 30; x < 300; x += 10) dialog.MouseMove(At(x), RawInputModifiers.LeftMouseButton);
+            dialog.MouseUp(At(300), MouseButton.Left);
+        }, 0.7);
+
+        Save(window);
+        window.Close();
+        using (var saved = Read(path))
+            Assert.Equal(2, saved.GetPageText(0).Find("Ada Lovelace").Count);
+        var kept = SavedSignatures.Load();
+        Assert.Contains(kept, s => s.Kind == "text" && s.Font == SignatureFont.Elegant);
+        Assert.Contains(kept, s => s.Kind == "text" && s.Font == SignatureFont.Casual);
+        Assert.Contains(kept, s => s.Kind == "ink");
+    }
+
+    [AvaloniaFact]
+    public void PreparingAFormAddsFieldsThatCanBeFilled()
+    {
+        var (window, path) = Open(TestPdf.Pages("Your name\nComments"));
+        Click(Find(window, "Prepare a form"));
+        WaitFor(() => window.FindControl<Control>("PrepareBar")!.IsVisible);
+
+        void Field(string kind, string name, double x0, double y0, double x1, double y1)
+        {
+            Click(window.FindControl<Button>(kind)!);
+            Drag(window, x0, y0, x1, y1);
+            var dialog = Dialog<NewFieldDialog>(window);
+            dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = name;
+            Click(Find(dialog, "Add field"));
+            Status(window, $"Added \"{name}\"");
+        }
+        Field("PrepareTextButton", "Full name", 0.4, 0.08, 0.8, 0.12);
+        Field("PrepareMultilineButton", "Remarks", 0.1, 0.2, 0.8, 0.35);
+        Field("PrepareCheckboxButton", "I agree", 0.1, 0.4, 0.14, 0.43);
+        Field("PrepareSignatureButton", "Applicant signature", 0.4, 0.4, 0.8, 0.48);
+
+        // Done hands over to Fill & Sign, where the new fields are filled in.
+        Click(window.FindControl<Button>("PrepareDoneButton")!);
+        var panel = window.FindControl<StackPanel>("FillSignContent")!;
+        WaitFor(() => panel.GetLogicalDescendants().OfType<TextBox>().Count() == 2);
+        var boxes = panel.GetLogicalDescendants().OfType<TextBox>().ToList();
+        boxes[0].Text = "Alan Turing";
+        boxes[0].RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
+        panel.GetLogicalDescendants().OfType<CheckBox>().Single().IsChecked = true;
+        Save(window);
+        window.Close();
+
+        using var saved = Read(path);
+        var fields = saved.GetFormFields();
+        Assert.Equal(["Full_name", "Remarks", "I_agree", "Applicant_signature"], fields.Select(f => f.Name));
+        Assert.Equal([FormFieldKind.Text, FormFieldKind.Text, FormFieldKind.Checkbox, FormFieldKind.Signature], fields.Select(f => f.Kind));
+        Assert.True(fields[1].IsMultiline);
+        Assert.Equal("Alan Turing", fields[0].Value);
+        Assert.True(fields[2].IsChecked);
+        Assert.Empty(saved.GetSignatures());   // an empty signature field is no signature
+    }
+
+    [AvaloniaFact]
+    public void AStampWithTheDateAndMyNameGoesWhereItIsPut()
+    {
+        Assert.True(new MyDetails { FullName = "Grace Hopper" }.Save());
+        var (window, path) = Open(TestPdf.Pages("Invoice"));
+        Click(Find(window, "Add a stamp"));
+        var dialog = Dialog<StampDialog>(window);
+        Click(Find(dialog, "PAID"));
+        Click(Find(dialog, "Choose where it goes"));
+        WaitFor(() => window.FindControl<Control>("PlacementBar")!.IsVisible);
+        Drag(window, 0.6, 0.3, 0.6, 0.3);
+        Status(window, "PAID stamp added");
+        Save(window);
+        window.Close();
+
+        using var saved = Read(path);
+        var stamp = Assert.Single(saved.GetComments(0));
+        Assert.Equal(CommentKind.Stamp, stamp.Kind);
+        Assert.Equal($"PAID\n{DateTime.Now:MMM d, yyyy} · Grace Hopper", stamp.Text);
+        Assert.Equal(0.6, (stamp.Rect.Left + stamp.Rect.Right) / 2, 2);
+        Assert.Equal(0.3, (stamp.Rect.Top + stamp.Rect.Bottom) / 2, 2);
+    }
+
+    [AvaloniaFact]
+    public void ACertificateFromAFileSignsAndAChangedCopyReadsAltered()
+    {
+        var pfx = Path.Combine(_folder, "ada.pfx");
+        using (var key = RSA.Create(2048))
+        {
+            var request = new CertificateRequest("CN=Ada Lovelace", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, false));
+            using var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+            File.WriteAllBytes(pfx, certificate.Export(X509ContentType.Pfx, "secret"));
+        }
+        var signed = Path.Combine(_folder, "signed.pdf");
+        var (window, _) = Open(TestPdf.Pages("Contract"));
+        Click(Find(window, "Use a certificate"));
+        var dialog = Dialog<CertificateDialog>(window);
+
+        void UseFile(string password)
+        {
+            Pick(pfx);
+            Click(Find(dialog, "Use a certificate file (.pfx)…"));
+            var ask = Dialog<PasswordDialog>(dialog);
+            ask.GetLogicalDescendants().OfType<TextBox>().Single().Text = password;
+            Click(Find(ask, "OK"));
+        }
+        UseFile("wrong");
+        WaitFor(() => dialog.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.IsVisible && t.Text == "That password isn't right, or the file isn't a certificate NorroNix can use."));
+        UseFile("secret");
+        WaitFor(() => window.FindControl<Control>("PlacementBar")!.IsVisible);
+        Pick(signed);
+        Drag(window, 0.2, 0.3, 0.6, 0.4);
+        Status(window, "Signed and saved as signed.pdf");
+        var panel = window.FindControl<StackPanel>("FillSignContent")!;
+        Assert.Contains(panel.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Valid signature");
+        window.Close();
+
+        using (var document = Read(signed))
+            Assert.Equal(SignatureState.Valid, Assert.Single(document.GetSignatures()).State);
+        var bytes = File.ReadAllBytes(signed);
+        var at = bytes.AsSpan().IndexOf("Contract"u8);
+        bytes[at + 7] = (byte)'s';
+        using var changed = PdfDocument.Open(bytes).Document!;
+        Assert.Contains("altered", Assert.Single(changed.GetSignatures()).Summary);
     }
 }

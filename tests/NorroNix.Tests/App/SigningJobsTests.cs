@@ -44,7 +44,7 @@ public sealed class SigningJobsTests
     private static (MainWindow Window, string Path) Open(byte[] pdf)
     {
         var path = TestPdf.Write(pdf);
-        Pick();   // registers the stand-in pickers before the window first asks for them
+        Picks.Register();   // the stand-in pickers, before the window first asks for them
         var window = new MainWindow { Width = 1400, Height = 1000 };
         window.Show();
         window.OpenOnStartup(path);
@@ -104,9 +104,13 @@ public sealed class SigningJobsTests
     {
         public static readonly Queue<string> Next = new();
         private string? _path;
-        /// <summary>Registers the factory, through the locator Avalonia keeps it in (not public API).</summary>
-        static Picks()
+        /// <summary>
+        /// Registers the factory, through the locator Avalonia keeps it in (not public API), for
+        /// this test: each headless test has a locator scope of its own.
+        /// </summary>
+        public static void Register()
         {
+            Next.Clear();
             const System.Reflection.BindingFlags any = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic
                 | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance;
             var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable", any)!.GetValue(null)!;
@@ -137,11 +141,7 @@ public sealed class SigningJobsTests
         };
     }
 
-    private static void Pick(params string[] paths)
-    {
-        Picks.Next.Clear();
-        foreach (var path in paths) Picks.Next.Enqueue(path);
-    }
+    private static void Pick(string path) => Picks.Next.Enqueue(path);
 
     // ------------------------------------------------------------ the jobs
 

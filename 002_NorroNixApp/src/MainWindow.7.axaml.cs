@@ -185,6 +185,9 @@ public partial class MainWindow
     {
         PageCountText.Text = $"of {document.PageCount:N0}";
         PageNumberBox.Text = "1";
+        // SetCurrentPage leaves the buttons alone when the new PDF starts on the page already current.
+        PrevPageButton.IsEnabled = false;
+        NextPageButton.IsEnabled = document.PageCount > 1;
         for (int i = 0; i < document.PageCount; i++)
         {
             // Pages without a known size default to 612×792 points.

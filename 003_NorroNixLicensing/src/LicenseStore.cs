@@ -30,7 +30,7 @@ public sealed class LicenseStore
     /// <summary>The store for this computer and the signed-in user.</summary>
     public LicenseStore() : this(
         Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorroNix"),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "NorroNix"),
         Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "NorroNix"),
         OperatingSystem.IsWindows(),

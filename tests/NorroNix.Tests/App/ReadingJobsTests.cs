@@ -273,7 +273,9 @@ public sealed class ReadingJobsTests
         WaitFor(() => window.OwnedWindows.Count == 0);
         Assert.True(Get<Control>(window, "DocumentView").IsVisible);
         Assert.Equal("• copy.pdf – NorroNix", window.Title);
-        window.Close();
+        window.Close();  // closing NorroNix asks too
+        Click(Button(Dialog(window), "Don't save"));
+        WaitFor(() => !window.IsVisible);
     }
 
     [AvaloniaFact]

@@ -303,8 +303,11 @@ public sealed class ReadingJobsTests
         try
         {
             Environment.SetEnvironmentVariable(OrganizationDetector.SimulateVariable, "Contoso Ltd");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("norronix-user").FullName);
+            // A per-user folder not made yet: the trial record still goes there.
+            var fresh = Path.Combine(Directory.CreateTempSubdirectory("norronix-user").FullName, "new");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", fresh);
             var window = Open(Book());
+            Assert.True(File.Exists(Path.Combine(fresh, "NorroNix", "trial.dat")));
             Assert.True(Get<Control>(window, "LicenseBanner").IsVisible);
             Assert.Contains("trial has 30 days left", Get<TextBlock>(window, "LicenseBannerText").Text);
 

@@ -140,7 +140,7 @@ public sealed class ReadingJobsTests
     }
 
     [AvaloniaFact]
-    public void AskesForThePasswordAndTurnsAwayWhatIsNotAPdf()
+    public void AsksForThePasswordAndTurnsAwayWhatIsNotAPdf()
     {
         var plain = PdfDocument.Open(Book(), null).Document!;
         var locked = Path.Combine(Directory.CreateTempSubdirectory("norronix").FullName, "locked.pdf");
@@ -352,7 +352,8 @@ public sealed class ReadingJobsTests
         Click(Get<Avalonia.Controls.Button>(window, "HomeButton"));
         Click(Button(Get<StackPanel>(window, "ToolList"), "Ask about this PDF"));
         var ask = Dialog(window);
-        Assert.Equal(AskAssistantSuggestions(), ask.GetLogicalDescendants().OfType<Avalonia.Controls.Button>().Select(b => b.Content as string).Where(AskAssistantSuggestions().Contains));
+        var chips = NorroNix.App.Assistant.AskAssistant.Suggestions.Select(s => s.Label).ToList();
+        Assert.Equal(chips, ask.GetLogicalDescendants().OfType<Avalonia.Controls.Button>().Select(b => b.Content as string).Where(t => chips.Contains(t!)));
         Click(Button(ask, "Copy question"));
         Dispatcher.UIThread.RunJobs();
         Assert.True(ask.IsVisible);
@@ -364,9 +365,6 @@ public sealed class ReadingJobsTests
             await window.Clipboard!.GetTextAsync());
         window.Close();
     }
-
-    private static string?[] AskAssistantSuggestions() =>
-        ["Summarize it", "What must I do?", "Dates and amounts", "Explain this page", "Help me fill it in"];
 
     [AvaloniaFact]
     public void PrintFindsNoPrinterHereAndGoesOn()

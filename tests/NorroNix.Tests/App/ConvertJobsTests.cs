@@ -25,16 +25,16 @@ namespace NorroNix.Tests.App;
 /// <summary>
 /// The accessibility, compare, create, OCR, export, compress and archive jobs, run through the real
 /// MainWindow and its dialogs. The file pickers are answered through Avalonia's own storage-provider
-/// seam (<see cref="Files"/>), and Tesseract, SANE's scanimage and LibreOffice run for real.
+/// seam (<see cref="Pickers"/>), and Tesseract, SANE's scanimage and LibreOffice run for real.
 /// </summary>
 [Collection("Environment")]
 public sealed class ConvertJobsTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("norronix-convert").FullName;
 
-    public ConvertJobsTests() => Files.Use();
+    public ConvertJobsTests() => Pickers.Use();
 
-    public void Dispose() => Files.Answers.Clear();
+    public void Dispose() => Pickers.Answers.Clear();
 
     [AvaloniaFact]
     public void AccessibilityFixesEachFailedCheckAndStoresAPictureDescription()
@@ -94,7 +94,7 @@ public sealed class ConvertJobsTests : IDisposable
         var window = Open(Write("newer.pdf", TestPdf.Pages("Payment is due within thirty calendar days.")));
         Tool(window, "Compare two PDFs");
         var dialog = Dialog<CompareDialog>(window);
-        Files.Answers.Enqueue(older);
+        Pickers.Answers.Enqueue(older);
         Click(dialog, "Choose the older version");
         AppStartTests.WaitFor(() => dialog.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "older.docx"));
         Click(dialog, "Compare");
@@ -133,7 +133,7 @@ public sealed class ConvertJobsTests : IDisposable
         var window = Open(newer);
         Tool(window, "Compare two PDFs");
         var dialog = Dialog<CompareDialog>(window);
-        Files.Answers.Enqueue(older);
+        Pickers.Answers.Enqueue(older);
         Click(dialog, "Choose the older version");
         AppStartTests.WaitFor(() => dialog.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "older.pdf"));
         Click(dialog, "Compare");
@@ -249,7 +249,7 @@ public sealed class ConvertJobsTests : IDisposable
             controls.OfType<RadioButton>().First(r => r.Content as string == "Pages").IsChecked = true;
             controls.OfType<TextBox>().Single().Text = pages;
             controls.OfType<ComboBox>().Single().SelectedIndex = quality;
-            Files.Answers.Enqueue(answer);
+            Pickers.Answers.Enqueue(answer);
             window.FindControl<TextBlock>("StatusText")!.Text = "";
             Click(dialog, "Export");
             AppStartTests.WaitFor(() => Status(window).Contains("This PDF hasn't changed"));
@@ -302,7 +302,7 @@ public sealed class ConvertJobsTests : IDisposable
             var dialog = Dialog<CompressDialog>(window);
             dialog.GetLogicalDescendants().OfType<RadioButton>().ElementAt(level).IsChecked = true;
             var target = Path.Combine(_folder, $"level {level}.pdf");
-            Files.Answers.Enqueue(target);
+            Pickers.Answers.Enqueue(target);
             Click(dialog, "Compress");
             AppStartTests.WaitFor(() => Status(window).StartsWith("Saved level " + level), 60);
             Assert.Matches(@"From .+ to .+: \d+% smaller\.", Status(window));
@@ -321,7 +321,7 @@ public sealed class ConvertJobsTests : IDisposable
         var window = Open(Write("record.pdf", TestPdf.Pages("A record to keep")));
         Tool(window, "Save an archive copy");
         var target = Path.Combine(_folder, "record (archive).pdf");
-        Files.Answers.Enqueue(target);
+        Pickers.Answers.Enqueue(target);
         Click(Dialog<Window>(window), "Make the archive copy");
         AppStartTests.WaitFor(() => Status(window).StartsWith("Saved record (archive).pdf"), 60);
 
@@ -410,8 +410,8 @@ public sealed class ConvertJobsTests : IDisposable
         var dialog = Dialog<CreateDialog>(window);
         dialog.GetLogicalDescendants().OfType<ComboBox>().Single().SelectedIndex = pageSize;
         var target = Path.Combine(_folder, $"made {Guid.NewGuid():N}.pdf");
-        if (files.Length > 0) Files.Answers.Enqueue(files);
-        Files.Answers.Enqueue(target);
+        if (files.Length > 0) Pickers.Answers.Enqueue(files);
+        Pickers.Answers.Enqueue(target);
         Click(dialog, source);
         // The scanner asks which one, then glass or feeder.
         for (var asked = 0; answer != null && asked < 2; asked++)
@@ -433,58 +433,5 @@ public sealed class ConvertJobsTests : IDisposable
     {
         using var document = PdfDocument.Open(pdf).Document!;
         return document.RenderPage(0, 400)!.Pixels;
-    }
-
-    /// <summary>
-    /// The file pickers, answered from <see cref="Answers"/> through Avalonia's storage-provider
-    /// factory: an open picker takes a path (or several), a save picker a path, a folder picker a
-    /// folder. With nothing queued a picker is cancelled. Avalonia's storage interfaces can't be
-    /// implemented in code, so the provider and its files are proxies.
-    /// </summary>
-    private sealed class Files : IStorageProviderFactory
-    {
-        public static readonly Queue<object> Answers = new();
-
-        /// <summary>Binds the factory in Avalonia's locator, which its public surface hides.</summary>
-        public static void Use()
-        {
-            var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
-            var binding = locator.GetType().GetMethod("Bind")!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, null)!;
-            binding.GetType().GetMethod("ToConstant")!.MakeGenericMethod(typeof(Files)).Invoke(binding, [new Files()]);
-        }
-
-        public IStorageProvider CreateProvider(TopLevel topLevel) => Proxy.Make<IStorageProvider>(null);
-
-        public class Proxy : DispatchProxy
-        {
-            private string? _path;
-
-            public static T Make<T>(string? path) where T : class
-            {
-                var made = Create<T, Proxy>();
-                ((Proxy)(object)made)._path = path;
-                return made;
-            }
-
-            protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
-            {
-                "get_CanOpen" or "get_CanSave" or "get_CanPickFolder" => true,
-                "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(Answers.TryDequeue(out var answer) ? answer switch
-                {
-                    string[] paths => paths.Select(Make<IStorageFile>).ToList(),
-                    _ => [Make<IStorageFile>((string)answer)],
-                } : []),
-                "SaveFilePickerAsync" => Task.FromResult(Answers.TryDequeue(out var answer) ? Make<IStorageFile>((string)answer) : null),
-                "OpenFolderPickerAsync" => Task.FromResult<IReadOnlyList<IStorageFolder>>(
-                    Answers.TryDequeue(out var answer) ? [Make<IStorageFolder>((string)answer)] : []),
-                "TryGetFolderFromPathAsync" => Task.FromResult<IStorageFolder?>(Make<IStorageFolder>(((Uri)args![0]!).LocalPath)),
-                "TryGetWellKnownFolderAsync" => Task.FromResult<IStorageFolder?>(null),
-                "get_Name" => System.IO.Path.GetFileName(_path),
-                "get_Path" => new Uri(_path!),
-                "get_CanBookmark" => false,
-                "Dispose" => null,
-                _ => throw new NotSupportedException(method.Name),
-            };
-        }
     }
 }

@@ -19,44 +19,6 @@ using System.Reflection;
 
 namespace NorroNix.Tests.App;
 
-/// <summary>
-/// A window's file pickers, answered from <see cref="Next"/> instead of a person: each picker takes
-/// the next path (none left: the picker was cancelled). Put in as the window's storage provider,
-/// which the window otherwise takes from the platform when first asked.
-/// </summary>
-public class Picker : DispatchProxy
-{
-    public static readonly Queue<string> Next = new();
-    private string? _path;
-
-    /// <summary>A file as a picker or a drop hands it over.</summary>
-    public static IStorageFile File(string path) => Make<IStorageFile>(path);
-
-    private static T Make<T>(string? path) where T : class
-    {
-        var made = Create<T, Picker>();
-        ((Picker)(object)made)._path = path;
-        return made;
-    }
-
-    public static void Answer(TopLevel window) => typeof(TopLevel)
-        .GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, Make<IStorageProvider>(null));
-
-    protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
-    {
-        "get_Path" => new Uri(_path!),
-        "get_Name" => Path.GetFileName(_path),
-        "get_CanOpen" or "get_CanSave" or "get_CanPickFolder" => true,
-        "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(Next.TryDequeue(out var p) ? [Make<IStorageFile>(p)] : []),
-        "SaveFilePickerAsync" => Task.FromResult(Next.TryDequeue(out var p) ? Make<IStorageFile>(p) : null),
-        "OpenFolderPickerAsync" => Task.FromResult<IReadOnlyList<IStorageFolder>>(Next.TryDequeue(out var p) ? [Make<IStorageFolder>(p)] : []),
-        // Anything else finds nothing: a null answer, or no folder to start in.
-        _ => method.ReturnType.IsGenericType && method.ReturnType.GetGenericTypeDefinition() == typeof(Task<>)
-            ? typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(method.ReturnType.GetGenericArguments()).Invoke(null, [null])
-            : null,
-    };
-}
-
 /// <summary>The editing jobs, each done through the real window the way a person does it.</summary>
 public sealed class EditingJobsTests
 {
@@ -73,9 +35,8 @@ public sealed class EditingJobsTests
 
     private static MainWindow Start()
     {
+        Pickers.Use();
         var window = new MainWindow();
-        Picker.Answer(window);
-        Picker.Next.Clear();
         window.Show();
         return window;
     }
@@ -211,7 +172,7 @@ public sealed class EditingJobsTests
         Until(() => grid.Children.Count == 2);
         Bar("OrganizeBlankButton");            // Alpha, Charlie, blank
         Until(() => grid.Children.Count == 3);
-        Picker.Next.Enqueue(other);
+        Pickers.Answers.Enqueue(other);
         Bar("OrganizeInsertButton");           // Alpha, Charlie, blank, Delta, Echo
         Until(() => grid.Children.Count == 5 && Tile(4).Bounds.Width > 0);
 
@@ -225,7 +186,7 @@ public sealed class EditingJobsTests
         Until(() => Named<TextBlock>(window, "StatusText").Text!.StartsWith("Moved pages 4-5 to pages 1-2"));
 
         var extracted = Path.Combine(folder, "extracted.pdf");
-        Picker.Next.Enqueue(extracted);
+        Pickers.Answers.Enqueue(extracted);
         Bar("OrganizeExtractButton");
         Until(() => File.Exists(extracted));
         Assert.Matches("(?s)Delta.*Echo", Cli("text", extracted));
@@ -234,7 +195,7 @@ public sealed class EditingJobsTests
         Bar("OrganizeSplitButton");
         var split = DialogOf<SplitDialog>(window);
         split.GetVisualDescendants().OfType<RadioButton>().First(r => Equals(r.Content, "Every page as its own file")).IsChecked = true;
-        Picker.Next.Enqueue(parts);
+        Pickers.Answers.Enqueue(parts);
         Press(split, "Choose a folder and split");
         Until(() => Directory.GetFiles(parts).Length == 5);
 
@@ -268,19 +229,17 @@ public sealed class EditingJobsTests
         var window = Start();
         Press(Named<StackPanel>(window, "ToolList"), "Combine files");
         var dialog = DialogOf<CombineDialog>(window);
-        Picker.Answer(dialog);
-
-        Picker.Next.Enqueue(a);
+        Pickers.Answers.Enqueue(a);
         Press(dialog, "Add files");
         var dropped = new DataObject();
-        dropped.Set(DataFormats.Files, new[] { Picker.File(b), Picker.File(c) });
+        dropped.Set(DataFormats.Files, new[] { Pickers.File(b), Pickers.File(c) });
         foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
             dialog.DragDrop(new Point(50, 50), step, dropped, DragDropEffects.Copy);
         Until(() => dialog.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "3 files, combined in this order."));
         Press(dialog, "Move c.pdf up");
         Press(dialog, "Remove a.pdf");
 
-        Picker.Next.Enqueue(combined);
+        Pickers.Answers.Enqueue(combined);
         Press(dialog, "Combine");
         Until(() => Named<TextBlock>(window, "StatusText").Text!.StartsWith("Combined 2 files (3 pages)"));
         window.Close();
@@ -347,7 +306,7 @@ public sealed class EditingJobsTests
         Press(tools, "Protect a PDF");
         var protect = DialogOf<ProtectDialog>(window);
         foreach (var box in protect.GetVisualDescendants().OfType<TextBox>()) box.Text = "open sesame 42";
-        Picker.Next.Enqueue(locked);
+        Pickers.Answers.Enqueue(locked);
         Press(protect, "Save protected copy…");
         Until(() => status.Text!.StartsWith("Saved a password-protected copy"));
         Assert.Equal(OpenStatus.NeedsPassword, PdfDocument.Open(locked).Status);
@@ -359,7 +318,7 @@ public sealed class EditingJobsTests
         Press(Named<Grid>(window, "PasswordView"), "Open");
         Until(() => Named<Control>(window, "DocumentView").IsVisible);
         Press(tools, "Protect a PDF");
-        Picker.Next.Enqueue(unlocked);
+        Pickers.Answers.Enqueue(unlocked);
         Press(DialogOf<Dialog>(window), "Save a copy without the password");
         Until(() => status.Text == "Saved " + Path.GetFileName(unlocked) + ", which opens without a password.");
         window.Close();

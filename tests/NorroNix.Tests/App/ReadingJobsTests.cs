@@ -53,14 +53,6 @@ public sealed class ReadingJobsTests
     private static object? Field(object owner, string name) =>
         owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner);
 
-    /// <summary>Runs a private method of the window that returns a Task, to its end: the step right after a file picker.</summary>
-    private static void Call(MainWindow window, string name, params object?[] args)
-    {
-        var task = (Task)typeof(MainWindow).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(window, args)!;
-        WaitFor(() => task.IsCompleted);
-        task.GetAwaiter().GetResult();
-    }
-
     private static Window Dialog(Window owner)
     {
         WaitFor(() => owner.OwnedWindows.Count > 0);
@@ -108,8 +100,13 @@ public sealed class ReadingJobsTests
     public void OpensByDropRecentFilesAndPinnedFolders()
     {
         var path = Book();
+        Pickers.Use();
         var window = new MainWindow();
         window.Show();
+        Pickers.Answers.Enqueue(path);
+        Click(Get<Avalonia.Controls.Button>(window, "OpenButton"));
+        WaitFor(() => Get<Control>(window, "DocumentView").IsVisible);
+        Click(Get<Avalonia.Controls.Button>(window, "HomeButton"));
 #pragma warning disable CS0618 // the path of a dropped file, as the desktop hands it over
         var data = new DataObject();
         data.Set(DataFormats.FileNames, new[] { path });
@@ -125,10 +122,10 @@ public sealed class ReadingJobsTests
         WaitFor(() => Get<Control>(window, "DocumentView").IsVisible);
         Click(Get<Avalonia.Controls.Button>(window, "HomeButton"));
 
-        // Pinning, right after the folder picker.
         var folder = Path.GetDirectoryName(path)!;
-        ((NorroNix.Engine.Storage.PinnedFolders)Field(window, "_pinned")!).Pin(folder);
-        typeof(MainWindow).GetMethod("ShowPinnedFolders", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(window, null);
+        Pickers.Answers.Enqueue(folder);
+        Click(Get<Avalonia.Controls.Button>(window, "PinFolderButton"));
+        WaitFor(() => Get<WrapPanel>(window, "PinnedPanel").GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == folder));
         var card = Get<WrapPanel>(window, "PinnedPanel").Children.Cast<Control>()
             .First(c => c.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == folder));
         Click(card.GetLogicalDescendants().OfType<Avalonia.Controls.Button>().First(b => ToolTip.GetTip(b) as string == path));
@@ -248,6 +245,7 @@ public sealed class ReadingJobsTests
     public void SavesSavesAsUndoesAndAsksBeforeClosingAChange()
     {
         var path = Book();
+        Pickers.Use();
         var window = Open(path);
         Get<ToggleButton>(window, "OrganizeToggle").IsChecked = true;
         WaitFor(() => Get<Control>(window, "OrganizeBar").IsVisible);
@@ -258,7 +256,9 @@ public sealed class ReadingJobsTests
         Assert.Equal(3, PdfDocument.Open(path, null).Document!.PageCount);
 
         var copy = Path.Combine(Path.GetDirectoryName(path)!, "copy.pdf");
-        Call(window, "SaveToAsync", Field(window, "_document"), copy);  // right after the Save As picker
+        Pickers.Answers.Enqueue(copy);
+        window.KeyPress(Avalonia.Input.Key.S, RawInputModifiers.Control | RawInputModifiers.Shift, PhysicalKey.S, "S");
+        WaitFor(() => window.Title == "copy.pdf – NorroNix");
         Assert.Equal("copy.pdf – NorroNix", window.Title);
 
         Click(Get<Avalonia.Controls.Button>(window, "OrganizeDoneButton"));
@@ -306,6 +306,7 @@ public sealed class ReadingJobsTests
             // A per-user folder not made yet: the trial record still goes there.
             var fresh = Path.Combine(Directory.CreateTempSubdirectory("norronix-user").FullName, "new");
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", fresh);
+            Pickers.Use();
             var window = Open(Book());
             Assert.True(File.Exists(Path.Combine(fresh, "NorroNix", "trial.dat")));
             Assert.True(Get<Control>(window, "LicenseBanner").IsVisible);
@@ -316,6 +317,15 @@ public sealed class ReadingJobsTests
             dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = "-----BEGIN NORRONIX LICENSE-----\nbm90IGEga2V5\n-----END NORRONIX LICENSE-----";
             Click(Button(dialog, "Add licence"));
             Assert.Contains(dialog.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "The licence key is damaged. Copy it again, exactly as you received it.");
+            // A key file signed by someone else.
+            using (var stranger = System.Security.Cryptography.ECDsa.Create())
+                File.WriteAllText(Path.Combine(fresh, "license.key"), LicenseKey.Issue(new BusinessLicense("L-9", "Contoso Ltd", 5, new DateOnly(2026, 1, 1), null), stranger));
+            Pickers.Answers.Enqueue(Path.Combine(fresh, "license.key"));
+            dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = "";
+            Click(Button(dialog, "Open key file…"));
+            WaitFor(() => dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text?.StartsWith(LicenseKey.Begin) == true);
+            Click(Button(dialog, "Add licence"));
+            Assert.Contains("This licence key wasn't issued by TordaVex, or it has been changed.", dialog.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
             Click(Button(dialog, "Cancel"));
             WaitFor(() => window.OwnedWindows.Count == 0);
             Click(Get<Avalonia.Controls.Button>(window, "LicenseHideButton"));

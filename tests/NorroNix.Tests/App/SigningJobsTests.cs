@@ -44,7 +44,7 @@ public sealed class SigningJobsTests
     private static (MainWindow Window, string Path) Open(byte[] pdf)
     {
         var path = TestPdf.Write(pdf);
-        Picks.Register();   // the stand-in pickers, before the window first asks for them
+        Pickers.Use();   // the stand-in pickers, before the window first asks for them
         var window = new MainWindow { Width = 1400, Height = 1000 };
         window.Show();
         window.OpenOnStartup(path);
@@ -96,52 +96,7 @@ public sealed class SigningJobsTests
 
     private static PdfDocument Read(string path) => PdfDocument.Open(path).Document!;
 
-    /// <summary>
-    /// The file pickers answer with these paths, in turn, instead of showing a picker. Avalonia's
-    /// storage interfaces can't be implemented in code, so a DispatchProxy stands in for them.
-    /// </summary>
-    public class Picks : System.Reflection.DispatchProxy, IStorageProviderFactory
-    {
-        public static readonly Queue<string> Next = new();
-        private string? _path;
-        /// <summary>
-        /// Registers the factory, through the locator Avalonia keeps it in (not public API), for
-        /// this test: each headless test has a locator scope of its own.
-        /// </summary>
-        public static void Register()
-        {
-            Next.Clear();
-            const System.Reflection.BindingFlags any = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic
-                | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance;
-            var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable", any)!.GetValue(null)!;
-            var binding = locator.GetType().GetMethod("Bind", any)!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, null)!;
-            binding.GetType().GetMethod("ToConstant", any)!.MakeGenericMethod(typeof(Picks)).Invoke(binding, [new Picks()]);
-        }
-        public IStorageProvider CreateProvider(TopLevel topLevel) => Create<IStorageProvider, Picks>();
-
-        private static IStorageFile? Take()
-        {
-            if (Next.Count == 0) return null;
-            var file = Create<IStorageFile, Picks>();
-            ((Picks)(object)file)._path = Next.Dequeue();
-            return file;
-        }
-
-        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) => method!.Name switch
-        {
-            "get_CanOpen" or "get_CanSave" => true,
-            "get_Path" => new Uri(_path!),
-            "get_Name" => Path.GetFileName(_path),
-            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(Take() is { } file ? [file] : []),
-            "SaveFilePickerAsync" => Task.FromResult(Take()),
-            // Anything else (start folders, bookmarks) finds nothing.
-            _ => method.ReturnType.IsGenericType && method.ReturnType.GetGenericTypeDefinition() == typeof(Task<>)
-                ? typeof(Task).GetMethod("FromResult")!.MakeGenericMethod(method.ReturnType.GetGenericArguments()).Invoke(null, [null])
-                : method.ReturnType == typeof(bool) ? false : null,
-        };
-    }
-
-    private static void Pick(string path) => Picks.Next.Enqueue(path);
+    private static void Pick(string path) => Pickers.Answers.Enqueue(path);
 
     // ------------------------------------------------------------ the jobs
 

@@ -124,6 +124,8 @@ public sealed partial class PdfDocument
                         }
                     }
                     else if (label.Length > MaxFieldLabelChars) label = label[..MaxFieldLabelChars];
+                    // With neither, the field's own name is what there is to call it by.
+                    if (label.Length == 0) label = name;
 
                     fields.Add(new FormField(pageIndex, i, name, label, kind,
                         ToDisplay(page, size, rect.Left, rect.Bottom, rect.Right, rect.Top),

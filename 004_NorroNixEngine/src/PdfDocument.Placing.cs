@@ -75,22 +75,37 @@ public sealed partial class PdfDocument
             if (LoadedFont(font) is not { } loaded)
                 return false;
             // The text is made at size 100 to be measured, then scaled by Fit to the box.
-            var o = fpdf_edit.FPDFPageObjCreateTextObj(_document, loaded, 100f);
-            if (o is null || o.__Instance == IntPtr.Zero)
+            var o = FittedText(fpdf_edit.FPDFPageObjCreateTextObj(_document, loaded, 100f), text, color, placerFor, box);
+            if (o is null)
                 return false;
-            var wide = ToWide(text);
-            fpdf_edit.FPDFTextSetText(o, ref wide[0]);
-            fpdf_edit.FPDFPageObjSetFillColor(o, color.R, color.G, color.B, 255);
-            float left = 0, bottom = 0, right = 0, top = 0;
-            if (fpdf_edit.FPDFPageObjGetBounds(o, ref left, ref bottom, ref right, ref top) == 0 || right <= left || top <= bottom)
-            {
-                fpdf_edit.FPDFPageObjDestroy(o);
-                return false;
-            }
-            Fit(o, placerFor, left, bottom, right - left, top - bottom, box);
             fpdf_edit.FPDFPageInsertObject(page, o);
             return true;
         });
+    }
+
+    /// <summary>
+    /// <paramref name="o"/>, a text object just made, holding <paramref name="text"/> in
+    /// <paramref name="color"/>, measured where it was made and fitted to <paramref name="box"/> by
+    /// <see cref="Fit"/>. Null when it couldn't be made, or when it has no extent to scale, in which
+    /// case it is freed rather than left behind.
+    /// </summary>
+    private static FpdfPageobjectT? FittedText(FpdfPageobjectT? o, string text, InkColor color, Func<PageRect, Placer> placerFor, PageRect box)
+    {
+        if (o is null || o.__Instance == IntPtr.Zero)
+            return null;
+        // The wide buffer is passed by its first element, so it holds the whole string with a
+        // terminator.
+        var wide = ToWide(text);
+        fpdf_edit.FPDFTextSetText(o, ref wide[0]);
+        fpdf_edit.FPDFPageObjSetFillColor(o, color.R, color.G, color.B, 255);
+        float left = 0, bottom = 0, right = 0, top = 0;
+        if (fpdf_edit.FPDFPageObjGetBounds(o, ref left, ref bottom, ref right, ref top) == 0 || right <= left || top <= bottom)
+        {
+            fpdf_edit.FPDFPageObjDestroy(o);
+            return null;
+        }
+        Fit(o, placerFor, left, bottom, right - left, top - bottom, box);
+        return o;
     }
 
     /// <summary>

@@ -68,27 +68,9 @@ public sealed partial class PdfDocument
     {
         // The text is created at size 100 to be measured, then scaled by Fit; the size here only
         // sets the measuring scale.
-        var o = fpdf_edit.FPDFPageObjNewTextObj(_document, font!, 100f);
-        if (o is null || o.__Instance == IntPtr.Zero)
+        var o = FittedText(fpdf_edit.FPDFPageObjNewTextObj(_document, font!, 100f), text, color, placerFor, box);
+        if (o is null)
             return false;
-
-        var wide = ToWide(text);
-        // The wide buffer is passed by its first element, so it has to hold the whole string with
-        // a terminator.
-        fpdf_edit.FPDFTextSetText(o, ref wide[0]);
-        fpdf_edit.FPDFPageObjSetFillColor(o, color.R, color.G, color.B, 255);
-
-        // Measure at the creation size, then scale the run to fit the box.
-        float left = 0, bottom = 0, right = 0, top = 0;
-        // Empty or inverted bounds cannot be scaled to fit, so the object is freed instead of
-        // being appended.
-        if (fpdf_edit.FPDFPageObjGetBounds(o, ref left, ref bottom, ref right, ref top) == 0 || right <= left || top <= bottom)
-        {
-            fpdf_edit.FPDFPageObjDestroy(o);
-            return false;
-        }
-
-        Fit(o, placerFor, left, bottom, right - left, top - bottom, box);
 
         // Once appended the annotation owns the object; it is destroyed here only when the append
         // fails.

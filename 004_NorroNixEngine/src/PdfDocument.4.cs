@@ -22,11 +22,8 @@ public sealed partial class PdfDocument : IDisposable
     public PdfAResult CreateArchiveCopy(IProgress<double>? progress = null, CancellationToken cancel = default)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
-        // An archive copy can't be encrypted, and taking the password off without being asked
-        // would leave the copy open to anyone.
-        if (IsPasswordProtected)
-            return PdfAResult.Failure("This PDF has a password, and an archive copy can't have one. Remove the password first (Protect a PDF), then make the archive copy.");
-        var original = SaveToBytes(true);
+        // An archive copy can't be encrypted, so a PDF with a password is copied without it.
+        var original = PlainBytes();
         if (original is null) return PdfAResult.Failure("NorroNix couldn't read this PDF to make an archive copy.");
         cancel.ThrowIfCancellationRequested();
         progress?.Report(0.05);

@@ -19,7 +19,7 @@ public sealed partial class PdfDocument
             fpdf_formfill.FORM_SelectAllText(_form, page);
             fpdf_formfill.FORM_ReplaceSelection(_form, page, ref wide[0]);
             fpdf_formfill.FORM_ForceToKillFocus(_form);
-            return FieldValue(annot) == text;
+            return FieldValue(annot).ReplaceLineEndings() == text.ReplaceLineEndings();
         });
     }
 

@@ -16,7 +16,7 @@ public static class PdfExport
 
     /// <summary>
     /// The pages' words as a Word document (.docx): each page's paragraphs, in reading order, at
-    /// their own type size, with a page break between pages and the first page's paper size.
+    /// their own type size, bold and italic as their font is, with a page break between pages and the first page's paper size.
     /// Pictures and the exact layout aren't carried. <paramref name="progress"/> hears how many
     /// pages have been read.
     /// </summary>
@@ -30,12 +30,16 @@ public static class PdfExport
             // A page break starts every page after the first, so the pages stay apart even where
             // one has no words.
             if (i > 0) body.Append("<w:p><w:r><w:br w:type=\"page\"/></w:r></w:p>");
-            foreach (var (text, size) in read[i])
+            foreach (var (text, size, font) in read[i])
             {
                 body.Append("<w:p><w:r>");
-                // Word sizes type in half points, from 1 to 1638 points.
+                // Bold and italic as the font's name says; Word sizes type in half points, from 1
+                // to 1638 points.
+                var face = FallbackFonts.ChooseFor(font, 0, 0, 0);
+                var style = (face.Contains("Bold") ? "<w:b/>" : "") + (face.Contains("Italic") ? "<w:i/>" : "");
                 if (size > 0)
-                    body.Append($"<w:rPr><w:sz w:val=\"{Math.Clamp((int)Math.Round(size * 2), 2, 3276)}\"/></w:rPr>");
+                    style += $"<w:sz w:val=\"{Math.Clamp((int)Math.Round(size * 2), 2, 3276)}\"/>";
+                if (style.Length > 0) body.Append("<w:rPr>").Append(style).Append("</w:rPr>");
                 body.Append("<w:t xml:space=\"preserve\">").Append(Xml(text)).Append("</w:t></w:r></w:p>");
             }
         }
@@ -270,7 +274,7 @@ public static class PdfExport
     /// page in the order asked for. Refused when no page is asked for, a page isn't in the PDF,
     /// or none of the pages has any words.
     /// </summary>
-    static List<List<(string Text, double Size)>> Read(PdfDocument document, IReadOnlyList<int> pages,
+    static List<List<(string Text, double Size, string Font)>> Read(PdfDocument document, IReadOnlyList<int> pages,
         IProgress<int>? progress, CancellationToken cancel)
     {
         ArgumentNullException.ThrowIfNull(document);
@@ -280,7 +284,7 @@ public static class PdfExport
             if ((uint)page >= (uint)document.PageCount)
                 throw new InvalidOperationException($"This PDF has pages 1 to {document.PageCount:N0}, so page {page + 1:N0} can't be exported.");
 
-        var read = new List<List<(string Text, double Size)>>(pages.Count);
+        var read = new List<List<(string Text, double Size, string Font)>>(pages.Count);
         bool anyWords = false;
         for (int n = 0; n < pages.Count; n++)
         {
@@ -302,11 +306,11 @@ public static class PdfExport
     /// (text the editor doesn't gather into paragraphs), the page's lines are used instead, each
     /// line a paragraph, so no word is left out.
     /// </summary>
-    static List<(string Text, double Size)> Paragraphs(PdfDocument document, int pageIndex)
+    static List<(string Text, double Size, string Font)> Paragraphs(PdfDocument document, int pageIndex)
     {
         string pageText = document.GetPageText(pageIndex)?.Text ?? "";
         var found = document.GetParagraphs(pageIndex)
-            .Select(p => (Text: Clean(p.Text), Size: p.FontSize))
+            .Select(p => (Text: Clean(p.Text), Size: p.FontSize, Font: p.FontName))
             .Where(p => p.Text.Length > 0)
             .ToList();
         // Letters and digits are what's compared; spaces and line breaks differ between the two
@@ -314,7 +318,7 @@ public static class PdfExport
         static int Letters(string text) => text.Count(char.IsLetterOrDigit);
         if (Letters(string.Concat(found.Select(p => p.Text))) >= Letters(pageText)) return found;
         return pageText.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
-            .Select(line => (Text: Clean(line), Size: 0d))
+            .Select(line => (Text: Clean(line), Size: 0d, Font: ""))
             .Where(p => p.Text.Length > 0)
             .ToList();
     }

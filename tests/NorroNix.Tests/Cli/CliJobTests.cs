@@ -21,7 +21,7 @@ public sealed class CliJobTests
     internal static byte[] Form() => TestPdf.Pages(["Application form"],
         catalog: "/AcroForm << /Fields [6 0 R 7 0 R 8 0 R 11 0 R] /DA (/Helv 12 Tf 0 g) /DR << /Font << /Helv 3 0 R >> >> >>",
         page: "/Annots [6 0 R 7 0 R 9 0 R 10 0 R 11 0 R 14 0 R]",
-        "<< /Type /Annot /Subtype /Widget /FT /Tx /T (name) /V () /Rect [100 600 400 630] /DA (/Helv 12 Tf 0 g) /F 4 /P 4 0 R >>",
+        "<< /Type /Annot /Subtype /Widget /FT /Tx /Ff 4096 /T (name) /V () /Rect [100 600 400 630] /DA (/Helv 12 Tf 0 g) /F 4 /P 4 0 R >>",
         "<< /Type /Annot /Subtype /Widget /FT /Btn /T (agree) /V /Off /AS /Off /Rect [100 550 120 570] /F 4 /P 4 0 R /AP << /N << /Yes 12 0 R /Off 13 0 R >> >> >>",
         "<< /FT /Btn /Ff 49152 /T (size) /V /Off /Kids [9 0 R 10 0 R] >>",
         "<< /Type /Annot /Subtype /Widget /Parent 8 0 R /AS /Off /Rect [100 500 120 520] /F 4 /P 4 0 R /AP << /N << /Small 12 0 R /Off 13 0 R >> >> >>",
@@ -96,11 +96,12 @@ public sealed class CliJobTests
     public void Fill()
     {
         var output = Output();
-        Run("fill", Input(Form()), output, "name=Ada Lovelace", "agree=yes", "size=Large", "colour=Blue");
+        var done = Run("fill", Input(Form()), output, "name=1 High Street\nSpringfield", "agree=yes", "size=Large", "colour=Blue");
+        Assert.All(done.GetProperty("fields").EnumerateArray(), f => Assert.True(f.GetProperty("done").GetBoolean()));
 
         using var filled = PdfDocument.Open(output).Document;
         var fields = filled.GetFormFields();
-        Assert.Equal("Ada Lovelace", fields[0].Value);
+        Assert.Equal("1 High Street\nSpringfield", fields[0].Value.ReplaceLineEndings("\n"));
         Assert.True(fields[1].IsChecked);
         Assert.False(fields[2].IsChecked);
         Assert.True(fields[3].IsChecked);
@@ -110,20 +111,30 @@ public sealed class CliJobTests
     [Fact]
     public void Word()
     {
+        // A bold heading, an italic line and a plain one, each in its own font.
+        const string content = "BT /B 24 Tf 72 720 Td (Annual report) Tj ET BT /I 12 Tf 72 660 Td (Draft for review) Tj ET BT /R 12 Tf 72 600 Td (Plain words) Tj ET";
+        var styled = TestPdf.Build([
+            "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /B 5 0 R /I 6 0 R /R 7 0 R >> >> /Contents 4 0 R >>",
+            $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold >>", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Oblique >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>"]);
         var output = Output("out.docx");
-        Run("word", Input(Words), output);
+        Run("word", Input(styled), output);
         using var zip = ZipFile.OpenRead(output);
         using var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open());
-        var xml = reader.ReadToEnd();
-        Assert.Contains("The secret code is 1234", xml);
-        Assert.Contains("Page five", xml);
+        var paragraphs = reader.ReadToEnd().Split("<w:p>");
+        string Look(string text) => string.Concat(new[] { "<w:b/>", "<w:i/>" }.Where(paragraphs.Single(p => p.Contains(text)).Contains));
+        Assert.Equal(("<w:b/>", "<w:i/>", ""), (Look("Annual report"), Look("Draft for review"), Look("Plain words")));
     }
 
     [Fact]
     public void ArchiveCopyIsPdfA2b()
     {
-        var output = Output();
-        Assert.Contains("PDF/A-2b", Run("archive", Input(Words), output).GetProperty("message").GetString());
+        // A PDF with a password gives a copy without one.
+        var (locked, output) = (Output("locked.pdf"), Output());
+        Run("protect", Input(Words), locked, "pw");
+        Assert.Contains("PDF/A-2b", Run("archive", locked, output, "--password", "pw").GetProperty("message").GetString());
         var xmp = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(output));
         Assert.Contains("<pdfaid:part>2</pdfaid:part>", xmp);
         Assert.Contains("<pdfaid:conformance>B</pdfaid:conformance>", xmp);

@@ -100,26 +100,31 @@ public sealed partial class PdfDocument : IDisposable
             // Without a known page size, US Letter in points is assumed.
             var shown = copy.GetPageSize(page) ?? (Width: 612d, Height: 792d);
             bool hasText = copy.PageHasText(page);
-            var paragraphElements = new TagElement?[paragraphs.Count];
+            var paragraphElements = new Dictionary<int, TagElement>();
             if (!copy.EditPage(page, (p, placer) =>
             {
                 int objectCount = PDFiumCore.fpdf_edit.FPDFPageCountObjects(p);
                 for (int n = 0; n < objectCount; n++)
                 {
-                    // Only objects that belong to a paragraph get a mark; content marked by other tools is left alone.
-                    if (!owner.TryGetValue(n, out int i)) continue;
                     var target = PDFiumCore.fpdf_edit.FPDFPageGetObject(p, n);
                     if (target == null || target.__Instance == IntPtr.Zero) continue;
+                    int type = PDFiumCore.fpdf_edit.FPDFPageObjGetType(target);
+                    // An object takes its paragraph's tag; text in no paragraph goes into one P after them,
+                    // and each picture is a Figure of its own. Other objects get no mark.
+                    int i = owner.TryGetValue(n, out int owned) ? owned
+                        : type == PageObjectText ? paragraphs.Count : type == PageObjectImage ? paragraphs.Count + 1 + n : -1;
+                    if (i < 0) continue;
                     // Objects already inside someone else's structure are left alone, and so is
                     // optional content, whose mark can't be removed without changing what's shown.
                     if (HasStructureMark(target) || !RemoveTagMarks(target)) continue;
                     float l = 0, b = 0, r = 0, t = 0;
                     if (PDFiumCore.fpdf_edit.FPDFPageObjGetBounds(target, ref l, ref b, ref r, ref t) == 0) continue;
                     var bounds = placer(new PageRect(l, b, r, t));
-                    var paragraph = paragraphs[i];
-                    string kind = PDFiumCore.fpdf_edit.FPDFPageObjGetType(target) == 1 ? "Text" : "Graphic";
+                    var paragraph = i < paragraphs.Count ? paragraphs[i] : null;
+                    string role = paragraph != null ? roles[i] : type == PageObjectText ? "P" : "Figure";
+                    string kind = type == 1 ? "Text" : "Graphic";
                     var mark = PDFiumCore.fpdf_edit.FPDFPageObjAddMark(target, MarkName);
-                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetStringParam(copy.Library, target, mark, "Role", roles[i]);
+                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetStringParam(copy.Library, target, mark, "Role", role);
                     PDFiumCore.fpdf_edit.FPDFPageObjMarkSetStringParam(copy.Library, target, mark, "Type", kind);
                     PDFiumCore.fpdf_edit.FPDFPageObjMarkSetStringParam(copy.Library, target, mark, "BBox",
                         string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{bounds.X_1:F2},{bounds.Y_1:F2},{bounds.X_2:F2},{bounds.Y_2:F2}"));
@@ -128,13 +133,13 @@ public sealed partial class PdfDocument : IDisposable
                     // it.
                     PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "MCID", counts[page]);
                     PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "Order", i);
-                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "Lang", (int)ParagraphLanguage(paragraph.Text));
+                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "Lang", (int)ParagraphLanguage(paragraph?.Text ?? ""));
                     // Sizes are stored as integers in hundredths of a point, since marks carry
                     // whole numbers here; a 612-point width becomes 61200.
                     PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "Shown", (int)Math.Round(shown.Width * 100));
                     PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "ShownH", (int)Math.Round(shown.Height * 100));
-                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "PageH", (int)Math.Round(paragraph.PageHeight ?? 0));
-                    var element = paragraphElements[i] ??= new(roles[i], new List<int>(), page, i);
+                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "PageH", (int)Math.Round(paragraph?.PageHeight ?? 0));
+                    var element = paragraphElements.TryGetValue(i, out var made) ? made : paragraphElements[i] = new(role, new List<int>(), page, i);
                     // An element joins the list only on its first object, so a paragraph with
                     // several objects gives one element holding all their MCIDs.
                     if (element.Mcids.Count == 0) elements.Add(element);

@@ -39,9 +39,14 @@ public sealed class ConvertJobsTests : IDisposable
     [AvaloniaFact]
     public void AccessibilityFixesEachFailedCheckAndStoresAPictureDescription()
     {
-        var path = Write("form.pdf", TestPdf.Pages(["Report on apples\nYour name"],
-            catalog: "/AcroForm << /Fields [6 0 R] >>", page: "/Annots [6 0 R]",
-            "<< /Type /Annot /Subtype /Widget /FT /Tx /T (name1) /Rect [200 680 400 700] /P 4 0 R /F 4 >>"));
+        // Text, a picture and a picture's recognised words (invisible text), which no paragraph holds.
+        var path = Write("form.pdf", TestPdf.Build([
+            "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [6 0 R] >> >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 7 0 R >> /XObject << /Im1 5 0 R >> >> /Contents 4 0 R /Annots [6 0 R] >>",
+            Stream("", "BT /F1 24 Tf 72 720 Td (Report on apples) Tj 0 -30 Td (Your name) Tj ET q 200 0 0 150 72 450 cm /Im1 Do Q BT 3 Tr /F1 12 Tf 72 400 Td (Sales doubled) Tj ET"),
+            Stream("/Type /XObject /Subtype /Image /Width 1 /Height 1 /ColorSpace /DeviceGray /BitsPerComponent 8", "\x80"),
+            "<< /Type /Annot /Subtype /Widget /FT /Tx /T (name1) /Rect [200 680 400 700] /P 3 0 R /F 4 >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"]));
         var window = Open(path);
         Tool(window, "Check accessibility");
         AppStartTests.WaitFor(() => Failing(window).Count > 0);
@@ -54,33 +59,20 @@ public sealed class ConvertJobsTests : IDisposable
             if (fix == "Set the language") Click(Dialog<Window>(window), "Continue");
             AppStartTests.WaitFor(() => !Failing(window).Contains(check) && window.FindControl<Control>("ProgressPanel")!.IsVisible == false);
         }
-        Assert.Empty(Failing(window));
-        Save(window);
-        using (var saved = PdfDocument.Open(path).Document!)
-            Assert.All(saved.CheckAccessibility(), c => Assert.Equal(AccessibilityStatus.Passed, c.Status));
-        window.Close();
-
-        // A tagged picture (a Figure element around an image) gets its description.
-        var figure = Write("figure.pdf", TestPdf.Build([
-            "<< /Type /Catalog /Pages 2 0 R /StructTreeRoot 7 0 R /MarkInfo << /Marked true >> /Lang (en-US) >>",
-            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /XObject << /Im1 5 0 R >> >> /Contents 4 0 R /StructParents 0 >>",
-            Stream("", "/Figure <</MCID 0>> BDC q 200 0 0 150 72 450 cm /Im1 Do Q EMC"),
-            Stream("/Type /XObject /Subtype /Image /Width 1 /Height 1 /ColorSpace /DeviceGray /BitsPerComponent 8", "\x80"),
-            "<< /Nums [0 [8 0 R]] >>",
-            "<< /Type /StructTreeRoot /K 8 0 R /ParentTree 6 0 R /ParentTreeNextKey 1 >>",
-            "<< /Type /StructElem /S /Figure /P 7 0 R /Pg 3 0 R /K 0 >>"]));
-        window = Open(figure);
-        Tool(window, "Check accessibility");
-        AppStartTests.WaitFor(() => Failing(window).Contains("Picture descriptions"));
+        // Tagging made the picture a Figure, which then gets its description.
+        Assert.Equal(["Picture descriptions"], Failing(window));
         var box = window.GetLogicalDescendants().OfType<TextBox>()
             .Single(b => AutomationProperties.GetName(b) == "Description of the picture on page 1");
         box.Text = "Bar chart of sales";
         Click(window, "Save the description");
         AppStartTests.WaitFor(() => !Failing(window).Contains("Picture descriptions"));
+        Assert.Empty(Failing(window));
         Save(window);
-        using (var saved = PdfDocument.Open(figure).Document!)
+        using (var saved = PdfDocument.Open(path).Document!)
+        {
+            Assert.All(saved.CheckAccessibility(), c => Assert.Equal(AccessibilityStatus.Passed, c.Status));
             Assert.Equal("Bar chart of sales", Assert.Single(saved.GetFigures()).Description);
+        }
         window.Close();
     }
 
@@ -240,14 +232,21 @@ public sealed class ConvertJobsTests : IDisposable
     public void ExportWritesWordTextAndPicturesOfTheChosenPages()
     {
         var window = Open(Write("three.pdf", TestPdf.Pages("First page", "Second page", "Third page")));
-        void Export(string format, string pages, string answer, int quality = 1)
+        void Export(string format, string? pages, string answer, int quality = 1)
         {
             Tool(window, "Export a PDF");
             var dialog = Dialog<ExportDialog>(window);
             var controls = dialog.GetLogicalDescendants().ToList();
             controls.OfType<RadioButton>().First(r => (r.Content as TextBlock)?.Text?.StartsWith(format) == true).IsChecked = true;
             controls.OfType<RadioButton>().First(r => r.Content as string == "Pages").IsChecked = true;
-            controls.OfType<TextBox>().Single().Text = pages;
+            controls.OfType<TextBox>().Single().Text = pages ?? "5-9";
+            // No pages: a range outside the PDF, then a click on All pages, which offers Export again.
+            if (pages is null && controls.OfType<RadioButton>().First(r => r.Content as string == "All pages") is var all)
+            {
+                var at = all.TranslatePoint(new Point(8, all.Bounds.Height / 2), dialog)!.Value;
+                dialog.MouseDown(at, MouseButton.Left);
+                dialog.MouseUp(at, MouseButton.Left);
+            }
             controls.OfType<ComboBox>().Single().SelectedIndex = quality;
             Pickers.Answers.Enqueue(answer);
             window.FindControl<TextBlock>("StatusText")!.Text = "";
@@ -255,12 +254,12 @@ public sealed class ConvertJobsTests : IDisposable
             AppStartTests.WaitFor(() => Status(window).Contains("This PDF hasn't changed"));
         }
 
-        Export("Word document", "2-3", Path.Combine(_folder, "export.docx"));
+        Export("Word document", null, Path.Combine(_folder, "export.docx"));
         using (var docx = ZipFile.OpenRead(Path.Combine(_folder, "export.docx")))
         {
             var body = new StreamReader(docx.GetEntry("word/document.xml")!.Open()).ReadToEnd();
-            Assert.Contains("Second page", body);
-            Assert.DoesNotContain("First page", body);
+            Assert.Contains("First page", body);
+            Assert.Contains("Third page", body);
         }
         Export("Plain text", "1", Path.Combine(_folder, "export.txt"));
         Assert.Equal("First page", File.ReadAllText(Path.Combine(_folder, "export.txt")).Trim());

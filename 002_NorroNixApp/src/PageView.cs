@@ -361,6 +361,9 @@ internal sealed class PageView : Border
             _paragraphs.Children.Add(element);
         }
 
+        // The chosen picture's new outline keeps the keyboard focus the old ones had, so Delete
+        // acts on it right after the click that chose it.
+        bool focused = _pictureLayer.IsKeyboardFocusWithin;
         _pictureLayer.Children.Clear();
         foreach (var picture in _pictureList)
         {
@@ -371,6 +374,7 @@ internal sealed class PageView : Border
             outline.Moved += box => PictureMoved?.Invoke(target, box);
             outline.DeleteRequested += () => PictureDeleteRequested?.Invoke(target);
             _pictureLayer.Children.Add(outline);
+            if (focused && _selectedPicture?.ObjectIndex == picture.ObjectIndex) outline.FocusPicture();
         }
 
         _fields.Children.Clear();

@@ -152,9 +152,10 @@ internal sealed class ExportDialog : Dialog
         {
             choice.IsCheckedChanged += (_, _) => Update();
         }
-        // Only "All pages" is watched because both buttons share the "pages" group: checking
-        // either one unchecks the other, which raises this event too.
+        // Both are watched: checking one raises its event before the group unchecks the other,
+        // which still reads as checked then.
         _allPages.IsCheckedChanged += (_, _) => Update();
+        _somePages.IsCheckedChanged += (_, _) => Update();
         // Clicking into the range box selects "Pages", so typing a range is never ignored under
         // "All pages".
         _range.GotFocus += (_, _) => _somePages.IsChecked = true;

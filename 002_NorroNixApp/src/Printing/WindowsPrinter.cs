@@ -12,18 +12,20 @@ internal sealed record PrintChoice(IReadOnlyList<int> Pages, PrintSettings Setti
 /// <summary>
 /// Printing through Windows: the system's print dialog (comdlg32's PrintDlgEx), then one GDI print
 /// job (gdi32) into which PDFium draws each page. Where Windows isn't there (or its printing
-/// libraries can't be loaded) there is nothing to print to: <see cref="Ask"/> gives null without
-/// showing anything, and <see cref="PrintAsync"/> says why nothing was sent.
+/// libraries can't be loaded) there is nothing to print to: <see cref="Ask"/> shows nothing, and off
+/// Windows it offers every page so that <see cref="PrintAsync"/> says why nothing was sent.
 /// </summary>
 internal static class WindowsPrinter
 {
     /// <summary>
     /// Shows the print dialog over <paramref name="owner"/> (a window handle), offering all pages,
     /// the current one (<paramref name="currentPage"/>, from 0) or page ranges. Null when the
-    /// person cancels, or where the dialog can't be shown.
+    /// person cancels, or where the dialog can't be shown on Windows; every page off Windows.
     /// </summary>
     public static PrintChoice? Ask(nint owner, int pageCount, int currentPage)
     {
+        if (!OperatingSystem.IsWindows() && pageCount > 0)
+            return new PrintChoice(Enumerable.Range(0, pageCount).ToList(), new PrintSettings("", null));
         if (!OperatingSystem.IsWindows() || owner == nint.Zero || pageCount <= 0) return null;
         var ranges = Marshal.AllocHGlobal(Marshal.SizeOf<PrintPageRange>() * MaxPageRanges);
         var dialog = new PrintDlgEx

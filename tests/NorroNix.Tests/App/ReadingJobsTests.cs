@@ -377,12 +377,17 @@ public sealed class ReadingJobsTests
     }
 
     [AvaloniaFact]
-    public void PrintFindsNoPrinterHereAndGoesOn()
+    public void PrintSaysWhyNothingIsSentHere()
     {
         var window = Open(Book());
-        Click(Get<Avalonia.Controls.Button>(window, "PrintButton"));
-        window.KeyPress(Avalonia.Input.Key.P, RawInputModifiers.Control, PhysicalKey.P, "p");
-        Dispatcher.UIThread.RunJobs();
+        var status = Get<TextBlock>(window, "StatusText");
+        foreach (var print in new Action[] { () => Click(Get<Avalonia.Controls.Button>(window, "PrintButton")),
+                     () => window.KeyPress(Avalonia.Input.Key.P, RawInputModifiers.Control, PhysicalKey.P, "p") })
+        {
+            status.Text = "";
+            print();
+            WaitFor(() => status.Text == "Printing goes through Windows, so NorroNix can't print on this computer.");
+        }
         Assert.False(Get<Control>(window, "ProgressPanel").IsVisible);
         Assert.True(Get<Control>(window, "DocumentView").IsVisible);
         window.Close();

@@ -185,7 +185,11 @@ public sealed class SigningJobsTests
             Assert.InRange(boxed.Top, 0.58, 0.7);
         }
 
-        Click(Find(panel, "Remove this picture"));
+        // Chosen again with one click, it goes with Delete.
+        Click(Find(panel, "Deselect"));
+        Drag(window, 0.7, 0.25, 0.7, 0.25);
+        Status(window, "Picture selected");
+        window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, "");
         Status(window, "Picture removed");
         Save(window);
         window.Close();

@@ -158,17 +158,17 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Whether a fix can be applied on the spot, without asking anything.</summary>
-    private static bool IsAutomatic(AccessibilityFix fix) => fix is AccessibilityFix.Tag or AccessibilityFix.Title
-        or AccessibilityFix.Language or AccessibilityFix.FormFields or AccessibilityFix.TabOrder
+    private static bool IsAutomatic(AccessibilityFix fix) => fix is AccessibilityFix.Tags or AccessibilityFix.Title
+        or AccessibilityFix.Language or AccessibilityFix.FieldDescriptions or AccessibilityFix.TabOrder
         or AccessibilityFix.LinkDescriptions or AccessibilityFix.Bookmarks;
 
     private Border CheckRow(AccessibilityCheck check)
     {
-        // Any status other than Passed or Advice is treated as a failure and shown in red.
+        // Any status other than Passed or Warning is treated as a failure and shown in red.
         var (icon, colour) = check.Status switch
         {
             AccessibilityStatus.Passed => ("check", Color.Parse("#007956")),
-            AccessibilityStatus.Advice => ("circle-alert", Color.Parse("#8a4b00")),
+            AccessibilityStatus.Warning => ("circle-alert", Color.Parse("#8a4b00")),
             _ => ("circle-alert", Color.Parse("#a8232b")),
         };
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
             Text = check.Name + check.Status switch
             {
                 AccessibilityStatus.Passed => "",
-                AccessibilityStatus.Advice => " · worth doing",
+                AccessibilityStatus.Warning => " · worth doing",
                 _ => " · needs fixing"
             },
             FontSize = 15, FontWeight = FontWeight.SemiBold, Foreground = new SolidColorBrush(colour),
@@ -201,7 +201,7 @@ public partial class MainWindow : Window
             {
                 AccessibilityFix.RecognizeText => PanelButton("scan-text", "Make the scanned pages readable", false,
                     async () => { await RecognizeTextAsync(); await CheckAccessibilityAsync(); }),
-                AccessibilityFix.Alternatives => PanelButton("image", "Describe the pictures (below)", false,
+                AccessibilityFix.DescribePictures => PanelButton("image", "Describe the pictures (below)", false,
                     () =>
                     {
                         // If every picture is described, FirstOrDefault yields the default tuple
@@ -213,8 +213,8 @@ public partial class MainWindow : Window
                 _ when IsAutomatic(check.Fix) => PanelButton("check",
                     check.Fix switch
                     {
-                        AccessibilityFix.Tag => "Tag it", AccessibilityFix.Title => "Set the title",
-                        AccessibilityFix.Language => "Set the language", AccessibilityFix.FormFields => "Describe the fields",
+                        AccessibilityFix.Tags => "Tag it", AccessibilityFix.Title => "Set the title",
+                        AccessibilityFix.Language => "Set the language", AccessibilityFix.FieldDescriptions => "Describe the fields",
                         AccessibilityFix.TabOrder => "Fix the tab order", AccessibilityFix.LinkDescriptions => "Describe the links",
                         _ => "Make bookmarks from the headings"
                     }, false, () => FixAccessibilityAsync(new HashSet<AccessibilityFix> { check.Fix })),

@@ -301,12 +301,12 @@ namespace NorroNix.App
 
             // Signature fields and unsupported fields are left out of the form list. Signature
             // fields are reported in the signatures section instead.
-            var formFields = _fields.Where(f => f.Kind is not FormFieldKind.Signature and not FormFieldKind.Unsupported).ToList();
+            var formFields = _fields.Where(f => f.Kind is not FormFieldKind.Signature and not FormFieldKind.Unknown).ToList();
             // Choice fields that share a name are counted once, the same way they are grouped into
             // one editor further down, so the heading's count matches the number of editors shown.
             FillSignContent.Children.Add(SectionHeading(formFields.Count == 0
                 ? "FORM"
-                : $"FORM ({formFields.Count(f => f.Kind != FormFieldKind.Choice) + formFields.Where(f => f.Kind == FormFieldKind.Choice).Select(f => f.Name).Distinct().Count()} FIELDS)"));
+                : $"FORM ({formFields.Count(f => f.Kind != FormFieldKind.Radio) + formFields.Where(f => f.Kind == FormFieldKind.Radio).Select(f => f.Name).Distinct().Count()} FIELDS)"));
             if (formFields.Count == 0)
             {
                 FillSignContent.Children.Add(PanelText(
@@ -323,7 +323,7 @@ namespace NorroNix.App
             FillSignContent.Children.Add(header);
             // Choice fields sharing a name, such as a set of radio buttons, share one editor.
             // Every other field gets its own editor, keyed by its page and annotation index.
-            foreach (var group in formFields.GroupBy(f => f.Kind == FormFieldKind.Choice ? f.Name : $"{f.PageIndex}/{f.AnnotIndex}"))
+            foreach (var group in formFields.GroupBy(f => f.Kind == FormFieldKind.Radio ? f.Name : $"{f.PageIndex}/{f.AnnotIndex}"))
                 FillSignContent.Children.Add(FieldEditor(group.ToList()));
             FillSignContent.Children.Add(PanelButton("stamp", "Flatten the form…", false,
                 async () => await FlattenAsync()));
@@ -378,7 +378,7 @@ namespace NorroNix.App
             var (icon, color) = signature.State switch
             {
                 SignatureState.Valid => ("badge-check", "#007956"),
-                SignatureState.Altered => ("circle-alert", "#8a4b00"),
+                SignatureState.ValidButChangedSince => ("circle-alert", "#8a4b00"),
                 SignatureState.Invalid => ("x", "#a8232b"),
                 _ => ("info", "#3d5273")
             };
@@ -386,7 +386,7 @@ namespace NorroNix.App
             var text = signature.State switch
             {
                 SignatureState.Valid => "Valid signature",
-                SignatureState.Altered => "Valid, but the PDF changed after signing",
+                SignatureState.ValidButChangedSince => "Valid, but the PDF changed after signing",
                 SignatureState.Invalid => "Signature not valid",
                 _ => "Signature can't be checked"
             };

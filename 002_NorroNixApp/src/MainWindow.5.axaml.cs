@@ -61,12 +61,12 @@ public partial class MainWindow : Window
                 };
                 editor = box;
                 break;
-            case FormFieldKind.CheckBox:
+            case FormFieldKind.Checkbox:
                 var check = new CheckBox { Content = "Yes", IsChecked = field.IsChecked, FontSize = 16, IsEnabled = !field.IsReadOnly && _license.CanChange };
                 check.IsCheckedChanged += (_, _) => ApplyField(field, d => d.SetFieldChecked(field, check.IsChecked == true));
                 editor = check;
                 break;
-            case FormFieldKind.RadioButton:
+            case FormFieldKind.Radio:
                 var stack = new StackPanel { Spacing = 4 };
                 foreach (var option in group)
                 {
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
                     // The guard ignores the -1 raised when the selection is cleared, and the
                     // re-raise when the index matches the document already, so no extra undo steps
                     // are added.
-                    if (combo.SelectedIndex >= 0 && combo.SelectedIndex != field.SelectedOption) { ApplyField(field, d => d.ChooseOption(field, combo.SelectedIndex)); }
+                    if (combo.SelectedIndex >= 0 && combo.SelectedIndex != field.SelectedOption) { ApplyField(field, d => d.SelectFieldOption(field, combo.SelectedIndex)); }
                 };
                 editor = combo;
                 break;
@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         // An empty map once the pane is hidden clears the outlines on every page, not just the
         // ones with fields.
         var byPage = FillSignPanel.IsVisible
-            ? _fields.Where(f => f.Kind is not FormFieldKind.Push and not FormFieldKind.None)
+            ? _fields.Where(f => f.Kind is not FormFieldKind.PushButton and not FormFieldKind.Unknown)
                      .GroupBy(f => f.PageIndex).ToDictionary(g => g.Key, g => (IReadOnlyList<FormField>)g.ToList())
             : new Dictionary<int, IReadOnlyList<FormField>>();
         foreach (var page in _pages) { page.SetFields(byPage.TryGetValue(page.Index, out var f) ? f : Array.Empty<FormField>(), _activeField?.PageIndex == page.Index ? _activeField : null); }

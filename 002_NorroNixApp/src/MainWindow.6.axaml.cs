@@ -27,7 +27,7 @@ public partial class MainWindow : Window
 		var kind = _prepareKind;
 		// The default name counts the fields already there, so a form with 2 fields suggests
 		// "Field 3"; a signature always starts as "Signature".
-		var name = kind switch { NewFieldKind.CheckBox => "Tick box " + ((document?.GetFormFields().Count ?? 0) + 1), NewFieldKind.Signature => "Signature", _ => "Field " + ((document?.GetFormFields().Count ?? 0) + 1) };
+		var name = kind switch { NewFieldKind.Checkbox => "Tick box " + ((document?.GetFormFields().Count ?? 0) + 1), NewFieldKind.Signature => "Signature", _ => "Field " + ((document?.GetFormFields().Count ?? 0) + 1) };
 		var answer = document == null ? null : await Dialogs.NewFieldDialog.AskAsync(this, kind, name);
 		// The document and the tool kind are read before the dialog awaits, so the answer applies
 		// to the PDF and kind that were current when the box was drawn; BeforeEdit runs only after

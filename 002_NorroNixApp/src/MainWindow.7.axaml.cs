@@ -150,7 +150,7 @@ public partial class MainWindow
             // Editing context: if the PDF is signed show the signature check; if it has a form, fill it in.
             bool signed = document.GetSignatures().Count > 0;
             // Signature and button fields alone do not count as a form to fill in.
-            bool hasForm = _fields.Any(f => f.Kind != FormFieldKind.Signature && f.Kind != FormFieldKind.Button);
+            bool hasForm = _fields.Any(f => f.Kind != FormFieldKind.Signature && f.Kind != FormFieldKind.PushButton);
             if (FillSignPanel.IsVisible || signed || hasForm)
             {
                 ShowFillSign(true);

@@ -96,7 +96,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         PdfDocument? document = _document;
         if (document == null || !await this.LicenseAllowsChangesAsync("describe pictures")) return;
         if (!this.BeforeEdit()) return;
-        string? error = await InBackground(() => document.SetAltText(figure, description), "The PDF was closed.");
+        string? error = await InBackground(() => document.DescribeFigure(figure, description), "The PDF was closed.");
         // The document may have been closed or replaced while the change ran in the background. If
         // so, stop without touching the newer document's state.
         if (_document != document) return;
@@ -109,14 +109,14 @@ public partial class MainWindow : Avalonia.Controls.Window
             return;
         }
         this.UpdateEditState();
-        int index = _figures.ToList().FindIndex(f => f.PageIndex == figure.PageIndex && f.FigureIndex == figure.FigureIndex);
+        int index = _figures.ToList().FindIndex(f => f.PageIndex == figure.PageIndex && f.Element == figure.Element);
         // Check again, then show the next picture to describe
         _accessibility = await InBackground(() => document.CheckAccessibility(), _accessibility ?? Array.Empty<AccessibilityCheck>());
         _figures = await InBackground(() => document.GetFigures(), _figures);
         // The figure list is rebuilt, so the picture is found again by page and figure index. It
         // becomes null if that picture no longer appears.
         _currentFigure = _figures.Select((f, i) => (Figure: f, Index: i))
-            .Where(x => x.Figure.PageIndex == figure.PageIndex && x.Figure.FigureIndex == figure.FigureIndex)
+            .Where(x => x.Figure.PageIndex == figure.PageIndex && x.Figure.Element == figure.Element)
             .Select(x => x.Index).DefaultIfEmpty(-1).First() is >= 0 and var mark ? mark : null;
         this.BuildAccessibilityPanel();
         this.ShowFigureMarks();

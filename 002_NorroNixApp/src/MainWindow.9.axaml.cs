@@ -79,7 +79,7 @@ public partial class MainWindow : Window
         }
         var fixes = new AccessibilityFixes(title, language,
             wanted.Contains(AccessibilityFix.Tags),
-            wanted.Contains(AccessibilityFix.FormFields),
+            wanted.Contains(AccessibilityFix.FieldDescriptions),
             wanted.Contains(AccessibilityFix.TabOrder),
             wanted.Contains(AccessibilityFix.LinkDescriptions),
             wanted.Contains(AccessibilityFix.Bookmarks));

@@ -26,13 +26,13 @@ public partial class MainWindow
 
     private static string Describe(Engine.Compare.CompareChange change) => change.Kind switch
     {
-        Engine.Compare.ChangeKind.Replaced =>
+        Engine.Compare.ChangeKind.Reworded =>
             $"“{Trimmed(change.OldText)}” became “{Trimmed(change.NewText)}”",
-        Engine.Compare.ChangeKind.Insertion => "added “" + Trimmed(change.NewText) + "”",
-        Engine.Compare.ChangeKind.Deletion => "removed “" + Trimmed(change.OldText) + "”",
-        Engine.Compare.ChangeKind.Picture =>
+        Engine.Compare.ChangeKind.Added => "added “" + Trimmed(change.NewText) + "”",
+        Engine.Compare.ChangeKind.Removed => "removed “" + Trimmed(change.OldText) + "”",
+        Engine.Compare.ChangeKind.LooksDifferent =>
             "this part of the page looks different (a picture, drawing, signature or layout)",
-        Engine.Compare.ChangeKind.NewPage => change.NewText.Length == 0
+        Engine.Compare.ChangeKind.PageAdded => change.NewText.Length == 0
             ? "a new page"
             : "a new page, starting “" + Trimmed(change.NewText) + "”",
         _ => $"page {change.OldPage + 1} of the older version was taken out"

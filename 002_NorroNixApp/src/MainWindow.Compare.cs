@@ -26,7 +26,7 @@ public partial class MainWindow
 		ChangeKind.Added => (Color.Parse("#00bb7f"), false, "Added"),
 		ChangeKind.Removed => (Color.Parse("#e0343d"), false, "Removed"),
 		ChangeKind.Reworded => (Color.Parse("#dd7400"), false, "Reworded"),
-		ChangeKind.LookChanged => (Color.Parse("#006fb9"), true, "Looks different"),
+		ChangeKind.LooksDifferent => (Color.Parse("#006fb9"), true, "Looks different"),
 		ChangeKind.PageAdded => (Color.Parse("#00bb7f"), true, "Page added"),
 		_ => (Color.Parse("#e0343d"), true, "Page removed"),
 	};

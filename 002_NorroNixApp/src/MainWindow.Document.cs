@@ -169,7 +169,7 @@ public partial class MainWindow
             var result = await Task.Run(() => PdfDocument.Open(path, password));
             switch (result.Status)
             {
-                case OpenStatus.Ok:
+                case OpenStatus.Opened:
                     return result.Document;
                 case OpenStatus.NeedsPassword or OpenStatus.WrongPassword:
                     // The progress strip is hidden before any dialog, so its cancel can't be
@@ -407,7 +407,7 @@ public partial class MainWindow
     private void InitializePrepareForm()
     {
         PrepareTextButton.Click += (_, _) => SelectPrepareKind(NewFieldKind.Text);
-        PrepareMultilineButton.Click += (_, _) => SelectPrepareKind(NewFieldKind.Multiline);
+        PrepareMultilineButton.Click += (_, _) => SelectPrepareKind(NewFieldKind.MultilineText);
         PrepareCheckboxButton.Click += (_, _) => SelectPrepareKind(NewFieldKind.Checkbox);
         PrepareSignatureButton.Click += (_, _) => SelectPrepareKind(NewFieldKind.Signature);
         PrepareDoneButton.Click += (_, _) =>
@@ -473,7 +473,7 @@ public partial class MainWindow
     {
         _prepareKind = kind;
         PrepareTextButton.IsChecked = kind == NewFieldKind.Text;
-        PrepareMultilineButton.IsChecked = kind == NewFieldKind.Multiline;
+        PrepareMultilineButton.IsChecked = kind == NewFieldKind.MultilineText;
         PrepareCheckboxButton.IsChecked = kind == NewFieldKind.Checkbox;
         PrepareSignatureButton.IsChecked = kind == NewFieldKind.Signature;
         PrepareHint.Text = "Drag a box on the page where the field goes.";
@@ -547,7 +547,7 @@ public partial class MainWindow
             {
                 NewFieldKind.Checkbox => (14.0, 14.0),
                 NewFieldKind.Signature => (200.0, 40.0),
-                NewFieldKind.Multiline => (300.0, 60.0),
+                NewFieldKind.MultilineText => (300.0, 60.0),
                 _ => (200.0, 22.0),
             };
             // A click or sliver becomes a default-size box anchored at the press point, clamped so

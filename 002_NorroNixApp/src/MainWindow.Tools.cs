@@ -417,7 +417,7 @@ public partial class MainWindow
                 StatusText.Text = result.Message;
                 break;
 
-            case OpenStatus.NotFound:
+            case OpenStatus.FileNotFound:
                 // A missing file is dropped from the recent list, so the start screen stops
                 // offering a path that can't open.
                 ShowRecentFiles(_recent.Remove(path));

@@ -5,12 +5,7 @@ namespace NorroNix.Engine;
 // ----------------------------------------------------------------------------
 // ACCESSIBILITY -- tagged PDF, title/language, and the tag tools.
 // ----------------------------------------------------------------------------
-public enum AccessibilityStatus
-{
-    Passed, Warning, Failed,
-    /// <summary>The name the app gives <see cref="Warning"/>: worth doing, not a failure; the same value.</summary>
-    Advice = Warning
-}
+public enum AccessibilityStatus { Passed, Warning, Failed }
 
 /// <summary>What an accessibility repair can put right.</summary>
 public enum AccessibilityFix
@@ -23,8 +18,6 @@ public enum AccessibilityFix
     Title,
     Language,
     FieldDescriptions,
-    /// <summary>The same repair as <see cref="FieldDescriptions"/>, under the name the check list gives it.</summary>
-    FormFields = FieldDescriptions,
     /// <summary>Sets every page's tab order to document structure (/Tabs /S) so a keyboard user moves
     /// through the fields in the order they appear.</summary>
     TabOrder,
@@ -34,14 +27,7 @@ public enum AccessibilityFix
     Bookmarks,
     RecognizeText,
     /// <summary>Writes a plain description under each picture the PDF has nothing to say about.</summary>
-    DescribePictures,
-
-    // The names the app's panel gives the same repairs; the same values.
-
-    /// <summary><see cref="Tags"/>.</summary>
-    Tag = Tags,
-    /// <summary><see cref="DescribePictures"/>: alternative text for the pictures.</summary>
-    Alternatives = DescribePictures,
+    DescribePictures
 }
 
 public enum OpenStatus
@@ -54,7 +40,5 @@ public enum OpenStatus
     /// TooLarge and CouldNotRead are kept apart from NotAPdfOrDamaged, so size and read failures
     /// are not reported as a broken PDF.
     /// </summary>
-    NotAPdfOrDamaged, UnsupportedSecurity, TooLarge, CouldNotRead,
-    /// <summary>Other names the app uses for Opened and FileNotFound; the same values.</summary>
-    Ok = Opened, NotFound = FileNotFound
+    NotAPdfOrDamaged, UnsupportedSecurity, TooLarge, CouldNotRead
 }

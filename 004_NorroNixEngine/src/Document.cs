@@ -17,9 +17,4 @@ namespace NorroNix.Engine;
 public delegate byte[] JpegEncoder(RenderedPage pixels, bool gray, int quality);
 
 /// <summary>The page size used when a picture becomes a page.</summary>
-public enum PicturePageSize
-{
-    Letter, A4, SameAsPicture,
-    /// <summary>The name the app gives <see cref="SameAsPicture"/>; the same value.</summary>
-    ImageSize = SameAsPicture
-}
+public enum PicturePageSize { Letter, A4, SameAsPicture }

@@ -11,11 +11,7 @@ public enum FormFieldKind
     /// <summary>
     /// Unknown covers a widget whose type maps to none of the other kinds.
     /// </summary>
-    Unknown, Text, Checkbox, Radio, ComboBox, ListBox, Signature, PushButton,
-    /// <summary>Other names the app uses for the kinds above; the same values. A radio button is
-    /// a Choice among the buttons that share its name.</summary>
-    CheckBox = Checkbox, RadioButton = Radio, Choice = Radio, Push = PushButton, Button = PushButton,
-    None = Unknown, Unsupported = Unknown
+    Unknown, Text, Checkbox, Radio, ComboBox, ListBox, Signature, PushButton
 }
 
 /// <summary>Kinds of field you can add by hand.</summary>
@@ -28,7 +24,5 @@ public enum NewFieldKind
     /// <summary>A text box the reader can type several lines into.</summary>
     MultilineText,
     Checkbox,
-    Signature,
-    /// <summary>Other names the app uses for Checkbox and MultilineText; the same values.</summary>
-    CheckBox = Checkbox, Multiline = MultilineText
+    Signature
 }

@@ -7,10 +7,6 @@ namespace NorroNix.Engine;
 
 public sealed partial class PdfDocument : IDisposable
 {
-    /// <summary>A PDF/A-2b copy of this PDF; the command line's name for
-    /// <see cref="CreateArchiveCopy"/>.</summary>
-    public PdfAResult PdfACopy() => CreateArchiveCopy();
-
     /// <summary>
     /// An archive copy (PDF/A-2b) of the PDF as it is now, unsaved changes included; this PDF
     /// isn't changed. The copy is written by BuildArchive and then read back as a file of its

@@ -30,12 +30,6 @@ public sealed partial class PdfDocument : IDisposable
     }
 
     /// <summary>
-    /// A picture's alternative text: the same as <see cref="DescribeFigure"/>, under the name the
-    /// app gives it. An empty description makes the picture decorative.
-    /// </summary>
-    public string? SetAltText(PdfFigure figure, string description) => DescribeFigure(figure, description);
-
-    /// <summary>
     /// The same repairs as <see cref="FixAccessibility(AccessibilityFixes, IProgress{double}?, CancellationToken)"/>,
     /// told step by step: <paramref name="step"/> hears what is being done and how far along it is
     /// (done of total), and <paramref name="isCancelled"/> is asked each time whether to stop, which

@@ -52,9 +52,6 @@ public sealed partial class PdfDocument
         return fpdf_annot.FPDFAnnotIsOptionSelected(_form, annot, index) != 0;
     });
 
-    /// <summary>The app's name for <see cref="SelectFieldOption"/>.</summary>
-    public bool ChooseOption(FormField field, int index) => SelectFieldOption(field, index);
-
     /// <summary>
     /// Draws every page's fields (and other annotations) into the page itself, so the values are
     /// part of the page and can no longer be changed. The file is reloaded afterwards, so no field

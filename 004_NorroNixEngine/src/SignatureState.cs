@@ -4,9 +4,4 @@ namespace NorroNix.Engine;
 // SIGNATURES -- what a check of a digital signature found.
 // ----------------------------------------------------------------------------
 /// <summary>The outcome of checking one signature.</summary>
-public enum SignatureState
-{
-    Valid, ValidButChangedSince, Invalid, CannotCheck,
-    /// <summary>The name the app gives <see cref="ValidButChangedSince"/>; the same value.</summary>
-    Altered = ValidButChangedSince
-}
+public enum SignatureState { Valid, ValidButChangedSince, Invalid, CannotCheck }

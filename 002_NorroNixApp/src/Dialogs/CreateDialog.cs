@@ -77,7 +77,7 @@ internal sealed class CreateDialog : Dialog
         // The combo index maps to a page size: 1 is A4, 2 is each picture's own size, and anything
         // else, including no selection, is Letter. Reordering the items above must keep this
         // mapping in step.
-        button.Click += (_, _) => Close(new CreateChoice(source, _pageSize.SelectedIndex switch { 1 => PicturePageSize.A4, 2 => PicturePageSize.ImageSize, _ => PicturePageSize.Letter }));
+        button.Click += (_, _) => Close(new CreateChoice(source, _pageSize.SelectedIndex switch { 1 => PicturePageSize.A4, 2 => PicturePageSize.SameAsPicture, _ => PicturePageSize.Letter }));
         return button;
     }
 }

@@ -151,7 +151,7 @@ public sealed class EngineEditTests
 
         var result = Comparer.Compare(older, newer)!;
         Assert.True(result.WordByWord);
-        Assert.Equal([ChangeKind.Replaced, ChangeKind.Deletion, ChangeKind.Insertion, ChangeKind.NewPage, ChangeKind.Picture],
+        Assert.Equal([ChangeKind.Reworded, ChangeKind.Removed, ChangeKind.Added, ChangeKind.PageAdded, ChangeKind.LooksDifferent],
             result.Changes.Select(c => c.Kind));
         var (reworded, added, page, picture) = (result.Changes[0], result.Changes[2], result.Changes[3], result.Changes[4]);
         Assert.Equal(("brown", "red", 0), (reworded.OldText, reworded.NewText, reworded.NewPage));

@@ -340,7 +340,7 @@ internal static class PdfTools
     {
         CheckOutput(path, output, overwrite);
         using PdfDocument document = Open(path, password);
-        PdfAResult result = document.PdfACopy();
+        PdfAResult result = document.CreateArchiveCopy();
         byte[]? bytes = result.Pdf;
         // The engine's message comes first, followed by any notes, joined by spaces.
         return bytes is null

@@ -116,7 +116,7 @@ public sealed partial class PdfDocument : IDisposable
                     var bounds = placer(new PageRect(l, b, r, t));
                     var paragraph = i < paragraphs.Count ? paragraphs[i] : null;
                     string role = paragraph != null ? roles[i] : type == PageObjectText ? "P" : "Figure";
-                    string kind = type == 1 ? "Text" : "Graphic";
+                    string kind = type == PageObjectText ? "Text" : "Graphic";
                     var mark = PDFiumCore.fpdf_edit.FPDFPageObjAddMark(target, MarkName);
                     PDFiumCore.fpdf_edit.FPDFPageObjMarkSetStringParam(copy.Library, target, mark, "Role", role);
                     PDFiumCore.fpdf_edit.FPDFPageObjMarkSetStringParam(copy.Library, target, mark, "Type", kind);

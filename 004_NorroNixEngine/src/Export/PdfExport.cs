@@ -16,9 +16,9 @@ public static class PdfExport
 
     /// <summary>
     /// The pages' words as a Word document (.docx): each page's paragraphs, in reading order, at
-    /// their own type size, bold and italic as their font is, with a page break between pages and the first page's paper size.
-    /// Pictures and the exact layout aren't carried. <paramref name="progress"/> hears how many
-    /// pages have been read.
+    /// their own type size, bold and italic as their font is, with a page break between pages and
+    /// the first page's paper size. Pictures and the exact layout aren't carried.
+    /// <paramref name="progress"/> hears how many pages have been read.
     /// </summary>
     public static byte[] Word(PdfDocument document, IReadOnlyList<int> pages,
         IProgress<int>? progress = null, CancellationToken cancel = default)

@@ -136,9 +136,9 @@ internal static class Cli
             }
             // Pages are kept in the order given, and duplicates are not removed, so "2,1,2" yields
             // 2, 1, 2.
-            for (var i = start; i <= end; i++)
+            for (long i = start; i <= end; i++)
             {
-                pages.Add(i);
+                pages.Add((int)i);
             }
         }
         return pages;

@@ -19,6 +19,8 @@ internal sealed class CosDocument
     private readonly Dictionary<int, XrefEntry> _xref = new();
     private readonly Dictionary<int, CosObject?> _cache = new();
     private readonly HashSet<int> _loading = new();
+    // Numbers the table section just read marks free; a hybrid file's /XRefStm may still place them.
+    private readonly HashSet<int> _tableFree = new();
     private readonly Dictionary<int, (int First, int[] Numbers, int[] Offsets, byte[] Data)> _objectStreams = new();
 
     private CosDocument(ReadOnlyMemory<byte> data) => _data = data;
@@ -279,7 +281,11 @@ internal sealed class CosDocument
                     if (predictor < 10) throw new CosException("Unsupported stream predictor.");
                     var columns = (int)Math.Clamp(
                         (Resolve(parm?[CosName.Columns]) as CosNumber)?.AsLong ?? 1, 1, 1_000_000);
-                    data = UndoPngPredictor(data, columns);
+                    // A row holds Columns samples of Colors components of BitsPerComponent bits,
+                    // and the left neighbour is one whole pixel (at least one byte) back.
+                    var pixelBits = Math.Clamp((Resolve(parm?["Colors"]) as CosNumber)?.AsLong ?? 1, 1, 32)
+                        * Math.Clamp((Resolve(parm?["BitsPerComponent"]) as CosNumber)?.AsLong ?? 8, 1, 16);
+                    data = UndoPngPredictor(data, (int)((columns * pixelBits + 7) / 8), (int)((pixelBits + 7) / 8));
                 }
             }
         }
@@ -338,9 +344,11 @@ internal sealed class CosDocument
                 newestIsTrailer = false;
             }
 
-            // A hybrid file points from the table to the stream section too.
+            // A hybrid file points from the table to the stream section too, whose entries
+            // stand in for the ones that table gives as free.
             if (Resolve(trailer[CosName.XRefStm]) is CosNumber xs && seen.Add((int)xs.AsLong))
                 ReadXrefSection((int)xs.AsLong);
+            _tableFree.Clear();
 
             // A negative /Prev clamps to -1, which ends the loop; a value past int range is capped
             // rather than wrapped.
@@ -430,9 +438,12 @@ internal sealed class CosDocument
                 var number = first + i;
                 // The first one read wins — it's the newest revision's view.
                 if (!_xref.ContainsKey(number))
+                {
                     _xref[number] = type == "n" && entryOffset > 0 && entryOffset < bytes.Length
                         ? new XrefEntry(1, entryOffset, generation, 0, 0)
                         : new XrefEntry(0, 0, generation, 0, 0);
+                    if (_xref[number].Type == 0) _tableFree.Add(number);
+                }
             }
         }
     }
@@ -483,7 +494,7 @@ internal sealed class CosDocument
                 var f3 = ReadBigEndian(data, at + w[0] + w[1], w[2]);
 
                 var number = (int)(index[s] + k);
-                if (!_xref.ContainsKey(number))
+                if (!_xref.ContainsKey(number) || _tableFree.Remove(number))
                     _xref[number] = type switch
                     {
                         // Type 2 fields are saturated before they are narrowed to int.
@@ -596,7 +607,7 @@ internal sealed class CosDocument
 
     // ----- filters -----
 
-    private static byte[] UndoPngPredictor(byte[] data, int columns)
+    private static byte[] UndoPngPredictor(byte[] data, int columns, int pixel)
     {
         var rowLength = columns + 1;
         // Each row is one filter-tag byte plus columns data bytes, so the total must be a whole
@@ -617,10 +628,10 @@ internal sealed class CosDocument
             for (var x = 0; x < columns; x++)
             {
                 var value = data[row * rowLength + 1 + x];
-                // Bytes left of the first column count as zero, per PNG.
-                var left = x > 0 ? line[x - 1] : 0;
+                // Bytes left of the first pixel count as zero, per PNG.
+                var left = x >= pixel ? line[x - pixel] : 0;
                 var up = previous[x];
-                var upLeft = x > 0 ? previous[x - 1] : 0;
+                var upLeft = x >= pixel ? previous[x - pixel] : 0;
 
                 line[x] = (byte)(filter switch
                 {

@@ -165,14 +165,15 @@ internal static class FormRepair {
         /// are carried into the copy; ancestors that hold /Kids are copied as well.
         /// </summary>
         CosRef? CopyParent(CosDocument source, int import, int num, int depth) {
-            // A cached copy is returned before the depth and cycle checks, so several widgets
-            // under one source parent share one copy.
-            if (_copied.TryGetValue((import, num), out var existing)) return existing;
+            // A cached copy is returned before the depth check, so several widgets under one
+            // source parent share one copy; one still on the current ancestor chain is a Parent
+            // cycle and gives none.
+            if (_copied.TryGetValue((import, num), out var existing)) return _copying.Contains((import, num)) ? null : existing;
             // _copying holds the objects on the current ancestor chain; meeting one again is a
             // Parent cycle and ends the climb.
             if (depth > MaxDepth || source.GetObject(num) is not CosDict parent || !_copying.Add((import, num))) return null;
             // The number is taken and cached before the body is built, so a recursive call on the
-            // same object finds it instead of copying again.
+            // same object finds it (and stops there) instead of copying again.
             var copied = new CosRef(_next++, 0);
             _copied[(import, num)] = copied;
             _kids[copied.Number] = [];

@@ -51,9 +51,9 @@ internal static class ImageShrinker
         {
             return null;
         }
-        // The ratio brings the longest side to exactly maxSide, so 4000x3000 with maxSide 1000
-        // gives 1000x750.
-        double ratio = (double)maxSide / Math.Max(width, height);
+        // The ratio brings the longest side to exactly the larger of maxSide and MinSide, so
+        // 4000x3000 with maxSide 1000 gives 1000x750, and with maxSide 200 gives 300x225.
+        double ratio = (double)Math.Max(maxSide, MinSide) / Math.Max(width, height);
         // Each side is kept at one pixel or more, so a thin strip never rounds down to zero.
         return (Math.Max(1, (int)Math.Round(width * ratio)), Math.Max(1, (int)Math.Round(height * ratio)), components == 1);
     }

@@ -113,7 +113,7 @@ internal static class Redactor
             var cleaned = acroForm.ShallowCopy();
             cleaned["XFA"] = null; // the XML twin of the same form; /NeedAppearances covers the rest
             if (cos.Resolve(acroForm["Fields"]) is CosArray fields)
-                cleaned["Fields"] = new CosArray(KeepFields(cos, fields.Items, removedWidgets, redactedPages, overrides, 0));
+                cleaned["Fields"] = new CosArray(KeepFields(cos, fields.Items, removedWidgets, redactedPages, overrides, pattern, 0));
             if (cos.Resolve(acroForm["CO"]) is CosArray co)
                 cleaned["CO"] = new CosArray(co.Items.Where(i => i is not CosRef r || !removedWidgets.Contains(r.Number)));
             if (catalog["AcroForm"] is CosRef acroFormRef)
@@ -263,7 +263,7 @@ internal static class Redactor
 
     /// <summary>The field tree minus everything that pointed at a widget on a redacted page (their terminal fields, and kids arrays that ended empty).</summary>
     private static List<CosObject> KeepFields(CosDocument cos, IEnumerable<CosObject> items,
-        HashSet<int> removed, HashSet<int> redactedPages, Dictionary<int, CosObject> overrides, int depth)
+        HashSet<int> removed, HashSet<int> redactedPages, Dictionary<int, CosObject> overrides, Regex? pattern, int depth)
     {
         var kept = new List<CosObject>();
         foreach (CosObject item in items)
@@ -281,7 +281,7 @@ internal static class Redactor
             }
             if (depth < 32 && child is not null && cos.Resolve(child["Kids"]) is CosArray kids)
             {
-                List<CosObject> keptKids = KeepFields(cos, kids.Items, removed, redactedPages, overrides, depth + 1);
+                List<CosObject> keptKids = KeepFields(cos, kids.Items, removed, redactedPages, overrides, pattern, depth + 1);
                 // A parent left with no kids is removed too, and that prunes empty branches up the
                 // tree.
                 if (keptKids.Count == 0)
@@ -291,10 +291,11 @@ internal static class Redactor
                     continue;
                 }
                 // Only a referenced parent whose kids changed gets a replacement copy. A parent
-                // held inline keeps its original kids array.
+                // held inline keeps its original kids array. The sweep skips numbers already
+                // replaced, so the copy gets its erasure here.
                 if (keptKids.Count != kids.Items.Count && item is CosRef fieldRef)
                 {
-                    CosDict fieldCopy = child.ShallowCopy();
+                    CosDict fieldCopy = Cleaned(child, pattern, 0) as CosDict ?? child.ShallowCopy();
                     fieldCopy["Kids"] = new CosArray(keptKids);
                     overrides[fieldRef.Number] = fieldCopy;
                 }

@@ -139,6 +139,20 @@ public sealed class CliJobTests
         Assert.Contains("<pdfaid:part>2</pdfaid:part>", xmp);
         Assert.Contains("<pdfaid:conformance>B</pdfaid:conformance>", xmp);
         Assert.Contains("Page five", Text(output));
+
+        // A check box whose mark is three dingbats on two lines, over a picture whose rows are
+        // predicted per RGB pixel (LZW, which an archive holds decoded).
+        const string mark = "q 20 0 0 20 40 10 cm /Im Do Q BT /ZaDb 12 Tf 14 TL 2 24 Td (44) Tj T* (4) Tj ET";
+        var marked = TestPdf.Pages(["Check"], catalog: "/AcroForm << /Fields [6 0 R] >>", page: "/Annots [6 0 R]",
+            "<< /Type /Annot /Subtype /Widget /FT /Btn /T (ok) /V /Yes /AS /Yes /Rect [100 500 160 540] /F 4 /P 4 0 R /AP << /N << /Yes 7 0 R >> >> >>",
+            $"<< /Subtype /Form /BBox [0 0 60 40] /Resources << /Font << /ZaDb 8 0 R >> /XObject << /Im 9 0 R >> >> /Length {mark.Length} >>\nstream\n{mark}\nendstream",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /ZapfDingbats >>",
+            "<< /Subtype /Image /Width 2 /Height 2 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter [/ASCIIHexDecode /LZWDecode] "
+            + "/DecodeParms [null << /Predictor 15 /Colors 3 /Columns 2 >>] /Length 37 >>\nstream\n80005FE0000005FE000080000FF7FBFC0101>\nendstream");
+        Run("archive", Input(marked, "marked.pdf"), Output("marked-a.pdf"));
+        var drawn = System.Text.Encoding.Latin1.GetString(PlainContent(Output("marked-a.pdf")));
+        Assert.Contains("q 12 0 0 12 12.152 24 cm", drawn); // one check mark's width after the first
+        Assert.Contains("q 12 0 0 12 2 10 cm", drawn);      // and one leading below it
     }
 
     [Fact]
@@ -162,6 +176,24 @@ public sealed class CliJobTests
             sizes.Add(result.GetProperty("bytes").GetInt64());
         }
         Assert.True(sizes[0] < sizes[1] && sizes[1] < sizes[2] && sizes[2] < pdf!.Length);
+
+        // On a small page (192 points, so 256 pixels at 96 dpi) a picture still keeps 300 a side.
+        var small = new RenderedPage(0, 400, 400, 1600, pixels[..640_000]);
+        (pdf, _) = PdfDocument.FromPictures(
+            [new PictureSource(cli::NorroNix.App.Imaging.Jpeg(small, false, 98)!, small)], PicturePageSize.SameAsPicture);
+        Run("compress", Input(pdf!, "small.pdf"), Output("small-out.pdf"), "smallest");
+        Assert.Contains("/Width 300", System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(Output("small-out.pdf"))));
+
+        // A hybrid file: its table gives the font as free, the stream its /XRefStm names has it
+        // in an object stream.
+        const string font = "3 0 << /Type /Font /Subtype /Type1 /BaseFont /Courier >>";
+        var hybrid = System.Text.Encoding.Latin1.GetString(TestPdf.Pages(["Hybrid"], "", "",
+            $"<< /Type /ObjStm /N 1 /First 4 /Length {font.Length} >>\nstream\n{font}\nendstream",
+            "<< /Type /XRef /W [1 1 1] /Index [3 1] /Size 8 /Length 3 >>\nstream\n\u0002\u0006\u0000\nendstream"));
+        hybrid = hybrid.Replace($"{hybrid.IndexOf("3 0 obj"):D10} 00000 n", "0000000000 00000 f")
+            .Replace("/Root 1 0 R >>", $"/Root 1 0 R /XRefStm {hybrid.IndexOf("7 0 obj")} >>");
+        Run("compress", Input(System.Text.Encoding.Latin1.GetBytes(hybrid), "hybrid.pdf"), Output("hybrid-out.pdf"));
+        Assert.Contains("/Courier", System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(Output("hybrid-out.pdf"))));
     }
 
     [Fact]
@@ -188,6 +220,14 @@ public sealed class CliJobTests
         using var document = PdfDocument.Open(output).Document;
         Assert.Empty(document.Find("1234"));
         Assert.DoesNotContain("secret", System.Text.Encoding.Latin1.GetString(PlainContent(output)));
+
+        // A field with a widget on a blacked-out page and one on a kept page loses the words too.
+        var form = TestPdf.Pages(["Page one", "The secret code"], catalog: "/AcroForm << /Fields [8 0 R] >>", page: "/Annots [9 0 R]",
+            "<< /FT /Tx /T (code) /V (secret) /Kids [9 0 R 10 0 R] >>",
+            "<< /Type /Annot /Subtype /Widget /Parent 8 0 R /Rect [300 600 500 630] /P 4 0 R >>",
+            "<< /Type /Annot /Subtype /Widget /Parent 8 0 R /Rect [300 600 500 630] /P 6 0 R >>");
+        Run("redact", Input(form, "form.pdf"), Output("form-out.pdf"), "secret");
+        Assert.Equal("XXXXXX", Assert.Single(Run("fields", Output("form-out.pdf")).EnumerateArray()).GetProperty("value").GetString());
     }
 
     private static byte[] PlainContent(string pdf)

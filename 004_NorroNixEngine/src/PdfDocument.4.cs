@@ -92,36 +92,8 @@ public sealed partial class PdfDocument : IDisposable
         // existing number, and object 0 stays reserved even for an empty table.
         int next = Math.Max(cos.Size, 1);
 
-        // Fonts that are drawn with but not embedded. A free stand-in is
-        // embedded in their place; a dingbat face, which has none, is set
-        // aside for the check box pass below; any other face blocks.
-        HashSet<int> promoted = FontsUsedForRendering(cos);
-        var dingbatForms = new HashSet<int>();
-        for (int i = 1; i < cos.Size; i++)
-        {
-            if (!promoted.Contains(i)) continue;
-            if (cos.GetObject(i) is not CosDict font
-                || cos.Resolve(font["Type"]) is not CosName { Value: "Font" }
-                || !NotEmbedded(cos, font)) continue;
-            if (FontSubstitute.For(cos, font) is { } face)
-            {
-                // The font file is added before the descriptor that points at it, and the
-                // descriptor before the font that points at it. Each reference exists before the
-                // dictionary holding it is stored.
-                face.Item2["FontFile2"] = AddContent(face.Item3);
-                face.Item1["FontDescriptor"] = AddContent(face.Item2);
-                overrides[i] = face.Item1;
-                continue;
-            }
-            string? baseFont = (cos.Resolve(font["BaseFont"]) as CosName)?.Value;
-            if (baseFont is not null
-                && baseFont.Contains("Dingbat", StringComparison.OrdinalIgnoreCase))
-                dingbatForms.Add(i);
-            else
-                blockers.Add("it draws text in " + (baseFont ?? "a font")
-                    + ", which isn't in the file and has no free stand-in.");
-        }
-
+        // Inline fonts are hoisted first, so that the stand-in check below sees them under their
+        // new numbers.
         for (int i = 1; i < cos.Size; i++)
         {
             CosObject current = overrides.TryGetValue(i, out var cur) ? cur : cos.GetObject(i);
@@ -140,6 +112,40 @@ public sealed partial class PdfDocument : IDisposable
                 if (hoisted is not null)
                     overrides[i] = new CosNewStream(hoisted, cos.RawData(st).ToArray());
             }
+        }
+
+        // Fonts that are drawn with but not embedded. A free stand-in is
+        // embedded in their place; a dingbat face, which has none, is set
+        // aside for the check box pass below; any other face blocks.
+        HashSet<int> promoted = FontsUsedForRendering(cos);
+        var dingbatForms = new HashSet<int>();
+        for (int i = 1; i < next; i++)
+        {
+            // Fonts hoisted above, numbered from the file's size up, get a stand-in where there
+            // is one, drawn with or not.
+            if (i < cos.Size && !promoted.Contains(i)) continue;
+            if ((i < cos.Size ? cos.GetObject(i) : overrides[i]) is not CosDict font
+                || cos.Resolve(font["Type"]) is not CosName { Value: "Font" }
+                || !NotEmbedded(cos, font)) continue;
+            if (FontSubstitute.For(cos, font) is { } face)
+            {
+                // The font file is added before the descriptor that points at it, and the
+                // descriptor before the font that points at it. Each reference exists before the
+                // dictionary holding it is stored.
+                face.Item2["FontFile2"] = AddContent(face.Item3);
+                face.Item1["FontDescriptor"] = AddContent(face.Item2);
+                overrides[i] = face.Item1;
+                continue;
+            }
+            // One without is left to the archive check, which names it where it is drawn.
+            if (i >= cos.Size) continue;
+            string? baseFont = (cos.Resolve(font["BaseFont"]) as CosName)?.Value;
+            if (baseFont is not null
+                && baseFont.Contains("Dingbat", StringComparison.OrdinalIgnoreCase))
+                dingbatForms.Add(i);
+            else
+                blockers.Add("it draws text in " + (baseFont ?? "a font")
+                    + ", which isn't in the file and has no free stand-in.");
         }
 
         var strippedPages = new HashSet<int>();
@@ -210,9 +216,11 @@ public sealed partial class PdfDocument : IDisposable
                         + "NorroNix can't redraw for an archive.");
                     continue;
                 }
-                var f2 = st.Dictionary.ShallowCopy();
+                // A stream the hoisting already rewrote is built on, so its hoisted fonts stay.
+                var f2 = (overrides.TryGetValue(n, out var earlier) && earlier is CosNewStream hoistedLook
+                    ? hoistedLook.Dictionary : st.Dictionary).ShallowCopy();
                 var res = cos.ResolveDict(f2["Resources"])!.ShallowCopy();
-                var fonts = resources.ShallowCopy();
+                var fonts = cos.ResolveDict(res["Font"])!.ShallowCopy();
                 // Setting an entry to null removes it, so only the dingbat names leave the font
                 // resources.
                 foreach (string name in hers) fonts[name] = null;
@@ -277,6 +285,12 @@ public sealed partial class PdfDocument : IDisposable
         for (int i = 1; i < cos.Size; i++)
         {
             CosObject current = overrides.TryGetValue(i, out var cur) ? cur : cos.GetObject(i);
+            // A stream whose dictionary the hoisting replaced still holds the file's data, so one
+            // packed with LZW or Crypt is read from the file under that dictionary and re-encoded
+            // below.
+            if (current is CosNewStream hoisted && cos.GetObject(i) is CosStream stored
+                && Filters(cos, hoisted.Dictionary).Any(f => f is "LZWDecode" or "LZW" or "Crypt"))
+                current = stored with { Dictionary = hoisted.Dictionary };
             if (current is CosDict d)
             {
                 // Cleaned returns a new dictionary only when it removed something, so untouched
@@ -351,7 +365,10 @@ public sealed partial class PdfDocument : IDisposable
         // neither belongs in an archive.
         if (cos.ResolveDict(cat["AcroForm"]) is { } acroForm)
         {
-            var f = acroForm.ShallowCopy();
+            // An indirect AcroForm an earlier pass already rewrote, for example with hoisted
+            // fonts, is built on rather than read again from the file.
+            var f = ((cat["AcroForm"] is CosRef rewritten && overrides.TryGetValue(rewritten.Number, out var formOverride)
+                ? formOverride as CosDict : null) ?? acroForm).ShallowCopy();
             f["XFA"] = null;
             f["NeedAppearances"] = null;
             // With the signatures voided above, the flag saying the form
@@ -370,12 +387,11 @@ public sealed partial class PdfDocument : IDisposable
             // its /AS entry.
             if (cos.ResolveDict(oc["D"]) is { } defaultConfig)
                 f["D"] = NamedConfig(defaultConfig, "Default");
-            // A configuration reached through a reference is left as it is. Only direct ones are
-            // named, counted from 1, for example "Configuration 2" for the second.
+            // The other configurations are named counted from 1, for example "Configuration 2"
+            // for the second; one reached through a reference is written in its place.
             if (cos.Resolve(oc["Configs"]) is CosArray configs)
                 f["Configs"] = new CosArray(
-                    configs.Items.Select((c, i) => c is CosRef r ? (CosObject)r
-                        : cos.ResolveDict(c) is { } cd ? NamedConfig(cd,
+                    configs.Items.Select((c, i) => cos.ResolveDict(c) is { } cd ? NamedConfig(cd,
                             "Configuration " + (i + 1)) : c));
 
             cat["OCProperties"] = f;

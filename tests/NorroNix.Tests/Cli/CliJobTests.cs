@@ -139,6 +139,16 @@ public sealed class CliJobTests
         Assert.Contains("<pdfaid:part>2</pdfaid:part>", xmp);
         Assert.Contains("<pdfaid:conformance>B</pdfaid:conformance>", xmp);
         Assert.Contains("Page five", Text(output));
+
+        // A form packed with LZW whose font is written inline: the font gets a stand-in and the form is repacked.
+        var packed = TestPdf.Build(["<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /XObject << /X1 5 0 R >> >> /Contents 4 0 R >>",
+            "<< /Length 6 >>\nstream\n/X1 Do\nendstream",
+            "<< /Subtype /Form /BBox [0 0 612 792] /Resources << /Font << /F1 << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> >> >> "
+            + "/Filter [/ASCIIHexDecode /LZWDecode] /Length 101 >>\nstream\n"
+            + "80108A820179186220190D04054330806E32100DC603010150C82014140C26335994C820331BCE46D14880A86A10114A9010>\nendstream"]);
+        Run("archive", Input(packed, "packed.pdf"), Output("packed (archive).pdf"));
+        Assert.Contains("Packed form", Text(Output("packed (archive).pdf")));
     }
 
     [Fact]

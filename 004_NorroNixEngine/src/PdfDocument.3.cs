@@ -91,6 +91,8 @@ public sealed partial class PdfDocument : IDisposable
         if ((uint)pageIndex >= (uint)PageCount) return null;
         return Pdfium.Run<(double Width, double Height)?>(() =>
         {
+            // Checked again inside the job, as in WithPage.
+            if (_disposed) return null;
             var page = fpdfview.FPDF_LoadPage(_document, pageIndex);
             if (IsNull(page)) return null;
             try

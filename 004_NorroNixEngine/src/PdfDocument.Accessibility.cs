@@ -132,7 +132,7 @@ public sealed partial class PdfDocument : IDisposable
                     // whole numbers here; a 612-point width becomes 61200.
                     PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "Shown", (int)Math.Round(shown.Width * 100));
                     PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "ShownH", (int)Math.Round(shown.Height * 100));
-                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "PageH", (int)Math.Round(paragraph?.PageHeight ?? 0));
+                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "PageH", (int)Math.Round((paragraph?.PageHeight ?? 0) * 100));
                     var element = paragraphElements.TryGetValue(i, out var made) ? made : paragraphElements[i] = new(role, new List<int>(), page, i);
                     // An element joins the list only on its first object, so a paragraph with
                     // several objects gives one element holding all their MCIDs.

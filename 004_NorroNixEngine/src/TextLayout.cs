@@ -282,7 +282,8 @@ internal static class TextLayout
                 var rest = word;
                 // A single remaining character is never split further, even if it alone exceeds
                 // the limit.
-                while (measure(rest) > limit && rest.Length > 1)
+                while (measure(rest) > limit
+                    && rest.Length > System.Globalization.StringInfo.GetNextTextElementLength(rest))
                 {
                     var fit = Fit(rest, limit, measure);
                     lines.Add((rest[..fit], LineEnd.Joined));
@@ -300,7 +301,7 @@ internal static class TextLayout
     private static int Fit(string word, double limit, System.Func<string, double> measure)
     {
         var info = new System.Globalization.StringInfo(word);
-        var fit = 1;
+        var fit = System.Globalization.StringInfo.GetNextTextElementLength(word);
         // Prefixes grow by text elements, so a surrogate pair or combining sequence is never cut.
         for (var n = 1; n <= info.LengthInTextElements; n++)
         {
@@ -308,8 +309,8 @@ internal static class TextLayout
             if (measure(part) > limit) break;
             fit = part.Length;
         }
-        // At least one UTF-16 unit is returned even if the first element does not fit, so the
-        // caller's loop always makes progress.
+        // At least the first text element is returned even if it does not fit, so the caller's
+        // loop always makes progress.
         return fit;
     }
 }

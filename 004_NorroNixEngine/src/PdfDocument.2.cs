@@ -218,7 +218,7 @@ public sealed partial class PdfDocument : IDisposable
             var shown = GetPageSize(group.Key) ?? (612d, 792d);
             var bounds = WithPage(group.Key, page => MarkedContentBounds(page, shown))
                 ?? new Dictionary<int, PageRect>();
-            foreach (var (page, _, ids, text) in group)
+            foreach (var (element, _, ids, text) in group)
             {
                 // Figures whose marked content has no bounds on the page get the default empty
                 // rectangle from DefaultIfEmpty.
@@ -227,7 +227,7 @@ public sealed partial class PdfDocument : IDisposable
                     .Select(id => bounds[id])
                     .DefaultIfEmpty()
                     .Aggregate((a, b) => a.Union(b));
-                figures.Add(new PdfFigure(page, group.Key, extent, text));
+                figures.Add(new PdfFigure(element, group.Key, extent, text));
             }
         }
         // Figures are ordered by page, then from top to bottom.

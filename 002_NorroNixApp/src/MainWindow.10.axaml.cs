@@ -47,6 +47,8 @@ public partial class MainWindow : Window
             if (rendered is null) continue;
 
             IReadOnlyList<OcrWord>? found = await TextRecognition.RecognizeAsync(rendered);
+            // Reading the words is awaited too, so the same check is made again before marking up.
+            if (!ReferenceEquals(_document, document)) { notScanned ??= "The PDF was closed while it was being read."; break; }
             if (found is null) continue;
 
             // A page counts only when MarkUp reports success; words found on a page whose markup

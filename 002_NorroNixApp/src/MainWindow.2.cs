@@ -81,9 +81,14 @@ public partial class MainWindow
                 var page = await InBackground<RenderedPage>(
                     () => document.RenderPage(index, pixelWidth), null);
                 // The document can be closed or replaced while a page renders; a stale result must
-                // not land in the new document's thumbnails, so the loop stops.
+                // not land in the new document's thumbnails, so the loop stops. The new document's
+                // own pass found this one running, so it is scheduled again here.
                 if (!ReferenceEquals(_document, document))
+                {
+                    _thumbnailLoopRunning = false;
+                    ScheduleThumbnails();
                     return;
+                }
                 if (page is not null)
                     image.Source = ToBitmap(page);
             }

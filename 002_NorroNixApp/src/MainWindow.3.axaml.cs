@@ -367,7 +367,7 @@ public partial class MainWindow : Window
         foreach (var tool in VisibleTools())
         {
             var label = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("Auto,*,Auto") };
-            label.Children.Add(new Icons.IconView(tool.Icon, PageGap)
+            label.Children.Add(new Icons.IconView(tool.Icon, IconSize)
             {
                 Margin = new(0, 0, 12, 0),
                 VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center

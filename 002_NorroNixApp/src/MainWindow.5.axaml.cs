@@ -47,12 +47,13 @@ public partial class MainWindow : Window
                     MinHeight = field.IsMultiline ? 90 : 0,
                     PasswordChar = field.IsPassword ? '•' : '\0',
                 };
-                // This holds the value the editor started with. The lambda closes over it, so
-                // focus leaving a box that was never changed doesn't add an undo step.
+                // This holds the value last written to the field, starting with the editor's. The
+                // lambda closes over it, so focus leaving a box that wasn't changed since doesn't
+                // add an undo step.
                 var committed = field.Value;
                 box.LostFocus += (_, _) =>
                 {
-                    if (box.Text != committed) { ApplyField(field, d => d.SetFieldText(field, box.Text)); }
+                    if (box.Text != committed && ApplyField(field, d => d.SetFieldText(field, box.Text))) { committed = box.Text; }
                 };
                 box.KeyDown += (_, e) =>
                 {
@@ -111,7 +112,7 @@ public partial class MainWindow : Window
                 if (signed) { stackSig.Children.Add(PanelText("This signature field is signed. See the check at the top of this panel.")); }
                 else
                 {
-                    stackSig.Children.Add(PanelButton("signature", "Put my signature here", false, () => AddSignatureAsync()));
+                    stackSig.Children.Add(PanelButton("signature", "Put my signature here", false, () => AddSignatureAsync((field.PageIndex, field.Rect))));
                     stackSig.Children.Add(PanelButton("badge-check", "Sign here with a certificate", false, () => SignWithCertificateAsync((field.PageIndex, field.Rect))));
                 }
                 editor = stackSig;

@@ -161,8 +161,9 @@ public partial class MainWindow : Window
 		});
 		var path = saved is not null ? saved.TryGetLocalPath() : null;
 		// Paths are compared fully resolved and case-insensitively, so a different spelling of the
-		// open file is still refused; a cancelled picker returns null without a message.
-		if (path is null || string.Equals(Path.GetFullPath(path), Path.GetFullPath(_documentPath ?? ""), StringComparison.OrdinalIgnoreCase))
+		// open file is still refused; a cancelled picker returns null without a message. With no
+		// open file there is nothing to refuse.
+		if (path is null || _documentPath is not null && string.Equals(Path.GetFullPath(path), Path.GetFullPath(_documentPath), StringComparison.OrdinalIgnoreCase))
 		{
 			if (saved is not null)
 			{

@@ -460,6 +460,10 @@ public partial class MainWindow
             // so a long document drawn in several passes still lands in the right place at the end.
             while (true)
             {
+                // A PDF opened while this loop runs found it running and left its pages to it, so
+                // each pass draws the PDF that is open now.
+                if (_document is not { } current) break;
+                document = current;
                 int generation = _renderGeneration;
                 double height = Math.Max(PagesScroller.Viewport.Height, 1);
                 // Pages not yet in the visual tree give NaN and are left out of both drawing and

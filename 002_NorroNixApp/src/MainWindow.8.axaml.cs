@@ -113,11 +113,12 @@ public partial class MainWindow : Avalonia.Controls.Window
         // Check again, then show the next picture to describe
         _accessibility = await InBackground(() => document.CheckAccessibility(), _accessibility ?? Array.Empty<AccessibilityCheck>());
         _figures = await InBackground(() => document.GetFigures(), _figures);
-        // The figure list is rebuilt, so the picture is found again by page and figure index. It
-        // becomes null if that picture no longer appears.
+        // The figure list is rebuilt, so the picture is found again by page and figure index, and
+        // the next one is the one after it. It becomes null if that picture no longer appears or
+        // was the last.
         _currentFigure = _figures.Select((f, i) => (Figure: f, Index: i))
             .Where(x => x.Figure.PageIndex == figure.PageIndex && x.Figure.Element == figure.Element)
-            .Select(x => x.Index).DefaultIfEmpty(-1).First() is >= 0 and var mark ? mark : null;
+            .Select(x => x.Index + 1).DefaultIfEmpty(-1).First() is >= 0 and var mark && mark < _figures.Count ? mark : null;
         this.BuildAccessibilityPanel();
         this.ShowFigureMarks();
         if (_currentFigure is int next) this.GoToPage(_figures[next].PageIndex);

@@ -325,6 +325,7 @@ public partial class MainWindow
             ticker.Stop();
             HideProgress();
             StatusText.Text = "Conversion cancelled.";
+            try { Directory.Delete(Path.GetDirectoryName(temp)!, recursive: true); } catch (IOException) { }
             return;
         }
         ticker.Stop();
@@ -333,7 +334,10 @@ public partial class MainWindow
         // Both are checked, because the converter can report no error and still leave no file
         // behind.
         if (error is not null || !File.Exists(temp))
-        { await Dialog.ShowMessageAsync(this, "Not converted", error ?? "The file couldn't be converted."); return; }
+        {
+            try { Directory.Delete(Path.GetDirectoryName(temp)!, recursive: true); } catch (IOException) { }
+            await Dialog.ShowMessageAsync(this, "Not converted", error ?? "The file couldn't be converted."); return;
+        }
 
         var pdf = await File.ReadAllBytesAsync(temp);
         // The temp folder was made for this conversion only, so the whole folder goes. If deleting

@@ -163,7 +163,7 @@ public partial class MainWindow
         }
         string? password = null;
         // At most five opens: the first without a password, then up to four password tries. After
-        // that the file counts as not opening, and null is returned with no message.
+        // that no password is asked for: the file counts as not opening, and its message is shown.
         for (var attempt = 0; attempt < 5; attempt++)
         {
             var result = await Task.Run(() => PdfDocument.Open(path, password));
@@ -171,7 +171,7 @@ public partial class MainWindow
             {
                 case OpenStatus.Opened:
                     return result.Document;
-                case OpenStatus.NeedsPassword or OpenStatus.WrongPassword:
+                case OpenStatus.NeedsPassword or OpenStatus.WrongPassword when attempt < 4:
                     // The progress strip is hidden before any dialog, so its cancel can't be
                     // pressed underneath the dialog.
                     HideProgress();
@@ -354,7 +354,7 @@ public partial class MainWindow
             var remaining = fraction2 > 0.04 ? (DateTime.UtcNow - started).TotalSeconds / fraction2 * (1 - fraction2) : double.NaN;
             var time = double.IsNaN(remaining) ? " This isn't going to be quick."
                 : remaining < 10 ? ""
-                : remaining < 60 ? $" About {Math.Max(5, (int)Math.Round(remaining / 10)) * 10} seconds left."
+                : remaining < 60 ? $" About {Math.Max(5, (int)Math.Round(remaining / 10) * 10)} seconds left."
                 : $" About {(int)Math.Round(remaining / 60)} minutes left.";
             ShowProgress($"Making the archive copy… {(int)(fraction2 * 100)}%.{time}", fraction2 * 100, cancel.Cancel);
         }

@@ -68,13 +68,14 @@ public partial class MainWindow
         var (changed, words, failure) = await RecognizePagesAsync(document, scanned, cancel);
         HideProgress();
 
-        // BeforeEdit took an undo step; give it back when nothing changed.
+        // BeforeEdit took an undo step; give it back when nothing changed. A PDF closed or
+        // replaced meanwhile took its undo steps with it, so none is given back then.
         if (changed.Count > 0)
         {
             // Only pages that gained text are refreshed.
             AfterEdit(changed.ToArray());
         }
-        else
+        else if (_document == document)
         {
             _undo.RemoveLast();
         }
@@ -83,7 +84,8 @@ public partial class MainWindow
         // A failure message takes priority. A stop part-way still reports the pages that were
         // finished, since those changes stay.
         StatusText.Text = failure ?? (changed.Count == 0
-            ? "No words were found on the scanned pages. They may be pictures without text, or too faint to read."
+            ? (cancel.IsCancellationRequested ? "Stopped. No page was made searchable."
+                : "No words were found on the scanned pages. They may be pictures without text, or too faint to read.")
             : (cancel.IsCancellationRequested ? "Stopped. " : "") + $"Made {pagesDone} searchable ({words:N0} words). Save to keep it; Undo takes it back.");
     }
 }

@@ -37,8 +37,8 @@ internal sealed class StampDialog : Dialog
     readonly string? _person;
 
     /// <summary>
-    /// Index into Presets, or -1 while custom words are in use; every read goes through
-    /// Math.Max(_chosen, 0).
+    /// Index into Presets of the highlighted card, or of the card highlighted last while custom
+    /// words are in use; every read goes through Math.Max(_chosen, 0).
     /// </summary>
     int _chosen;
 
@@ -131,7 +131,7 @@ internal sealed class StampDialog : Dialog
 
     void Choose(int index)
     {
-        _chosen = index;
+        if (index >= 0) _chosen = index;
         for (int i = 0; i < _cards.Count; i++)
         {
             _cards[i].BorderBrush = i == index ? new SolidColorBrush(Color.Parse("#002643")) : Brushes.Transparent;

@@ -43,7 +43,7 @@ public sealed class ConvertJobsTests : IDisposable
         var path = Write("form.pdf", TestPdf.Build([
             "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [6 0 R] >> >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
             "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 7 0 R >> /XObject << /Im1 5 0 R >> >> /Contents 4 0 R /Annots [6 0 R] >>",
-            Stream("", "BT /F1 24 Tf 72 720 Td (Report on apples) Tj 0 -30 Td (Your name) Tj ET q 200 0 0 150 72 450 cm /Im1 Do Q BT 3 Tr /F1 12 Tf 72 400 Td (Sales doubled) Tj ET"),
+            Stream("", "BT /F1 24 Tf 72 720 Td (Report on apples) Tj 0 -30 Td (Your name) Tj ET q 200 0 0 150 72 450 cm /Im1 Do Q BT 3 Tr /F1 12 Tf 72 400 Td (Sales doubled) Tj ET q 100 0 0 75 72 200 cm /Im1 Do Q"),
             Stream("/Type /XObject /Subtype /Image /Width 1 /Height 1 /ColorSpace /DeviceGray /BitsPerComponent 8", "\x80"),
             "<< /Type /Annot /Subtype /Widget /FT /Tx /T (name1) /Rect [200 680 400 700] /P 3 0 R /F 4 >>",
             "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"]));
@@ -59,19 +59,23 @@ public sealed class ConvertJobsTests : IDisposable
             if (fix == "Set the language") Click(Dialog<Window>(window), "Continue");
             AppStartTests.WaitFor(() => !Failing(window).Contains(check) && window.FindControl<Control>("ProgressPanel")!.IsVisible == false);
         }
-        // Tagging made the picture a Figure, which then gets its description.
+        // Tagging made each picture a Figure, which then gets its description; saving one shows the next.
         Assert.Equal(["Picture descriptions"], Failing(window));
-        var box = window.GetLogicalDescendants().OfType<TextBox>()
-            .Single(b => AutomationProperties.GetName(b) == "Description of the picture on page 1");
-        box.Text = "Bar chart of sales";
+        TextBox Box(int index) => window.GetLogicalDescendants().OfType<TextBox>()
+            .Where(b => AutomationProperties.GetName(b) == "Description of the picture on page 1").ElementAt(index);
+        Box(0).Text = "Bar chart of sales";
         Click(window, "Save the description");
+        AppStartTests.WaitFor(() => Status(window) == "Description saved. Here's the next picture to describe.");
+        Assert.Equal(2, ((Border)Box(1).Parent!.Parent!).BorderThickness.Left);
+        Box(1).Text = "Logo";
+        Click((Control)Box(1).Parent!, "Save the description");
         AppStartTests.WaitFor(() => !Failing(window).Contains("Picture descriptions"));
         Assert.Empty(Failing(window));
         Save(window);
         using (var saved = PdfDocument.Open(path).Document!)
         {
             Assert.All(saved.CheckAccessibility(), c => Assert.Equal(AccessibilityStatus.Passed, c.Status));
-            Assert.Equal("Bar chart of sales", Assert.Single(saved.GetFigures()).Description);
+            Assert.Equal(["Bar chart of sales", "Logo"], saved.GetFigures().Select(f => f.Description));
         }
         window.Close();
     }
@@ -225,6 +229,16 @@ public sealed class ConvertJobsTests : IDisposable
         window = Open(Write("text.pdf", TestPdf.Pages("Already words")));
         Tool(window, "Scan & OCR");
         Assert.Equal("Already searchable", Dialog<Window>(window).Title);
+        window.Close();
+
+        // Closed while the words are being read: the run stops and says so.
+        window = Open(Write("closed.pdf", PdfDocument.FromPictures([new PictureSource(jpeg, null!)], PicturePageSize.SameAsPicture).Pdf!));
+        Tool(window, "Scan & OCR");
+        Click(Dialog<Window>(window), "Make searchable");
+        AppStartTests.WaitFor(() => System.Diagnostics.Process.GetProcessesByName("tesseract").Any(StartedHere), 60);
+        window.FindControl<Button>("CloseDocumentButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(Dialog<Window>(window), "Don't save");
+        AppStartTests.WaitFor(() => Status(window) == "The PDF was closed while it was being read.", 120);
         window.Close();
     }
 
@@ -387,6 +401,13 @@ public sealed class ConvertJobsTests : IDisposable
     }
 
     private static string Status(MainWindow window) => window.FindControl<TextBlock>("StatusText")!.Text ?? "";
+
+    /// <summary>Whether this test process started <paramref name="program"/> (its parent in /proc), so another's run doesn't count.</summary>
+    private static bool StartedHere(System.Diagnostics.Process program)
+    {
+        try { return File.ReadAllText($"/proc/{program.Id}/stat").Split(' ')[3] == $"{Environment.ProcessId}"; }
+        catch (IOException) { return false; }   // it ended meanwhile
+    }
 
     /// <summary>The names of the accessibility checks the panel says need fixing.</summary>
     private static List<string> Failing(MainWindow window) => window.FindControl<StackPanel>("AccessibilityContent")!

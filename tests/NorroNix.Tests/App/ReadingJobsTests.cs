@@ -165,6 +165,25 @@ public sealed class ReadingJobsTests
         window.Close();
     }
 
+    /// <summary>A PDF opened while another's pages are still being drawn gets its own pages and thumbnails drawn.</summary>
+    [AvaloniaFact]
+    public void OpeningAnotherPdfWhileDrawingDrawsTheNewOne()
+    {
+        // Four pages that take a while to draw, each crossed by many lines.
+        var lines = string.Concat(Enumerable.Repeat("0 0 m 612 792 l 612 0 m 0 792 l S ", 3000));
+        var slow = TestPdf.Write(TestPdf.Build(["<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [4 0 R 5 0 R 6 0 R 7 0 R] /Count 4 >>",
+            $"<< /Length {lines.Length} >>\nstream\n{lines}\nendstream",
+            .. Enumerable.Repeat("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 3 0 R >>", 4)]));
+        var window = new MainWindow();
+        window.Show();
+        window.OpenOnStartup(slow);
+        WaitFor(() => Get<Control>(window, "ProgressPanel").IsVisible && Get<TextBlock>(window, "ProgressText").Text == "Drawing page 1 of 4");
+        window.OpenOnStartup(TestPdf.Write(TestPdf.Pages("Other")));
+        WaitFor(() => Pages(window) is [{ HasPixels: true }]
+                      && Get<StackPanel>(window, "ThumbnailPanel").GetLogicalDescendants().OfType<Image>().Single().Source is not null);
+        window.Close();
+    }
+
     [AvaloniaFact]
     public void ViewerPagesZoomsAndGoesToThumbnailsAndBookmarks()
     {

@@ -21,7 +21,7 @@ internal static class Imaging
         using var luma = new SKBitmap(new SKImageInfo(pixels.Width, pixels.Height, SKColorType.Gray8, SKAlphaType.Opaque));
         using (var pix = luma.PeekPixels())
             if (!image.ReadPixels(pix)) return null;
-        using var data2 = luma.Encode(SKEncodedImageFormat.Jpeg, Math.Clamp(quality, 1, 100));
-        return data2?.ToArray();
+        using var grayData = luma.Encode(SKEncodedImageFormat.Jpeg, Math.Clamp(quality, 1, 100));
+        return grayData?.ToArray();
     }
 }

@@ -463,10 +463,10 @@ internal static class PdfTools
     /// </summary>
     private static Written Save(PdfDocument document, string output)
     {
-        // A document with no signatures gets the clean save, and only its first item is used here.
+        // A document with no signatures gets the clean save, and only its bytes are used here.
         // A signed one goes through SaveToBytes(true) instead, as the Save summary describes.
         byte[]? bytes = document.GetSignatures().Count == 0
-            ? document.SaveCleanBytes().Item1
+            ? document.SaveCleanBytes().Bytes
             : document.SaveToBytes(true);
         return bytes is null
             ? throw new ToolException("NorroNix couldn't write the PDF.")

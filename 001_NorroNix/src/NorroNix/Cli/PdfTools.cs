@@ -429,9 +429,9 @@ internal static class PdfTools
 
         // A non-null return is the engine's explanation of why redaction failed; null means it
         // succeeded.
-        string? messed = document.ApplyRedactions(marks, NorroNix.App.Imaging.Jpeg);
-        if (messed is not null)
-            throw new ToolException(messed);
+        string? failure = document.ApplyRedactions(marks, NorroNix.App.Imaging.Jpeg);
+        if (failure is not null)
+            throw new ToolException(failure);
 
         // Pages come from the marks rather than the matches, are converted to 1-based, and are
         // sorted without repeats.

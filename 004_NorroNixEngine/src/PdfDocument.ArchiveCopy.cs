@@ -132,9 +132,9 @@ public sealed partial class PdfDocument : IDisposable
                 // The font file is added before the descriptor that points at it, and the
                 // descriptor before the font that points at it. Each reference exists before the
                 // dictionary holding it is stored.
-                face.Item2["FontFile2"] = AddContent(face.Item3);
-                face.Item1["FontDescriptor"] = AddContent(face.Item2);
-                overrides[i] = face.Item1;
+                face.Descriptor["FontFile2"] = AddContent(face.File);
+                face.Font["FontDescriptor"] = AddContent(face.Descriptor);
+                overrides[i] = face.Font;
                 continue;
             }
             // One without is left to the archive check, which names it where it is drawn.

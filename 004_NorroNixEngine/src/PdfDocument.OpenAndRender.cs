@@ -421,14 +421,14 @@ public sealed partial class PdfDocument : IDisposable
             // Each image is rendered on its own one-page PDF, so the JPEG holds what PDFium draws
             // for it at the planned width rather than the raw samples.
             using var single = Open(ImageShrinker.AloneOnAPage(cos, number, stream)).Document;
-            var page = single?.RenderPage(0, plan.Item1);
-            var encoded = page is null ? null : jpeg(page, plan.Item3, Math.Clamp(quality, 30, 95));
+            var page = single?.RenderPage(0, plan.Width);
+            var encoded = page is null ? null : jpeg(page, plan.Grey, Math.Clamp(quality, 30, 95));
             // The re-encode is kept only if it saves at least a tenth of the stream, decodes as
             // gray or RGB, and has exactly the rendered size; anything else returns null and the
             // image stays as it was.
             if (page is null || encoded is null || encoded.Length >= stream.DataLength * 0.9
-                || JpegInfo.Read(encoded) is not { Item3: 1 or 3 } info
-                || info.Item1 != page.Width || info.Item2 != page.Height) return null;
+                || JpegInfo.Read(encoded) is not { Components: 1 or 3 } info
+                || info.Width != page.Width || info.Height != page.Height) return null;
 
             var dictionary = new CosDict
             {
@@ -436,7 +436,7 @@ public sealed partial class PdfDocument : IDisposable
                 ["Subtype"] = new CosName("Image"),
                 ["Width"] = CosNumber.Of((long)page.Width),
                 ["Height"] = CosNumber.Of((long)page.Height),
-                ["ColorSpace"] = new CosName(info.Item3 == 1 ? "DeviceGray" : "DeviceRGB"),
+                ["ColorSpace"] = new CosName(info.Components == 1 ? "DeviceGray" : "DeviceRGB"),
                 ["BitsPerComponent"] = CosNumber.Of(8L),
                 ["Filter"] = new CosName("DCTDecode"),
             };
@@ -528,8 +528,8 @@ public sealed partial class PdfDocument : IDisposable
     {
         if (source.Jpeg is { } jpeg)
         {
-            if (JpegInfo.Read(jpeg) is not { Item3: 1 or 3 } info || info.Item1 <= 0 || info.Item2 <= 0) return null;
-            return new PictureData(jpeg, true, info.Item1, info.Item2, info.Item3 == 1);
+            if (JpegInfo.Read(jpeg) is not { Components: 1 or 3 } info || info.Width <= 0 || info.Height <= 0) return null;
+            return new PictureData(jpeg, true, info.Width, info.Height, info.Components == 1);
         }
 
         var image = source.Pixels;

@@ -185,7 +185,7 @@ public sealed partial class PdfDocument : IDisposable
             var child = PDFiumCore.fpdf_edit.FPDFFormObjGetObject(form, (uint)i);
             if (child == null || child.__Instance == IntPtr.Zero) continue;
             int type = PDFiumCore.fpdf_edit.FPDFPageObjGetType(child);
-            if (type == 1 || (type == 5 && FormHasText(child))) return true;
+            if (type == ObjectText || (type == ObjectForm && FormHasText(child))) return true;
         }
         return false;
     }

@@ -347,7 +347,7 @@ public sealed partial class PdfDocument : IDisposable
         // The shared seen set stops sibling or child loops in a malformed outline from repeating
         // forever, and caps the whole tree at 10000 bookmarks however it branches.
         for (var child = fpdf_doc.FPDFBookmarkGetFirstChild(_document, parent);
-            child is not null && child.__Instance != IntPtr.Zero && seen.Count < 10000
+            child is not null && child.__Instance != IntPtr.Zero && seen.Count < MaxBookmarks
                 && seen.Add(child.__Instance);
             child = fpdf_doc.FPDFBookmarkGetNextSibling(_document, child))
         {
@@ -421,8 +421,8 @@ public sealed partial class PdfDocument : IDisposable
                     if (KindOf(subtype) is null) continue;
                     // Ink drawings (subtype 15) carry strokes instead of quad points, so only one
                     // of quads and strokes is filled.
-                    var quads = subtype == 15 ? null : GetAnnotQuads(annot, size);
-                    var inkStrokes = subtype == 15 ? GetInkStrokes(annot, size) : null;
+                    var quads = subtype == AnnotInk ? null : GetAnnotQuads(annot, size);
+                    var inkStrokes = subtype == AnnotInk ? GetInkStrokes(annot, size) : null;
                     // Text under the marked quads wins; a note (subtype 5) falls back to its own
                     // contents when nothing is lifted from the page.
                     var text = quads is null
@@ -454,8 +454,8 @@ public sealed partial class PdfDocument : IDisposable
     {
         var subtype = kind switch
         {
-            CommentKind.Highlight => 9,
-            CommentKind.Underline => 10,
+            CommentKind.Highlight => AnnotHighlight,
+            CommentKind.Underline => AnnotUnderline,
             CommentKind.StrikeOut => AnnotStrikeOut,
             CommentKind.Squiggly => AnnotSquiggly,
             _ => throw new ArgumentOutOfRangeException(nameof(kind), "Only highlight, underline, strike out and squiggly mark text."),
@@ -507,7 +507,7 @@ public sealed partial class PdfDocument : IDisposable
         {
             return false;
         }
-        return AddComment(pageIndex, 1, new InkColor(255, 212, 0), text, author, (page, annot) =>
+        return AddComment(pageIndex, AnnotText, new InkColor(255, 212, 0), text, author, (page, annot) =>
         {
             // Positions are fractions of the displayed page, clamped to the range 0 to 1 before
             // conversion.
@@ -533,7 +533,7 @@ public sealed partial class PdfDocument : IDisposable
         }
         // Line width is clamped between 0.5 and 20 points.
         var width = Math.Clamp(lineWidth, 0.5, 20);
-        return AddComment(pageIndex, 15, color, null, author, (page, annot) =>
+        return AddComment(pageIndex, AnnotInk, color, null, author, (page, annot) =>
         {
             var extents = new List<(double X, double Y)>();
             foreach (var stroke in usable)
@@ -573,7 +573,7 @@ public sealed partial class PdfDocument : IDisposable
     {
         ArgumentNullException.ThrowIfNull(comment);
         // Null is treated as empty text, and longer text is cut to 10000 characters.
-        text = (text ?? "").Length > 10000 ? text[..10000] : text ?? "";
+        text = (text ?? "").Length > MaxCommentChars ? text[..MaxCommentChars] : text ?? "";
         var done = WithComment(comment, (_, annot) =>
             SetAnnotString(annot, "Contents", text) && SetAnnotString(annot, "M", PdfDate(DateTimeOffset.Now)));
         if (done)
@@ -626,12 +626,12 @@ public sealed partial class PdfDocument : IDisposable
                 written = fpdf_annot.FPDFAnnotSetColor(
                               annot, FPDFANNOT_COLORTYPE.FPDFANNOT_COLORTYPE_Color,
                               (uint)color.R, (uint)color.G, (uint)color.B, 255) != 0
-                    && fpdf_annot.FPDFAnnotSetFlags(annot, 4) != 0
+                    && fpdf_annot.FPDFAnnotSetFlags(annot, AnnotFlagPrint) != 0
                     && build(page, annot)
                     && SetAnnotString(annot, "M", now)
                     && SetAnnotString(annot, "CreationDate", now)
                     && (string.IsNullOrWhiteSpace(note)
-                        || SetAnnotString(annot, "Contents", note.Length > 10000 ? note[..10000] : note))
+                        || SetAnnotString(annot, "Contents", note.Length > MaxCommentChars ? note[..MaxCommentChars] : note))
                     && (string.IsNullOrWhiteSpace(author) || SetAnnotString(annot, "T", author.Trim()));
             }
             finally

@@ -146,7 +146,7 @@ public sealed partial class PdfDocument : IDisposable
         var flags = (int)((cos.Resolve(annot["F"]) as CosNumber)?.AsLong ?? 0);
         // The Print flag (4) is set, and Invisible (1), Hidden (2), NoView (32) and ToggleNoView
         // (256) are cleared. For example flags 34 become 4.
-        copy["F"] = CosNumber.Of((flags | 4) & ~(1 | 2 | 32 | 256));
+        copy["F"] = CosNumber.Of((flags | AnnotFlagPrint) & ~(1 | 2 | 32 | 256));
         // Only the normal appearance is kept; the rollover and down looks are dropped with the
         // rest of AP.
         if (cos.ResolveDict(annot["AP"])?["N"] is { } appearance)
@@ -318,7 +318,7 @@ public sealed partial class PdfDocument : IDisposable
     {
         var all = new HashSet<int>();
         // At most 100000 pages are visited.
-        foreach (var pageRef in cos.PageRefs(100000))
+        foreach (var pageRef in cos.PageRefs(MaxPages))
         {
             foreach (var annot in (cos.Resolve(cos.ResolveDict(pageRef)?["Annots"]) as CosArray)?.Items.Select(cos.ResolveDict).OfType<CosDict>() ?? Array.Empty<CosDict>())
             {
@@ -418,7 +418,7 @@ public sealed partial class PdfDocument : IDisposable
                 }
             }
         }
-        foreach (var pageRef in cos.PageRefs(100000))
+        foreach (var pageRef in cos.PageRefs(MaxPages))
         {
             foreach (var annot in (cos.Resolve(cos.ResolveDict(pageRef)?["Annots"]) as CosArray)?.Items.Select(cos.ResolveDict).OfType<CosDict>() ?? Array.Empty<CosDict>())
             {

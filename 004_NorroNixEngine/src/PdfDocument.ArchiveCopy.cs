@@ -151,7 +151,7 @@ public sealed partial class PdfDocument : IDisposable
         var strippedPages = new HashSet<int>();
         int dropped = 0;
         // The page walk is capped at 100,000 pages.
-        foreach (var pageRef in cos.PageRefs(100_000))
+        foreach (var pageRef in cos.PageRefs(MaxPages))
         {
             // A page already overridden is built on, not read again from the file. The shallow
             // copy keeps the shared parsed dictionary unchanged.

@@ -100,7 +100,7 @@ public sealed unsafe partial class PdfDocument
             // (anywhere but Windows) nothing is sent and the page reports false.
             return NativePrinting.FPDF_RenderPage(deviceContext,
                 page.__Instance, x, y, width, height,
-                ((quarterTurns % 4) + 4) % 4, 0x800 | 0x01); // FPDF_PRINTING | FPDF_ANNOT
+                ((quarterTurns % 4) + 4) % 4, FlagPrinting | FlagAnnotations);
         });
     }
 
@@ -210,8 +210,8 @@ public sealed unsafe partial class PdfDocument
         // width cap is min(12000, 12000/1.294 ≈ 9273) and the pixel cap is sqrt(1e8/1.294) ≈ 8791;
         // the smaller, less 1%, gives 8703.
         double height = heightPoints / widthPoints;
-        double heightCap = Math.Min(12000, 12000 / height);
-        double pixelCap = Math.Sqrt(100_000_000 / height);
+        double heightCap = Math.Min(MaxRenderSide, MaxRenderSide / height);
+        double pixelCap = Math.Sqrt(MaxRenderPixels / height);
         double width = Math.Min(wanted, Math.Min(heightCap, pixelCap) * 0.99);
         return Math.Max(1, (int)Math.Floor(width));
     }

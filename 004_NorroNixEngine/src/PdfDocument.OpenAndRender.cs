@@ -486,10 +486,9 @@ public sealed partial class PdfDocument : IDisposable
 
     public static (byte[]? Pdf, string? Error) FromPictures(IReadOnlyList<PictureSource> pictures, PicturePageSize pageSize)
     {
-        const int maxPictures = 2000;
         if (pictures.Count == 0) return (null, "Choose at least one picture.");
-        if (pictures.Count > maxPictures)
-            return (null, $"That's more than {maxPictures:N0} pictures. Make the PDF in parts, then combine them.");
+        if (pictures.Count > MaxPicturePages)
+            return (null, $"That's more than {MaxPicturePages:N0} pictures. Make the PDF in parts, then combine them.");
 
         var pages = new List<(PictureData Picture, double Width, double Height, double Margin)>();
         for (int i = 0; i < pictures.Count; i++)

@@ -67,7 +67,7 @@ public sealed partial class PdfDocument : IDisposable
         var rules = new List<Rule>();
         // a page image can run to tens of thousands of objects, and no page a person
         // can edit holds anywhere near that
-        int objectCount = Math.Min(fpdf_edit.FPDFPageCountObjects(page), 100_000);
+        int objectCount = Math.Min(fpdf_edit.FPDFPageCountObjects(page), MaxPageObjects);
         for (int i = 0; i < objectCount; i++)
         {
             var obj = fpdf_edit.FPDFPageGetObject(page, i);

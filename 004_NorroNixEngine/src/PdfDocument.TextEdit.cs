@@ -229,12 +229,12 @@ public sealed partial class PdfDocument
         try
         {
             // The count is capped so that a huge page cannot force a huge allocation.
-            int n = Math.Min(FPDFTextCountChars(textPage), 500_000);
+            int n = Math.Min(FPDFTextCountChars(textPage), PageText.MaxChars);
             if (n <= 0)
                 return new PageText(pageIndex, [], []);
 
             // Project to device pixels on a fixed-width raster, then normalise to 0..1.
-            const int w = 100_000;
+            const int w = DeviceScale;
             // The raster's height keeps the page's aspect ratio, so both axes normalise to the
             // same scale; the clamp keeps a degenerate page from producing zero or an overflowing
             // height.

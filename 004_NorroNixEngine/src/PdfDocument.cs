@@ -229,9 +229,8 @@ namespace NorroNix.Engine
                     : new AccessibilityCheck("Link descriptions", AccessibilityStatus.Warning, $"{unlabelled:N0} link{(unlabelled == 1 ? " has" : "s have")} no description of where {(unlabelled == 1 ? "it goes" : "they go")}.", AccessibilityFix.LinkDescriptions));
             }
 
-            // The threshold of 10 matches the value of BookmarksFromPages, but the literal here is
-            // a separate copy and would not follow a change to that constant.
-            if (PageCount >= 10)
+            // A document of BookmarksFromPages pages or more is expected to have bookmarks.
+            if (PageCount >= BookmarksFromPages)
             {
                 bool hasMarks = cos.ResolveDict(catalog["Outlines"])?["First"] != null;
                 checks.Add(hasMarks

@@ -654,7 +654,7 @@ public sealed partial class PdfDocument : IDisposable
         });
         if (done)
         {
-            RenderPage(pageIndex, AnnotPopup);
+            RenderPage(pageIndex, 16);
             MarkModified();
         }
         return done;

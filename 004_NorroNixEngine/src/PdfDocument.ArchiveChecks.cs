@@ -28,10 +28,10 @@ public sealed partial class PdfDocument : IDisposable
         switch (obj)
         {
             // Only whole numbers are clamped; a number with a decimal point passes through
-            // untouched. For example 5000000000 becomes MaxFileBytes, and -3000000000 becomes
+            // untouched. For example 5000000000 becomes int.MaxValue, and -3000000000 becomes
             // int.MinValue.
-            case CosNumber number when !number.Text.Contains('.') && number.AsLong is < int.MinValue or > MaxFileBytes:
-                return CosNumber.Of(Math.Clamp(number.AsLong, int.MinValue, MaxFileBytes));
+            case CosNumber number when !number.Text.Contains('.') && number.AsLong is < int.MinValue or > int.MaxValue:
+                return CosNumber.Of(Math.Clamp(number.AsLong, int.MinValue, int.MaxValue));
             case CosArray array:
                 {
                     // Every item is cleaned first, and a null means that item needed no change.
@@ -452,9 +452,9 @@ public sealed partial class PdfDocument : IDisposable
         {
             return false;
         }
-        var a = original.RenderPage(index, RedactionDpi);
+        var a = original.RenderPage(index, 300);
         // The copy is rendered only if the original rendered.
-        var b = a is null ? null : copy.RenderPage(index, RedactionDpi);
+        var b = a is null ? null : copy.RenderPage(index, 300);
         if (a is not { } before || b is not { } after || a.Width != b.Width || a.Height != b.Height)
         {
             return false;

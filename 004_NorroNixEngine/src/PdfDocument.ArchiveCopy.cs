@@ -516,9 +516,9 @@ public sealed partial class PdfDocument : IDisposable
     private static CosDict? HoistFonts(CosDocument cos, CosDict dict,
         Func<CosDict, CosRef> substitute, int depth)
     {
-        // Recursion stops once depth passes AnnotPopup, which returns no change for deeper
+        // Recursion stops once depth passes 16, which returns no change for deeper
         // dictionaries.
-        if (depth > AnnotPopup) return null;
+        if (depth > 16) return null;
         // When the dictionary itself is a font resource dictionary, its fonts are hoisted directly
         // and its other entries left alone.
         if (depth == 0 && dict.Entries.Any(e => IsInlineFont(e.Value)))

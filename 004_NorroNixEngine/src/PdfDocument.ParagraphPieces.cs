@@ -124,9 +124,9 @@ public sealed partial class PdfDocument : IDisposable
     // hundredths of a point; a mark with a missing or out-of-range value counts as none
     private static ParagraphMark? ReadMark(FpdfPageobjectT obj)
     {
-        // Marks are capped at MaxBookmarkDepth, so an object carrying an unbounded run of marks is
+        // Marks are capped at 32, so an object carrying an unbounded run of marks is
         // never scanned in full.
-        for (int i = 0, n = Math.Min(fpdf_edit.FPDFPageObjCountMarks(obj), MaxBookmarkDepth); i < n; i++)
+        for (int i = 0, n = Math.Min(fpdf_edit.FPDFPageObjCountMarks(obj), 32); i < n; i++)
         {
             var mark = fpdf_edit.FPDFPageObjGetMark(obj, (ulong)i);
             if (mark is null || mark.__Instance == IntPtr.Zero || MarkNameOf(mark) != MarkName) continue;

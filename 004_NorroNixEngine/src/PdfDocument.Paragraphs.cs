@@ -231,7 +231,7 @@ public sealed partial class PdfDocument
             float left = 0, bottom = 0, right = 0, top = 0;
             if (fpdf_edit.FPDFPageObjGetBounds(obj, ref left, ref bottom, ref right, ref top) == 0) continue;
             PageRect? box = null;
-            for (int m = 0, marks = Math.Min(fpdf_edit.FPDFPageObjCountMarks(obj), MaxBookmarkDepth); m < marks; m++)
+            for (int m = 0, marks = Math.Min(fpdf_edit.FPDFPageObjCountMarks(obj), 32); m < marks; m++)
             {
                 var mark = fpdf_edit.FPDFPageObjGetMark(obj, (uint)m);
                 int mcid = 0;

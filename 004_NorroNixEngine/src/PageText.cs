@@ -240,7 +240,7 @@ public sealed class PageText
         double middle = (field.Top + field.Bottom) / 2;
 
         // The nearest run that follows the field on its line.
-        string? above = runs
+        string? after = runs
             .Where(r => r.Box.Top <= middle + 0.004 && r.Box.Bottom >= middle - 0.004
                      && r.Box.Left >= field.Right - 0.003 && r.Box.Left - field.Right < 0.03)
             .OrderBy(r => r.Box.Left)
@@ -264,15 +264,15 @@ public sealed class PageText
 
         // A run that begins lower-case continues a label that began on another line, so the label is
         // taken from where it starts.
-        string? text1 = beside.Text is null ? null
+        string? besideText = beside.Text is null ? null
             : StartsLowercase(beside.Text) ? StartOfLabel(beside, runs).Text : beside.Text;
-        string? text2 = under.Text is not null ? StartOfLabel(under, runs).Text : null;
+        string? underText = under.Text is not null ? StartOfLabel(under, runs).Text : null;
 
         // A checkbox prefers text after it; other fields take the run beside them when it
         // qualifies, else the line over them.
-        string? candidate = isCheckbox ? above ?? text1 ?? text2
-            : useBeside ? text1
-            : text2 ?? text1;
+        string? candidate = isCheckbox ? after ?? besideText ?? underText
+            : useBeside ? besideText
+            : underText ?? besideText;
         return candidate is null ? null : Shorten(candidate);
     }
 

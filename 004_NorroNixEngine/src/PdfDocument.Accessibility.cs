@@ -121,7 +121,7 @@ public sealed partial class PdfDocument : IDisposable
                     PDFiumCore.fpdf_edit.FPDFPageObjMarkSetStringParam(copy.Library, target, mark, "Role", role);
                     PDFiumCore.fpdf_edit.FPDFPageObjMarkSetStringParam(copy.Library, target, mark, "Type", kind);
                     PDFiumCore.fpdf_edit.FPDFPageObjMarkSetStringParam(copy.Library, target, mark, "BBox",
-                        string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{bounds.X_1:F2},{bounds.Y_1:F2},{bounds.X_2:F2},{bounds.Y_2:F2}"));
+                        string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{bounds.X1:F2},{bounds.Y1:F2},{bounds.X2:F2},{bounds.Y2:F2}"));
                     // MCIDs count up per page across all paragraphs, so each marked object on a
                     // page gets a distinct id and the page's parent tree array can be indexed by
                     // it.

@@ -229,9 +229,9 @@ public sealed partial class PdfDocument : IDisposable
                 && cos.ResolveDict(items[0]) is { } inner
                 && NotEmbedded(cos, inner);
         }
-        var f = cos.ResolveDict(font["FontDescriptor"]);
+        var descriptor = cos.ResolveDict(font["FontDescriptor"]);
         // A font with no descriptor counts as not embedded.
-        return f is null || (f["FontFile"] is null && f["FontFile2"] is null && f["FontFile3"] is null);
+        return descriptor is null || (descriptor["FontFile"] is null && descriptor["FontFile2"] is null && descriptor["FontFile3"] is null);
     }
 
     /// <summary>
@@ -293,12 +293,12 @@ public sealed partial class PdfDocument : IDisposable
             }
             // Any reachable dictionary or stream with Resources counts, not only pages, so form
             // XObjects and appearance streams are included.
-            var page = cos.GetObject(n) switch { CosDict d => d, CosStream s => s.Dictionary, _ => null };
-            if (page is null)
+            var owner = cos.GetObject(n) switch { CosDict d => d, CosStream s => s.Dictionary, _ => null };
+            if (owner is null)
             {
                 continue;
             }
-            if (cos.ResolveDict(cos.ResolveDict(page["Resources"])?["Font"]) is {} fonts)
+            if (cos.ResolveDict(cos.ResolveDict(owner["Resources"])?["Font"]) is {} fonts)
             {
                 foreach (var font in fonts.Entries)
                 {
@@ -350,12 +350,12 @@ public sealed partial class PdfDocument : IDisposable
             {
                 continue;
             }
-            var page = cos.GetObject(n) switch { CosDict d => d, CosStream s => s.Dictionary, _ => null };
-            if (page is null)
+            var owner = cos.GetObject(n) switch { CosDict d => d, CosStream s => s.Dictionary, _ => null };
+            if (owner is null)
             {
                 continue;
             }
-            if (cos.ResolveDict(cos.ResolveDict(page["Resources"])?["Font"]) is {} fonts
+            if (cos.ResolveDict(cos.ResolveDict(owner["Resources"])?["Font"]) is {} fonts
                 && fonts.Entries.Any(e => e.Value is CosRef f && f.Number == font))
             {
                 return true;
@@ -401,12 +401,12 @@ public sealed partial class PdfDocument : IDisposable
         // in an orphan still shows up here.
         for (var n = 1; n < cos.Size; n++)
         {
-            var page = cos.GetObject(n) switch { CosDict d => d, CosStream s => s.Dictionary, _ => null };
-            if (page is null)
+            var owner = cos.GetObject(n) switch { CosDict d => d, CosStream s => s.Dictionary, _ => null };
+            if (owner is null)
             {
                 continue;
             }
-            if (cos.ResolveDict(cos.ResolveDict(page["Resources"])?["Font"]) is not { } fonts)
+            if (cos.ResolveDict(cos.ResolveDict(owner["Resources"])?["Font"]) is not { } fonts)
             {
                 continue;
             }

@@ -101,12 +101,12 @@ public sealed partial class PdfDocument : IDisposable
             {
                 // Depth 0 lets HoistFonts treat this dictionary itself as a font resource
                 // dictionary.
-                CosDict? hoisted = HoistFonts(cos, d, AddDescriptor, 0);
+                CosDict? hoisted = HoistFonts(cos, d, AddFont, 0);
                 if (hoisted is not null) overrides[i] = hoisted;
             }
             else if (current is CosStream st)
             {
-                CosDict? hoisted = HoistFonts(cos, st.Dictionary, AddDescriptor, 0);
+                CosDict? hoisted = HoistFonts(cos, st.Dictionary, AddFont, 0);
                 // Only the dictionary changes, so the raw bytes are kept as they are and the
                 // existing filters still apply.
                 if (hoisted is not null)
@@ -117,13 +117,13 @@ public sealed partial class PdfDocument : IDisposable
         // Fonts that are drawn with but not embedded. A free stand-in is
         // embedded in their place; a dingbat face, which has none, is set
         // aside for the check box pass below; any other face blocks.
-        HashSet<int> promoted = FontsUsedForRendering(cos);
-        var dingbatForms = new HashSet<int>();
+        HashSet<int> drawnFonts = FontsUsedForRendering(cos);
+        var dingbatFonts = new HashSet<int>();
         for (int i = 1; i < next; i++)
         {
             // Fonts hoisted above, numbered from the file's size up, get a stand-in where there
             // is one, drawn with or not.
-            if (i < cos.Size && !promoted.Contains(i)) continue;
+            if (i < cos.Size && !drawnFonts.Contains(i)) continue;
             if ((i < cos.Size ? cos.GetObject(i) : overrides[i]) is not CosDict font
                 || cos.Resolve(font["Type"]) is not CosName { Value: "Font" }
                 || !NotEmbedded(cos, font)) continue;
@@ -142,7 +142,7 @@ public sealed partial class PdfDocument : IDisposable
             string? baseFont = (cos.Resolve(font["BaseFont"]) as CosName)?.Value;
             if (baseFont is not null
                 && baseFont.Contains("Dingbat", StringComparison.OrdinalIgnoreCase))
-                dingbatForms.Add(i);
+                dingbatFonts.Add(i);
             else
                 blockers.Add("it draws text in " + (baseFont ?? "a font")
                     + ", which isn't in the file and has no free stand-in.");
@@ -190,7 +190,7 @@ public sealed partial class PdfDocument : IDisposable
         // Check boxes that draw their mark with a dingbat face the file
         // doesn't embed are redrawn without it; a dingbat face that is still
         // drawn anywhere after that blocks the archive.
-        if (dingbatForms.Count > 0
+        if (dingbatFonts.Count > 0
             || strippedPages.Any(n => HasDirectDingbat(cos, n)))
         {
             // strippedPages is filled by FixAnnotation. Each number is expected to be an
@@ -201,13 +201,13 @@ public sealed partial class PdfDocument : IDisposable
                 var resources = cos.ResolveDict(
                     cos.ResolveDict(st.Dictionary["Resources"])?["Font"]);
                 if (resources is null) continue;
-                var hers = resources.Entries
+                var dingbatNames = resources.Entries
                     .Where(e => cos.ResolveDict(e.Value) is { } f
                         && IsDingbat(cos, f))
                     .Select(e => e.Key).ToHashSet(StringComparer.Ordinal);
                 // A stream that names no unembedded dingbat face needs no redraw.
-                if (hers.Count == 0) continue;
-                byte[]? redrawn = Dingbats.Redraw(cos.DecodeStream(st), hers);
+                if (dingbatNames.Count == 0) continue;
+                byte[]? redrawn = Dingbats.Redraw(cos.DecodeStream(st), dingbatNames);
                 // Redraw returns null when it cannot turn the marks into plain drawing. That
                 // stream is not written and the archive is blocked.
                 if (redrawn is null)
@@ -217,23 +217,23 @@ public sealed partial class PdfDocument : IDisposable
                     continue;
                 }
                 // A stream the hoisting already rewrote is built on, so its hoisted fonts stay.
-                var f2 = (overrides.TryGetValue(n, out var earlier) && earlier is CosNewStream hoistedLook
+                var redrawnLook = (overrides.TryGetValue(n, out var earlier) && earlier is CosNewStream hoistedLook
                     ? hoistedLook.Dictionary : st.Dictionary).ShallowCopy();
-                var res = cos.ResolveDict(f2["Resources"])!.ShallowCopy();
+                var res = cos.ResolveDict(redrawnLook["Resources"])!.ShallowCopy();
                 var fonts = cos.ResolveDict(res["Font"])!.ShallowCopy();
                 // Setting an entry to null removes it, so only the dingbat names leave the font
                 // resources.
-                foreach (string name in hers) fonts[name] = null;
+                foreach (string name in dingbatNames) fonts[name] = null;
                 res["Font"] = fonts;
-                f2["Resources"] = res;
+                redrawnLook["Resources"] = res;
                 // The redrawn bytes are freshly deflated. The old filter chain and any predictor
                 // parameters no longer describe them.
-                f2["Filter"] = new CosName("FlateDecode");
-                f2["DecodeParms"] = null;
-                overrides[n] = new CosNewStream(f2, PictureBook.Deflate(redrawn));
+                redrawnLook["Filter"] = new CosName("FlateDecode");
+                redrawnLook["DecodeParms"] = null;
+                overrides[n] = new CosNewStream(redrawnLook, PictureBook.Deflate(redrawn));
             }
             // One blocker covers every dingbat face still drawn, hence the break after the first.
-            foreach (int n in dingbatForms.Where(StillDrawn))
+            foreach (int n in dingbatFonts.Where(StillDrawn))
             {
                 blockers.Add("it draws text in ZapfDingbats, which isn't in the "
                     + "file and has no free stand-in.");
@@ -418,7 +418,7 @@ public sealed partial class PdfDocument : IDisposable
             if (v is not null) infoOut[k] = CosString.Text(v);
         }
         // The new Info dictionary; the XMP packet below says the same.
-        var xmpRef = AddContent(infoOut);
+        var infoRef = AddContent(infoOut);
         cat["Metadata"] = AddContent(new CosNewStream(new CosDict
         {
             ["Type"] = new CosName("Metadata"),
@@ -455,7 +455,7 @@ public sealed partial class PdfDocument : IDisposable
         if (blockers.Count > 0) return null!;
 
         // The copy is written with a 1.7 header, which is why the catalog Version was removed.
-        return Compactor.Compact(pdf, null, null, overrides, xmpRef, "1.7");
+        return Compactor.Compact(pdf, null, null, overrides, infoRef, "1.7");
 
         CosRef AddContent(CosObject obj)
         {
@@ -465,7 +465,7 @@ public sealed partial class PdfDocument : IDisposable
             return new CosRef(number, 0);
         }
 
-        CosRef AddDescriptor(CosDict fontDict) => AddContent(fontDict);
+        CosRef AddFont(CosDict fontDict) => AddContent(fontDict);
 
         string? Text(string key) => (cos.Resolve(info?[key]) as CosString)?.AsText();
 

@@ -13,18 +13,18 @@ public sealed partial class PdfDocument : IDisposable
         var (pieces, rules) = ReadPieces(page, textPage);
         var byIndex = pieces.ToDictionary(p => p.Piece.Index);
         var groups = new List<Paragraph>();
-        foreach (var gap in pieces.Where(p => p.Mark is not null).GroupBy(p => p.Mark!.Id))
+        foreach (var marked in pieces.Where(p => p.Mark is not null).GroupBy(p => p.Mark!.Id))
         {
             // NorroNix never splits a paragraph apart, so the pieces still carry their own
             // old line numbers: grouping on them restores each line's true contents — an old
             // layout can have been broken differently from this reader's — and the line end
             // in the mark settles which lines end a paragraph rather than wrap into another.
-            var lines = gap.GroupBy(p => p.Mark!.Line).OrderBy(g => g.Key).ToList();
+            var lines = marked.GroupBy(p => p.Mark!.Line).OrderBy(g => g.Key).ToList();
             var grouped = lines.Select(g => new TextLine(g.Select(p => p.Piece).OrderBy(p => p.Left).ToList())).ToList();
-            groups.Add(new Paragraph(grouped, gap.First().Mark, lines.Select(g => g.First().Mark!.End).ToList()));
+            groups.Add(new Paragraph(grouped, marked.First().Mark, lines.Select(g => g.First().Mark!.End).ToList()));
         }
-        var reads = pieces.Where(p => p.Mark is null).Select(p => p.Piece).ToList();
-        groups.AddRange(TextLayout.GroupParagraphs(TextLayout.GroupLines(reads), rules)
+        var unmarked = pieces.Where(p => p.Mark is null).Select(p => p.Piece).ToList();
+        groups.AddRange(TextLayout.GroupParagraphs(TextLayout.GroupLines(unmarked), rules)
             .Select(lines => new Paragraph(lines, null, null)));
         // PDF y grows upward, so the highest first baseline comes first; ties fall back to the
         // leftmost start.
@@ -35,24 +35,24 @@ public sealed partial class PdfDocument : IDisposable
         {
             // Pieces return in content-stream order, not line order, so every later pass sees them
             // as the page draws them.
-            var menu = lines.SelectMany(l => l.Pieces).Select(p => byIndex[p.Index]).OrderBy(p => p.Piece.Index).ToList();
+            var parts = lines.SelectMany(l => l.Pieces).Select(p => byIndex[p.Index]).OrderBy(p => p.Piece.Index).ToList();
             var text = TextLayout.JoinParagraph(lines, breaks);
-            var dominant = Dominant(menu);
+            var dominant = Dominant(parts);
             var (left, bottom, right, top) = (
-                menu.Min(i => i.Box.Left), menu.Min(i => i.Box.Bottom),
-                menu.Max(i => i.Box.Right), menu.Max(i => i.Box.Top));
+                parts.Min(i => i.Box.Left), parts.Min(i => i.Box.Bottom),
+                parts.Max(i => i.Box.Right), parts.Max(i => i.Box.Top));
             // in a marked paragraph, pieces set in a fallback font don't count as
             // mixed styling
-            var claims = mark is null ? menu : menu.Where(i => !FallbackFonts.IsFallbackName(i.Piece.Font)).ToList();
+            var styled = mark is null ? parts : parts.Where(i => !FallbackFonts.IsFallbackName(i.Piece.Font)).ToList();
             // Mixed styling means more than one font, or a size more than 10% off the dominant
             // one; with a 10-point dominant, 11.5 counts and 10.9 does not.
-            var varied = claims.Select(i => i.Piece.Font).Distinct().Count() > 1
-                || claims.Any(i => Math.Abs(i.Piece.Size - dominant.Piece.Size) > 0.1 * dominant.Piece.Size);
+            var varied = styled.Select(i => i.Piece.Font).Distinct().Count() > 1
+                || styled.Any(i => Math.Abs(i.Piece.Size - dominant.Piece.Size) > 0.1 * dominant.Piece.Size);
             output.Add(new PageParagraph(pageIndex, text,
                 ToDisplay(page, shown, left, bottom, right, top),
                 dominant.Piece.Font, Math.Round(dominant.Piece.Size, 1), dominant.Color, mark?.Layout.Align ?? Alignment(lines),
-                lines.Count, varied, WhyNotEditable(menu, text))
-                { Objects = menu.Select(i => i.Piece.Index).ToList(), Id = mark?.Id, PageHeight = pageHeight });
+                lines.Count, varied, WhyNotEditable(parts, text))
+                { Objects = parts.Select(i => i.Piece.Index).ToList(), Id = mark?.Id, PageHeight = pageHeight });
         }
         return (output, pieces, groups);
     }

@@ -272,15 +272,15 @@ public sealed partial class PdfDocument
     /// <summary>
     /// Changes one page through <paramref name="edit"/>, then writes the page's content again.
     /// The edit is given the page and a placer that takes an object's box in page space to its
-    /// corners — lower-left (X_1, Y_1), upper-right (X_2, Y_2) — clipped to the visible page.
+    /// corners — lower-left (X1, Y1), upper-right (X2, Y2) — clipped to the visible page.
     /// Returns false, with the content not written, when the page can't be read or the edit fails.
     /// </summary>
-    private bool EditPage(int pageIndex, Func<FpdfPageT, Func<PageRect, (double X_1, double Y_1, double X_2, double Y_2)>, bool> edit)
+    private bool EditPage(int pageIndex, Func<FpdfPageT, Func<PageRect, (double X1, double Y1, double X2, double Y2)>, bool> edit)
     {
         bool done = WithPage(pageIndex, page =>
         {
             var raw = RawSize(page);
-            (double X_1, double Y_1, double X_2, double Y_2) Place(PageRect box)
+            (double X1, double Y1, double X2, double Y2) Place(PageRect box)
             {
                 var r = box.Normalized;
                 double x1 = Math.Clamp(r.Left, raw.Left, raw.Left + raw.Width), x2 = Math.Clamp(r.Right, raw.Left, raw.Left + raw.Width);
@@ -399,9 +399,9 @@ public sealed partial class PdfDocument
 
         var paragraph = groups[at];
         var own = block.Objects.ToHashSet();
-        var menu = pieces.Where(p => own.Contains(p.Piece.Index)).ToList();
+        var parts = pieces.Where(p => own.Contains(p.Piece.Index)).ToList();
         var others = pieces.Where(p => !own.Contains(p.Piece.Index)).ToList();
-        var dominant = Dominant(menu);
+        var dominant = Dominant(parts);
         double size = dominant.Piece.Size;
         var layout = LayoutFor(page, paragraph, others, size);
         if (layout.Right - Math.Max(layout.First, layout.Other) <= 0)
@@ -517,7 +517,7 @@ public sealed partial class PdfDocument
             Id = id,
             Ordinals = own.Select(i => textOrdinal[i]).ToHashSet(),
             PathOrdinals = underlines,
-            OldBox = (menu.Min(i => i.Box.Left), menu.Min(i => i.Box.Bottom), menu.Max(i => i.Box.Right), menu.Max(i => i.Box.Top)),
+            OldBox = (parts.Min(i => i.Box.Left), parts.Min(i => i.Box.Bottom), parts.Max(i => i.Box.Right), parts.Max(i => i.Box.Top)),
         };
     }
 }

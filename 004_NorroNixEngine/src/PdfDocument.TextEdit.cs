@@ -476,8 +476,8 @@ public sealed partial class PdfDocument
                     continue;
 
                 float l = Math.Min(r.Left, r.Right), b = Math.Min(r.Bottom, r.Top);
-                float rr = Math.Max(r.Left, r.Right), top = Math.Max(r.Bottom, r.Top);
-                if ((rr - l) * (top - b) is var lArea && lArea <= 0)
+                float right = Math.Max(r.Left, r.Right), top = Math.Max(r.Bottom, r.Top);
+                if ((right - l) * (top - b) is var lArea && lArea <= 0)
                     continue;
                 // The box is in top-down coordinates, Bottom greater than Top, matching the way
                 // the link rect is compared below.
@@ -486,7 +486,7 @@ public sealed partial class PdfDocument
                 // place.
                 if (lArea > 3 * bArea)
                     continue;
-                double iw = Math.Max(0, Math.Min(rr, box.Right) - Math.Max(l, box.Left));
+                double iw = Math.Max(0, Math.Min(right, box.Right) - Math.Max(l, box.Left));
                 double ih = Math.Max(0, Math.Min(top, box.Bottom) - Math.Max(b, box.Top));
                 // A link of 10×10 over a 20×5 box needs 60 square units of overlap, 60% of the
                 // smaller area of 100.
@@ -495,7 +495,7 @@ public sealed partial class PdfDocument
             }
 
             return removed;
-        }) is var n ? n : 0;
+        });
 
     private List<string> ObjectSignatures(int pageIndex, int type) =>
         WithPage(pageIndex, page => ObjectSignatures(page, type)) ?? [];

@@ -130,8 +130,8 @@ namespace NorroNix.Engine
                             var o = fpdf_edit.FPDFPageGetObject(page, j);
                             // A null or zero handle gets type 0, which matches neither text nor
                             // image and is passed over.
-                            int ot = o is null || o.__Instance == IntPtr.Zero ? 0 : fpdf_edit.FPDFPageObjGetType(o);
-                            if ((ot == ObjectText || ot == PageObjectImage) && !HasStructureMark(o!))
+                            int type = o is null || o.__Instance == IntPtr.Zero ? 0 : fpdf_edit.FPDFPageObjGetType(o);
+                            if ((type == ObjectText || type == PageObjectImage) && !HasStructureMark(o!))
                                 return true;
                         }
                         return false;

@@ -229,12 +229,12 @@ public sealed partial class PdfDocument
         try
         {
             // The count is capped so that a huge page cannot force a huge allocation.
-            int n = Math.Min(FPDFTextCountChars(textPage), 500_000);
+            int n = Math.Min(FPDFTextCountChars(textPage), PageText.MaxChars);
             if (n <= 0)
                 return new PageText(pageIndex, [], []);
 
             // Project to device pixels on a fixed-width raster, then normalise to 0..1.
-            const int w = 100_000;
+            const int w = DeviceScale;
             // The raster's height keeps the page's aspect ratio, so both axes normalise to the
             // same scale; the clamp keeps a degenerate page from producing zero or an overflowing
             // height.
@@ -476,8 +476,8 @@ public sealed partial class PdfDocument
                     continue;
 
                 float l = Math.Min(r.Left, r.Right), b = Math.Min(r.Bottom, r.Top);
-                float rr = Math.Max(r.Left, r.Right), top = Math.Max(r.Bottom, r.Top);
-                if ((rr - l) * (top - b) is var lArea && lArea <= 0)
+                float right = Math.Max(r.Left, r.Right), top = Math.Max(r.Bottom, r.Top);
+                if ((right - l) * (top - b) is var lArea && lArea <= 0)
                     continue;
                 // The box is in top-down coordinates, Bottom greater than Top, matching the way
                 // the link rect is compared below.
@@ -486,7 +486,7 @@ public sealed partial class PdfDocument
                 // place.
                 if (lArea > 3 * bArea)
                     continue;
-                double iw = Math.Max(0, Math.Min(rr, box.Right) - Math.Max(l, box.Left));
+                double iw = Math.Max(0, Math.Min(right, box.Right) - Math.Max(l, box.Left));
                 double ih = Math.Max(0, Math.Min(top, box.Bottom) - Math.Max(b, box.Top));
                 // A link of 10×10 over a 20×5 box needs 60 square units of overlap, 60% of the
                 // smaller area of 100.
@@ -495,7 +495,7 @@ public sealed partial class PdfDocument
             }
 
             return removed;
-        }) is var n ? n : 0;
+        });
 
     private List<string> ObjectSignatures(int pageIndex, int type) =>
         WithPage(pageIndex, page => ObjectSignatures(page, type)) ?? [];

@@ -130,8 +130,8 @@ namespace NorroNix.Engine
                             var o = fpdf_edit.FPDFPageGetObject(page, j);
                             // A null or zero handle gets type 0, which matches neither text nor
                             // image and is passed over.
-                            int ot = o is null || o.__Instance == IntPtr.Zero ? 0 : fpdf_edit.FPDFPageObjGetType(o);
-                            if ((ot == ObjectText || ot == PageObjectImage) && !HasStructureMark(o!))
+                            int type = o is null || o.__Instance == IntPtr.Zero ? 0 : fpdf_edit.FPDFPageObjGetType(o);
+                            if ((type == ObjectText || type == PageObjectImage) && !HasStructureMark(o!))
                                 return true;
                         }
                         return false;
@@ -229,9 +229,8 @@ namespace NorroNix.Engine
                     : new AccessibilityCheck("Link descriptions", AccessibilityStatus.Warning, $"{unlabelled:N0} link{(unlabelled == 1 ? " has" : "s have")} no description of where {(unlabelled == 1 ? "it goes" : "they go")}.", AccessibilityFix.LinkDescriptions));
             }
 
-            // The threshold of 10 matches the value of BookmarksFromPages, but the literal here is
-            // a separate copy and would not follow a change to that constant.
-            if (PageCount >= 10)
+            // A document of BookmarksFromPages pages or more is expected to have bookmarks.
+            if (PageCount >= BookmarksFromPages)
             {
                 bool hasMarks = cos.ResolveDict(catalog["Outlines"])?["First"] != null;
                 checks.Add(hasMarks

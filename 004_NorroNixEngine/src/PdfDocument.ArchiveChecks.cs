@@ -28,10 +28,10 @@ public sealed partial class PdfDocument : IDisposable
         switch (obj)
         {
             // Only whole numbers are clamped; a number with a decimal point passes through
-            // untouched. For example 5000000000 becomes MaxFileBytes, and -3000000000 becomes
+            // untouched. For example 5000000000 becomes int.MaxValue, and -3000000000 becomes
             // int.MinValue.
-            case CosNumber number when !number.Text.Contains('.') && number.AsLong is < int.MinValue or > MaxFileBytes:
-                return CosNumber.Of(Math.Clamp(number.AsLong, int.MinValue, MaxFileBytes));
+            case CosNumber number when !number.Text.Contains('.') && number.AsLong is < int.MinValue or > int.MaxValue:
+                return CosNumber.Of(Math.Clamp(number.AsLong, int.MinValue, int.MaxValue));
             case CosArray array:
                 {
                     // Every item is cleaned first, and a null means that item needed no change.
@@ -146,7 +146,7 @@ public sealed partial class PdfDocument : IDisposable
         var flags = (int)((cos.Resolve(annot["F"]) as CosNumber)?.AsLong ?? 0);
         // The Print flag (4) is set, and Invisible (1), Hidden (2), NoView (32) and ToggleNoView
         // (256) are cleared. For example flags 34 become 4.
-        copy["F"] = CosNumber.Of((flags | 4) & ~(1 | 2 | 32 | 256));
+        copy["F"] = CosNumber.Of((flags | AnnotFlagPrint) & ~(1 | 2 | 32 | 256));
         // Only the normal appearance is kept; the rollover and down looks are dropped with the
         // rest of AP.
         if (cos.ResolveDict(annot["AP"])?["N"] is { } appearance)
@@ -229,9 +229,9 @@ public sealed partial class PdfDocument : IDisposable
                 && cos.ResolveDict(items[0]) is { } inner
                 && NotEmbedded(cos, inner);
         }
-        var f = cos.ResolveDict(font["FontDescriptor"]);
+        var descriptor = cos.ResolveDict(font["FontDescriptor"]);
         // A font with no descriptor counts as not embedded.
-        return f is null || (f["FontFile"] is null && f["FontFile2"] is null && f["FontFile3"] is null);
+        return descriptor is null || (descriptor["FontFile"] is null && descriptor["FontFile2"] is null && descriptor["FontFile3"] is null);
     }
 
     /// <summary>
@@ -293,12 +293,12 @@ public sealed partial class PdfDocument : IDisposable
             }
             // Any reachable dictionary or stream with Resources counts, not only pages, so form
             // XObjects and appearance streams are included.
-            var page = cos.GetObject(n) switch { CosDict d => d, CosStream s => s.Dictionary, _ => null };
-            if (page is null)
+            var owner = cos.GetObject(n) switch { CosDict d => d, CosStream s => s.Dictionary, _ => null };
+            if (owner is null)
             {
                 continue;
             }
-            if (cos.ResolveDict(cos.ResolveDict(page["Resources"])?["Font"]) is {} fonts)
+            if (cos.ResolveDict(cos.ResolveDict(owner["Resources"])?["Font"]) is {} fonts)
             {
                 foreach (var font in fonts.Entries)
                 {
@@ -318,7 +318,7 @@ public sealed partial class PdfDocument : IDisposable
     {
         var all = new HashSet<int>();
         // At most 100000 pages are visited.
-        foreach (var pageRef in cos.PageRefs(100000))
+        foreach (var pageRef in cos.PageRefs(MaxPages))
         {
             foreach (var annot in (cos.Resolve(cos.ResolveDict(pageRef)?["Annots"]) as CosArray)?.Items.Select(cos.ResolveDict).OfType<CosDict>() ?? Array.Empty<CosDict>())
             {
@@ -350,12 +350,12 @@ public sealed partial class PdfDocument : IDisposable
             {
                 continue;
             }
-            var page = cos.GetObject(n) switch { CosDict d => d, CosStream s => s.Dictionary, _ => null };
-            if (page is null)
+            var owner = cos.GetObject(n) switch { CosDict d => d, CosStream s => s.Dictionary, _ => null };
+            if (owner is null)
             {
                 continue;
             }
-            if (cos.ResolveDict(cos.ResolveDict(page["Resources"])?["Font"]) is {} fonts
+            if (cos.ResolveDict(cos.ResolveDict(owner["Resources"])?["Font"]) is {} fonts
                 && fonts.Entries.Any(e => e.Value is CosRef f && f.Number == font))
             {
                 return true;
@@ -401,12 +401,12 @@ public sealed partial class PdfDocument : IDisposable
         // in an orphan still shows up here.
         for (var n = 1; n < cos.Size; n++)
         {
-            var page = cos.GetObject(n) switch { CosDict d => d, CosStream s => s.Dictionary, _ => null };
-            if (page is null)
+            var owner = cos.GetObject(n) switch { CosDict d => d, CosStream s => s.Dictionary, _ => null };
+            if (owner is null)
             {
                 continue;
             }
-            if (cos.ResolveDict(cos.ResolveDict(page["Resources"])?["Font"]) is not { } fonts)
+            if (cos.ResolveDict(cos.ResolveDict(owner["Resources"])?["Font"]) is not { } fonts)
             {
                 continue;
             }
@@ -418,7 +418,7 @@ public sealed partial class PdfDocument : IDisposable
                 }
             }
         }
-        foreach (var pageRef in cos.PageRefs(100000))
+        foreach (var pageRef in cos.PageRefs(MaxPages))
         {
             foreach (var annot in (cos.Resolve(cos.ResolveDict(pageRef)?["Annots"]) as CosArray)?.Items.Select(cos.ResolveDict).OfType<CosDict>() ?? Array.Empty<CosDict>())
             {
@@ -452,9 +452,9 @@ public sealed partial class PdfDocument : IDisposable
         {
             return false;
         }
-        var a = original.RenderPage(index, RedactionDpi);
+        var a = original.RenderPage(index, 300);
         // The copy is rendered only if the original rendered.
-        var b = a is null ? null : copy.RenderPage(index, RedactionDpi);
+        var b = a is null ? null : copy.RenderPage(index, 300);
         if (a is not { } before || b is not { } after || a.Width != b.Width || a.Height != b.Height)
         {
             return false;

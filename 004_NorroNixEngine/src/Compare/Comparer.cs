@@ -4,7 +4,7 @@ using System.Text;
 namespace NorroNix.Engine.Compare;
 
 // ----------------------------------------------------------------------------
-// DIFF -- the comparison itself: pair the pages, align the words, group the changes.
+// The comparison itself: pair the pages, align the words, group the changes.
 // ----------------------------------------------------------------------------
 /// <summary>What kind of change one section of a comparison is.</summary>
 public enum ChangeKind

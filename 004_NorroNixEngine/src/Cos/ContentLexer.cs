@@ -3,7 +3,7 @@ namespace NorroNix.Engine.Cos;
 /// <summary>
 /// Lexer for PDF content streams (§7.8.2): yields operators with their
 /// operand slices, raw byte ranges included, so rules treat rewriting as
-/// edit jobs rather than re-serializing COS values (§1.2).
+/// edit jobs rather than re-serializing COS values.
 /// </summary>
 internal static class ContentLexer
 {
@@ -281,7 +281,7 @@ internal static class ContentLexer
             case (byte)'[':
             {
                 // Array: recurse over operands; TJ-with-string-element test
-                // is string presence, not byte count (§9.2.22).
+                // is string presence, not byte count.
                 i++;
                 var hasString = false;
                 while (true)

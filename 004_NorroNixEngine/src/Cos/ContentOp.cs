@@ -2,8 +2,7 @@ namespace NorroNix.Engine.Cos;
 
 /// <summary>
 /// One content-stream operator with operands and source span, so rules can
-/// copy or drop through span-copy rather than serializing COS values
-/// (§1.2.7).
+/// copy or drop through span-copy rather than serializing COS values.
 /// </summary>
 internal sealed record ContentOp(
     string Operator,
@@ -27,7 +26,7 @@ internal sealed record ContentOp(
     public bool IsPathPaint => Operator is
         "f*" or "B*" or "b*" or "B" or "F" or "S" or "b" or "f" or "s";
 
-    /// <summary>Inserted replacement preserving text state or path state (§1.2.9).</summary>
+    /// <summary>Inserted replacement preserving text state or path state.</summary>
     public string Replacement => Operator switch
     {
         "'" => "T*",

@@ -1,6 +1,6 @@
 namespace NorroNix.Engine.Cos;
 
-/// <summary>A pure, serializable COS object. The engine's canonical value type (SPEC §11.2 #2).</summary>
+/// <summary>A pure, serializable COS object. The engine's canonical value type.</summary>
 internal abstract record CosObject;
 
 internal sealed record CosNull : CosObject
@@ -58,7 +58,7 @@ internal sealed record CosName(string Value) : CosObject
     public const string XRefStm = "XRefStm";
 }
 
-/// <summary>Raw string bytes, exactly as PDFium delivered them (PDFDocEncoding/UTF-16BE/UTF-8). No re-encoding (engine-provenance §11.8).</summary>
+/// <summary>Raw string bytes, exactly as PDFium delivered them (PDFDocEncoding/UTF-16BE/UTF-8). No re-encoding.</summary>
 internal sealed record CosString(byte[] Bytes) : CosObject
 {
     public static CosString Text(string text)
@@ -152,7 +152,7 @@ internal sealed record CosDict : CosObject
 
 internal sealed record CosStream(CosDict Dictionary, int DataStart, int DataLength) : CosObject;
 
-/// <summary>An edit-side stream whose decoded payload is supplied directly (engine-cos-layer §4.9).</summary>
+/// <summary>An edit-side stream whose decoded payload is supplied directly.</summary>
 internal sealed record CosNewStream(CosDict Dictionary, byte[] Data) : CosObject
 {
     /// <summary>A stream carrying content text, one Latin-1 byte per character.</summary>

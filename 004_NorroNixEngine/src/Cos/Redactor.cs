@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace NorroNix.Engine.Cos;
 
 /// <summary>
-/// The structural part of redaction (DR-002): erasing the recognized words from every string
+/// The structural part of redaction: erasing the recognized words from every string
 /// in the file, not only from the page drawing; removing the annotations and interactive form
 /// fields behind the redacted pages; stripping scripts, tags, embedded files, and identifying
 /// metadata. The result is a set of replacement objects, keyed by object number.
@@ -307,7 +307,7 @@ internal static class Redactor
 }
 
 /// <summary>
-/// The one damaged-file repair the engine can make on its own (DR-014): a cross-reference
+/// The one damaged-file repair the engine can make on its own: a cross-reference
 /// stream written at or after <c>appendedFrom</c> and pointed at by the last startxref, whose
 /// dictionary has /W but no /Type, gets /Type/XRef inserted right after its opening "&lt;&lt;".
 /// </summary>

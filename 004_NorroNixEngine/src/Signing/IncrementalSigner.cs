@@ -37,7 +37,7 @@ internal static class IncrementalSigner
         // AcroForm object is added, and its final value goes to the appended revision.
         int next = cos.Size;
         int sigId = next++;
-        int innerId = next++;
+        int appearanceId = next++;
         int widgetId = next++;
         var widgetRef = new CosRef(widgetId, 0);
         var updates = new SortedDictionary<int, (int Gen, byte[] Body)>();
@@ -57,26 +57,26 @@ internal static class IncrementalSigner
             {
                 // A referenced Annots array is rewritten under its own object number, leaving the
                 // page object untouched.
-                updates[annotsRef.Number] = (Value: annotsRef.Generation,
+                updates[annotsRef.Number] = (Gen: annotsRef.Generation,
                     Text(CosWriter.Write(new CosArray([.. annotsArray.Items, widgetRef]))));
             }
             else
             {
                 page["Annots"] = new CosArray([widgetRef]);
-                updates[pageRef.Number] = (Value: pageRef.Generation,
+                updates[pageRef.Number] = (Gen: pageRef.Generation,
                     Text(CosWriter.Write(page)));
             }
         }
         else if (page["Annots"] is CosArray directArray)
         {
             page["Annots"] = new CosArray([.. directArray.Items, widgetRef]);
-            updates[pageRef.Number] = (Value: pageRef.Generation,
+            updates[pageRef.Number] = (Gen: pageRef.Generation,
                 Text(CosWriter.Write(page)));
         }
         else
         {
             page["Annots"] = new CosArray([widgetRef]);
-            updates[pageRef.Number] = (Value: pageRef.Generation,
+            updates[pageRef.Number] = (Gen: pageRef.Generation,
                 Text(CosWriter.Write(page)));
         }
 
@@ -90,7 +90,7 @@ internal static class IncrementalSigner
             // number.
             var form = (cos.ResolveDict(acroRef) ?? new CosDict()).ShallowCopy();
             AddField(cos, form, widgetRef, updates);
-            updates[acroRef.Number] = (Value: acroRef.Generation,
+            updates[acroRef.Number] = (Gen: acroRef.Generation,
                 Text(CosWriter.Write(form)));
         }
         else if (catalog["AcroForm"] is CosDict inline)
@@ -99,7 +99,7 @@ internal static class IncrementalSigner
             AddField(cos, form, widgetRef, updates);
             catalog["AcroForm"] = form;
             // An inline form lives inside the catalog, so the catalog itself must be rewritten.
-            updates[rootRef.Number] = (Value: rootRef.Generation,
+            updates[rootRef.Number] = (Gen: rootRef.Generation,
                 Text(CosWriter.Write(catalog)));
         }
         else
@@ -107,9 +107,9 @@ internal static class IncrementalSigner
             var form = new CosDict();
             AddField(cos, form, widgetRef, updates);
             int formId = next++;
-            updates[formId] = (Value: 0, Text(CosWriter.Write(form)));
+            updates[formId] = (Gen: 0, Text(CosWriter.Write(form)));
             catalog["AcroForm"] = new CosRef(formId, 0);
-            updates[rootRef.Number] = (Value: rootRef.Generation,
+            updates[rootRef.Number] = (Gen: rootRef.Generation,
                 Text(CosWriter.Write(catalog)));
         }
 
@@ -131,13 +131,13 @@ internal static class IncrementalSigner
             ]),
             ["P"] = pageRef,
             ["V"] = new CosRef(sigId, 0),
-            ["AP"] = new CosDict { ["N"] = new CosRef(innerId, 0) },
+            ["AP"] = new CosDict { ["N"] = new CosRef(appearanceId, 0) },
             ["MK"] = new CosDict { ["R"] = CosNumber.Of(place.Rotation) },
         };
         // The widget points back to the page, to the signature value and to the appearance stream
         // built below.
-        updates[widgetId] = (Value: 0, Text(CosWriter.Write(widget)));
-        updates[innerId] = (Value: 0, Appearance(place, signerName, reason, now));
+        updates[widgetId] = (Gen: 0, Text(CosWriter.Write(widget)));
+        updates[appearanceId] = (Gen: 0, Appearance(place, signerName, reason, now));
 
         // Signature dictionary with a zero-filled Contents slot.
         var valueHeader = new System.Text.StringBuilder();
@@ -159,7 +159,7 @@ internal static class IncrementalSigner
             valueHeader.Append("/Location ")
                 .Append(CosWriter.Write(CosString.Text(location)));
         valueHeader.Append(">>");
-        updates[sigId] = (Value: 0, Text(valueHeader.ToString()));
+        updates[sigId] = (Gen: 0, Text(valueHeader.ToString()));
 
         var written = CosUpdate.Append(pdf, cos, updates, next);
         var bytes = written.Bytes;
@@ -262,7 +262,7 @@ internal static class IncrementalSigner
         {
             if (cos.Resolve(fieldsRef) is CosArray fields)
             {
-                updates[fieldsRef.Number] = (Value: fieldsRef.Generation,
+                updates[fieldsRef.Number] = (Gen: fieldsRef.Generation,
                     Text(CosWriter.Write(new CosArray([.. fields.Items, widgetRef]))));
             }
             else

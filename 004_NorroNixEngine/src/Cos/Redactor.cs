@@ -107,7 +107,7 @@ internal static class Redactor
         }
 
         Regex? pattern = Pattern(words);
-        bool formRespawned = false;
+        bool needAppearances = false;
         if (cos.ResolveDict(catalog["AcroForm"]) is { } acroForm)
         {
             var cleaned = acroForm.ShallowCopy();
@@ -134,7 +134,7 @@ internal static class Redactor
         // Every other stream dictionary and every string-bearing dictionary or array gets the
         // same erasure; stream data is copied raw (filters never decode), and metadata and
         // embedded file streams are dropped. Numbers the source never used are left alone.
-        for (int number = 1; number < Math.Min(cos.Size, 8388607); number++)
+        for (int number = 1; number < Math.Min(cos.Size, CosDocument.MaxObjects); number++)
         {
             if (overrides.ContainsKey(number))
                 continue;
@@ -159,7 +159,7 @@ internal static class Redactor
                     // Only dictionaries that had an appearance and were rewritten set the flag.
                     // WithoutAppearance then drops /AP, so the field's value has to be redrawn by
                     // the viewer.
-                    formRespawned |= cleanedDict.Contains("AP");
+                    needAppearances |= cleanedDict.Contains("AP");
                     overrides[number] = WithoutAppearance(cleanedDict);
                     break;
                 case CosArray array:
@@ -171,14 +171,14 @@ internal static class Redactor
 
         // A cleaned dictionary that carried its own appearance: a viewer may need to redraw
         // the fields we keep, so they are asked to.
-        if (formRespawned
+        if (needAppearances
             && catalog["AcroForm"] is CosRef formRef
             && overrides.TryGetValue(formRef.Number, out CosObject? formOverride)
             && formOverride is CosDict cleanedForm)
         {
             cleanedForm["NeedAppearances"] = new CosBool(true);
         }
-        else if (formRespawned && catalog["AcroForm"] is CosDict inlineForm)
+        else if (needAppearances && catalog["AcroForm"] is CosDict inlineForm)
         {
             inlineForm["NeedAppearances"] = new CosBool(true);
         }

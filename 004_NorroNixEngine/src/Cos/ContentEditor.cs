@@ -24,7 +24,7 @@ internal static partial class ContentEditor
         foreach (CosRef p in cos.PageRefs(100000))
         {
             if (cos.ResolveDict(p) is not { } page) continue;
-            CosObject? contents = page["Contents"] is CosRef cr && cos.Resolve(cr) is CosArray ca1 ? ca1 : page["Contents"];
+            CosObject? contents = page["Contents"] is CosRef cr && cos.Resolve(cr) is CosArray array ? array : page["Contents"];
             // Concatenate decoded content blocks - one stream ref or an array of them. Any block
             // that isn't a stream skips the page.
             List<CosObject> blocks = contents is CosRef r ? [r] : contents is CosArray a ? a.Items : [];

@@ -151,9 +151,9 @@ internal static class FormRepair {
             // copied for it below.
             relinked["Parent"] = null;
             // Where the widget came from an import, its parent is copied from the source document.
-            if (import is { } import1 && widget["Parent"] is CosRef wr)
-                if (Source(import1) is { } src && src.GetObject(wr.Number) is CosDict pd && pd.Contains("Kids"))
-                    if (CopyParent(src, import1, wr.Number, 0) is { } fresh) {
+            if (import is { } importIndex && widget["Parent"] is CosRef wr)
+                if (Source(importIndex) is { } src && src.GetObject(wr.Number) is CosDict pd && pd.Contains("Kids"))
+                    if (CopyParent(src, importIndex, wr.Number, 0) is { } fresh) {
                         relinked["Parent"] = fresh;
                         _kids[fresh.Number].Add(widgetRef);
                     }

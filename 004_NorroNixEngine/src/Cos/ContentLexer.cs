@@ -156,7 +156,7 @@ internal static class ContentLexer
         var start = i;
         switch (data[i])
         {
-            case (byte)'(' when true:
+            case (byte)'(':
             {
                 // Literal string: balanced parens, backslash escapes; counts
                 // decoded bytes (octal \ddd is one) for showable-space math.

@@ -158,15 +158,13 @@ internal static class FontSubstitute
     {
         // Control codes and DEL have no glyph name.
         if (code < 32 || code >= 256 || code == 127 || code is 0x81 or 0x8D or 0x8F or 0x90 or 0x9D) return null;
-        byte b = (byte)code;
-        return Glyphs.NameOf(System.Text.Encoding.GetEncoding(1252).GetString([b])[0]);
+        return Glyphs.NameOf(System.Text.Encoding.GetEncoding(1252).GetString([(byte)code])[0]);
     }
 
     private static string? MacRomanName(int code)
     {
         if (code < 32 || code >= 256 || code == 127) return null;
-        byte b = (byte)code;
-        return Glyphs.NameOf(System.Text.Encoding.GetEncoding(10000).GetString([b])[0]);
+        return Glyphs.NameOf(System.Text.Encoding.GetEncoding(10000).GetString([(byte)code])[0]);
     }
 
     private static string? StandardName(int code)

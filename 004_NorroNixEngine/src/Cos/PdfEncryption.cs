@@ -95,7 +95,7 @@ internal sealed class PdfEncryption
     /// </summary>
     public CosObject EncryptStrings(CosObject obj, int depth = 0)
     {
-        if (depth > 64)
+        if (depth > CosParser.MaxDepth)
         {
             throw new CosException("Objects are nested too deeply to encrypt.");
         }

@@ -80,7 +80,7 @@ public partial class MainWindow
             if (!toggle) _organizeSelected.Clear();
             int anchor = Math.Clamp(_organizeAnchor, 0, _tiles.Count - 1);
             for (int i = Math.Min(anchor, index); i <= Math.Max(anchor, index); i++) _organizeSelected.Add(i);
-            _organizeCursor = index; //* the arrow keys pick up the moving end of the Shift range (the anchor stays where Shift was first pressed)
+            _organizeCursor = index; // the arrow keys pick up the moving end of the Shift range (the anchor stays where Shift was first pressed)
         }
         else if (toggle)
         {
@@ -121,18 +121,18 @@ public partial class MainWindow
         if (sender is not OrganizeTile tile || !e.GetCurrentPoint(tile).Properties.IsLeftButtonPressed) return;
         e.Handled = true;
         OrganizeScroller.Focus();
-        if (e.ClickCount >= 2) { OpenPageFromOrganizer(tile.Index); return; } //* a double click opens the page in the main view (like Explorer opening a file)
+        if (e.ClickCount >= 2) { OpenPageFromOrganizer(tile.Index); return; } // a double click opens the page in the main view (like Explorer opening a file)
 
         _pressedTile = tile;
         _pressPoint = e.GetPosition(OrganizeGrid);
         _dragging = false;
-        //* With several pages already selected, a plain click on one of them keeps the rest selected:
-        //* the selection changes when the mouse button comes back up, and only if the mouse has not been
-        //* dragged first (like dragging several files in Explorer). Ctrl/shift change the selection right away.
+        // With several pages already selected, a plain click on one of them keeps the rest selected:
+        // the selection changes when the mouse button comes back up, and only if the mouse has not been
+        // dragged first (like dragging several files in Explorer). Ctrl/shift change the selection right away.
         bool plainClick = (e.KeyModifiers & (KeyModifiers.Control | KeyModifiers.Shift | KeyModifiers.Meta)) == 0;
         _selectOnRelease = plainClick && _organizeSelected.Contains(tile.Index);
         if (!_selectOnRelease) SelectTile(tile.Index, e.KeyModifiers);
-        e.Pointer.Capture(tile); //* keep receiving moves and the release
+        e.Pointer.Capture(tile); // keep receiving moves and the release
     }
 
     private void OnTileMoved(object? sender, PointerEventArgs e)
@@ -145,7 +145,7 @@ public partial class MainWindow
             // keeps a slightly shaky click from turning into a move.
             if (Math.Abs(point.X - _pressPoint.X) + Math.Abs(point.Y - _pressPoint.Y) < 6 || _organizeSelected.Count == 0) return;
             _dragging = true;
-            foreach (int index in _organizeSelected) _tiles[index].Opacity = 0.45; //* the selection dims together
+            foreach (int index in _organizeSelected) _tiles[index].Opacity = 0.45; // the selection dims together
             StatusText.Text = "Moving " + PageRanges.Describe(_organizeSelected) + ": let go where they should go. Esc cancels.";
         }
 
@@ -193,7 +193,7 @@ public partial class MainWindow
         if (live.Count == 0) return 0;
         // A tile whose top and bottom span the pointer counts as distance 0, so the row under the
         // pointer always wins over its neighbours.
-        double rowTop = live.MinBy(tile => at.Y < tile.Bounds.Top ? tile.Bounds.Top - at.Y : at.Y > tile.Bounds.Bottom ? at.Y - tile.Bounds.Bottom : 0)!.Bounds.Top; //* the row the pointer is closest to
+        double rowTop = live.MinBy(tile => at.Y < tile.Bounds.Top ? tile.Bounds.Top - at.Y : at.Y > tile.Bounds.Bottom ? at.Y - tile.Bounds.Bottom : 0)!.Bounds.Top; // the row the pointer is closest to
         var row = live.Where(tile => Math.Abs(tile.Bounds.Top - rowTop) < 1).OrderBy(tile => tile.Bounds.Left).ToList();
         // A pointer left of a tile's middle means the gap before that tile. Past the middle of the
         // last tile in the row, it means the gap after it.
@@ -201,7 +201,7 @@ public partial class MainWindow
         return row[^1].Index + 1;
     }
 
-    private void ShowDropMarker(int gap) //* the line between the two pages the pictures would go between
+    private void ShowDropMarker(int gap) // the line between the two pages the pictures would go between
     {
         if (_tiles.Count == 0 || gap < 0) { OrganizeMarker.IsVisible = false; return; }
         bool before = gap < _tiles.Count;
@@ -257,7 +257,7 @@ public partial class MainWindow
                 int from = Math.Clamp(_organizeCursor, 0, Math.Max(0, _tiles.Count - 1));
                 int to = e.Key switch { Key.Left => from - 1, Key.Right => from + 1, Key.Up => from - perRow, Key.Down => from + perRow, Key.Home => 0, _ => _tiles.Count - 1 };
                 to = Math.Clamp(to, 0, _tiles.Count - 1);
-                SelectTile(to, shift ? KeyModifiers.Shift : KeyModifiers.None); //* bare arrows select one page (the selection starts from there); Shift+arrows extend the range from the last chosen page
+                SelectTile(to, shift ? KeyModifiers.Shift : KeyModifiers.None); // bare arrows select one page (the selection starts from there); Shift+arrows extend the range from the last chosen page
                 BringTileIntoView(to);
                 break;
             default: return;
@@ -390,7 +390,7 @@ public partial class MainWindow
         ShowProgress($"Copying {Pages(count)} from {name} (step 2 of 2)…", 50);
         // The copy runs off the UI thread. The insert position was fixed just before, so the
         // selection the user had then decides where the pages go.
-        bool inserted = await InBackground(() => document.InsertPages(at, source)); //* copying them in from the other file is the long part
+        bool inserted = await InBackground(() => document.InsertPages(at, source)); // copying them in from the other file is the long part
         HideProgress();
         // The copy ran in the background, and the document may have been replaced while it did. In
         // that case the result is no longer shown.

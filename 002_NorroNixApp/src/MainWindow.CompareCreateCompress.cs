@@ -73,8 +73,8 @@ public partial class MainWindow
             CompareContent.Children.Add(Note("These versions are too different to line up word by word, "
                                              + "so only how the pages look was compared.", important: true));
         else if (result.TooManyChanges)
-            CompareContent.Children.Add(Note($"There are more than {MaxBookmarksShown:N0} differences; the "
-                                             + $"first {MaxBookmarksShown:N0} are shown. These may not be two "
+            CompareContent.Children.Add(Note($"There are more than {Engine.Compare.Comparer.MaxChanges:N0} differences; the "
+                                             + $"first {Engine.Compare.Comparer.MaxChanges:N0} are shown. These may not be two "
                                              + "versions of the same document.", important: true));
 
         if (result.Changes.Count > 0)

@@ -18,7 +18,7 @@ public partial class MainWindow : Avalonia.Controls.Window
     /// <summary>Scan from a connected scanner: pick the scanner, glass or feeder, then the scanned pages become a new PDF.</summary>
     private async System.Threading.Tasks.Task CreateFromScannerAsync(PicturePageSize pageSize)
     {
-        this.ShowProgress("Looking for scanners…", PageGap, null);
+        this.ShowProgress("Looking for scanners…", 20, null);
         var scanners = await Scanning.FindScannersAsync();
         this.HideProgress();
         if (scanners.Count == 0)

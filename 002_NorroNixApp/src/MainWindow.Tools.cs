@@ -149,7 +149,7 @@ public partial class MainWindow
     private Button FileButton(string name, string detail, string path)
     {
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
-        row.Children.Add(new IconView("file-text", PageGap)
+        row.Children.Add(new IconView("file-text", IconSize)
         {
             Foreground = Brush("BrandBrush"),
             Margin = new Avalonia.Thickness(0, 0, 12, 0),
@@ -196,7 +196,7 @@ public partial class MainWindow
             var block = new StackPanel { Spacing = 6 };
 
             var header = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
-            header.Children.Add(new IconView("folder-open", PageGap)
+            header.Children.Add(new IconView("folder-open", IconSize)
             {
                 Foreground = Brush("BrandBrush"),
                 Margin = new Avalonia.Thickness(0, 0, 10, 0),

@@ -172,7 +172,7 @@ public partial class MainWindow : Window
             _ => ("circle-alert", Color.Parse("#a8232b")),
         };
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
-        grid.Children.Add(new Icons.IconView(icon, 20)
+        grid.Children.Add(new Icons.IconView(icon, IconSize)
         {
             Foreground = new SolidColorBrush(colour),
             VerticalAlignment = VerticalAlignment.Top,

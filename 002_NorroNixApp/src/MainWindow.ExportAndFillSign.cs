@@ -351,7 +351,7 @@ namespace NorroNix.App
         private Button PanelButton(string icon, string text, bool primary, Func<Task> action)
         {
             var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-            content.Children.Add(new IconView(icon, 20) { VerticalAlignment = VerticalAlignment.Center });
+            content.Children.Add(new IconView(icon, IconSize) { VerticalAlignment = VerticalAlignment.Center });
             content.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
             var button = new Button
             {

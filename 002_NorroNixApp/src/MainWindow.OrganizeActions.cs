@@ -35,7 +35,7 @@ public partial class MainWindow
             // keeps a picture from being dropped and redrawn while the user scrolls back and
             // forth.
             foreach (var x in viewport.Where(x => x.tile.HasPixels /* drop pictures scrolled far away */
-                && (x.top + x.tile.Bounds.Height < -4 * height || x.top > 5 * height))) x.tile.Release();
+                && (x.top + x.tile.Bounds.Height < -KeepTileScreens * height || x.top > 5 * height))) x.tile.Release();
             var todo = viewport.Where(x => !x.tile.HasPixels && x.top + x.tile.Bounds.Height >= -height && x.top <= 2 * height).Select(x => x.tile).ToList();
             double scaling = RenderScaling;
             for (int i = 0; i < todo.Count; i++)
@@ -143,7 +143,7 @@ public partial class MainWindow
         {
             // A drag starts only after the pointer moves 6 pixels in total across both axes. This
             // keeps a slightly shaky click from turning into a move.
-            if (Math.Abs(point.X - _pressPoint.X) + Math.Abs(point.Y - _pressPoint.Y) < 6 || _organizeSelected.Count == 0) return;
+            if (Math.Abs(point.X - _pressPoint.X) + Math.Abs(point.Y - _pressPoint.Y) < DragThreshold || _organizeSelected.Count == 0) return;
             _dragging = true;
             foreach (int index in _organizeSelected) _tiles[index].Opacity = 0.45; // the selection dims together
             StatusText.Text = "Moving " + PageRanges.Describe(_organizeSelected) + ": let go where they should go. Esc cancels.";

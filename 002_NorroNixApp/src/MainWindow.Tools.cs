@@ -240,7 +240,7 @@ public partial class MainWindow
             });
 
             // Only the 5 newest PDFs per folder are shown, to keep each card short.
-            var files = NorroNix.Engine.Storage.PinnedFolders.NewestPdfs(folder, 5);
+            var files = NorroNix.Engine.Storage.PinnedFolders.NewestPdfs(folder, PdfsPerPinnedFolder);
             if (files.Count == 0)
                 block.Children.Add(new TextBlock
                 {
@@ -299,7 +299,7 @@ public partial class MainWindow
         // list. Only a list already holding 8 counts as full. For example, pinning a ninth folder
         // leaves the count at 8 and shows the limit message, while re-pinning one of three shows
         // "Pinned".
-        StatusText.Text = updated.Count == before && before == 8
+        StatusText.Text = updated.Count == before && before == NorroNix.Engine.Storage.PinnedFolders.MaxPinned
             ? "You can pin up to 8 folders. Unpin one to make room."
             : "Pinned " + path;
         ShowPinnedFolders();

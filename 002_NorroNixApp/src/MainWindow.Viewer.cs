@@ -478,7 +478,7 @@ public partial class MainWindow
                     .Select(x => x.Page).ToList();
                 // Throw away drawings that are far off screen, to keep memory use low.
                 foreach (var x in positions.Where(x => x.Page.HasPixels &&
-                    (x.Top + x.Page.Height < -3 * height || x.Top > 4 * height)))
+                    (x.Top + x.Page.Height < -KeepScreens * height || x.Top > 4 * height)))
                     x.Page.Release();
 
                 var todo = wanted.Where(p => !p.HasPixels).ToList();
@@ -493,8 +493,8 @@ public partial class MainWindow
                     // Capped at 25 million pixels: width becomes sqrt(25,000,000 × width/height),
                     // so width × height stays near the cap; a 2:1 tall page gets about 3,535
                     // pixels wide.
-                    if (pixelWidth * pixelHeight > 25_000_000)  // very large pages are capped
-                        pixelWidth = (int)Math.Sqrt(25_000_000 * (page.WidthPoints / page.HeightPoints));
+                    if (pixelWidth * pixelHeight > MaxPagePixels)  // very large pages are capped
+                        pixelWidth = (int)Math.Sqrt(MaxPagePixels * (page.WidthPoints / page.HeightPoints));
                     var rendered = await InBackground(() => document.RenderPage(page.Index, pixelWidth));
                     // Zoom, a rebuild or a new document bumps the generation or swaps the
                     // document; a picture that finishes after that is the old scale and is

@@ -16,7 +16,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using NorroNix.Engine;
 using NorroNix.Licensing;
-using Document = NorroNix.Engine.PdfDocument;
 
 namespace NorroNix.App;
 
@@ -278,7 +277,7 @@ public partial class MainWindow
             }
 
             ShowProgress("Making the PDF…", percent: 90);
-            var (pdf, error) = await Task.Run(() => Document.FromPictures(pictures, pageSize));
+            var (pdf, error) = await Task.Run(() => PdfDocument.FromPictures(pictures, pageSize));
             HideProgress();
             if (pdf is null) { await Dialog.ShowMessageAsync(this, "No PDF was made", error ?? "NorroNix couldn't make the PDF."); return; }
 

@@ -350,13 +350,13 @@ public partial class MainWindow
             // The fraction is held below 1 so the bar never reads 100% before the verify step
             // finishes. The estimate is elapsed / fraction × (1 − fraction): 20 s at 0.25 gives 60
             // s left. Under 4% there is too little to go on, so no time is guessed.
-            var fraction2 = Math.Clamp(fraction, 0, 0.999); // only the verify step reports 1
-            var remaining = fraction2 > 0.04 ? (DateTime.UtcNow - started).TotalSeconds / fraction2 * (1 - fraction2) : double.NaN;
+            var capped = Math.Clamp(fraction, 0, 0.999); // only the verify step reports 1
+            var remaining = capped > 0.04 ? (DateTime.UtcNow - started).TotalSeconds / capped * (1 - capped) : double.NaN;
             var time = double.IsNaN(remaining) ? " This isn't going to be quick."
                 : remaining < 10 ? ""
                 : remaining < 60 ? $" About {Math.Max(5, (int)Math.Round(remaining / 10) * 10)} seconds left."
                 : $" About {(int)Math.Round(remaining / 60)} minutes left.";
-            ShowProgress($"Making the archive copy… {(int)(fraction2 * 100)}%.{time}", fraction2 * 100, cancel.Cancel);
+            ShowProgress($"Making the archive copy… {(int)(capped * 100)}%.{time}", capped * 100, cancel.Cancel);
         }
         Report(0);
         PdfAResult result;

@@ -237,10 +237,10 @@ public partial class MainWindow : Window
         // undo step.
         if (!BeforeEdit()) { return; }
         // This counts the fields the document really took, which can be fewer than the matches.
-        var filled2 = matches.Count(m => document.SetFieldText(m.Field, m.Value!));
+        var filledCount = matches.Count(m => document.SetFieldText(m.Field, m.Value!));
         AfterEdit(matches.Select(m => m.Field.PageIndex).Distinct().ToArray());
         BuildFillSignPanel();
-        StatusText.Text = $"Filled {filled2} field{(filled2 == 1 ? "" : "s")} with your details. Check them before you save.";
+        StatusText.Text = $"Filled {filledCount} field{(filledCount == 1 ? "" : "s")} with your details. Check them before you save.";
     }
 
     /// <summary>Asks for a signature, keeps it for next time when wanted, and puts it on the page.</summary>

@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     readonly RecentFiles _recent = new(RecentFiles.DefaultStorePath);
     readonly PinnedFolders _pinned = new(PinnedFolders.DefaultStorePath);
     readonly List<ToggleButton> _tabs = new();
-    InkColor _commentColor = CommentPalette[0].Item2;
+    InkColor _commentColor = CommentPalette[0].Color;
     int _currentChange = -1;
     readonly LinkedList<byte[]> _undo = new();
     readonly Dictionary<int, IReadOnlyList<PageParagraph>> _paragraphs = new();

@@ -72,7 +72,7 @@ public partial class MainWindow : Window
             };
             row.Children.Add(new TextBlock
             {
-                Text = $"Page {@group.Key + 1}: {@group.Count():N0} area{(@group.Count() == 1 ? "" : "s")}",
+                Text = $"Page {group.Key + 1}: {group.Count():N0} area{(group.Count() == 1 ? "" : "s")}",
                 FontSize = 15,
                 VerticalAlignment = VerticalAlignment.Center
             });
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
             using var cancel = new System.Threading.CancellationTokenSource();
             // The recognised words only change pages after the redaction, so they are recorded as
             // a separate edit through AfterEdit, and only when some page actually changed.
-            var (changed, recognised, news) = await RecognizePagesAsync(document, pages, cancel);
+            var (changed, recognised, _) = await RecognizePagesAsync(document, pages, cancel);
             HideProgress();
             if (changed.Count > 0)
             {

@@ -358,7 +358,7 @@ namespace NorroNix.App
                 Content = content,
                 Classes = { primary ? "primary" : "tool" },
                 HorizontalAlignment = HorizontalAlignment.Stretch,
-                FontSize = primary ? 16 : 16,
+                FontSize = 16,
                 Padding = new Thickness(14, 10)
             };
             if (!primary)

@@ -384,7 +384,7 @@ public partial class MainWindow : Window
         var width = Math.Min(300, height * artwork.Aspect);
         if (artwork.Kind == "text")
         {
-            var text = new TextBlock
+            return new TextBlock
             {
                 Text = artwork.Text,
                 FontFamily = artwork.Font == SignatureFont.Casual ? SignatureDialog.CasualFont : SignatureDialog.ElegantFont,
@@ -392,7 +392,6 @@ public partial class MainWindow : Window
                 Foreground = new SolidColorBrush(Avalonia.Media.Color.Parse("#1A2E6E")),
                 TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
             };
-            return text;
         }
         // The buffer must hold at least width × height × 4 bytes of BGRA, or the row copies below
         // would read past its end. Images that fail this are drawn as ink instead.

@@ -66,9 +66,9 @@ public partial class MainWindow : Window
         {
             // The document's own title, else one guessed from its text, else the file name;
             // the language defaults to US English.
-            var (currentTitle, currentLanguage) = await InBackground((document.GetTitleAndLanguage), ("", ""));
+            var (currentTitle, currentLanguage) = await InBackground(document.GetTitleAndLanguage, ("", ""));
             var suggestedTitle = currentTitle.Length > 0 ? currentTitle
-                : await InBackground((document.SuggestedTitle), "");
+                : await InBackground(document.SuggestedTitle, "");
             if (suggestedTitle.Length == 0)
                 suggestedTitle = Path.GetFileNameWithoutExtension(_documentPath) ?? "";
             var answer = await TitleLanguageDialog.AskAsync(this, suggestedTitle,

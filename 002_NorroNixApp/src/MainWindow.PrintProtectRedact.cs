@@ -149,8 +149,7 @@ public partial class MainWindow : Window
 	/// </summary>
 	private async Task<string?> PickSavePathAsync(string title, string suggestedName)
 	{
-		var storage = StorageProvider;
-		var saved = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
+		var saved = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
 		{
 			Title = title,
 			SuggestedFileName = suggestedName,

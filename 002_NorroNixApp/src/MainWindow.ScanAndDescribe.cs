@@ -109,7 +109,6 @@ public partial class MainWindow : Avalonia.Controls.Window
             return;
         }
         this.UpdateEditState();
-        int index = _figures.ToList().FindIndex(f => f.PageIndex == figure.PageIndex && f.Element == figure.Element);
         // Check again, then show the next picture to describe
         _accessibility = await InBackground(() => document.CheckAccessibility(), _accessibility ?? Array.Empty<AccessibilityCheck>());
         _figures = await InBackground(() => document.GetFigures(), _figures);

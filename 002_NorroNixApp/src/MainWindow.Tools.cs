@@ -277,8 +277,7 @@ public partial class MainWindow
 
     private async Task PinFolderAsync()
     {
-        var provider = StorageProvider;
-        var folders = await provider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
+        var folders = await StorageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
         {
             Title = "Pin a folder to the home screen",
             AllowMultiple = false,
@@ -309,8 +308,7 @@ public partial class MainWindow
 
     private async Task OpenFromPickerAsync()
     {
-        var provider = StorageProvider;
-        var files = await provider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
         {
             Title = "Open a PDF",
             AllowMultiple = false,

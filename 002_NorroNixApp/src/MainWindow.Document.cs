@@ -255,11 +255,11 @@ public partial class MainWindow
             // The page count is summed as long so the sum cannot overflow before the limit is
             // checked. It is checked before any combining work starts.
             var total = opened.Sum(static document => (long)document.PageCount);
-            if (total > 100000)
+            if (total > PdfDocument.MaxPages)
             {
                 HideProgress();
                 await Dialog.ShowMessageAsync(this, "Too many pages",
-                    $"Together these files have {total:N0} pages, more than NorroNix handles in one PDF ({100000:N0}).");
+                    $"Together these files have {total:N0} pages, more than NorroNix handles in one PDF ({PdfDocument.MaxPages:N0}).");
                 return;
             }
             var progress = new Progress<int>(done =>

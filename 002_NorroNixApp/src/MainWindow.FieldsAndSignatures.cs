@@ -416,7 +416,7 @@ public partial class MainWindow : Window
         {
             var line = new Avalonia.Controls.Shapes.Polyline
             {
-                Points = stroke.Select(p => new Avalonia.Point(p.Item1 * width, p.Item2 * height)).ToList(),
+                Points = stroke.Select(p => new Avalonia.Point(p.X * width, p.Y * height)).ToList(),
                 Stroke = brush, StrokeThickness = 1.8,
                 StrokeLineCap = Avalonia.Media.PenLineCap.Round, StrokeJoin = Avalonia.Media.PenLineJoin.Round,
             };

@@ -383,7 +383,7 @@ public partial class MainWindow
         if (source is null || !ReferenceEquals(_document, document)) { HideProgress(); return; }
         // This limit is checked before the Undo copy is taken, so refusing the insert leaves
         // nothing to remove.
-        if (document.PageCount + source.PageCount > 100000) { HideProgress(); await Dialogs.Dialog.ShowMessageAsync(this, "Too many pages", $"Adding {source.PageCount:N0} pages would make this PDF longer than NorroNix handles ({100000:N0} pages)."); return; }
+        if (document.PageCount + source.PageCount > PdfDocument.MaxPages) { HideProgress(); await Dialogs.Dialog.ShowMessageAsync(this, "Too many pages", $"Adding {source.PageCount:N0} pages would make this PDF longer than NorroNix handles ({PdfDocument.MaxPages:N0} pages)."); return; }
         if (!BeforeEdit()) { HideProgress(); StatusText.Text = "NorroNix couldn't keep an Undo copy, so it didn't add the pages."; return; }
         int at = _organizeSelected.Count > 0 ? _organizeSelected.Max + 1 : document.PageCount;
         int count = source.PageCount;

@@ -149,7 +149,7 @@ public partial class MainWindow
     private Button FileButton(string name, string detail, string path)
     {
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
-        row.Children.Add(new IconView("file-text", PageGap)
+        row.Children.Add(new IconView("file-text", IconSize)
         {
             Foreground = Brush("BrandBrush"),
             Margin = new Avalonia.Thickness(0, 0, 12, 0),
@@ -196,7 +196,7 @@ public partial class MainWindow
             var block = new StackPanel { Spacing = 6 };
 
             var header = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
-            header.Children.Add(new IconView("folder-open", PageGap)
+            header.Children.Add(new IconView("folder-open", IconSize)
             {
                 Foreground = Brush("BrandBrush"),
                 Margin = new Avalonia.Thickness(0, 0, 10, 0),
@@ -240,7 +240,7 @@ public partial class MainWindow
             });
 
             // Only the 5 newest PDFs per folder are shown, to keep each card short.
-            var files = NorroNix.Engine.Storage.PinnedFolders.NewestPdfs(folder, 5);
+            var files = NorroNix.Engine.Storage.PinnedFolders.NewestPdfs(folder, PdfsPerPinnedFolder);
             if (files.Count == 0)
                 block.Children.Add(new TextBlock
                 {
@@ -277,8 +277,7 @@ public partial class MainWindow
 
     private async Task PinFolderAsync()
     {
-        var provider = StorageProvider;
-        var folders = await provider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
+        var folders = await StorageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
         {
             Title = "Pin a folder to the home screen",
             AllowMultiple = false,
@@ -299,7 +298,7 @@ public partial class MainWindow
         // list. Only a list already holding 8 counts as full. For example, pinning a ninth folder
         // leaves the count at 8 and shows the limit message, while re-pinning one of three shows
         // "Pinned".
-        StatusText.Text = updated.Count == before && before == 8
+        StatusText.Text = updated.Count == before && before == NorroNix.Engine.Storage.PinnedFolders.MaxPinned
             ? "You can pin up to 8 folders. Unpin one to make room."
             : "Pinned " + path;
         ShowPinnedFolders();
@@ -309,8 +308,7 @@ public partial class MainWindow
 
     private async Task OpenFromPickerAsync()
     {
-        var provider = StorageProvider;
-        var files = await provider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
         {
             Title = "Open a PDF",
             AllowMultiple = false,

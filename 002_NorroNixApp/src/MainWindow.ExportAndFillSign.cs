@@ -351,14 +351,14 @@ namespace NorroNix.App
         private Button PanelButton(string icon, string text, bool primary, Func<Task> action)
         {
             var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-            content.Children.Add(new IconView(icon, 20) { VerticalAlignment = VerticalAlignment.Center });
+            content.Children.Add(new IconView(icon, IconSize) { VerticalAlignment = VerticalAlignment.Center });
             content.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
             var button = new Button
             {
                 Content = content,
                 Classes = { primary ? "primary" : "tool" },
                 HorizontalAlignment = HorizontalAlignment.Stretch,
-                FontSize = primary ? 16 : 16,
+                FontSize = 16,
                 Padding = new Thickness(14, 10)
             };
             if (!primary)

@@ -237,10 +237,10 @@ public partial class MainWindow : Window
         // undo step.
         if (!BeforeEdit()) { return; }
         // This counts the fields the document really took, which can be fewer than the matches.
-        var filled2 = matches.Count(m => document.SetFieldText(m.Field, m.Value!));
+        var filledCount = matches.Count(m => document.SetFieldText(m.Field, m.Value!));
         AfterEdit(matches.Select(m => m.Field.PageIndex).Distinct().ToArray());
         BuildFillSignPanel();
-        StatusText.Text = $"Filled {filled2} field{(filled2 == 1 ? "" : "s")} with your details. Check them before you save.";
+        StatusText.Text = $"Filled {filledCount} field{(filledCount == 1 ? "" : "s")} with your details. Check them before you save.";
     }
 
     /// <summary>Asks for a signature, keeps it for next time when wanted, and puts it on the page.</summary>
@@ -384,7 +384,7 @@ public partial class MainWindow : Window
         var width = Math.Min(300, height * artwork.Aspect);
         if (artwork.Kind == "text")
         {
-            var text = new TextBlock
+            return new TextBlock
             {
                 Text = artwork.Text,
                 FontFamily = artwork.Font == SignatureFont.Casual ? SignatureDialog.CasualFont : SignatureDialog.ElegantFont,
@@ -392,7 +392,6 @@ public partial class MainWindow : Window
                 Foreground = new SolidColorBrush(Avalonia.Media.Color.Parse("#1A2E6E")),
                 TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
             };
-            return text;
         }
         // The buffer must hold at least width × height × 4 bytes of BGRA, or the row copies below
         // would read past its end. Images that fail this are drawn as ink instead.
@@ -417,7 +416,7 @@ public partial class MainWindow : Window
         {
             var line = new Avalonia.Controls.Shapes.Polyline
             {
-                Points = stroke.Select(p => new Avalonia.Point(p.Item1 * width, p.Item2 * height)).ToList(),
+                Points = stroke.Select(p => new Avalonia.Point(p.X * width, p.Y * height)).ToList(),
                 Stroke = brush, StrokeThickness = 1.8,
                 StrokeLineCap = Avalonia.Media.PenLineCap.Round, StrokeJoin = Avalonia.Media.PenLineJoin.Round,
             };

@@ -16,7 +16,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using NorroNix.Engine;
 using NorroNix.Licensing;
-using Document = NorroNix.Engine.PdfDocument;
 
 namespace NorroNix.App;
 
@@ -73,8 +72,8 @@ public partial class MainWindow
             CompareContent.Children.Add(Note("These versions are too different to line up word by word, "
                                              + "so only how the pages look was compared.", important: true));
         else if (result.TooManyChanges)
-            CompareContent.Children.Add(Note($"There are more than {MaxBookmarksShown:N0} differences; the "
-                                             + $"first {MaxBookmarksShown:N0} are shown. These may not be two "
+            CompareContent.Children.Add(Note($"There are more than {Engine.Compare.Comparer.MaxChanges:N0} differences; the "
+                                             + $"first {Engine.Compare.Comparer.MaxChanges:N0} are shown. These may not be two "
                                              + "versions of the same document.", important: true));
 
         if (result.Changes.Count > 0)
@@ -278,7 +277,7 @@ public partial class MainWindow
             }
 
             ShowProgress("Making the PDF…", percent: 90);
-            var (pdf, error) = await Task.Run(() => Document.FromPictures(pictures, pageSize));
+            var (pdf, error) = await Task.Run(() => PdfDocument.FromPictures(pictures, pageSize));
             HideProgress();
             if (pdf is null) { await Dialog.ShowMessageAsync(this, "No PDF was made", error ?? "NorroNix couldn't make the PDF."); return; }
 

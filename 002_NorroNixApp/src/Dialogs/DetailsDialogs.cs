@@ -43,7 +43,7 @@ internal sealed class TextBoxDialog : Dialog
     {
         _problem = new TextBlock { FontSize = 14, TextWrapping = TextWrapping.Wrap, IsVisible = false };
         Body.Children.Add(Paragraph("Type the words. They wrap onto new lines to fit the box you drew; press Enter to start a new line yourself."));
-        _text = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 140, MaxHeight = 320, FontSize = 16, Padding = new Thickness(10, 8), MaxLength = 5000 };
+        _text = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 140, MaxHeight = 320, FontSize = 16, Padding = new Thickness(10, 8), MaxLength = NorroNix.Engine.PdfDocument.MaxTextBoxChars };
         AutomationProperties.SetName(_text, "Text box words");
         Body.Children.Add(_text);
 

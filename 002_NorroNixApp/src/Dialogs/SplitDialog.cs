@@ -116,8 +116,8 @@ internal sealed class SplitDialog : Dialog
         (_preview.Text, bool ok) = ranges switch
         {
             null => ("Type how many pages should go in each file.", false),
-            { Count: > 5000 } many =>
-                ($"That would make {many.Count:N0} files, more than NorroNix makes at once ({5000:N0}).", false),
+            { Count: > PageRanges.MaxFiles } many =>
+                ($"That would make {many.Count:N0} files, more than NorroNix makes at once ({PageRanges.MaxFiles:N0}).", false),
             { Count: <= 1 } => ("That would make just one file, the same as this PDF.", false),
             { Count: <= 3 } few =>
                 ($"This makes {few.Count:N0} files: {String.Join(", ", few)}.", true),

@@ -22,7 +22,7 @@ internal sealed partial class NewFieldDialog : Dialog
     {
         // A blank or whitespace-only label keeps the dialog open and returns focus to the box.
         if (!string.IsNullOrWhiteSpace(_label.Text))
-            Close(((string, bool)?)((_label.Text.Trim(), _required.IsChecked == true)));
+            Close((_label.Text.Trim(), _required.IsChecked == true));
         else
             _label.Focus();
     }

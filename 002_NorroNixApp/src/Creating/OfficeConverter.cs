@@ -201,8 +201,8 @@ internal static class OfficeConverter
                     "--outdir", folder, source },
                 UseShellExecute = false, CreateNoWindow = true,
             }) ?? throw new InvalidOperationException("LibreOffice didn't start.");
-            // The linked source fires on either the caller's token or the time limit. Line 192
-            // tells them apart by checking the caller's token alone.
+            // The linked source fires on either the caller's token or the time limit. The catch
+            // below tells them apart by checking the caller's token alone.
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancel);
             timeout.CancelAfter(Limit);
             try { await process.WaitForExitAsync(timeout.Token); }

@@ -55,8 +55,8 @@ internal sealed class AskDialog : Dialog
                 Padding = new Thickness(14, 6),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new Avalonia.CornerRadius(16),
-                BorderBrush = Application.Current?.TryFindResource("LineBrush", out var light) == true && light is Avalonia.Media.IBrush lb
-                    ? lb : Avalonia.Media.Brushes.Gray,
+                BorderBrush = Application.Current?.TryFindResource("LineBrush", out var line) == true && line is Avalonia.Media.IBrush brush
+                    ? brush : Avalonia.Media.Brushes.Gray,
             };
             chip.Click += (_, _) =>
             {

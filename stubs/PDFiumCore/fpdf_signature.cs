@@ -1,5 +1,5 @@
 // Stand-in: a minimal P/Invoke binding of PDFium's C API, holding only the members that
-// NorroNix's engine (004_NorroNixEngine) calls. It replaces the PDFiumCore binding, which no
+// NorroNix's engine (NorroNix.Engine) calls. It replaces the PDFiumCore binding, which no
 // package registry here serves; the native library is libpdfium.so from bblanchon.PDFium.Linux.
 
 using System.Runtime.InteropServices;

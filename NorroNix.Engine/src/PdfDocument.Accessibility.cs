@@ -289,7 +289,7 @@ public sealed partial class PdfDocument : IDisposable
             pages[pageIndex]["StructParents"] = CosNumber.Of(pageIndex);
             numbers.Add(CosNumber.Of(pageIndex));
             // MCIDs with no element get null, so the array stays indexable by MCID.
-            numbers.Add(new CosArray(byMcid.Select(o => o ?? (CosObject)CosNull.Instance)));
+            numbers.Add(new CosArray(byMcid.Select(o => o ?? CosNull.Instance)));
         }
         overrides[rootRef.Number] = new CosDict
         {

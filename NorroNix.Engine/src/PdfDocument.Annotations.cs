@@ -625,7 +625,7 @@ public sealed partial class PdfDocument : IDisposable
                 // for the cleanup below.
                 written = fpdf_annot.FPDFAnnotSetColor(
                               annot, FPDFANNOT_COLORTYPE.FPDFANNOT_COLORTYPE_Color,
-                              (uint)color.R, (uint)color.G, (uint)color.B, 255) != 0
+                              color.R, color.G, color.B, 255) != 0
                     && fpdf_annot.FPDFAnnotSetFlags(annot, AnnotFlagPrint) != 0
                     && build(page, annot)
                     && SetAnnotString(annot, "M", now)

@@ -33,7 +33,7 @@ public sealed partial class PdfDocument
     /// </summary>
     static IReadOnlyList<PageRect>? GetAnnotQuads(FpdfAnnotationT annot, (double Width, double Height) size)
     {
-        int count = (int)Math.Min((ulong)fpdf_annot.FPDFAnnotCountAttachmentPoints(annot), 10_000UL);
+        int count = (int)Math.Min(fpdf_annot.FPDFAnnotCountAttachmentPoints(annot), 10_000UL);
         if (count <= 0) return null;
         var quads = new List<PageRect>(count);
         for (int i = 0; i < count; i++)

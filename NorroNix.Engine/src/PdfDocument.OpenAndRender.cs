@@ -434,8 +434,8 @@ public sealed partial class PdfDocument : IDisposable
             {
                 ["Type"] = new CosName("XObject"),
                 ["Subtype"] = new CosName("Image"),
-                ["Width"] = CosNumber.Of((long)page.Width),
-                ["Height"] = CosNumber.Of((long)page.Height),
+                ["Width"] = CosNumber.Of(page.Width),
+                ["Height"] = CosNumber.Of(page.Height),
                 ["ColorSpace"] = new CosName(info.Components == 1 ? "DeviceGray" : "DeviceRGB"),
                 ["BitsPerComponent"] = CosNumber.Of(8L),
                 ["Filter"] = new CosName("DCTDecode"),

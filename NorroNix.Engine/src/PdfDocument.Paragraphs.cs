@@ -198,7 +198,7 @@ public sealed partial class PdfDocument
         {
             IReadOnlyList<PageParagraph> paragraphs = WithTextPage(page, textPage => ReadBlocks(page, textPage, pageIndex, shown).Page) ?? [];
             var pictures = Pictures(page, pageIndex, shown);
-            return ((IReadOnlyList<PageParagraph>)paragraphs, (IReadOnlyList<PagePicture>)pictures);
+            return (paragraphs, (IReadOnlyList<PagePicture>)pictures);
         });
         // A page PDFium couldn't load gives nothing of either.
         return read.Item1 is null ? ([], []) : read;

@@ -471,7 +471,7 @@ public sealed partial class PdfDocument : IDisposable
             int count = 0;
             // Object numbers run from 1 and stop below 8,388,607 however large the cross-reference
             // table claims to be.
-            for (int number = 1; number < Math.Min(cos.Size, 8_388_607); number++)
+            for (int number = 1; number < Math.Min(cos.Size, CosDocument.MaxObjects); number++)
                 if (cos.GetObject(number) is CosStream stream
                     && cos.Resolve(stream.Dictionary["Subtype"]) is CosName { Value: "Image" })
                     count++;

@@ -311,7 +311,6 @@ public sealed partial class PdfDocument
     /// </summary>
     public TextEditResult ReplaceParagraph(PageParagraph block, string newText)
     {
-        const int MaxTextChars = 20_000;
         const int MaxMappingIterations = 2;
 
         ObjectDisposedException.ThrowIf(_disposed, this);
@@ -321,8 +320,8 @@ public sealed partial class PdfDocument
         string text = CleanEditText(newText);
 
         // A limit on what is attempted.
-        if (text.Length > MaxTextChars)
-            return TextEditResult.Failure($"That's more text than NorroNix puts in one paragraph ({MaxTextChars:N0} characters).");
+        if (text.Length > MaxEditChars)
+            return TextEditResult.Failure($"That's more text than NorroNix puts in one paragraph ({MaxEditChars:N0} characters).");
 
         if (GetPageSize(block.PageIndex) is not { } shown)
             return TextEditResult.Failure("NorroNix couldn't read this page.");

@@ -148,7 +148,7 @@ public sealed partial class PdfDocument : IDisposable
                     + ", which isn't in the file and has no free stand-in.");
         }
 
-        var strippedPages = new HashSet<int>();
+        var looks = new HashSet<int>();
         int dropped = 0;
         // The page walk is capped at 100,000 pages.
         foreach (var pageRef in cos.PageRefs(MaxPages))
@@ -170,7 +170,7 @@ public sealed partial class PdfDocument : IDisposable
                     // A forbidden subtype is left out and counted for the note. Nothing else
                     // refers to it through the new array.
                     if (ForbiddenAnnotations.Contains(sub)) { dropped++; continue; }
-                    CosDict fixedUp = FixAnnotation(cos, a, sub, AddContent, strippedPages,
+                    CosDict fixedUp = FixAnnotation(cos, a, sub, AddContent, looks,
                         blockers);
                     // An indirect annotation is replaced under its own number and the reference
                     // kept. A direct one is replaced inline.
@@ -191,11 +191,11 @@ public sealed partial class PdfDocument : IDisposable
         // doesn't embed are redrawn without it; a dingbat face that is still
         // drawn anywhere after that blocks the archive.
         if (dingbatFonts.Count > 0
-            || strippedPages.Any(n => HasDirectDingbat(cos, n)))
+            || looks.Any(n => HasDirectDingbat(cos, n)))
         {
-            // strippedPages is filled by FixAnnotation. Each number is expected to be an
+            // looks is filled by FixAnnotation. Each number is expected to be an
             // appearance stream; anything else is skipped.
-            foreach (int n in strippedPages)
+            foreach (int n in looks)
             {
                 if (cos.GetObject(n) is not CosStream st) continue;
                 var resources = cos.ResolveDict(

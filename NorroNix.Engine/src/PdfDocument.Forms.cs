@@ -209,10 +209,10 @@ public sealed unsafe partial class PdfDocument
         // This is the height per unit of width. For a 612 by 792 page it is about 1.294, so the
         // width cap is min(12000, 12000/1.294 ≈ 9273) and the pixel cap is sqrt(1e8/1.294) ≈ 8791;
         // the smaller, less 1%, gives 8703.
-        double height = heightPoints / widthPoints;
-        double heightCap = Math.Min(MaxRenderSide, MaxRenderSide / height);
-        double pixelCap = Math.Sqrt(MaxRenderPixels / height);
-        double width = Math.Min(wanted, Math.Min(heightCap, pixelCap) * 0.99);
+        double heightPerWidth = heightPoints / widthPoints;
+        double widthCap = Math.Min(MaxRenderSide, MaxRenderSide / heightPerWidth);
+        double pixelCap = Math.Sqrt(MaxRenderPixels / heightPerWidth);
+        double width = Math.Min(wanted, Math.Min(widthCap, pixelCap) * 0.99);
         return Math.Max(1, (int)Math.Floor(width));
     }
 

@@ -109,9 +109,9 @@ public sealed partial class PdfDocument : IDisposable
             // For an upright object the vertical scale is D alone; otherwise the length of the (C,
             // D) column gives the scale along the glyphs' up direction, so a 2x-scaled 10-point
             // run counts as 20 points.
-            double height = upright ? matrix.D : Math.Sqrt(matrix.C * matrix.C + matrix.D * matrix.D);
+            double scale = upright ? matrix.D : Math.Sqrt(matrix.C * matrix.C + matrix.D * matrix.D);
             pieces.Add(new PieceInfo(
-                new TextPiece(i, text, left, right, matrix.F, size * height, family),
+                new TextPiece(i, text, left, right, matrix.F, size * scale, family),
                 obj, matrix.A, matrix.B, matrix.C, matrix.D, size,
                 new InkColor((byte)Math.Min(red, 255u), (byte)Math.Min(green, 255u), (byte)Math.Min(blue, 255u)), alpha,
                 renderMode, upright, (left, bottom, right, top),

@@ -49,13 +49,13 @@ public sealed partial class PdfDocument : IDisposable
                     CosDict? copy = null;
                     // The shallow copy is made the first time something changes, so a dictionary
                     // that needs nothing still returns null.
-                    CosDict Place()
+                    CosDict Writable()
                     {
                         return copy ??= dict.ShallowCopy();
                     }
                     if (dict["AA"] is not null)
                     {
-                        Place()["AA"] = null;
+                        Writable()["AA"] = null;
                     }
                     foreach (var key in new[] { "A", "Next", "OpenAction" })
                     {
@@ -64,7 +64,7 @@ public sealed partial class PdfDocument : IDisposable
                         if (dict[key] is CosRef idRef && forbiddenActions.Contains(idRef.Number))
                         {
                             // a bookmark's jump to somewhere forbidden is exactly as bad as the jump itself
-                            Place()[key] = null;
+                            Writable()[key] = null;
                         }
                         else if (dict[key] is CosDict aDict)
                         {
@@ -74,7 +74,7 @@ public sealed partial class PdfDocument : IDisposable
                                 && (ForbiddenActions.Contains(s.Value)
                                     || (s.Value == "Named" && !IsAllowedNamed(cos, aDict))))
                             {
-                                Place()[key] = null;
+                                Writable()[key] = null;
                             }
                         }
                     }
@@ -86,23 +86,23 @@ public sealed partial class PdfDocument : IDisposable
                         {
                             if (dict[key] is not null)
                             {
-                                Place()[key] = null;
+                                Writable()[key] = null;
                             }
                         }
                         if (cos.Resolve(dict["Interpolate"]) is CosBool interpolate && interpolate.Value)
                         {
-                            Place()["Interpolate"] = null;
+                            Writable()["Interpolate"] = null;
                         }
                     }
                     if (dict["TR"] is not null)
                     {
-                        Place()["TR"] = null;
+                        Writable()["TR"] = null;
                     }
                     // TR2 survives only when it resolves to the name Default; any other value,
                     // including an indirect one, is removed.
                     if (dict["TR2"] is CosObject tr2 && (cos.Resolve(tr2) is not CosName tr2Name || tr2Name.Value != "Default"))
                     {
-                        Place()["TR2"] = null;
+                        Writable()["TR2"] = null;
                     }
                     foreach (var (key, value) in dict.Entries)
                     {
@@ -124,7 +124,7 @@ public sealed partial class PdfDocument : IDisposable
                         // inside this one are cleaned.
                         if (Cleaned(cos, value, forbiddenActions, depth + 1) is { } sanitized)
                         {
-                            Place()[key] = sanitized;
+                            Writable()[key] = sanitized;
                         }
                     }
                     return copy;

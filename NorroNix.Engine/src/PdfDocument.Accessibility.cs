@@ -118,21 +118,21 @@ public sealed partial class PdfDocument : IDisposable
                     string role = paragraph != null ? roles[i] : type == PageObjectText ? "P" : "Figure";
                     string kind = type == PageObjectText ? "Text" : "Graphic";
                     var mark = PDFiumCore.fpdf_edit.FPDFPageObjAddMark(target, MarkName);
-                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetStringParam(copy.Library, target, mark, "Role", role);
-                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetStringParam(copy.Library, target, mark, "Type", kind);
-                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetStringParam(copy.Library, target, mark, "BBox",
+                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetStringParam(copy.Handle, target, mark, "Role", role);
+                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetStringParam(copy.Handle, target, mark, "Type", kind);
+                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetStringParam(copy.Handle, target, mark, "BBox",
                         string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{bounds.X1:F2},{bounds.Y1:F2},{bounds.X2:F2},{bounds.Y2:F2}"));
                     // MCIDs count up per page across all paragraphs, so each marked object on a
                     // page gets a distinct id and the page's parent tree array can be indexed by
                     // it.
-                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "MCID", counts[page]);
-                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "Order", i);
-                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "Lang", (int)ParagraphLanguage(paragraph?.Text ?? ""));
+                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Handle, target, mark, "MCID", counts[page]);
+                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Handle, target, mark, "Order", i);
+                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Handle, target, mark, "Lang", (int)ParagraphLanguage(paragraph?.Text ?? ""));
                     // Sizes are stored as integers in hundredths of a point, since marks carry
                     // whole numbers here; a 612-point width becomes 61200.
-                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "Shown", (int)Math.Round(shown.Width * 100));
-                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "ShownH", (int)Math.Round(shown.Height * 100));
-                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Library, target, mark, "PageH", (int)Math.Round((paragraph?.PageHeight ?? 0) * 100));
+                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Handle, target, mark, "Shown", (int)Math.Round(shown.Width * 100));
+                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Handle, target, mark, "ShownH", (int)Math.Round(shown.Height * 100));
+                    PDFiumCore.fpdf_edit.FPDFPageObjMarkSetIntParam(copy.Handle, target, mark, "PageH", (int)Math.Round((paragraph?.PageHeight ?? 0) * 100));
                     var element = paragraphElements.TryGetValue(i, out var made) ? made : paragraphElements[i] = new(role, new List<int>(), page, i);
                     // An element joins the list only on its first object, so a paragraph with
                     // several objects gives one element holding all their MCIDs.

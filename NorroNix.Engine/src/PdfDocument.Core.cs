@@ -17,7 +17,7 @@ public sealed partial class PdfDocument
     internal unsafe delegate int WideReader(ushort* buffer, ulong length);
 
     /// <summary>The open document's handle, for PDFium calls that take it.</summary>
-    internal FpdfDocumentT Library => _document;
+    internal FpdfDocumentT Handle => _document;
 
     /// <summary>
     /// <paramref name="text"/> as PDFium's FPDF_WIDESTRING: UTF-16 code units with a closing

@@ -64,11 +64,9 @@ public sealed unsafe partial class PdfDocument
         using (check)
         {
             var got = check.GetFormFields().Select(f => (f.Name, f.PageIndex)).ToHashSet();
-            string? err = null;
             // Every new field must be found under its name on its page; a missing one means
             // nothing is kept.
-            if (!placed.All(p => got.Contains((p.Name, p.PageIndex)))) err = "The new fields didn't come out right, so nothing was changed.";
-            if (err is not null) return err;
+            if (!placed.All(p => got.Contains((p.Name, p.PageIndex)))) return "The new fields didn't come out right, so nothing was changed.";
         }
         if (!ReplaceContents(updated, replaceFormCache: true)) return "NorroNix couldn't load the PDF with the new fields, so nothing was changed.";
         MarkModified();

@@ -78,7 +78,7 @@ internal static partial class ContentEditor
         if (cos.IsEncrypted) return pdf;
         int objectCount = cos.Size;
         var replaced = new SortedDictionary<int, (int Generation, byte[] Body)>();
-        foreach (CosRef p in cos.PageRefs(100000))
+        foreach (CosRef p in cos.PageRefs(PdfDocument.MaxPages))
         {
             if (cos.ResolveDict(p) is not { } page) continue;
             if (cos.Resolve(page["Contents"]) is not CosArray { Items.Count: > 1 }) continue;

@@ -21,7 +21,7 @@ internal static partial class ContentEditor
         if (cos.IsEncrypted) return pdf; // can't rewrite the streams of an encrypted file
         int objectCount = cos.Size;
         var replaced = new SortedDictionary<int, (int Generation, byte[] Body)>();
-        foreach (CosRef p in cos.PageRefs(100000))
+        foreach (CosRef p in cos.PageRefs(PdfDocument.MaxPages))
         {
             if (cos.ResolveDict(p) is not { } page) continue;
             CosObject? contents = page["Contents"] is CosRef cr && cos.Resolve(cr) is CosArray array ? array : page["Contents"];

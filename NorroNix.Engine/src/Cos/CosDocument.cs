@@ -149,7 +149,7 @@ internal sealed class CosDocument
         _data.Slice(stream.DataStart, stream.DataLength);
 
     /// <summary>The references of every page, in order — lazily, so a consumer can stop early.</summary>
-    public IEnumerable<CosRef> PageRefs(int max = 100_000)
+    public IEnumerable<CosRef> PageRefs(int max = PdfDocument.MaxPages)
     {
         var visited = new HashSet<int>();
         var stack = new Stack<CosRef>();

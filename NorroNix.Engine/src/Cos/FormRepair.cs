@@ -49,7 +49,7 @@ internal static class FormRepair {
             if (cos.Trailer["Root"] is not CosRef rootRef) return null;
             // The page count is capped at 100000, so a page tree that loops or is huge cannot make
             // the walk run without end.
-            var pages = cos.PageRefs(100000).ToList();
+            var pages = cos.PageRefs(PdfDocument.MaxPages).ToList();
             for (var p = 0; p < pages.Count; p++) {
                 // An import's range runs from FirstPage up to but not including FirstPage + Count;
                 // a page outside every range gets a default tuple whose Import is null, and its

@@ -6,7 +6,7 @@ namespace NorroNix.Engine.Cos;
 internal static class Filters
 {
     /// <summary>LZW as the PDF spec defines it: MSB-first 9-12 bit codes, code 256 clears the table, 257 ends.</summary>
-    public static byte[] LzwDecode(ReadOnlySpan<byte> data, bool earlyChange = true, long limit = 256L << 20)
+    public static byte[] LzwDecode(ReadOnlySpan<byte> data, bool earlyChange = true, long limit = CosDocument.MaxDecodedStream)
     {
         using var output = new MemoryStream();
         // Codes 0-255 are single bytes and 256/257 are placeholders, so the first learned entry is
@@ -114,7 +114,7 @@ internal static class Filters
 
     // RunLengthDecode: 128 = EOD; a length byte 0..127 copies that many+1 literal bytes,
     // 129..255 repeats the next byte 257-length times.
-    public static byte[] RunLengthDecode(ReadOnlySpan<byte> data, long limit = 256L << 20)
+    public static byte[] RunLengthDecode(ReadOnlySpan<byte> data, long limit = CosDocument.MaxDecodedStream)
     {
         using var output = new MemoryStream();
         int i = 0;

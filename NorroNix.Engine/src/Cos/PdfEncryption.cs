@@ -125,7 +125,7 @@ internal sealed class PdfEncryption
         byte[] utf8 = Encoding.UTF8.GetBytes((password ?? "").Normalize(NormalizationForm.FormKC));
         // Cutting at 127 bytes can split a multi-byte character; readers cut in the same way, so
         // the hash still matches.
-        return utf8.Length <= 127 ? utf8 : utf8[..127];
+        return utf8.Length <= PdfDocument.MaxPasswordBytes ? utf8 : utf8[..PdfDocument.MaxPasswordBytes];
     }
 
     /// <summary>

@@ -81,10 +81,9 @@ internal sealed record CosString(byte[] Bytes) : CosObject
     }
     public string AsText()
     {
-        byte[] b = Bytes;
         // Without the FE FF mark the bytes are read as Latin-1, which maps each byte to one
         // character and never fails.
-        if (b is [0xFE, 0xFF, ..])
+        if (Bytes is [0xFE, 0xFF, ..])
         {
             return System.Text.Encoding.BigEndianUnicode.GetString(Bytes, 2, Bytes.Length - 2);
         }

@@ -103,8 +103,8 @@ internal static class FormRepair {
                 }
                 // With no existing Fields array this is empty, and merged holds only the missing
                 // roots.
-                var added = fields?.Items ?? [];
-                var merged = new CosArray([.. added, .. missing]);
+                var listed = fields?.Items ?? [];
+                var merged = new CosArray([.. listed, .. missing]);
                 var newAcro = acro?.ShallowCopy() ?? new CosDict();
                 // An indirect /Fields array is replaced as its own object; otherwise the array goes inline.
                 if (acro?["Fields"] is CosRef fieldsRef && fields is not null) _changed[fieldsRef.Number] = (fieldsRef.Generation, merged);

@@ -255,11 +255,11 @@ internal static class UpdateTrimmer
                 // Type 1 marks an in-use object at a byte offset; with W of 1, 4 and 2 each row is
                 // seven bytes.
                 entries.WriteByte(1);
-                Span<byte> pair = stackalloc byte[4];
+                Span<byte> offsetBytes = stackalloc byte[4];
                 // Offsets are written big-endian in four bytes, so offsets of 4 GiB or more do not
                 // fit.
-                pair[0] = (byte)(o >> 24); pair[1] = (byte)(o >> 16); pair[2] = (byte)(o >> 8); pair[3] = (byte)o;
-                entries.Write(pair);
+                offsetBytes[0] = (byte)(o >> 24); offsetBytes[1] = (byte)(o >> 16); offsetBytes[2] = (byte)(o >> 8); offsetBytes[3] = (byte)o;
+                entries.Write(offsetBytes);
                 Span<byte> gen = stackalloc byte[2];
                 gen[0] = (byte)(f >> 8); gen[1] = (byte)f;
                 entries.Write(gen);

@@ -166,14 +166,14 @@ internal static class IncrementalSigner
         long sigOffset = written.Offsets[sigId];
 
         // ByteRange, patched in at the same width.
-        string dict = System.Text.Encoding.Latin1.GetString(
+        string signatureText = System.Text.Encoding.Latin1.GetString(
             bytes, (int)sigOffset, (int)(written.XrefOffset - sigOffset));
         // Offsets are searched only within the signature object's own text, from its offset up to
         // the xref, so equal text elsewhere in the file cannot be matched.
         int range = (int)sigOffset
-            + dict.IndexOf(ByteRangePlaceholder, StringComparison.Ordinal);
+            + signatureText.IndexOf(ByteRangePlaceholder, StringComparison.Ordinal);
         int contents = (int)sigOffset
-            + dict.IndexOf("/Contents <", StringComparison.Ordinal) + "/Contents ".Length;
+            + signatureText.IndexOf("/Contents <", StringComparison.Ordinal) + "/Contents ".Length;
         // The hex slot is SignatureSpace*2 digits plus the two angle brackets; contents points at
         // '<', so the excluded span runs from '<' through '>'. Example: contents 1000 gives hexEnd
         // 1000 + 2 + 49152 = 50154.

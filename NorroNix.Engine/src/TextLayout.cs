@@ -198,19 +198,19 @@ internal static class TextLayout
 
         if (ends != null)
         {
-            var proposed = new StringBuilder(lines[0].Text);
+            var joined = new StringBuilder(lines[0].Text);
             for (var i = 1; i < lines.Count; i++)
             {
                 // Missing entries in ends default to a space, so a shorter list never throws.
-                proposed.Append((i - 1 < ends.Count ? ends[i - 1] : LineEnd.Space) switch
+                joined.Append((i - 1 < ends.Count ? ends[i - 1] : LineEnd.Space) switch
                 {
                     LineEnd.Break => "\n",
                     LineEnd.Joined => "",
                     _ => " ",
                 });
-                proposed.Append(lines[i].Text.TrimStart());
+                joined.Append(lines[i].Text.TrimStart());
             }
-            return proposed.ToString();
+            return joined.ToString();
         }
 
         // The paragraph's own longest line sets the flow's right edge.

@@ -41,10 +41,9 @@ internal static partial class ContentEditor
             }
             if (!ok) continue;
             byte[] content = buf.ToArray();
-            var all = ContentLexer.Parse(content);
             var ops = new List<ContentOp>();
             var stack = new Stack<bool>(); // per BDC/BMC: is the element kept (so its EMC stays too)?
-            foreach (ContentOp op in all)
+            foreach (ContentOp op in ContentLexer.Parse(content))
             {
                 if (op.Operator is "BDC" or "BMC")
                 {

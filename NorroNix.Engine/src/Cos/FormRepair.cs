@@ -49,7 +49,7 @@ internal static class FormRepair {
             if (cos.Trailer["Root"] is not CosRef rootRef) return null;
             // The page count is capped at 100000, so a page tree that loops or is huge cannot make
             // the walk run without end.
-            var pages = cos.PageRefs(100000).ToList();
+            var pages = cos.PageRefs(PdfDocument.MaxPages).ToList();
             for (var p = 0; p < pages.Count; p++) {
                 // An import's range runs from FirstPage up to but not including FirstPage + Count;
                 // a page outside every range gets a default tuple whose Import is null, and its
@@ -103,8 +103,8 @@ internal static class FormRepair {
                 }
                 // With no existing Fields array this is empty, and merged holds only the missing
                 // roots.
-                var added = fields?.Items ?? [];
-                var merged = new CosArray([.. added, .. missing]);
+                var listed = fields?.Items ?? [];
+                var merged = new CosArray([.. listed, .. missing]);
                 var newAcro = acro?.ShallowCopy() ?? new CosDict();
                 // An indirect /Fields array is replaced as its own object; otherwise the array goes inline.
                 if (acro?["Fields"] is CosRef fieldsRef && fields is not null) _changed[fieldsRef.Number] = (fieldsRef.Generation, merged);

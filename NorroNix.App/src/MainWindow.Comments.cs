@@ -107,7 +107,7 @@ public partial class MainWindow
 		var (lastX, lastY) = _stroke[^1];
 		// A point is kept only when it lies more than 0.0015 of the page (summed across and down)
 		// from the last one, which thins out jitter; a stroke stops growing at 50,000 points.
-		if (System.Math.Abs(point.X - lastX) + System.Math.Abs(point.Y - lastY) > 0.0015 && _stroke.Count < 50000)
+		if (System.Math.Abs(point.X - lastX) + System.Math.Abs(point.Y - lastY) > 0.0015 && _stroke.Count < PdfDocument.MaxDrawingPoints)
 		{
 			_stroke.Add(point);
 			page.SetInkPreview(_stroke, Color.FromRgb(_commentColor.R, _commentColor.G, _commentColor.B),

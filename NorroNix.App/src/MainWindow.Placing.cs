@@ -40,9 +40,9 @@ public partial class MainWindow
         }
 
         ShowProgress("Reading " + Path.GetFileName(path) + "…", 40, null);
-        // Decoding runs off the screen thread; 4000 is handed to the loader as the size limit for
-        // the shrink.
-        var (picture, problem) = await Task.Run(() => PictureLoader.Load(path, 4000));
+        // Decoding runs off the screen thread; the engine's MaxImageSide is handed to the loader as
+        // the size limit for the shrink.
+        var (picture, problem) = await Task.Run(() => PictureLoader.Load(path, PdfDocument.MaxImageSide));
         HideProgress();
         if (picture is null)
         {

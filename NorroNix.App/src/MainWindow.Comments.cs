@@ -248,11 +248,12 @@ public partial class MainWindow
 			return;
 		}
 
-		// The card count is capped by MaxBookmarksShown; the rest are counted in one line.
-		foreach (var comment in comments.Take(MaxBookmarksShown))
+		// The card count is capped by MaxCommentCards; the rest are counted in one line.
+		const int MaxCommentCards = 2000;
+		foreach (var comment in comments.Take(MaxCommentCards))
 			CommentsContent.Children.Add(CommentCard(document, comment));
-		if (comments.Count > MaxBookmarksShown)
-			CommentsContent.Children.Add(new TextBlock { Text = $"…and {comments.Count - MaxBookmarksShown:N0} more.", Classes = { "secondary" } });
+		if (comments.Count > MaxCommentCards)
+			CommentsContent.Children.Add(new TextBlock { Text = $"…and {comments.Count - MaxCommentCards:N0} more.", Classes = { "secondary" } });
 	}
 
 	private Border CommentCard(PdfDocument document, PageComment comment)

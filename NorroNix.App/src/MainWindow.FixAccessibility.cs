@@ -38,16 +38,16 @@ public partial class MainWindow : Window
             // Its own Undo entry, so Ctrl+Z takes back the text it added without taking back
             // the tags and title the same command is about to add.
             if (!BeforeEdit()) return;
-            using (var pageJobs = new CancellationTokenSource())
+            using (var cancel = new CancellationTokenSource())
             {
-                var (worked, total, stopped) = await RecognizePagesAsync(document, readable.Pages, pageJobs);
+                var (worked, _, stopped) = await RecognizePagesAsync(document, readable.Pages, cancel);
                 HideProgress();
                 // Progress is hidden before this check so a closed document does not leave the bar
                 // showing.
                 if (_document != document) return;
                 if (worked.Count > 0) AfterEdit(worked.ToArray());
                 else _undo.RemoveLast();
-                if (stopped != null || pageJobs.IsCancellationRequested)
+                if (stopped != null || cancel.IsCancellationRequested)
                 { StatusText.Text = stopped ?? "Stopped."; return; }
                 // Recognising the text can change what the page still needs, so the
                 // accessibility checks are run again to see whether tags are still missing.

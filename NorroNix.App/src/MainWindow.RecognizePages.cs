@@ -16,13 +16,13 @@ public partial class MainWindow : Window
     /// until every page is done or <paramref name="cancel"/> is used. If the PDF is closed meanwhile, it
     /// stops and says so.
     /// </summary>
-    private async Task<(List<int> Pages, int Total, string? NotScanned)> RecognizePagesAsync(
+    private async Task<(List<int> Pages, int Total, string? Failure)> RecognizePagesAsync(
         PdfDocument document, IReadOnlyList<int> scanned, CancellationTokenSource cancel)
     {
         var started = DateTime.UtcNow;
-        var redactedOn = new List<int>();
+        var changedPages = new List<int>();
         var total = 0;
-        string? notScanned = null;
+        string? failure = null;
 
         // Cancellation is checked only between pages, so a page already being read or marked up
         // finishes first.
@@ -41,26 +41,26 @@ public partial class MainWindow : Window
             // The renderer runs off the UI thread, so the open document can change during the
             // await; checking identity afterwards keeps marks from landing on a PDF that is no
             // longer shown. Only the first reason is kept.
-            if (!ReferenceEquals(_document, document)) { notScanned ??= "The PDF was closed while it was being read."; break; }
+            if (!ReferenceEquals(_document, document)) { failure ??= "The PDF was closed while it was being read."; break; }
             // A page that fails to render is skipped rather than ending the run, so one bad page
             // doesn't lose the rest.
             if (rendered is null) continue;
 
             IReadOnlyList<OcrWord>? found = await TextRecognition.RecognizeAsync(rendered);
             // Reading the words is awaited too, so the same check is made again before marking up.
-            if (!ReferenceEquals(_document, document)) { notScanned ??= "The PDF was closed while it was being read."; break; }
+            if (!ReferenceEquals(_document, document)) { failure ??= "The PDF was closed while it was being read."; break; }
             if (found is null) continue;
 
             // A page counts only when MarkUp reports success; words found on a page whose markup
             // fails are left out of both the page list and the total.
             if (found.Count > 0 && await InBackground(() => MarkUp(page, found.ToList()), false))
             {
-                redactedOn.Add(page);
+                changedPages.Add(page);
                 total += found.Count;
             }
         }
 
-        return (redactedOn, total, notScanned);
+        return (changedPages, total, failure);
 
         // The words go onto the page as text that can't be seen, each over the place it was read
         // from, so the page looks the same but can be searched, selected and copied.

@@ -386,9 +386,9 @@ public partial class MainWindow
         var original = Path.GetFileName(_documentPath) ?? "This PDF";
         var name = Path.GetFileNameWithoutExtension(_documentPath) ?? "Document";
 
-        var asked = _documentPath;
+        var path = _documentPath;
         // With no saved path, the size passed to the dialog is 0.
-        long before = asked is not null && File.Exists(asked) ? new FileInfo(asked).Length : 0;
+        long before = path is not null && File.Exists(path) ? new FileInfo(path).Length : 0;
 
         var level = await CompressDialog.AskAsync(this, original, before);
         // The dialog awaits the user, and another file may be opened or this one closed meanwhile.

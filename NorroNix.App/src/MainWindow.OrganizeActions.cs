@@ -27,16 +27,16 @@ public partial class MainWindow
         try
         {
             double height = Math.Max(1, OrganizeScroller.Viewport.Height);
-            var viewport = _tiles.Where(t => t.Bounds.Width > 0)
+            var laidOut = _tiles.Where(t => t.Bounds.Width > 0)
                                  .Select(t => (tile: t, top: t.TranslatePoint(new Avalonia.Point(), OrganizeScroller)?.Y ?? double.NaN))
                                  .Where(x => !double.IsNaN(x.top)).ToList();
             // Pictures are released only when they are more than four viewport heights above or
             // five below. They are drawn only within one above to two below. The band in between
             // keeps a picture from being dropped and redrawn while the user scrolls back and
             // forth.
-            foreach (var x in viewport.Where(x => x.tile.HasPixels /* drop pictures scrolled far away */
+            foreach (var x in laidOut.Where(x => x.tile.HasPixels /* drop pictures scrolled far away */
                 && (x.top + x.tile.Bounds.Height < -KeepTileScreens * height || x.top > 5 * height))) x.tile.Release();
-            var todo = viewport.Where(x => !x.tile.HasPixels && x.top + x.tile.Bounds.Height >= -height && x.top <= 2 * height).Select(x => x.tile).ToList();
+            var todo = laidOut.Where(x => !x.tile.HasPixels && x.top + x.tile.Bounds.Height >= -height && x.top <= 2 * height).Select(x => x.tile).ToList();
             double scaling = RenderScaling;
             for (int i = 0; i < todo.Count; i++)
             {
@@ -208,8 +208,8 @@ public partial class MainWindow
         var reference = _tiles[before ? gap : _tiles.Count - 1];
         // The marker sits in the margin between tiles: left of the reference tile's margin, or
         // right of the last tile's margin when dropping at the end.
-        double pitch = before ? reference.Bounds.Left - _tiles[0].Margin.Left : reference.Bounds.Right + _tiles[0].Margin.Right;
-        Canvas.SetLeft(OrganizeMarker, pitch - OrganizeMarker.Width / 2);
+        double markerX = before ? reference.Bounds.Left - _tiles[0].Margin.Left : reference.Bounds.Right + _tiles[0].Margin.Right;
+        Canvas.SetLeft(OrganizeMarker, markerX - OrganizeMarker.Width / 2);
         Canvas.SetTop(OrganizeMarker, reference.Bounds.Top);
         OrganizeMarker.Height = reference.Bounds.Height;
         OrganizeMarker.IsVisible = true;

@@ -117,7 +117,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         // was the last.
         _currentFigure = _figures.Select((f, i) => (Figure: f, Index: i))
             .Where(x => x.Figure.PageIndex == figure.PageIndex && x.Figure.Element == figure.Element)
-            .Select(x => x.Index + 1).DefaultIfEmpty(-1).First() is >= 0 and var mark && mark < _figures.Count ? mark : null;
+            .Select(x => x.Index + 1).DefaultIfEmpty(-1).First() is >= 0 and var nextIndex && nextIndex < _figures.Count ? nextIndex : null;
         this.BuildAccessibilityPanel();
         this.ShowFigureMarks();
         if (_currentFigure is int next) this.GoToPage(_figures[next].PageIndex);

@@ -362,10 +362,8 @@ public partial class MainWindow
         if (_document is not { } document) return;
         // New pages go after the last selected page in page order, not after the one clicked last.
         int at = _organizeSelected.Count > 0 ? _organizeSelected.Max + 1 : document.PageCount;
-        var other = document.GetPageSize(Math.Clamp(at - 1, 0, document.PageCount - 1)) ?? (612, 792);
-        double width = other.Width;
-        double height = other.Height;
-        ChangePages(d => d.InsertBlankPage(at, width, height), $"Added a blank page as page {at + 1}.", [at]);
+        var size = document.GetPageSize(Math.Clamp(at - 1, 0, document.PageCount - 1)) ?? (612, 792);
+        ChangePages(d => d.InsertBlankPage(at, size.Width, size.Height), $"Added a blank page as page {at + 1}.", [at]);
     }
 
     // All pages of another PDF, filed together right after the last selected page (or at the end). The other file stays on its disk as it is.

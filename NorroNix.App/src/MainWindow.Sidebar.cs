@@ -55,7 +55,7 @@ public partial class MainWindow
         {
             var viewHeight = ThumbnailScroller.Viewport.Height;
             // The width is in device pixels so thumbnails stay sharp on scaled displays; for
-            // example 120 at 1.5 scaling gives 180.
+            // example 150 at 1.5 scaling gives 225.
             var pixelWidth = (int)Math.Round(ThumbnailWidth * RenderScaling);
             // A copy is iterated because the await lets the UI thread rebuild the thumbnail list
             // mid-loop.

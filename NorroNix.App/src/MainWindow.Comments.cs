@@ -107,7 +107,7 @@ public partial class MainWindow
 		var (lastX, lastY) = _stroke[^1];
 		// A point is kept only when it lies more than 0.0015 of the page (summed across and down)
 		// from the last one, which thins out jitter; a stroke stops growing at 50,000 points.
-		if (System.Math.Abs(point.X - lastX) + System.Math.Abs(point.Y - lastY) > 0.0015 && _stroke.Count < 50000)
+		if (System.Math.Abs(point.X - lastX) + System.Math.Abs(point.Y - lastY) > 0.0015 && _stroke.Count < PdfDocument.MaxDrawingPoints)
 		{
 			_stroke.Add(point);
 			page.SetInkPreview(_stroke, Color.FromRgb(_commentColor.R, _commentColor.G, _commentColor.B),
@@ -248,11 +248,12 @@ public partial class MainWindow
 			return;
 		}
 
-		// The card count is capped by MaxBookmarksShown; the rest are counted in one line.
-		foreach (var comment in comments.Take(MaxBookmarksShown))
+		// The card count is capped by MaxCommentCards; the rest are counted in one line.
+		const int MaxCommentCards = 2000;
+		foreach (var comment in comments.Take(MaxCommentCards))
 			CommentsContent.Children.Add(CommentCard(document, comment));
-		if (comments.Count > MaxBookmarksShown)
-			CommentsContent.Children.Add(new TextBlock { Text = $"…and {comments.Count - MaxBookmarksShown:N0} more.", Classes = { "secondary" } });
+		if (comments.Count > MaxCommentCards)
+			CommentsContent.Children.Add(new TextBlock { Text = $"…and {comments.Count - MaxCommentCards:N0} more.", Classes = { "secondary" } });
 	}
 
 	private Border CommentCard(PdfDocument document, PageComment comment)

@@ -47,8 +47,8 @@ internal sealed class CombineDialog : Dialog
         var add = new Button
         {
             Classes = { "bar" },
-            FontSize = 16,
-            Padding = new Thickness(16, Pad / 2),
+            FontSize = TextSize,
+            Padding = new Thickness(Pad, Pad / 2),
             HorizontalAlignment = HorizontalAlignment.Left,
             Content = new StackPanel
             {
@@ -127,10 +127,10 @@ internal sealed class CombineDialog : Dialog
             string name = Path.GetFileName(_paths[i])!;
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto,Auto"), Margin = new Thickness(0, 2) };
 
-            row.Children.Add(new TextBlock { Text = $"{i + 1}.", FontSize = 16, Width = 36, VerticalAlignment = VerticalAlignment.Center, Classes = { "secondary" } });
+            row.Children.Add(new TextBlock { Text = $"{i + 1}.", FontSize = TextSize, Width = 36, VerticalAlignment = VerticalAlignment.Center, Classes = { "secondary" } });
 
             var names = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
-            names.Children.Add(new TextBlock { Text = name, FontSize = 16, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
+            names.Children.Add(new TextBlock { Text = name, FontSize = TextSize, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
             names.Children.Add(new TextBlock { Text = Path.GetDirectoryName(_paths[i]) ?? "", FontSize = 13, Classes = { "secondary" }, TextTrimming = TextTrimming.CharacterEllipsis });
             Grid.SetColumn(names, 1);
             row.Children.Add(names);

@@ -356,8 +356,7 @@ internal sealed class PageView : Border
             };
             Canvas.SetLeft(element, outline.Left * view.Width);
             Canvas.SetTop(element, outline.Top * view.Height);
-            var target = paragraph;
-            element.Activated += () => ParagraphClicked?.Invoke(target);
+            element.Activated += () => ParagraphClicked?.Invoke(paragraph);
             _paragraphs.Children.Add(element);
         }
 
@@ -367,12 +366,11 @@ internal sealed class PageView : Border
         _pictureLayer.Children.Clear();
         foreach (var picture in _pictureList)
         {
-            var target = picture;
             var outline = new PictureOutline(
                 picture, _selectedPicture?.ObjectIndex == picture.ObjectIndex, view);
-            outline.Selected += () => PictureSelected?.Invoke(target);
-            outline.Moved += box => PictureMoved?.Invoke(target, box);
-            outline.DeleteRequested += () => PictureDeleteRequested?.Invoke(target);
+            outline.Selected += () => PictureSelected?.Invoke(picture);
+            outline.Moved += box => PictureMoved?.Invoke(picture, box);
+            outline.DeleteRequested += () => PictureDeleteRequested?.Invoke(picture);
             _pictureLayer.Children.Add(outline);
             if (focused && _selectedPicture?.ObjectIndex == picture.ObjectIndex) outline.FocusPicture();
         }
@@ -390,10 +388,9 @@ internal sealed class PageView : Border
             box.Stroke = active ? ActiveFieldStroke : FieldStroke;
             box.StrokeThickness = active ? 3 : 1.5;
             box.Cursor = new Cursor(StandardCursorType.Hand);
-            var target = field;
             // Marking the press handled stops it bubbling to this control's ancestors, so a field
             // click isn't also taken as a press on the page.
-            box.PointerPressed += (_, e) => { e.Handled = true; FieldClicked?.Invoke(target); };
+            box.PointerPressed += (_, e) => { e.Handled = true; FieldClicked?.Invoke(field); };
             ToolTip.SetTip(box, field.Label);
             _fields.Children.Add(box);
         }

@@ -336,10 +336,7 @@ internal sealed class SignatureDialog : Dialog
         }
 
         // Crop to the signature itself and forget the blank margins around it.
-        var (trimmed, trimmedWidth, trimmedHeight) = Trim(pixels, width, height);
-        pixels = trimmed;
-        width = trimmedWidth;
-        height = trimmedHeight;
+        (pixels, width, height) = Trim(pixels, width, height);
 
         _pictureData = (width, height, pixels);
         _pictureHint.Text = $"Picture ready ({width} × {height} pixels).";

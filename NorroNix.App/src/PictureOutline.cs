@@ -132,7 +132,7 @@ internal sealed partial class PictureOutline : Canvas
     void Release(PointerReleasedEventArgs e)
     {
         // A release with no drag under way, such as after a selecting press, does nothing.
-        if (_drag is not { } drag) return;
+        if (_drag is null) return;
         _drag = null;
         e.Pointer.Capture(null);
         // A press and release with no movement raises no Moved event.
@@ -189,9 +189,9 @@ internal sealed partial class PictureOutline : Canvas
     {
         var cx = (b.Left + b.Right) / 2;
         var cy = (b.Top + b.Bottom) / 2;
-        var width = b.Width * factor / 2;
-        var height = b.Height * factor / 2;
-        return new(cx - width, cy - height, cx + width, cy + height);
+        var halfWidth = b.Width * factor / 2;
+        var halfHeight = b.Height * factor / 2;
+        return new(cx - halfWidth, cy - halfHeight, cx + halfWidth, cy + halfHeight);
     }
 
     /// <summary>Give this picture keyboard focus.</summary>

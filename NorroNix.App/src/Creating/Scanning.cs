@@ -83,7 +83,7 @@ static class Scanning
 			List<string> files = result.ScannedFiles.Select(f => f.Path).ToList();
 			return files.Count == 0
 				? (Array.Empty<string>(), "The scanner didn't send any pages. Check there's paper in it.")
-				: ((IReadOnlyList<string>)files, null);
+				: (files, null);
 		}
 		catch (TaskCanceledException) { throw new OperationCanceledException(); }
 		catch (Exception ex) when (ex is COMException or UnauthorizedAccessException or InvalidOperationException)

@@ -358,7 +358,7 @@ internal static class PdfTools
         CheckOutput(path, output, overwrite);
         // The level is matched after trimming and ignoring case, and an empty level means
         // standard. Each level is a pair of values passed straight to CompressedCopy.
-        var (maxPixels, quality) = level.Trim().ToLowerInvariant() switch
+        var (dpi, quality) = level.Trim().ToLowerInvariant() switch
         {
             "smallest" => (96, 60),
             "high" or "high quality" => (220, 85),
@@ -366,7 +366,7 @@ internal static class PdfTools
             _ => throw new ToolException("Level must be smallest, standard or high."),
         };
         using PdfDocument document = Open(path, password);
-        CompressResult result = document.CompressedCopy(maxPixels, quality, NorroNix.App.Imaging.Jpeg);
+        CompressResult result = document.CompressedCopy(dpi, quality, NorroNix.App.Imaging.Jpeg);
         byte[]? bytes = result.Pdf;
         return bytes is null
             ? throw new ToolException(result.Problem ?? "NorroNix couldn't compress this PDF.")

@@ -130,7 +130,7 @@ internal static class Cli
             var end = ends.Length == 2 ? Number(ends[1]) : start;
             // For example, "5-3" is refused because it runs backwards, and "1-200000" is refused
             // before it can add 200,000 entries.
-            if (end < start || end - start > 100_000)
+            if (end < start || end - start > NorroNix.Engine.PdfDocument.MaxPages)
             {
                 throw new PdfTools.ToolException($"\"{piece}\" isn't a page range NorroNix understands.");
             }
